@@ -93,7 +93,7 @@ namespace GunPowdered
             if (RuleLog.IsOn()) RuleLog.Verbose("Musket.GuanoDeposits(kind=" + RuleLog.Shown(kind) + ", next01=" + RuleLog.Shown(next01) + ")");
             // The caller supplies the random source. A fixed sequence from next01 gives a
             // repeatable count.
-            return GuanoDepositRules.DepositCount(kind, next01);
+            return GuanoDepositRules.GatherablesPerDeposit(kind, next01);
         }
 
         // The musket.

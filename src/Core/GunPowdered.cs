@@ -396,7 +396,7 @@ namespace GunPowdered.Core
         /// Stamps the key whenever it returns true. The caller's following Every call is then
         /// governed by its own separate timestamp.
         /// </summary>
-        public static bool Due(string key, double seconds)
+        public static bool Due(string key, double seconds = 2.0)
         {
             if (!On) return false;
             long now = Clock.ElapsedMilliseconds;

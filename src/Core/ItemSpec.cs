@@ -15,8 +15,8 @@ namespace GunPowdered.Core
         public ItemSpec(
             string id, string name, string description,
             ItemKind kind, string cloneOf,
-            int stack, float weight,
-            string station, int yield,
+            int stack = 1, float weight = 0f,
+            string station = null, int yield = 1,
             params CostLine[] cost)
         {
             if (RuleLog.IsOn())

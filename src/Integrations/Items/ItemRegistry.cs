@@ -264,7 +264,7 @@ namespace GunPowdered.Integrations.Items
 				{
 					foreach (ItemSpec s in rec.Value.Specs)
 					{
-						if (s.Kind == ItemKind.Item || s.Kind == ItemKind.Tool || s.Kind == ItemKind.Weapon)
+						if (s.Kind == ItemKind.Item || s.Kind == ItemKind.Material || s.Kind == ItemKind.Tool || s.Kind == ItemKind.Weapon)
 							ItemRegistry.CreateItem(s, rec.Value);
 					}
 				}

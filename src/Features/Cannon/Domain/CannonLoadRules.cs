@@ -13,7 +13,7 @@ namespace GunPowdered.Features.Cannon.Domain
             // A filled barrel wins over timing. Animate needs nextAnim reached and more than
             // animTail left before end. For example, now 4, end 5 and tail 1.5 gives Wait.
             CannonLoadStep step = filledNow
-                ? CannonLoadStep.Resolve
+                ? CannonLoadStep.StopFilled
                 : (now >= nextAnim && end - now > animTail ? CannonLoadStep.Animate : CannonLoadStep.Wait);
             if (RuleLog.Due("CannonLoadRules.Step", 2d))
             {

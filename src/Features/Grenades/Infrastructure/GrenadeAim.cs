@@ -131,7 +131,7 @@ namespace GunPowdered.Features.Grenades.Infrastructure
             // The event is handled before the phase changes. Begin sets _spot, and a throw latches
             // the spot of the aim just ended.
             AimStep step = GrenadeAimRules.Next(_phase, attack || attackHold, block);
-            if (step.Happened != AimEvent.Nothing)
+            if (step.Happened != AimEvent.None)
                 Handle(player, step.Happened);
             _phase = step.Next;
 

@@ -1,6 +1,7 @@
 namespace GunPowdered.Features.MobileCannon.Infrastructure
 {
     using System.Collections.Generic;
+    using GunPowdered.Core;
     using KydlCore.Common;
     using UnityEngine;
 

@@ -1,3 +1,4 @@
+using GunPowdered.Core;
 using KydlCore.Core;
 
 namespace GunPowdered.Features.Water.Domain
