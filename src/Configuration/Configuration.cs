@@ -21,13 +21,13 @@ namespace GunPowdered.Configuration
 
         public static ConfigDescription First(string description)
         {
-            if (GunPowdered.Core.RuleLog.IsOn()) FensaroCore.Common.ModLog.Verbose("ConfigOrder.First(description=" + GunPowdered.Core.RuleLog.Shown(description) + ")");
+            if (GunPowdered.Core.RuleLog.IsOn()) KydlCore.Common.ModLog.Verbose("ConfigOrder.First(description=" + GunPowdered.Core.RuleLog.Shown(description) + ")");
             return new ConfigDescription(description, null, new ConfigurationManagerAttributes { Order = FirstOrder });
         }
 
         public static ConfigDescription Last(string description)
         {
-            if (GunPowdered.Core.RuleLog.IsOn()) FensaroCore.Common.ModLog.Verbose("ConfigOrder.Last(description=" + GunPowdered.Core.RuleLog.Shown(description) + ")");
+            if (GunPowdered.Core.RuleLog.IsOn()) KydlCore.Common.ModLog.Verbose("ConfigOrder.Last(description=" + GunPowdered.Core.RuleLog.Shown(description) + ")");
             return new ConfigDescription(description, null, new ConfigurationManagerAttributes { Order = LastOrder });
         }
     }

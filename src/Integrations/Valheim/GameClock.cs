@@ -1,5 +1,5 @@
-using FensaroCore.Common;
-using FensaroCore.Core;
+using KydlCore.Common;
+using KydlCore.Core;
 using GunPowdered.Core;
 using UnityEngine;
 

@@ -1,8 +1,8 @@
 using System.Collections;
 using HarmonyLib;
 using UnityEngine;
-using FensaroCore.Common;
-using FensaroCore.Features.Diagnostics.Contracts;
+using KydlCore.Common;
+using KydlCore.Features.Diagnostics.Contracts;
 using GunPowdered.Core;
 using GunPowdered.Features.MobileCannon.Infrastructure;
 using GunPowdered.Features.Cannon.Infrastructure;

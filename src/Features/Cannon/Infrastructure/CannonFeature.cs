@@ -3,8 +3,8 @@ using GunPowdered.Bootstrap;
 using GunPowdered.Configuration;
 using GunPowdered.Core;
 using GunPowdered.Integrations.Items;
-using FensaroCore.Common;
-using FensaroCore.Core;
+using KydlCore.Common;
+using KydlCore.Core;
 
 namespace GunPowdered.Features.Cannon.Infrastructure
 {

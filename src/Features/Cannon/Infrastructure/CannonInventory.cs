@@ -1,5 +1,5 @@
 using GunPowdered.Core;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 
 namespace GunPowdered.Features.Cannon.Infrastructure
