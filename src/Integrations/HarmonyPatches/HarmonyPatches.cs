@@ -3,7 +3,6 @@ using System.Reflection;
 using HarmonyLib;
 using KydlCore.Common;
 using UnityEngine;
-using GunPowdered.Assets;
 using GunPowdered.Configuration;
 using GunPowdered.Core;
 using GunPowdered.Features.Cannon.Infrastructure;
@@ -21,7 +20,7 @@ namespace GunPowdered.Integrations.HarmonyPatches
         {
             // Any other item falls through to the game's own UseItem.
             if (item == null || item.m_dropPrefab == null
-                || item.m_dropPrefab.name != GunPowderedPrefabs.AsksvinHarness)
+                || item.m_dropPrefab.name != GunPowderedApi.Prefabs.AsksvinHarness)
             {
                 if (RuleLog.Due("AsksvinHarnessUsePatch.Prefix:31")) ModLog.Every("AsksvinHarnessUsePatch.Prefix:31", 2f, "AsksvinHarnessUsePatch.Prefix: returns true because item == null || item.m_dropPrefab == null || item.m_dropPrefab.name != GunPowderedPrefabs.AsksvinHarness (line 31)");
                 return true;

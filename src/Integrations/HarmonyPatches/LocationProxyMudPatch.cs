@@ -16,6 +16,21 @@ static class LocationProxyMudPatch
 	private static readonly AccessTools.FieldRef<LocationProxy, ZNetView> View =
 		AccessTools.FieldRefAccess<LocationProxy, ZNetView>("m_nview");
 
+	// Once per proxy: the owner marks the proxy's ZDO, so a location that is loaded again gets
+	// no second helping of mud.
+	static void Postfix(LocationProxy __instance, bool __result)
+	{
+		ZNetView view = View(__instance);
+		if (!__result || view == null || !view.IsValid() || !view.IsOwner() || view.GetZDO().GetBool(DoneKey))
+		{
+			if (RuleLog.Due("LocationProxyMudPatch.Postfix:skip", 2d)) ModLog.Every("LocationProxyMudPatch.Postfix:skip", 2d, "LocationProxyMudPatch.Postfix: returns - not spawned, not the owner or already done"); return;
+		}
+		view.GetZDO().Set(DoneKey, true);
+		var loc = ByHash(view.GetZDO().GetInt(ZDOVars.s_location));
+		if (loc != null)
+			LocationSpawnPatch.Plan(loc, view.GetZDO().GetInt(ZDOVars.s_seed), __instance.transform.position, __instance.transform.rotation, "location proxy");
+	}
+
 	// The location the hash names - the proxy only carries the name's hash.
 	private static ZoneSystem.ZoneLocation ByHash(int hash)
 	{

@@ -2,8 +2,6 @@ using GunPowdered.Core;
 using GunPowdered.Features.MobileCannon.Infrastructure;
 using HarmonyLib;
 using KydlCore.Common;
-using Player = global::Player;
-using Vagon = global::Vagon;
 
 namespace GunPowdered.Integrations.HarmonyPatches;
 

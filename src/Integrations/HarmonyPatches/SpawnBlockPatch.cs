@@ -1,5 +1,5 @@
 using GunPowdered.Core;
-using GunPowdered.Testing;
+using TestHooks = GunPowdered.Testing.TestHooks;
 using HarmonyLib;
 using KydlCore.Common;
 using UnityEngine;

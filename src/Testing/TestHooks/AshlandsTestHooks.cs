@@ -1,5 +1,4 @@
 #if DEBUG
-using GunPowdered.Common;
 using GunPowdered.Core;
 using KydlCore.Common;
 using HarmonyLib;

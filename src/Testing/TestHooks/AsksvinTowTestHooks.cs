@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using GunPowdered.Core;
-using GunPowdered.Features.MobileCannon.Components;
 using GunPowdered.Features.MobileCannon.Infrastructure;
 using GunPowdered.Integrations.HarmonyPatches;
 using KydlCore.Common;

@@ -1,6 +1,5 @@
 using GunPowdered.Bootstrap;
 using GunPowdered.Core;
-using GunPowdered.Features.MobileCannon.Content;
 using GunPowdered.Features.MobileCannon.Domain;
 using GunPowdered.Features.MobileCannon.Infrastructure;
 using HarmonyLib;

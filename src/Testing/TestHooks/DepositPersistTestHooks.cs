@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using GunPowdered.Bootstrap;
 using GunPowdered.Core;
-using GunPowdered.Features.Deposits.Content;
 using HarmonyLib;
 using KydlCore.Common;
 using UnityEngine;

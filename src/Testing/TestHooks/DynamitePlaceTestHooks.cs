@@ -1,4 +1,3 @@
-using GunPowdered.Features.Dynamite.Content;
 using GunPowdered.Features.Dynamite.Infrastructure;
 using KydlCore.Common;
 using UnityEngine;

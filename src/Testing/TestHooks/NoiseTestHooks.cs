@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using GunPowdered.Core;
 using GunPowdered.Features.Dynamite.Infrastructure;
-using GunPowdered.Integrations.Valheim.GunNoise;
+using GunPowdered.Integrations.Valheim;
 using HarmonyLib;
 using KydlCore.Common;
 using UnityEngine;

@@ -451,9 +451,9 @@ namespace GunPowdered.Features.Cannon.Infrastructure
         {
             if (RuleLog.Due("CannonBallFlight.SolidOf", 2.0)) ModLog.Every("CannonBallFlight.SolidOf", 2.0, "CannonBallFlight.SolidOf(c=" + RuleLog.Shown(c) + ")");
             return (IDestructible)c.GetComponentInParent<WearNTear>()
-                ?? c.GetComponentInParent<MineRock5>()
-                ?? c.GetComponentInParent<MineRock>()
-                ?? c.GetComponentInParent<Destructible>();
+                ?? (IDestructible)c.GetComponentInParent<MineRock5>()
+                ?? (IDestructible)c.GetComponentInParent<MineRock>()
+                ?? (IDestructible)c.GetComponentInParent<Destructible>();
         }
 
         private float HitSolid(IDestructible solid, Collider c, Vector3 at)

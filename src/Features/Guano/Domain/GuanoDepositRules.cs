@@ -4,7 +4,7 @@ using GunPowdered.Core;
 namespace GunPowdered.Features.Guano.Domain
 {
     /// <summary>The kind of place a guano deposit belongs to.</summary>
-    public enum CaveKind { SwampBatArea }
+    public enum CaveKind { SwampBatArea, Cave }
 
     /// <summary>
     /// How much Bat Guano one deposit gives: rolled once per deposit, 1-3, like sulfurous mud.

@@ -21,7 +21,7 @@ namespace GunPowdered.Presentation.Hub.ViewModels
             // The slider spans 0 to 10 and starts at the feature's current value. The dispatch
             // result is dropped here, because ExampleCommands already logs it.
             return new ExamplePage(feature.Value, 0f, 10f,
-            onChanged: v =>
+            onValue: v =>
                 {
                     Commands.ExampleCommands.SetValue(commands, v);
                 });
