@@ -53,7 +53,7 @@ namespace GunPowdered.Bootstrap
         {
             HubTabs.UnregisterModPage();
             ModInstaller.Uninstall();
-            if (_harmony != null) _harmony.UnpatchSelf();
+            if (_harmony != null) _harmony.UnpatchAll(Guid);
             if (Bundle != null) Bundle.Unload(false);
             Bundle = null;
             Instance = null;

@@ -1,5 +1,7 @@
 // Replacement of the core library (KydlCore), written from the mod's calls: the result of a
 // command or rule, with its status and reason.
+using System;
+
 namespace KydlCore.Core
 {
     /// <summary>Ok and Success name the same status: the mod's callers use both.</summary>
@@ -25,7 +27,10 @@ namespace KydlCore.Core
 
         public override string ToString()
         {
-            return IsSuccess ? Status + " " + Value + " (" + Reason + ")" : Status + " (" + Reason + ")";
+            // Ok and Success share one value, so the name is spelt out rather than left to Enum.ToString.
+            string status = IsSuccess ? "Ok" : Status == ResponseStatus.Rejected ? "Rejected" : "Failure";
+            string value = Value is System.IFormattable f ? f.ToString(null, System.Globalization.CultureInfo.InvariantCulture) : Convert.ToString(Value);
+            return IsSuccess ? status + " " + value + " (" + Reason + ")" : status + " (" + Reason + ")";
         }
     }
 }
