@@ -328,6 +328,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public void RPC_Damage(long sender, HitData hit)
     {
         if (m_nview == null || !m_nview.IsOwner() || GetHealth() <= 0f || IsDead() || IsTeleporting() || InCutscene()) return;
+        hit = hit.Clone();
         if (hit.m_dodgeable && InDodge()) return;
         Character attacker = hit.GetAttacker();
         if (IsPlayer() && !IsPVPEnabled() && attacker != null && attacker.IsPlayer() && attacker != this && !hit.m_ignorePVP) return;
@@ -1724,6 +1725,7 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (m_nview == null || !m_nview.IsValid() || hold) return false;
+        if (alt && HaveSaddle()) return DropSaddle(user.transform.position);
         if (!IsTamed() || Time.time - m_lastPetTime <= 1f) return false;
         m_lastPetTime = Time.time;
         user.Message(MessageHud.MessageType.Center, GetHoverName() + " loves you");
@@ -1795,6 +1797,7 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
         if (repeat || m_nview == null || !m_nview.IsValid()) return false;
         if (Vector3.Distance(character.transform.position, transform.position) > m_maxUseRange) return false;
         if (m_tambable == null || !m_tambable.IsTamed()) return false;
+        if (alt) return m_tambable.DropSaddle(character.transform.position);
         Player player = character as Player;
         if (player == null) return false;
         m_nview.InvokeRPC("RequestControl", player.GetPlayerID());
@@ -1873,7 +1876,7 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
         return true;
     }
 
-    public string GetHoverText() => Localization.instance.Localize(m_hoverText + "\n[<color=yellow><b>$KEY_Use</b></color>] Ride");
+    public string GetHoverText() => Localization.instance.Localize(m_hoverText + "\n[<color=yellow><b>$KEY_Use</b></color>] Ride\n[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] Remove saddle");
     public string GetHoverName() => m_hoverText;
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }

@@ -230,7 +230,19 @@ public class Hud : MonoBehaviour
     public static Hud instance;
     public Image m_crosshair;
     public TMP_Text m_hoverName;
+    /// <summary>The hover text shown this frame (what the hovered object's GetHoverText said).</summary>
+    public static string StandInHoverText = "";
     public void Awake() { instance = this; }
+
+    /// <summary>Shows what the local player looks at: the hovered object's hover text, each frame.</summary>
+    public void LateUpdate()
+    {
+        Player p = Player.m_localPlayer;
+        GameObject hover = p != null ? p.GetHoverObject() : null;
+        Hoverable h = hover != null ? hover.GetComponentInParent<Hoverable>() : null;
+        StandInHoverText = h != null ? h.GetHoverText() ?? "" : "";
+        if (m_hoverName != null) m_hoverName.text = StandInHoverText;
+    }
     public static bool IsPieceSelectionVisible() => false;
     public static bool InRadial() => false;
 }

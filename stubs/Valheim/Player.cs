@@ -212,8 +212,9 @@ public class Player : Humanoid
                 if (ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
             if (InPlaceMode())
             {
-                if (ZInput.GetButtonDown("PrevPiece")) m_placeRotation--;
-                if (ZInput.GetButtonDown("NextPiece")) m_placeRotation++;
+                float wheel = ZInput.GetMouseScrollWheel();
+                if (wheel > 0f || ZInput.GetButtonDown("PrevPiece")) m_placeRotation--;
+                if (wheel < 0f || ZInput.GetButtonDown("NextPiece")) m_placeRotation++;
             }
         }
         UpdatePlacement(input, dt);

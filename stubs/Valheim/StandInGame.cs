@@ -14,7 +14,8 @@ using UnityEngine.UI;
 /// from the centre is ocean (ground 10 m). Biomes: Meadows around the start (|x|,|z| &lt; 1000),
 /// Swamp for x &gt; 1000, Mountain for x &lt; -1000, Plains for z &gt; 1000, BlackForest for z &lt; -1000,
 /// AshLands for z &lt; -6000 (dry ground 40 m, lava fields at 30 m), DeepNorth for z &gt; 6000.
-/// "Bat Swamp" alt-biome areas: 150 m around ZoneSystem.StandInBatSwamps (one at (1200, 0)).</para>
+/// "Bat Swamp" alt-biome areas: 150 m around ZoneSystem.StandInBatSwamps (one at (1200, 0)).
+/// Each SwampRuin1 spot stands in a shallow pool (ground 29.5 m, under water) of 25 m radius.</para>
 /// <para>The local player stands at <see cref="PlayerStart"/> (0, 32, 0) facing +z; the camera
 /// follows it. Locations (<see cref="LocationSpots"/>) are placed when the player first comes within
 /// about two zones (128-160 m) of them; near the start: a FireHole at (0, -250), SwampRuin1 (two

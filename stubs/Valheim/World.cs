@@ -44,7 +44,12 @@ public class WorldGenerator
 
     public WorldGenerator(World world) { m_world = world; }
 
-    public static void Initialize(World world) { m_instance = new WorldGenerator(world); }
+    public static void Initialize(World world)
+    {
+        m_instance = new WorldGenerator(world);
+        StandInPools.Clear();
+        if (StandInGame.LocationSpots.TryGetValue("SwampRuin1", out Vector3[] ruins)) StandInPools.AddRange(ruins);
+    }
 
     public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
 
@@ -67,6 +72,10 @@ public class WorldGenerator
         return Mathf.Sin(wx * 0.02f) + Mathf.Sin(wy * 0.02f) > 1.2f ? 1f : 0f;
     }
 
+    /// <summary>Shallow swamp pools (ground 29.5 m under the 30 m water) of 25 m around these points,
+    /// rising back to 32 m at 30 m: the swamp ruins with their draugr piles stand in them.</summary>
+    public static readonly List<Vector3> StandInPools = new List<Vector3>();
+
     public float GetHeight(float wx, float wy)
     {
         if (wx * wx + wy * wy > 10000f * 10000f) return 10f;
@@ -74,6 +83,14 @@ public class WorldGenerator
         float dx = wx - StandInPondCentre.x, dz = wy - StandInPondCentre.z;
         float d = Mathf.Sqrt(dx * dx + dz * dz);
         if (d < StandInPondRadius) return 32f - Mathf.Clamp((StandInPondRadius - d) * 0.75f, 0f, 8f);
+        foreach (Vector3 pool in StandInPools)
+        {
+            float px = wx - pool.x, pz = wy - pool.z;
+            float pd = px * px + pz * pz;
+            if (pd > 900f) continue;
+            pd = Mathf.Sqrt(pd);
+            return pd < 25f ? 29.5f : Mathf.Lerp(29.5f, 32f, (pd - 25f) / 5f);
+        }
         return 32f;
     }
 
