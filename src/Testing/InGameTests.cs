@@ -345,7 +345,7 @@ internal static class InGameTests
             return "FAIL: no clay pot in the hand model (attach)";
         }
         string result = "PASS: grenade, flight and blast ready (radius " + aoe.m_radius + " m, speed " + attack.m_projectileVel
-            + " m/s, no spread, recoil " + attack.m_recoilPushback + ", buildings spared)";
+            + " m/s, no spread, recoil " + attack.m_recoilPushback + ", buildings hit)";
         if (RuleLog.IsOn())
         {
             ModLog.Verbose("InGameTests.World_GrenadeReady: returns " + result + " (line 146)");

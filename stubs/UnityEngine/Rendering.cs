@@ -1059,12 +1059,116 @@ namespace UnityEngine
         /// <summary>Stand-in only: adds an asset under a path (e.g. "assets/x/musket.prefab").</summary>
         public void StandInAdd(string path, Object asset) { m_Names.Add((path ?? "").ToLowerInvariant()); m_Assets.Add(asset); }
 
-        // Unity cannot be emulated reading real bundle files: only missing files are answered (null).
+        // Unity's binary bundle files cannot be read here. A plain text file whose first line is
+        // StandInHeader is read instead, as a bundle of blank placeholder assets:
+        //   # text                    a comment line; blank lines are skipped
+        //   prefab NAME [props]       a prefab's root GameObject (asset "assets/NAME.prefab")
+        //     NAME [props]            a child GameObject: indented deeper than its parent
+        //   sprite NAME               a blank 4x4 sprite (asset "assets/NAME.png")
+        //   text NAME                 a TextAsset (asset "assets/NAME.txt"): its text is the lines
+        //   | line                    that follow and start with "|" (that and one space dropped)
+        // props, after the name in any order (numbers in metres / degrees, '.' decimals):
+        //   at X Y Z                  local position         rot X Y Z    local Euler angles
+        //   scale X Y Z               local scale            off          inactive (activeSelf false)
+        //   mesh X Y Z                a MeshFilter with an empty readable Mesh whose bounds are an
+        //                             X*Y*Z box about the node, and a MeshRenderer (Standard shader)
+        //   box CX CY CZ SX SY SZ     a BoxCollider (center, size)
+        //   sphere CX CY CZ R         a SphereCollider (center, radius)
+        //   trigger                   the node's colliders are triggers
+        // The prefabs stay dormant under an inactive holder, as the game keeps its prefabs.
+        // Anything else (a real Unity bundle) is answered with null, as before.
+        public const string StandInHeader = "# stand-in asset bundle";
+
         public static AssetBundle LoadFromFile(string path)
         {
             if (!System.IO.File.Exists(path)) { Debug.LogError("Unable to open archive file: " + path); return null; }
-            Debug.LogError("The Unity stand-in cannot read asset bundle files: " + path);
-            return null;
+            string[] lines = System.IO.File.ReadAllLines(path);
+            if (lines.Length == 0 || lines[0].Trim() != StandInHeader)
+            {
+                Debug.LogError("The Unity stand-in cannot read asset bundle files: " + path);
+                return null;
+            }
+            var b = new AssetBundle { name = System.IO.Path.GetFileName(path) };
+            var holder = new GameObject("StandInBundle " + b.name);
+            holder.SetActive(false);
+            DontDestroyOnLoad(holder);
+            var blank = new Material(Shader.Find("Standard")) { name = "blank" };
+            var open = new List<(int indent, Transform node)>();
+            string textName = null;
+            var text = new System.Text.StringBuilder();
+            int n = 1;
+            try
+            {
+                for (; n <= lines.Length; n++)
+                {
+                    string line = n < lines.Length ? lines[n] : "", word = line.Trim();
+                    if (textName != null && word.StartsWith("|")) { text.Append(word.Length > 1 && word[1] == ' ' ? word.Substring(2) : word.Substring(1)).Append('\n'); continue; }
+                    if (textName != null) { b.StandInAdd("assets/" + textName + ".txt", new TextAsset(text.ToString()) { name = textName }); textName = null; }
+                    if (word.Length == 0 || word[0] == '#') continue;
+                    string[] w = word.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                    int indent = line.Length - line.TrimStart().Length;
+                    if (indent > 0)
+                    {
+                        while (open.Count > 0 && open[open.Count - 1].indent >= indent) open.RemoveAt(open.Count - 1);
+                        if (open.Count == 0) throw new FormatException("a child outside any prefab");
+                        open.Add((indent, StandInNode(w, 0, open[open.Count - 1].node, blank).transform));
+                    }
+                    else if (w[0] == "prefab")
+                    {
+                        GameObject root = StandInNode(w, 1, holder.transform, blank);
+                        open.Clear();
+                        open.Add((0, root.transform));
+                        b.StandInAdd("assets/" + root.name + ".prefab", root);
+                    }
+                    else if (w[0] == "sprite")
+                    {
+                        Sprite s = Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
+                        s.name = w[1];
+                        b.StandInAdd("assets/" + w[1] + ".png", s);
+                    }
+                    else if (w[0] == "text") { textName = w[1]; text.Clear(); }
+                    else throw new FormatException("unknown line");
+                }
+            }
+            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException)
+            {
+                Debug.LogError("Stand-in asset bundle " + path + " line " + (n + 1) + ": " + e.Message);
+                DestroyImmediate(holder);
+                return null;
+            }
+            s_loaded.Add(b);
+            return b;
+        }
+
+        static GameObject StandInNode(string[] w, int at, Transform parent, Material blank)
+        {
+            var go = new GameObject(w[at]);
+            go.transform.SetParent(parent, false);
+            var inv = System.Globalization.CultureInfo.InvariantCulture;
+            float F(int k) => float.Parse(w[k], inv);
+            Vector3 V(int k) => new Vector3(F(k), F(k + 1), F(k + 2));
+            bool trigger = false;
+            for (int i = at + 1; i < w.Length; i++)
+            {
+                switch (w[i])
+                {
+                    case "at": go.transform.localPosition = V(i + 1); i += 3; break;
+                    case "rot": go.transform.localEulerAngles = V(i + 1); i += 3; break;
+                    case "scale": go.transform.localScale = V(i + 1); i += 3; break;
+                    case "off": go.SetActive(false); break;
+                    case "trigger": trigger = true; break;
+                    case "mesh":
+                        go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = w[at], bounds = new Bounds(Vector3.zero, V(i + 1)) };
+                        go.AddComponent<MeshRenderer>().sharedMaterial = blank;
+                        i += 3;
+                        break;
+                    case "box": { var c = go.AddComponent<BoxCollider>(); c.center = V(i + 1); c.size = V(i + 4); i += 6; break; }
+                    case "sphere": { var c = go.AddComponent<SphereCollider>(); c.center = V(i + 1); c.radius = F(i + 4); i += 4; break; }
+                    default: throw new FormatException("unknown word '" + w[i] + "'");
+                }
+            }
+            foreach (Collider c in go.GetComponents<Collider>()) c.isTrigger = trigger;
+            return go;
         }
         public static AssetBundle LoadFromFile(string path, uint crc) => LoadFromFile(path);
         public static AssetBundle LoadFromMemory(byte[] binary)

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Linq;
 using GunPowdered.Bootstrap;
 using GunPowdered.Core;
 using HarmonyLib;
@@ -10,7 +9,7 @@ namespace GunPowdered.Tests.Game
     public class StartTests
     {
         [Fact]
-        public void TheGameStartsWithTheMod_SettingsFeaturesItemsPatchesAndSelfChecks()
+        public void TheGameStartsWithTheMod_SettingsFeaturesItemsAndPatches()
         {
             TestGame.Start();
 
@@ -32,12 +31,6 @@ namespace GunPowdered.Tests.Game
             }
 
             Assert.Contains(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.Guid));
-
-            string selftest = TestGame.Lab("GunPowdered.selftest");
-            string[] failed = selftest.Split("; ").Where(p => p.Contains("FAIL")).ToArray();
-            Assert.Contains(failed, f => f.Contains("Plugin.Bundle is null"));
-            // Only the checks that need the missing art fail.
-            Assert.All(failed, f => Assert.True(f.Contains("Bundle") || f.Contains("gp_model") || f.Contains("hand model"), f));
         }
     }
 }

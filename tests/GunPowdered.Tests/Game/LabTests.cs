@@ -1,0 +1,96 @@
+using System.Linq;
+using System.Reflection;
+using GunPowdered.Bootstrap;
+using GunPowdered.Configuration;
+using GunPowdered.Testing;
+using KydlCore.Common;
+using UnityEngine;
+using Xunit;
+
+namespace GunPowdered.Tests.Game
+{
+    /// <summary>O1 and O2: the in-game self-checks and the test lab's hooks.</summary>
+    public class LabTests
+    {
+        [Fact]
+        public void Selftest_WritesAPassFailOrSkipLinePerCheck_AllPass_AndTheConfigCheckSkipsWhileTheModIsOff()
+        {
+            TestGame.Start();
+            string[] checks = typeof(InGameTests).GetMethods(BindingFlags.Static | BindingFlags.NonPublic)
+                .Select(m => m.Name).Where(n => n.StartsWith("Startup_") || n.StartsWith("World_")).ToArray();
+            int from = TestGame.Log.Count;
+            string answer = TestGame.Lab("GunPowdered.selftest");
+            string[] lines = TestGame.Log.Skip(from).Where(l => l.Contains("] InGameTest ")).ToArray();
+            Assert.Equal(checks.Length, lines.Length);
+            foreach (string check in checks)
+                Assert.Single(lines, l => l.Contains("InGameTest " + check + ": PASS: ") || l.Contains("InGameTest " + check + ": FAIL: ")
+                    || l.Contains("InGameTest " + check + ": SKIP: "));
+            // The stand-in bundle ships beside the DLL, so the art checks pass too.
+            Assert.Equal("All " + checks.Length + " passed", answer);
+            Assert.Contains(lines, l => l.Contains("InGameTest World_GrenadeReady: PASS: ") && l.EndsWith(", buildings hit)"));
+
+            try
+            {
+                ModSettings.EnableMod.Value = false;
+                from = TestGame.Log.Count;
+                TestGame.Lab("GunPowdered.selftest");
+                Assert.Contains(TestGame.Log.Skip(from), l => l.EndsWith("InGameTest Startup_ConfigBound: SKIP: EnableMod is off in the config"));
+            }
+            finally { ModSettings.EnableMod.Value = true; }
+        }
+
+        [Fact]
+        public void Lab_FindsEveryHookByName_AndTheWorldHooksAnswerFromTheRunningGame()
+        {
+            TestGame.Start();
+            string[] hooks = typeof(Plugin).Assembly.GetTypes()
+                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                .Select(m => m.GetCustomAttribute<TestHookAttribute>()).Where(a => a != null).Select(a => a.Name).ToArray();
+            Assert.Equal(hooks.Length, hooks.Distinct().Count());
+            string words = string.Concat(Enumerable.Repeat(" x", 30));
+            // Far too many words: each hook is found by its name and refused before it is called.
+            foreach (string hook in hooks)
+            {
+                string answer = TestGame.Lab(hook + words);
+                Assert.True(answer.StartsWith("wrong arguments for " + hook) || answer.StartsWith("no active object named x for " + hook), answer);
+            }
+            Assert.Equal("unknown hook GunPowdered.noSuchHook", TestGame.Lab("GunPowdered.noSuchHook"));
+
+            Player p = Player.m_localPlayer;
+            Vector3 spot = new Vector3(-590f, ZoneSystem.instance.GetGroundHeight(new Vector3(-590f, 0f, 600f)), 600f);
+            p.transform.position = spot;
+            Rigidbody body = p.GetComponent<Rigidbody>();
+            if (body != null) { body.position = spot; body.linearVelocity = Vector3.zero; }
+            p.GetInventory().AddItem(ZNetScene.instance.GetPrefab("GP_Musket"), 1);
+            ItemDrop.ItemData musket = p.GetInventory().GetAllItems().Last();
+            p.EquipItem(musket);
+            int had = p.GetInventory().CountItems("Iron Cartridge");
+            p.GetInventory().AddItem(ZNetScene.instance.GetPrefab("GP_PaperCartridge"), 3);
+            GameObject barrel = Object.Instantiate(ZNetScene.instance.GetPrefab("GP_RainBarrel"), spot + new Vector3(2f, 0f, 0f), Quaternion.identity);
+            try
+            {
+                Assert.Equal("GP_Musket", TestGame.Lab("GunPowdered.heldPrefab"));
+                Assert.Equal((had + 3).ToString(), TestGame.Lab("GunPowdered.invCount GP_PaperCartridge"));
+                Assert.Equal((had + 3).ToString(), TestGame.Lab("GunPowdered.countWithInventory GP_PaperCartridge"));
+                Assert.Equal("stack 1, weight 4, type " + musket.m_shared.m_itemType, TestGame.Lab("GunPowdered.itemOf GP_Musket"));
+                Assert.Equal("no item GP_LeachingVat", TestGame.Lab("GunPowdered.itemOf GP_LeachingVat"));
+                Assert.Equal("forge level 2, makes 1, enabled True: Iron x15, Wood x10, Bronze x2", TestGame.Lab("GunPowdered.recipeOf GP_Musket"));
+                Assert.Equal("no recipe for GP_Gunpowder", TestGame.Lab("GunPowdered.recipeOf GP_Gunpowder"));
+                Assert.EndsWith(", station piece_workbench, enabled True: Wood x30, Stone x15, Bronze x6, Resin x2, in KY-Items True",
+                    TestGame.Lab("GunPowdered.pieceOf GP_LeachingVat"));
+                Assert.Equal("none", TestGame.Lab("GunPowdered.zdoValue GP_RainBarrel gp_lab"));
+                Assert.Equal("set", TestGame.Lab("GunPowdered.setZdo GP_RainBarrel gp_lab int 7"));
+                Assert.Equal(7, barrel.GetComponent<ZNetView>().GetZDO().GetInt("gp_lab"));
+                Assert.Equal("7", TestGame.Lab("GunPowdered.zdoValue GP_RainBarrel gp_lab"));
+                Assert.Equal("no active object named GP_Nowhere for GunPowdered.zdoValue", TestGame.Lab("GunPowdered.zdoValue GP_Nowhere gp_lab"));
+            }
+            finally
+            {
+                ZNetScene.instance.Destroy(barrel);
+                p.UnequipItem(musket);
+                p.GetInventory().RemoveItem(musket);
+                p.GetInventory().RemoveItem("Iron Cartridge", 3);
+            }
+        }
+    }
+}
