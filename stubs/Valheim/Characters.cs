@@ -62,7 +62,7 @@ public class HitData
         public bool HaveDamage() => GetTotalDamage() > 0f || m_chop > 0f || m_pickaxe > 0f;
         public float GetTotalPhysicalDamage() => m_damage + m_blunt + m_slash + m_pierce;
         public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
-        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
         public float GetTotalStaggerDamage() => m_blunt + m_slash + m_pierce + m_lightning;
         public DamageTypes Clone() => this;
 
@@ -1450,7 +1450,7 @@ public class BaseAI : MonoBehaviour
         }
     }
 
-    /// <summary>Walks along dir (horizontal); false when there is nowhere to go.</summary>
+    /// <summary>Moves along dir (horizontal), keeping the creature's walk flag; false when there is nowhere to go.</summary>
     public bool MoveTowards(Vector3 dir, bool run)
     {
         dir.y = 0f;
@@ -1458,7 +1458,6 @@ public class BaseAI : MonoBehaviour
         dir.Normalize();
         m_character.SetMoveDir(dir);
         m_character.SetRun(run);
-        m_character.SetWalk(false);
         m_character.SetLookDir(dir);
         return true;
     }
@@ -1469,6 +1468,7 @@ public class BaseAI : MonoBehaviour
         Vector3 d = point - transform.position;
         d.y = 0f;
         if (d.magnitude <= dist) { StopMoving(); return true; }
+        m_character.SetWalk(false);
         MoveTowards(d, run);
         return false;
     }

@@ -70,6 +70,9 @@ public class Localization
         { "AltPlace", "Left Shift" }, { "JoyUse", "A" }, { "JoyDPadUp", "D-Pad Up" }, { "JoyDPadDown", "D-Pad Down" },
     };
 
+    /// <summary>The game's words for the tokens of the vanilla items that carry one ($item_wood).</summary>
+    public static readonly Dictionary<string, string> StandInWords = new Dictionary<string, string> { { "item_wood", "Wood" } };
+
     public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text)) return text;
@@ -81,7 +84,8 @@ public class Localization
             int j = i + 1;
             while (j < text.Length && (char.IsLetterOrDigit(text[j]) || text[j] == '_')) j++;
             string token = text.Substring(i + 1, j - i - 1);
-            sb.Append(token.StartsWith("KEY_", StringComparison.Ordinal) ? GetBoundKeyString(token.Substring(4)) : token);
+            sb.Append(token.StartsWith("KEY_", StringComparison.Ordinal) ? GetBoundKeyString(token.Substring(4))
+                : StandInWords.TryGetValue(token, out string word) ? word : token);
             i = j;
         }
         return sb.ToString();

@@ -617,10 +617,34 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
 
     public HitArea GetHitArea(int index) => m_hitAreas != null && index >= 0 && index < m_hitAreas.Count ? m_hitAreas[index] : null;
 
+    public static readonly Collider[] m_tempColliders = new Collider[128];
+    public static readonly HashSet<Collider> m_tempColliderSet = new HashSet<Collider>();
+
+    /// <summary>A hit with a radius (a blast) damages every piece its sphere finds, as far as the game's
+    /// 128-collider buffer reaches; any other hit damages the piece it struck.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
-        if (m_nview == null || !m_nview.IsValid() || m_hitAreas == null || hit.m_hitCollider == null) return;
+        if (m_nview == null || !m_nview.IsValid() || m_hitAreas == null) return;
+        if (hit.m_hitCollider == null || hit.m_radius > 0f)
+        {
+            m_tempColliderSet.Clear();
+            int found = Physics.OverlapSphereNonAlloc(hit.m_point, hit.m_radius > 0f ? hit.m_radius : 0.05f, m_tempColliders,
+                LayerMask.GetMask("piece", "Default", "static_solid", "Default_small", "terrain"));
+            for (int i = 0; i < found; i++)
+            {
+                Transform parent = m_tempColliders[i].transform.parent;
+                if (parent == transform || (parent != null && parent.parent == transform)) m_tempColliderSet.Add(m_tempColliders[i]);
+            }
+            foreach (Collider piece in m_tempColliderSet)
+            {
+                int area = GetAreaIndex(piece);
+                if (area < 0) continue;
+                m_nview.InvokeRPC("RPC_Damage", hit, area);
+                if (m_allDestroyed) return;
+            }
+            return;
+        }
         int index = GetAreaIndex(hit.m_hitCollider);
         if (index == -1) return;
         m_nview.InvokeRPC("RPC_Damage", hit, index);
@@ -639,11 +663,11 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
         hit.ApplyResistance(m_damageModifiers, out HitData.DamageModifier mod);
         float damage = hit.GetTotalDamage();
         if (hit.m_toolTier < m_minToolTier || damage <= 0f) return false;
+        Vector3 centre = area.m_collider != null ? area.m_collider.bounds.center : hit.m_point;
         area.m_health -= damage;
         m_nview.GetZDO().Set("Health" + hitAreaIndex, area.m_health);
         if (area.m_health > 0f) return false;
         m_nview.InvokeRPC(ZNetView.Everybody, "RPC_SetAreaHealth", hitAreaIndex, area.m_health);
-        Vector3 centre = area.m_collider != null ? area.m_collider.bounds.center : hit.m_point;
         foreach (GameObject drop in m_dropItems.GetDropList())
             Instantiate(drop, centre + UnityEngine.Random.insideUnitSphere * 0.3f, Quaternion.identity);
         if (AllDestroyed())

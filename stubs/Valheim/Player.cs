@@ -396,7 +396,8 @@ public class Player : Humanoid
         m_hoveringCreature = null;
         if (GameCamera.instance == null || m_attached && m_doodadController != null) return;
         Transform cam = GameCamera.instance.transform;
-        foreach (RaycastHit hit in SortedHits(Physics.RaycastAll(cam.position, cam.forward, 50f, m_interactMask, QueryTriggerInteraction.Ignore)))
+        // as the game's ray: triggers count too (a hover-only trigger can be looked at)
+        foreach (RaycastHit hit in SortedHits(Physics.RaycastAll(cam.position, cam.forward, 50f, m_interactMask)))
         {
             if (hit.collider == null || hit.collider.transform.IsChildOf(transform)) continue;
             if (m_placementGhost != null && hit.collider.transform.IsChildOf(m_placementGhost.transform)) continue;

@@ -283,7 +283,7 @@ public static class StandInPrefabs
         // materials: prefab, name, weight, stack
         var materials = new (string, string, float, int)[]
         {
-            ("Wood", "Wood", 2f, 50), ("FineWood", "Fine wood", 2f, 50), ("Blackwood", "Ashwood", 2f, 50), ("YggdrasilWood", "Yggdrasil wood", 2f, 50),
+            ("Wood", "$item_wood", 2f, 50), ("FineWood", "Fine wood", 2f, 50), ("Blackwood", "Ashwood", 2f, 50), ("YggdrasilWood", "Yggdrasil wood", 2f, 50),
             ("Stone", "Stone", 2f, 50), ("Flint", "Flint", 1f, 50), ("Resin", "Resin", 0.3f, 100), ("Coal", "Coal", 2f, 50),
             ("SulfurStone", "Sulfur", 1f, 50), ("Obsidian", "Obsidian", 2f, 50), ("Grausten", "Grausten", 2f, 50), ("BlackMarble", "Black marble", 2f, 50),
             ("Copper", "Copper", 1f, 30), ("CopperOre", "Copper ore", 10f, 30), ("Tin", "Tin", 1f, 30), ("TinOre", "Tin ore", 10f, 30),
@@ -481,6 +481,9 @@ public static class StandInPrefabs
     {
         GameObject cart = PieceObject("Cart", "Cart", new Vector3(1.6f, 0.8f, 2.2f), "vehicle", new[] { ("Wood", 20), ("Bronze", 10) }, wb, 1000f);
         cart.GetComponent<Piece>().m_category = Piece.PieceCategory.Misc;
+        // the cart's body collider sits on a child, as in the game's cart, not on the root
+        UnityEngine.Object.DestroyImmediate(cart.GetComponent<BoxCollider>());
+        Box(New("Colliders", cart.transform, "vehicle"), new Vector3(1.6f, 0.8f, 2.2f), new Vector3(0f, 0.4f, 0f));
         Rigidbody body = cart.AddComponent<Rigidbody>();
         body.mass = 20f;
         body.constraints = RigidbodyConstraints.FreezeRotationX | RigidbodyConstraints.FreezeRotationZ;
@@ -659,7 +662,8 @@ public static class StandInPrefabs
         Creature("Greydwarf", "Greydwarf", 40f, Character.Faction.ForestMonsters, 3f, 6f, "Greydwarf_attack", new[] { ("Stone", 1, 1, 0.5f), ("GreydwarfEye", 1, 1, 0.5f) });
         Creature("Skeleton", "Skeleton", 40f, Character.Faction.Undead, 3f, 6f, "Skeleton_attack", new[] { ("BoneFragments", 1, 2, 1f) });
         Creature("Draugr", "Draugr", 100f, Character.Faction.Undead, 2.5f, 5f, "Draugr_attack", new[] { ("Entrails", 1, 2, 1f) });
-        Creature("Boar", "Boar", 10f, Character.Faction.AnimalsVeg, 3f, 7f, "Boar_attack", new[] { ("RawMeat", 1, 2, 1f), ("LeatherScraps", 1, 1, 1f) }, 0.8f);
+        Creature("Boar", "Boar", 10f, Character.Faction.AnimalsVeg, 3f, 7f, "Boar_attack", new[] { ("RawMeat", 1, 2, 1f), ("LeatherScraps", 1, 1, 1f) }, 0.8f)
+            .AddComponent<Tameable>();
         Creature("Deer", "Deer", 10f, Character.Faction.AnimalsVeg, 4f, 9f, null, new[] { ("DeerHide", 1, 2, 1f) }, 1.4f);
         Creature("Troll", "Troll", 600f, Character.Faction.ForestMonsters, 4f, 8f, "Troll_attack", new[] { ("TrophyGreydwarf", 1, 1, 0.1f) }, 4f);
         Creature("Blob", "Blob", 50f, Character.Faction.Undead, 2f, 3f, "Blob_attack", new[] { ("Ooze", 1, 2, 1f) }, 0.8f);
@@ -706,6 +710,8 @@ public static class StandInPrefabs
         p.m_eye = go.transform.Find("EyePos");
         p.m_eye.localPosition = new Vector3(0f, 1.6f, 0f);
         p.m_visual = go.transform.Find("Visual").gameObject;
+        // The player's model is a humanoid rig (its bones are only looks, so none are built here).
+        p.m_visual.GetComponent<Animator>().avatar = Avatar.StandInCreate("PlayerAvatar", true);
         p.m_damageModifiers = OnlyTakes(false, false, true);
         p.m_unarmedWeapon = Get("PlayerUnarmed").GetComponent<ItemDrop>();
         go.GetComponent<VisEquipment>().m_isPlayer = true;

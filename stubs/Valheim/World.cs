@@ -538,7 +538,10 @@ public class ZoneSystem : MonoBehaviour
         {
             if (!veg.m_enable || veg.m_prefab == null) continue;
             if (veg.m_biome != Heightmap.Biome.None && (veg.m_biome & Heightmap.FindBiome(centre)) == 0) continue;
-            int count = Mathf.FloorToInt(veg.m_min + (float)rnd.NextDouble() * (veg.m_max - veg.m_min));
+            // as the game: a maximum below 1 is the chance of one, else min..max (whole numbers)
+            int count = 1;
+            if (veg.m_max < 1f) { if (rnd.NextDouble() > veg.m_max) continue; }
+            else count = rnd.Next((int)veg.m_min, (int)veg.m_max + 1);
             for (int i = 0; i < count; i++)
             {
                 var pos = new Vector3(centre.x + ((float)rnd.NextDouble() - 0.5f) * m_zoneSize, 0f, centre.z + ((float)rnd.NextDouble() - 0.5f) * m_zoneSize);

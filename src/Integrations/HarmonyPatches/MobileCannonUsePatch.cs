@@ -5,8 +5,9 @@ using KydlCore.Common;
 
 namespace GunPowdered.Integrations.HarmonyPatches;
 
-// Use on the cart is the game's own grab at the handle, on a hold, or on a cart without
-// the gun. Anywhere else around the gun, use starts loading it.
+// Use on the cart is the game's own grab at the handle, on a hold, on a cart without the gun,
+// or by the one hitched to it (the game's own letting go). Anywhere else around the gun, use
+// starts loading it.
 [HarmonyPatch(typeof(Vagon), nameof(Vagon.Interact))]
 [HarmonyPriority(Priority.High)]
 internal static class MobileCannonUsePatch
@@ -18,9 +19,9 @@ internal static class MobileCannonUsePatch
     static bool Prefix(Vagon __instance, Humanoid character, bool hold, ref bool __result)
     {
         MobileCannonGun gun = __instance != null ? __instance.GetComponent<MobileCannonGun>() : null;
-        if (gun == null || hold || MobileCannonLook.AtHandle(__instance))
+        if (gun == null || hold || __instance.IsAttached(character) || MobileCannonLook.AtHandle(__instance))
         {
-            if (RuleLog.Due("MobileCannonUsePatch.Prefix:game", 2d)) ModLog.Every("MobileCannonUsePatch.Prefix:game", 2d, "MobileCannonUsePatch.Prefix: returns true (the cart's own grab) because gun == null || hold || MobileCannonLook.AtHandle(__instance) (line 32)");
+            if (RuleLog.Due("MobileCannonUsePatch.Prefix:game", 2d)) ModLog.Every("MobileCannonUsePatch.Prefix:game", 2d, "MobileCannonUsePatch.Prefix: returns true (the cart's own grab) because gun == null || hold || __instance.IsAttached(character) || MobileCannonLook.AtHandle(__instance) (line 32)");
             return true;
         }
         // A non-player user loads nothing and gets false, but the game's grab is still skipped.

@@ -33,7 +33,8 @@ namespace GunPowdered.Features.Grenades.Infrastructure
         private LineRenderer _line;
         private LineRenderer _ring;
         private int _mask;
-        private bool _shown;
+        // Starts as shown, so the Show(false) in Awake really hides the new renderers.
+        private bool _shown = true;
         private string _stoppedBy = "nothing";
 
         /// The game's ray mask, cached once read.
