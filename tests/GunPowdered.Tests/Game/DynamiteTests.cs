@@ -158,6 +158,8 @@ namespace GunPowdered.Tests.Game
                 p.StandInHover(stick.gameObject);
                 Field.Press("Use");
                 p.StandInHover(null);
+                // A setting changed while the fuse burns is what the blast uses.
+                ModSettings.DynamiteDamage.Value = 120f;
                 p.transform.position = at + new Vector3(0f, 0f, -25f);
                 TestGame.Run(stick.Fuse - 1f);
                 // Two trolls come by, one beside the stick, one out of its reach. (The blast's noise wakes them
@@ -181,7 +183,7 @@ namespace GunPowdered.Tests.Game
                 TestGame.Run(5f); // then it burns
                 Assert.True(Field.Health(troll) < before[0] - damage / 5f);
             }
-            finally { Field.Leave(p, "GP_Dynamite", wall, rock, troll, far); }
+            finally { ModSettings.DynamiteDamage.Reset(); Field.Leave(p, "GP_Dynamite", wall, rock, troll, far); }
         }
 
         [Fact]

@@ -518,6 +518,9 @@ namespace GunPowdered.Features.Dynamite.Infrastructure
         {
             if (RuleLog.Due("ChargeKind.Blast", 2)) ModLog.Every("ChargeKind.Blast", 2, "ChargeKind.Blast(kind=" + RuleLog.Shown(kind) + ", at=" + RuleLog.Shown((object)at) + ", owner=" + RuleLog.Shown(owner) + ")");
             int spawned = 0;
+            // The blast takes the settings as they are now, so a changed setting reaches charges
+            // already set down.
+            ApplyKind(kind);
 
             if (kind.Explosion != null)
             {
