@@ -536,14 +536,21 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public void KeepAboveGround()
     {
         if (ZoneSystem.instance == null || m_body == null) return;
+        StandInLiftOntoGround(transform, m_body, 0.05f);
+    }
+
+    /// <summary>A body (a character's, a cart's) more than <paramref name="slack"/> below the ground is set on
+    /// it, and stops falling.</summary>
+    internal static void StandInLiftOntoGround(Transform transform, Rigidbody body, float slack)
+    {
         if (!ZoneSystem.instance.GetGroundHeight(transform.position, out float h)) return;
-        if (transform.position.y < h - 0.05f)
+        if (transform.position.y < h - slack)
         {
             Vector3 p = transform.position; p.y = h;
             transform.position = p;
-            m_body.position = p;
-            Vector3 v = m_body.linearVelocity;
-            if (v.y < 0f) m_body.linearVelocity = new Vector3(v.x, 0f, v.z);
+            body.position = p;
+            Vector3 v = body.linearVelocity;
+            if (v.y < 0f) body.linearVelocity = new Vector3(v.x, 0f, v.z);
         }
     }
 

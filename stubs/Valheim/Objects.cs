@@ -693,6 +693,24 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
     }
 }
 
+/// <summary>What the things that keep their health in the ZDO (a rock in one piece, a breakable, a tree, a log)
+/// do with a hit: it is cut by their modifiers; one below their tool tier, or doing no more than the threshold,
+/// changes nothing (false); otherwise its damage comes off the health, which is given back.</summary>
+internal static class StandInHits
+{
+    internal static bool TakeHit(ZNetView nview, HitData hit, HitData.DamageModifiers modifiers, int minToolTier, float fullHealth,
+        out float health, float threshold = 0f)
+    {
+        health = 0f;
+        hit.ApplyResistance(modifiers, out HitData.DamageModifier mod);
+        float damage = hit.GetTotalDamage();
+        if (hit.m_toolTier < minToolTier || damage <= threshold) return false;
+        health = nview.GetZDO().GetFloat(ZDOVars.s_health, fullHealth) - damage;
+        nview.GetZDO().Set(ZDOVars.s_health, health);
+        return true;
+    }
+}
+
 /// <summary>A rock in one piece: pickaxe damage wears its health down; then it drops its items and goes.</summary>
 public class MineRock : MonoBehaviour, IDestructible, Hoverable
 {
@@ -718,13 +736,7 @@ public class MineRock : MonoBehaviour, IDestructible, Hoverable
     public void RPC_Hit(long sender, HitData hit)
     {
         if (!m_nview.IsOwner()) return;
-        hit = hit.Clone();
-        hit.ApplyResistance(m_damageModifiers, out HitData.DamageModifier mod);
-        float damage = hit.GetTotalDamage();
-        if (hit.m_toolTier < m_minToolTier || damage <= 0f) return;
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - damage;
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        if (health > 0f) return;
+        if (!StandInHits.TakeHit(m_nview, hit.Clone(), m_damageModifiers, m_minToolTier, m_health, out float health) || health > 0f) return;
         foreach (GameObject drop in m_dropItems.GetDropList())
             Instantiate(drop, transform.position + Vector3.up + UnityEngine.Random.insideUnitSphere * 0.5f, Quaternion.identity);
         if (m_removeWhenDestroyed) m_nview.Destroy();
@@ -758,11 +770,7 @@ public class Destructible : MonoBehaviour, IDestructible
     {
         if (!m_nview.IsOwner() || m_destroyed) return;
         hit = hit.Clone();
-        hit.ApplyResistance(m_damages, out HitData.DamageModifier mod);
-        float damage = hit.GetTotalDamage();
-        if (hit.m_toolTier < m_minToolTier || damage <= m_minDamageTreshold) return;
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - damage;
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
+        if (!StandInHits.TakeHit(m_nview, hit, m_damages, m_minToolTier, m_health, out float health, m_minDamageTreshold)) return;
         m_onDamaged?.Invoke();
         if (health <= 0f) Destroy(hit);
     }
@@ -949,13 +957,7 @@ public class TreeBase : MonoBehaviour, IDestructible
     public void RPC_Damage(long sender, HitData hit)
     {
         if (!m_nview.IsOwner()) return;
-        hit = hit.Clone();
-        hit.ApplyResistance(m_damageModifiers, out HitData.DamageModifier mod);
-        float damage = hit.GetTotalDamage();
-        if (hit.m_toolTier < m_minToolTier || damage <= 0f) return;
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - damage;
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        if (health > 0f) return;
+        if (!StandInHits.TakeHit(m_nview, hit.Clone(), m_damageModifiers, m_minToolTier, m_health, out float health) || health > 0f) return;
         foreach (GameObject drop in m_dropWhenDestroyed.GetDropList())
             Instantiate(drop, transform.position + Vector3.up * 1f + UnityEngine.Random.insideUnitSphere * 0.5f, Quaternion.identity);
         if (m_stubPrefab != null) Instantiate(m_stubPrefab, transform.position, transform.rotation);
@@ -984,13 +986,7 @@ public class TreeLog : MonoBehaviour, IDestructible
     public void RPC_Damage(long sender, HitData hit)
     {
         if (!m_nview.IsOwner()) return;
-        hit = hit.Clone();
-        hit.ApplyResistance(m_damages, out HitData.DamageModifier mod);
-        float damage = hit.GetTotalDamage();
-        if (hit.m_toolTier < m_minToolTier || damage <= 0f) return;
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - damage;
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        if (health > 0f) return;
+        if (!StandInHits.TakeHit(m_nview, hit.Clone(), m_damages, m_minToolTier, m_health, out float health) || health > 0f) return;
         foreach (GameObject drop in m_dropWhenDestroyed.GetDropList())
             Instantiate(drop, transform.position + Vector3.up * 0.5f, Quaternion.identity);
         m_nview.Destroy();
@@ -1179,15 +1175,7 @@ public class Vagon : MonoBehaviour, Hoverable, Interactable
 
     private void KeepOnGround()
     {
-        if (ZoneSystem.instance == null || !ZoneSystem.instance.GetGroundHeight(transform.position, out float h)) return;
-        if (transform.position.y < h)
-        {
-            Vector3 p = transform.position; p.y = h;
-            transform.position = p;
-            m_body.position = p;
-            Vector3 v = m_body.linearVelocity;
-            if (v.y < 0f) m_body.linearVelocity = new Vector3(v.x, 0f, v.z);
-        }
+        if (ZoneSystem.instance != null) Character.StandInLiftOntoGround(transform, m_body, 0f);
     }
 
     private void TurnWheels(float dt)

@@ -36,7 +36,7 @@ namespace GunPowdered.Tests.Game
                 GunPowderedApi.GuanoDeposits(CaveKind.Cave, () => 0.999)));
 
             Player p = Player.m_localPlayer;
-            ItemDrop.ItemData musket = Give(p, "GP_Musket"), club = Give(p, "Club");
+            ItemDrop.ItemData musket = Play.Give(p, "GP_Musket"), club = Play.Give(p, "Club");
             try
             {
                 Assert.Equal(3, GunPowderedApi.Musket.CartridgesToLoad(2, 10));
@@ -57,21 +57,17 @@ namespace GunPowdered.Tests.Game
                 Assert.Equal(4, GunPowderedApi.Musket.GetLoaded(musket));
                 Assert.Null(GunPowderedApi.Musket.HeldBy(null));
             }
-            finally { Drop(p, musket); Drop(p, club); }
+            finally { Play.TakeBack(p, musket); Play.TakeBack(p, club); }
         }
 
         [Fact]
         public void ShotFired_IsRaisedForEachShot_AThrowingListenerIsLoggedAndTheOthersStillRun()
         {
             TestGame.Start();
-            Player p = Player.m_localPlayer;
-            Vector3 spot = new Vector3(-600f, ZoneSystem.instance.GetGroundHeight(new Vector3(-600f, 0f, 605f)), 605f);
-            p.transform.position = spot;
-            Rigidbody body = p.GetComponent<Rigidbody>();
-            if (body != null) { body.position = spot; body.linearVelocity = Vector3.zero; }
+            Player p = Play.Place(Play.OnGround(-600f, 605f), lookAhead: false);
             Vector3 look = p.GetLookDir();
             p.StandInLook(Vector3.left);
-            ItemDrop.ItemData musket = Give(p, "GP_Musket");
+            ItemDrop.ItemData musket = Play.Give(p, "GP_Musket");
             p.EquipItem(musket);
             GunPowderedApi.Musket.SetLoaded(musket, 2);
             var shots = new List<GunPowderedApi.MusketShot>();
@@ -84,9 +80,9 @@ namespace GunPowdered.Tests.Game
             try
             {
                 TestGame.Run(0.5f);
-                Attack();
+                Play.Press("Attack", after: 0.1f);
                 TestGame.Run(1f);
-                Attack();
+                Play.Press("Attack", after: 0.1f);
                 Assert.Equal(new[] { 1, 0 }, shots.Select(s => s.CartridgesLeft));
                 Assert.Equal(new[] { true, true }, flying);
                 Assert.All(shots, s => Assert.True(s.Shooter == p && s.Weapon == musket
@@ -99,7 +95,7 @@ namespace GunPowdered.Tests.Game
                 GunPowderedApi.Musket.ShotFired -= counts;
                 GunPowderedApi.Musket.SetLoaded(musket, 1);
                 TestGame.Run(1f);
-                Attack();
+                Play.Press("Attack", after: 0.1f);
                 Assert.Equal(0, GunPowderedApi.Musket.GetLoaded(musket));
                 Assert.Equal(2, shots.Count);
             }
@@ -109,28 +105,9 @@ namespace GunPowdered.Tests.Game
                 GunPowderedApi.Musket.ShotFired -= counts;
                 ZInput.StandInSetButton("Attack", false);
                 p.StandInLook(look);
-                Drop(p, musket);
+                Play.TakeBack(p, musket);
             }
         }
 
-        private static void Attack()
-        {
-            ZInput.StandInSetButton("Attack", true);
-            TestGame.Run(0.1f);
-            ZInput.StandInSetButton("Attack", false);
-            TestGame.Run(0.1f);
-        }
-
-        private static ItemDrop.ItemData Give(Player p, string prefab)
-        {
-            p.GetInventory().AddItem(ZNetScene.instance.GetPrefab(prefab), 1);
-            return p.GetInventory().GetAllItems().Last();
-        }
-
-        private static void Drop(Player p, ItemDrop.ItemData item)
-        {
-            p.UnequipItem(item);
-            p.GetInventory().RemoveItem(item);
-        }
     }
 }

@@ -12,19 +12,19 @@ namespace GunPowdered.Tests.Game
         public void Harness_UsedOnATamedSaddledAsksvin_GoesOn_AndDropsWithTheSaddle()
         {
             TestGame.Start();
-            Player p = Place(new Vector3(-200f, 32f, -560f));
-            GameObject beast = Spawn("Asksvin", p.transform.position + new Vector3(0f, 0f, 3f));
+            Player p = Play.Place(new Vector3(-200f, 32f, -560f));
+            GameObject beast = Play.Spawn("Asksvin", p.transform.position + new Vector3(0f, 0f, 3f));
             try
             {
                 Saddle(p, beast);
-                UseFromHotbar(p, Give(p, "GP_AsksvinHarness"));
-                Assert.Equal("Asksvin wears the cannon harness", Last());
+                Play.UseFromHotbar(Play.Give(p, "GP_AsksvinHarness"));
+                Assert.Equal("Asksvin wears the cannon harness", Play.LastMessage());
                 Assert.Equal(0, p.GetInventory().CountItems("Asksvin Harness"));
                 Assert.EndsWith("\nWears a cannon harness", beast.GetComponent<Tameable>().GetHoverText());
 
                 // Shift + E on the beast takes the saddle off; the harness comes off with it.
                 ZInput.StandInSetButton("AltPlace", true);
-                Press("Use");
+                Play.Press("Use", Play.Frame, Play.Frame);
                 ZInput.StandInSetButton("AltPlace", false);
                 Assert.False(beast.GetComponent<Tameable>().HaveSaddle());
                 Assert.DoesNotContain("harness", beast.GetComponent<Tameable>().GetHoverText());
@@ -41,24 +41,24 @@ namespace GunPowdered.Tests.Game
         public void Harness_IsRefusedWithTheRulesReason_AndDropsOnceWhenTheAsksvinDies()
         {
             TestGame.Start();
-            Player p = Place(new Vector3(-150f, 32f, -500f));
-            GameObject beast = Spawn("Asksvin", p.transform.position + new Vector3(0f, 0f, 3f));
-            GameObject boar = Spawn("Boar", p.transform.position + new Vector3(3f, 0f, 0f));
-            ItemDrop.ItemData harness = Give(p, "GP_AsksvinHarness");
+            Player p = Play.Place(new Vector3(-150f, 32f, -500f));
+            GameObject beast = Play.Spawn("Asksvin", p.transform.position + new Vector3(0f, 0f, 3f));
+            GameObject boar = Play.Spawn("Boar", p.transform.position + new Vector3(3f, 0f, 0f));
+            ItemDrop.ItemData harness = Play.Give(p, "GP_AsksvinHarness");
             try
             {
                 p.StandInHover(boar);
-                UseFromHotbar(p, harness);
-                Assert.Equal("Only an Asksvin can wear the harness", Last());
+                Play.UseFromHotbar(harness);
+                Assert.Equal("Only an Asksvin can wear the harness", Play.LastMessage());
                 beast.GetComponent<Character>().SetTamed(true);
                 p.StandInHover(beast);
-                UseFromHotbar(p, harness);
-                Assert.Equal("Put a saddle on the Asksvin first", Last());
+                Play.UseFromHotbar(harness);
+                Assert.Equal("Put a saddle on the Asksvin first", Play.LastMessage());
                 Assert.Equal(1, p.GetInventory().CountItems("Asksvin Harness"));
                 Assert.DoesNotContain("harness", beast.GetComponent<Tameable>().GetHoverText());
 
                 Saddle(p, beast);
-                UseFromHotbar(p, harness);
+                Play.UseFromHotbar(harness);
 
                 Vector3 at = beast.transform.position;
                 beast.GetComponent<Character>().Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 5000f } });
@@ -77,16 +77,16 @@ namespace GunPowdered.Tests.Game
         public void Rider_HoldsBack_TheAsksvinWalksBackwardsFacingForward_AndSteers()
         {
             TestGame.Start();
-            Player p = Place(new Vector3(-100f, 32f, -520f));
-            GameObject beast = Spawn("Asksvin", p.transform.position + new Vector3(0f, 0f, 2f));
+            Player p = Play.Place(new Vector3(-100f, 32f, -520f));
+            GameObject beast = Play.Spawn("Asksvin", p.transform.position + new Vector3(0f, 0f, 2f));
             try
             {
                 Saddle(p, beast);
                 p.StandInHover(beast.GetComponentInChildren<Sadle>().gameObject);
-                Press("Use");
+                Play.Press("Use", Play.Frame, Play.Frame);
                 Assert.True(p.IsRiding());
                 Vector3 from = beast.transform.position;
-                Hold("Backward", 2f);
+                Play.Hold(2f, "Backward");
                 Vector3 moved = beast.transform.position - from;
                 // Half its walk speed (1.5 m/s) for two seconds, straight back, still facing ahead, the rider on it.
                 Assert.InRange(moved.z, -1.7f, -1.2f);
@@ -96,7 +96,7 @@ namespace GunPowdered.Tests.Game
 
                 // Back and right: the head swings right while it backs.
                 ZInput.StandInSetButton("Right", true);
-                Hold("Backward", 2f);
+                Play.Hold(2f, "Backward");
                 float yaw = Vector3.SignedAngle(Vector3.forward, beast.transform.forward, Vector3.up);
                 Assert.InRange(yaw, 10f, 60f);
             }
@@ -113,15 +113,15 @@ namespace GunPowdered.Tests.Game
         public void ChestRope_LeadsTheSaddledAsksvin_BackAndForward_AndIsLetGoFarAway()
         {
             TestGame.Start();
-            Player p = Place(new Vector3(-50f, 32f, -520f));
-            GameObject beast = Spawn("Asksvin", p.transform.position + new Vector3(0f, 0f, -3f));
+            Player p = Play.Place(new Vector3(-50f, 32f, -520f));
+            GameObject beast = Play.Spawn("Asksvin", p.transform.position + new Vector3(0f, 0f, -3f));
             AsksvinLeadRope rope = beast.GetComponentInChildren<AsksvinLeadRope>();
             try
             {
                 // Without a saddle the rope shows nothing and cannot be taken.
                 beast.GetComponent<Character>().SetTamed(true);
                 p.StandInHover(rope.gameObject);
-                Press("Use");
+                Play.Press("Use", Play.Frame, Play.Frame);
                 Assert.Equal("", rope.GetHoverText());
                 Assert.False(rope.GetComponent<Collider>().enabled);
 
@@ -130,27 +130,27 @@ namespace GunPowdered.Tests.Game
                 p.StandInHover(null);
                 StandInLoop.Step(1f / 30f);
                 Assert.True(rope.GetComponent<Collider>().enabled);
-                Aim(p, rope.transform.position);
+                Play.Aim(p, rope.transform.position);
                 Assert.Same(rope.gameObject, p.GetHoverObject());
                 Assert.Equal("Chest rope\n[<color=yellow><b>E</b></color>] Lead (walk back or forward with it)", rope.GetHoverText());
-                Press("Use");
+                Play.Press("Use", Play.Frame, Play.Frame);
                 Assert.EndsWith("] Let go of the chest rope", rope.GetHoverText());
 
                 // The player steps towards it: it backs up by about as much, facing him.
                 float z0 = beast.transform.position.z;
-                Hold("Forward", 0.3f);
+                Play.Hold(0.3f, "Forward");
                 TestGame.Run(2f);
                 float z1 = beast.transform.position.z;
                 Assert.InRange(z1 - z0, -1.3f, -0.6f);
                 Assert.True(Vector3.Angle(beast.transform.forward, Vector3.forward) < 1f);
 
                 // He steps back: it walks after him.
-                Hold("Backward", 0.3f);
+                Play.Hold(0.3f, "Backward");
                 TestGame.Run(2f);
                 Assert.InRange(beast.transform.position.z - z1, 0.4f, 1.3f);
 
                 // He walks off: past 6 m the rope is let go and it stays.
-                Hold("Backward", 2f);
+                Play.Hold(2f, "Backward");
                 TestGame.Run(0.5f);
                 Assert.EndsWith("] Lead (walk back or forward with it)", rope.GetHoverText());
                 float z2 = beast.transform.position.z;
@@ -163,27 +163,12 @@ namespace GunPowdered.Tests.Game
             }
         }
 
-        /// <summary>Points the camera's ray at target (the game camera sits behind the player's eye) and lets the hover follow.</summary>
-        private static void Aim(Player p, Vector3 target)
-        {
-            GameCamera cam = GameCamera.instance;
-            Vector3 dir = (target - p.GetEyePoint()).normalized;
-            for (int i = 0; i < 8; i++)
-            {
-                Vector3 from = p.GetEyePoint() + Vector3.up * cam.m_height - dir * cam.m_distance + Quaternion.LookRotation(dir) * cam.m_offset;
-                dir = (target - from).normalized;
-            }
-            p.StandInLook(dir);
-            TestGame.Run(0.1f);
-        }
-
         private static void Clear(Player p, GameObject beast)
         {
             ZInput.StandInReleaseAll();
             p.StandInHover(null);
             if (beast != null) ZNetScene.instance.Destroy(beast);
-            foreach (ItemDrop d in ItemDrop.s_instances.ToArray())
-                if (d != null && Vector3.Distance(d.transform.position, p.transform.position) < 20f) ZNetScene.instance.Destroy(d.gameObject);
+            Play.ClearDrops(p.transform.position, 20f);
             p.GetInventory().RemoveItem("Asksvin Harness", 99);
             p.GetInventory().RemoveItem("Asksvin saddle", 99);
         }
@@ -197,53 +182,8 @@ namespace GunPowdered.Tests.Game
         {
             p.StandInHover(beast);
             beast.GetComponent<Character>().SetTamed(true);
-            UseFromHotbar(p, Give(p, "SaddleAsksvin"));
-            Assert.Equal("Asksvin is saddled", Last());
+            Play.UseFromHotbar(Play.Give(p, "SaddleAsksvin"));
+            Assert.Equal("Asksvin is saddled", Play.LastMessage());
         }
-
-        private static void Press(string button)
-        {
-            ZInput.StandInSetButton(button, true);
-            StandInLoop.Step(1f / 30f);
-            ZInput.StandInSetButton(button, false);
-            StandInLoop.Step(1f / 30f);
-        }
-
-        private static void Hold(string button, float seconds)
-        {
-            ZInput.StandInSetButton(button, true);
-            TestGame.Run(seconds);
-            ZInput.StandInSetButton(button, false);
-        }
-
-        private static Player Place(Vector3 at)
-        {
-            Player p = Player.m_localPlayer;
-            p.transform.position = at;
-            p.GetComponent<Rigidbody>().position = at;
-            p.GetComponent<Rigidbody>().linearVelocity = Vector3.zero;
-            p.StandInLook(Vector3.forward);
-            return p;
-        }
-
-        private static GameObject Spawn(string prefab, Vector3 at)
-        {
-            return Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
-        }
-
-        private static ItemDrop.ItemData Give(Player p, string prefab)
-        {
-            GameObject go = ZNetScene.instance.GetPrefab(prefab);
-            p.GetInventory().AddItem(go, 1);
-            return p.GetInventory().GetItem(go.GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
-        }
-
-        private static void UseFromHotbar(Player p, ItemDrop.ItemData item)
-        {
-            Assert.Equal(0, item.m_gridPos.y);
-            Press("Hotbar" + (item.m_gridPos.x + 1));
-        }
-
-        private static string Last() => MessageHud.StandInMessages.LastOrDefault();
     }
 }

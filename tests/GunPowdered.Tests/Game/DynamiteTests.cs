@@ -12,17 +12,17 @@ namespace GunPowdered.Tests.Game
         [Fact]
         public void Attack_SetsTheStickDownAhead_TheRightButtonDoesNothing_AndOffAnEdgeItIsRefused()
         {
-            Player p = Field.Stand(new Vector3(-350f, 32f, -760f), Vector3.forward);
-            GameObject forge = Field.Spawn("blackforge", new Vector3(-340f, 32f, -760f));
+            Player p = Play.Stand(new Vector3(-350f, 32f, -760f), Vector3.forward);
+            GameObject forge = Play.Spawn("blackforge", new Vector3(-340f, 32f, -760f));
             try
             {
-                Field.Give(p, "GP_Dynamite", 2, true);
-                Field.Press("SecondaryAttack");
-                Assert.Null(Field.Near<DynamiteCharge>("GP_DynamiteStick", p.transform.position));
+                Play.Give(p, "GP_Dynamite", 2, equip: true);
+                Play.Press("SecondaryAttack");
+                Assert.Null(Play.Nearest<DynamiteCharge>("GP_DynamiteStick", p.transform.position));
                 Assert.Null(p.m_currentAttack);
 
-                Field.Press("Attack");
-                DynamiteCharge stick = Field.Near<DynamiteCharge>("GP_DynamiteStick", p.transform.position);
+                Play.Press("Attack");
+                DynamiteCharge stick = Play.Nearest<DynamiteCharge>("GP_DynamiteStick", p.transform.position);
                 Assert.True(Vector3.Distance(new Vector3(-350f, 32f, -758.8f), stick.transform.position) < 0.01f);
                 Assert.Equal(1, p.GetInventory().CountItems("Dynamite"));
                 Assert.True(p.InEmote());
@@ -34,58 +34,56 @@ namespace GunPowdered.Tests.Game
                 p.transform.position = new Vector3(-340f, 34f, -759.2f);
                 TestGame.Run(0.3f);
                 Assert.Equal(34f, p.transform.position.y, 1);
-                Field.Press("Attack");
+                Play.Press("Attack");
                 Assert.Equal("No place for the dynamite here", MessageHud.StandInMessages.Skip(told).Single());
                 Assert.Equal(1, p.GetInventory().CountItems("Dynamite"));
                 Assert.Equal(new[] { stick }, Object.FindObjectsByType<DynamiteCharge>(FindObjectsSortMode.None).Where(c => c.transform.position.x > -360f && c.transform.position.x < -330f));
             }
-            finally { Field.Leave(p, "GP_Dynamite", forge); Field.RemoveCharges(p.transform.position); }
+            finally { Play.Leave(p, "GP_Dynamite", forge); RemoveCharges(p.transform.position); }
         }
 
         [Fact]
         public void SettingTheLastStickDown_ThePunchOfTheSameClickIsSwallowed_ALaterOneLands()
         {
-            Player p = Field.Stand(new Vector3(-350f, 32f, -720f), Vector3.forward);
+            Player p = Play.Stand(new Vector3(-350f, 32f, -720f), Vector3.forward);
             try
             {
-                Field.Give(p, "GP_Dynamite", 1, true);
-                Field.Press("Attack");
+                Play.Give(p, "GP_Dynamite", equip: true);
+                Play.Press("Attack");
                 Assert.Equal(0, p.GetInventory().CountItems("Dynamite"));
                 Assert.Null(p.GetRightItem());
-                Field.Press("Attack", 0.05f);
+                Play.Press("Attack", 0.05f);
                 Assert.Null(p.m_currentAttack);
                 TestGame.Run(0.6f);
-                Field.Press("Attack", 0.05f);
+                Play.Press("Attack", 0.05f);
                 Assert.NotNull(p.m_currentAttack);
             }
-            finally { Field.Leave(p, "GP_Dynamite"); Field.RemoveCharges(p.transform.position); }
+            finally { Play.Leave(p, "GP_Dynamite"); RemoveCharges(p.transform.position); }
         }
 
         [Fact]
         public void Use_LightsTheFuseOnlyWithATorchInHand_ThenItCountsDownAndBlows()
         {
-            Player p = Field.Stand(new Vector3(-350f, 32f, -680f), Vector3.forward);
+            Player p = Play.Stand(new Vector3(-350f, 32f, -680f), Vector3.forward);
             try
             {
-                Field.Give(p, "GP_Dynamite", 1, true);
-                Field.Press("Attack");
-                DynamiteCharge stick = Field.Near<DynamiteCharge>("GP_DynamiteStick", p.transform.position);
+                DynamiteCharge stick = Play.SetDown(p, p.transform.position);
                 p.StandInHover(stick.gameObject);
                 int told = MessageHud.StandInMessages.Count;
-                Field.Press("Use");
+                Play.Press("Use");
                 Assert.Equal("Hold a Torch to light the fuse", MessageHud.StandInMessages.Last());
                 Assert.False(stick.IsLit);
                 Assert.Contains("Light the fuse (hold a Torch)", Hud.StandInHoverText);
 
-                Field.Give(p, "Torch", 1, true);
-                Field.Press("Use");
+                Play.Give(p, "Torch", equip: true);
+                Play.Press("Use");
                 Assert.Equal("The fuse is burning - get away!", MessageHud.StandInMessages.Last());
                 Assert.True(stick.IsLit);
                 float left = Seconds(Hud.StandInHoverText);
                 Assert.InRange(left, 2.5f, 5f);
                 TestGame.Run(1f);
                 Assert.InRange(Seconds(Hud.StandInHoverText), left - 1.1f, left - 0.9f);
-                Field.Press("Use"); // a second light changes nothing
+                Play.Press("Use"); // a second light changes nothing
                 Assert.Equal(2, MessageHud.StandInMessages.Skip(told).Count(m => m == "The fuse is burning - get away!"));
                 Assert.Equal(p.GetPlayerID(), stick.GetComponent<ZNetView>().GetZDO().GetLong(DynamiteCharge.LighterKey, 0L));
 
@@ -95,27 +93,22 @@ namespace GunPowdered.Tests.Game
                 Assert.True(stick != null);
                 TestGame.Run(0.5f);
                 Assert.True(stick == null);
-                Assert.True(Field.Ground(new Vector3(-350f, 32f, -678.8f)) < 30f);
+                Assert.True(Play.Ground(new Vector3(-350f, 32f, -678.8f)) < 30f);
                 Assert.False(p.IsDead());
             }
-            finally { Field.Leave(p, "GP_Dynamite"); }
+            finally { Play.Leave(p, "GP_Dynamite"); }
         }
 
         [Fact]
         public void ThePack_CountsDownOnScreenWithinReach_ThenBlowsAWideDeepHole()
         {
-            Player p = Field.Stand(new Vector3(-700f, 32f, -350f), Vector3.forward);
+            Player p = Play.Stand(new Vector3(-700f, 32f, -350f), Vector3.forward);
             Vector3 at = p.transform.position + Vector3.forward * 1.2f;
-            GameObject troll = Field.Spawn("Troll", at + new Vector3(17f, 0f, 0f));
+            GameObject troll = Play.Spawn("Troll", at + new Vector3(17f, 0f, 0f));
             try
             {
-                Field.Give(p, "GP_DeepNorthPack", 1, true);
-                Field.Press("Attack");
-                DynamiteCharge pack = Field.Near<DynamiteCharge>("GP_DeepNorthPackCharge", at);
-                Field.Give(p, "Torch", 1, true);
-                p.StandInHover(pack.gameObject);
-                Field.Press("Use");
-                p.StandInHover(null);
+                DynamiteCharge pack = Play.SetDown(p, at, "GP_DeepNorthPack", "GP_DeepNorthPackCharge");
+                Play.Light(p, pack);
                 p.transform.position = at + new Vector3(0f, 0f, -25f);
                 int told = MessageHud.StandInMessages.Count;
                 TestGame.Run(1f);
@@ -129,86 +122,76 @@ namespace GunPowdered.Tests.Game
                 TestGame.Run(0.5f);
                 Assert.DoesNotContain(MessageHud.StandInMessages.Skip(told), m => m.StartsWith("Deep North Dynamite Pack"));
 
-                float health = Field.Health(troll);
+                float health = Play.Health(troll);
                 int blasts = DynamiteCharge.Blasts;
                 for (int i = 0; i < 180 && DynamiteCharge.Blasts == blasts; i++) StandInLoop.Step(1f / 30f);
                 TestGame.Run(0.3f);
                 Assert.True(pack == null);
-                Assert.True(Field.Health(troll) < health);
-                Assert.True(Field.Ground(at) < 32f - 4f);
-                Assert.True(Field.Ground(at + new Vector3(4f, 0f, 0f)) < 31f);
+                Assert.True(Play.Health(troll) < health);
+                Assert.True(Play.Ground(at) < 32f - 4f);
+                Assert.True(Play.Ground(at + new Vector3(4f, 0f, 0f)) < 31f);
             }
-            finally { Field.Leave(p, "GP_DeepNorthPack", troll); }
+            finally { Play.Leave(p, "GP_DeepNorthPack", troll); }
         }
 
         [Fact]
         public void Blast_HurtsCreaturesAFifthOfWhatPiecesTake_BreaksRock_AndLowersTheGround()
         {
-            Player p = Field.Stand(new Vector3(-650f, 32f, -350f), Vector3.forward);
+            Player p = Play.Stand(new Vector3(-650f, 32f, -350f), Vector3.forward);
             Vector3 at = p.transform.position + Vector3.forward * 1.2f;
-            GameObject wall = Field.Spawn("woodwall", at + new Vector3(-2.5f, 0f, 1f));
-            GameObject rock = Field.Spawn("rock4_copper", at + new Vector3(0f, 0f, 2.6f));
+            GameObject wall = Play.Spawn("woodwall", at + new Vector3(-2.5f, 0f, 1f));
+            GameObject rock = Play.Spawn("rock4_copper", at + new Vector3(0f, 0f, 2.6f));
             GameObject troll = null, far = null;
             try
             {
-                Field.Give(p, "GP_Dynamite", 1, true);
-                Field.Press("Attack");
-                DynamiteCharge stick = Field.Near<DynamiteCharge>("GP_DynamiteStick", at);
-                Field.Give(p, "Torch", 1, true);
-                p.StandInHover(stick.gameObject);
-                Field.Press("Use");
-                p.StandInHover(null);
+                DynamiteCharge stick = Play.SetDown(p, at);
+                Play.Light(p, stick);
                 // A setting changed while the fuse burns is what the blast uses.
                 ModSettings.DynamiteDamage.Value = 120f;
                 p.transform.position = at + new Vector3(0f, 0f, -25f);
                 TestGame.Run(stick.Fuse - 1f);
                 // Two trolls come by, one beside the stick, one out of its reach. (The blast's noise wakes them
                 // before it hits, so they take no sneak-attack bonus.)
-                troll = Field.Spawn("Troll", at + new Vector3(2.5f, 0f, 0f));
-                far = Field.Spawn("Troll", at + new Vector3(6f, 0f, 0f));
-                float[] before = { Field.Health(troll), Field.Health(wall), Field.Health(far) };
+                troll = Play.Spawn("Troll", at + new Vector3(2.5f, 0f, 0f));
+                far = Play.Spawn("Troll", at + new Vector3(6f, 0f, 0f));
+                float[] before = { Play.Health(troll), Play.Health(wall), Play.Health(far) };
                 int blasts = DynamiteCharge.Blasts;
                 for (int i = 0; i < 60 && DynamiteCharge.Blasts == blasts; i++) StandInLoop.Step(1f / 30f);
                 TestGame.Run(0.3f);
 
                 float damage = ModSettings.DynamiteDamage.Value;
-                Assert.Equal(damage / 5f, before[0] - Field.Health(troll), 3);
-                Assert.True(before[1] - Field.Health(wall) >= damage);
-                Assert.Equal(before[2], Field.Health(far));
+                Assert.Equal(damage / 5f, before[0] - Play.Health(troll), 3);
+                Assert.True(before[1] - Play.Health(wall) >= damage);
+                Assert.Equal(before[2], Play.Health(far));
                 Assert.True(rock == null);
                 Assert.Contains(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None), d => d.name.StartsWith("CopperOre") && Vector3.Distance(d.transform.position, at) < 4f);
-                Assert.Equal(32f - ModSettings.DynamiteCraterDepth.Value, Field.Ground(at), 0);
-                Assert.Equal(32f, Field.Ground(at + new Vector3(0f, 0f, -4f)), 2);
+                Assert.Equal(32f - ModSettings.DynamiteCraterDepth.Value, Play.Ground(at), 0);
+                Assert.Equal(32f, Play.Ground(at + new Vector3(0f, 0f, -4f)), 2);
                 p.transform.position = at + new Vector3(0f, 0f, -80f); // out of the trolls' sight, which they now hunt
                 TestGame.Run(5f); // then it burns
-                Assert.True(Field.Health(troll) < before[0] - damage / 5f);
+                Assert.True(Play.Health(troll) < before[0] - damage / 5f);
             }
-            finally { ModSettings.DynamiteDamage.Reset(); Field.Leave(p, "GP_Dynamite", wall, rock, troll, far); }
+            finally { ModSettings.DynamiteDamage.Reset(); Play.Leave(p, "GP_Dynamite", wall, rock, troll, far); }
         }
 
         [Fact]
         public void Blast_ReachesEveryPieceOfAnOutcropTooBigForTheGamesOwnSearch()
         {
-            Player p = Field.Stand(new Vector3(-600f, 32f, -350f), Vector3.forward);
+            Player p = Play.Stand(new Vector3(-600f, 32f, -350f), Vector3.forward);
             Vector3 at = p.transform.position + Vector3.forward * 1.2f;
             GameObject rock = null;
             try
             {
-                Field.Give(p, "GP_Dynamite", 1, true);
-                Field.Press("Attack");
-                DynamiteCharge stick = Field.Near<DynamiteCharge>("GP_DynamiteStick", at);
+                DynamiteCharge stick = Play.SetDown(p, at);
                 rock = Outcrop(at + new Vector3(0f, 0.2f, 1.5f), 6, 0.3f);
                 Vector3 blast = at + Vector3.up * 0.15f;
                 Assert.Equal(216, Physics.OverlapSphere(blast, ModSettings.DynamiteRadius.Value).Count(c => c.transform.parent != null && c.transform.parent.parent == rock.transform));
-                Field.Give(p, "Torch", 1, true);
-                p.StandInHover(stick.gameObject);
-                Field.Press("Use");
-                p.StandInHover(null);
+                Play.Light(p, stick);
                 p.transform.position = at + new Vector3(0f, 0f, -25f);
                 TestGame.Run(stick.Fuse + 0.5f);
                 Assert.True(rock == null);
             }
-            finally { Field.Leave(p, "GP_Dynamite", rock); }
+            finally { Play.Leave(p, "GP_Dynamite", rock); }
         }
 
         /// <summary>A mine rock of side^3 pieces (the game searches only 128 colliders).</summary>
@@ -235,6 +218,13 @@ namespace GunPowdered.Tests.Game
                     }
             rock.SetActive(true);
             return rock;
+        }
+
+        /// <summary>Takes away the charges lying within 30 m of a point.</summary>
+        private static void RemoveCharges(Vector3 near)
+        {
+            foreach (DynamiteCharge c in Object.FindObjectsByType<DynamiteCharge>(FindObjectsSortMode.None))
+                if (Vector3.Distance(c.transform.position, near) < 30f) ZNetScene.instance.Destroy(c.gameObject);
         }
 
         private static float Seconds(string text)

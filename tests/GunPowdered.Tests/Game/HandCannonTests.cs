@@ -25,29 +25,30 @@ namespace GunPowdered.Tests.Game
                 Assert.False(barrel.gameObject.activeSelf);
                 p.UseItem(null, Item(p, "GP_Cannon"), false);
                 TestGame.Run(0.1f);
-                Assert.Equal(("Hand Cannon mounted", 0, true), (MessageHud.StandInMessages.Last(), Count(p, "GP_Cannon"), zdo.GetBool(CannonMount.KeyMounted)));
+                Assert.Equal(("Hand Cannon mounted", 0, true), (MessageHud.StandInMessages.Last(), Play.Count(p, "GP_Cannon"), zdo.GetBool(CannonMount.KeyMounted)));
                 Assert.True(barrel.gameObject.activeSelf);
                 Assert.StartsWith("Hand Cannon (empty)", mount.GetHoverText());
 
-                Hold(0.1f, "AltPlace", "Use");
+                Play.Hold(0.1f, "AltPlace", "Use");
+                TestGame.Run(0.05f);
                 TestGame.Run(0.1f);
-                Assert.Equal(("Hand Cannon taken off", 1, false), (MessageHud.StandInMessages.Last(), Count(p, "GP_Cannon"), zdo.GetBool(CannonMount.KeyMounted)));
+                Assert.Equal(("Hand Cannon taken off", 1, false), (MessageHud.StandInMessages.Last(), Play.Count(p, "GP_Cannon"), zdo.GetBool(CannonMount.KeyMounted)));
                 Assert.False(barrel.gameObject.activeSelf);
 
                 MountAndLoad(p);
-                Assert.Equal((0, true), (Count(p, "GP_Cannon"), zdo.GetBool(CannonMount.KeyMounted)));
+                Assert.Equal((0, true), (Play.Count(p, "GP_Cannon"), zdo.GetBool(CannonMount.KeyMounted)));
                 p.StandInHover(null);
                 Assert.True(p.EquipItem(Item(p, "Hammer")));
                 LookAt(p, stock.transform.position + Vector3.up * 0.5f);
-                Press("SecondaryAttack");
+                Play.Press("SecondaryAttack");
                 Assert.False(stock);
                 ItemDrop[] drops = Drops(new Vector3(400f, 32f, -400f));
                 Assert.Equal(1, drops.Count(d => d.name.StartsWith("GP_CannonBall(")));
                 Assert.Equal(1, drops.Count(d => d.name.StartsWith("GP_Gunpowder(")));
                 ItemDrop dropped = drops.Single(d => d.name.StartsWith("GP_Cannon("));
                 p.StandInHover(dropped.gameObject);
-                Press("Use");
-                Assert.Equal(1, Count(p, "GP_Cannon"));
+                Play.Press("Use");
+                Assert.Equal(1, Play.Count(p, "GP_Cannon"));
             }
             finally { Reset(p, stock); }
         }
@@ -60,16 +61,16 @@ namespace GunPowdered.Tests.Game
             float load = SkillRules.CannonLoadSeconds(ModSettings.CannonLoadSeconds.Value, GunSkills.Level(p, GunSkills.Cannons));
             try
             {
-                Press("Use");
-                Press("Use");
+                Play.Press("Use");
+                Play.Press("Use");
                 Assert.Equal("You need 1 Gunpowder", MessageHud.StandInMessages.Last());
-                Give(p, "GP_Gunpowder", 2);
-                Press("Use");
+                Play.Give(p, "GP_Gunpowder", 2);
+                Play.Press("Use");
                 Assert.Equal("You need an Iron Cannon Ball or a better one", MessageHud.StandInMessages.Last());
 
-                Give(p, "GP_FlametalCannonBall", 1);
-                Give(p, "GP_CannonBall", 1);
-                Press("Use");
+                Play.Give(p, "GP_FlametalCannonBall");
+                Play.Give(p, "GP_CannonBall");
+                Play.Press("Use");
                 Assert.Equal("Hand Cannon (loading ...)", mount.GetHoverText());
                 TestGame.Run(load * 0.5f);
                 p.transform.position += Vector3.back * 3f;
@@ -77,28 +78,29 @@ namespace GunPowdered.Tests.Game
                 Assert.Equal("Loading stopped", MessageHud.StandInMessages.Last());
                 p.transform.position += Vector3.forward * 3f;
                 TestGame.Run(load);
-                Assert.Equal((2, 1, 1, false), (Count(p, "GP_Gunpowder"), Count(p, "GP_CannonBall"), Count(p, "GP_FlametalCannonBall"), zdo.GetBool(CannonMount.KeyLoaded)));
+                Assert.Equal((2, 1, 1, false), (Play.Count(p, "GP_Gunpowder"), Play.Count(p, "GP_CannonBall"), Play.Count(p, "GP_FlametalCannonBall"), zdo.GetBool(CannonMount.KeyLoaded)));
 
-                Press("Use");
+                Play.Press("Use");
                 TestGame.Run(load * 0.5f);
-                Assert.Equal((2, 1), (Count(p, "GP_Gunpowder"), Count(p, "GP_CannonBall")));
+                Assert.Equal((2, 1), (Play.Count(p, "GP_Gunpowder"), Play.Count(p, "GP_CannonBall")));
                 TestGame.Run(load * 0.5f + 0.1f);
                 Assert.Equal("Hand Cannon loaded", MessageHud.StandInMessages.Last());
-                Assert.Equal((1, 0, 1), (Count(p, "GP_Gunpowder"), Count(p, "GP_CannonBall"), Count(p, "GP_FlametalCannonBall")));
+                Assert.Equal((1, 0, 1), (Play.Count(p, "GP_Gunpowder"), Play.Count(p, "GP_CannonBall"), Play.Count(p, "GP_FlametalCannonBall")));
                 Assert.Equal((true, "GP_CannonBall"), (zdo.GetBool(CannonMount.KeyLoaded), zdo.GetString(CannonMount.KeyBall)));
                 Assert.StartsWith("Hand Cannon (loaded)", mount.GetHoverText());
 
                 // Taking the cannon off gives the load back; someone else filling it meanwhile stops a load.
-                Hold(0.1f, "AltPlace", "Use");
-                Assert.Equal((1, 2, 1), (Count(p, "GP_Cannon"), Count(p, "GP_Gunpowder"), Count(p, "GP_CannonBall")));
-                Press("Use");
-                Press("Use");
+                Play.Hold(0.1f, "AltPlace", "Use");
+                TestGame.Run(0.05f);
+                Assert.Equal((1, 2, 1), (Play.Count(p, "GP_Cannon"), Play.Count(p, "GP_Gunpowder"), Play.Count(p, "GP_CannonBall")));
+                Play.Press("Use");
+                Play.Press("Use");
                 TestGame.Run(load * 0.5f);
                 zdo.Set(CannonMount.KeyLoaded, true);
                 TestGame.Run(0.1f);
                 Assert.Equal("The Hand Cannon is already loaded", MessageHud.StandInMessages.Last());
                 TestGame.Run(load);
-                Assert.Equal((2, 1), (Count(p, "GP_Gunpowder"), Count(p, "GP_CannonBall")));
+                Assert.Equal((2, 1), (Play.Count(p, "GP_Gunpowder"), Play.Count(p, "GP_CannonBall")));
             }
             finally { Reset(p, mount.gameObject); }
         }
@@ -113,7 +115,7 @@ namespace GunPowdered.Tests.Game
             try
             {
                 MountAndLoad(p);
-                Press("Use");
+                Play.Press("Use");
                 Assert.Same(mount, CannonAim.Current);
                 Assert.Equal("Aim with the camera - attack with a torch in hand lights the fuse", MessageHud.StandInMessages.Last());
 
@@ -134,9 +136,9 @@ namespace GunPowdered.Tests.Game
                 Assert.Equal(ModSettings.CannonMinRange.Value, CannonAim.TargetDistance, 3);
                 Assert.True(zdo.GetFloat(CannonMount.KeyPitch) < pitch20);
 
-                Press("Use");
+                Play.Press("Use");
                 Assert.Null(CannonAim.Current);
-                Press("Use");
+                Play.Press("Use");
                 Assert.Same(mount, CannonAim.Current);
                 p.transform.position += Vector3.back * 3f;
                 TestGame.Run(0.1f);
@@ -156,21 +158,22 @@ namespace GunPowdered.Tests.Game
             try
             {
                 MountAndLoad(p);
-                Press("Use");
+                Play.Press("Use");
                 LookAt(p, at + Vector3.forward * 25f);
-                Press("Attack");
+                Play.Press("Attack");
                 Assert.Equal("Hold a torch to light the fuse", MessageHud.StandInMessages.Last());
                 Assert.Equal(0L, zdo.GetLong(CannonMount.KeyFuse));
 
                 Assert.True(p.EquipItem(Item(p, "Torch")));
                 float blunt = ModSettings.CannonBlunt.Value * SkillRules.CannonBluntFactor(GunSkills.Level(p, GunSkills.Cannons));
-                Press("Attack");
+                Play.Press("Attack");
                 Assert.Equal("Hand Cannon (the fuse burns!)", mount.GetHoverText());
                 // A troll steps into the line of fire while the fuse burns.
-                troll = Dummy("Troll", at + Vector3.forward * 15f);
+                troll = Play.Dummy("Troll", at + Vector3.forward * 15f);
                 Character target = troll.GetComponent<Character>();
                 float hp = target.GetHealth();
-                Hold(0.05f, "AltPlace", "Use");
+                Play.Hold(0.05f, "AltPlace", "Use");
+                TestGame.Run(0.05f);
                 Assert.Equal("The fuse is already burning", MessageHud.StandInMessages.Last());
                 Assert.True(zdo.GetBool(CannonMount.KeyLoaded));
 
@@ -186,8 +189,8 @@ namespace GunPowdered.Tests.Game
                 Assert.InRange(ball.transform.position.y, 32f, 32.3f);
 
                 p.StandInHover(ball.gameObject);
-                Press("Use");
-                Assert.Equal(1, Count(p, "GP_CannonBall"));
+                Play.Press("Use");
+                Assert.Equal(1, Play.Count(p, "GP_CannonBall"));
             }
             finally
             {
@@ -207,9 +210,9 @@ namespace GunPowdered.Tests.Game
                 Assert.True(p.EquipItem(Item(p, "Torch")));
                 MountAndLoad(p);
                 Light(p, at + Vector3.forward * 25f);
-                beast = Dummy("Troll", at + Vector3.forward * 8f);
+                beast = Play.Dummy("Troll", at + Vector3.forward * 8f);
                 beast.GetComponent<Character>().SetTamed(true);
-                wall = Object.Instantiate(ZNetScene.instance.GetPrefab("woodwall"), at + Vector3.forward * 14f, Quaternion.identity);
+                wall = Play.Spawn("woodwall", at + Vector3.forward * 14f);
                 WearNTear wear = wall.GetComponent<WearNTear>();
                 wear.OnPlaced();
                 TestGame.Run(ModSettings.CannonFuseSeconds.Value + 3f);
@@ -226,7 +229,7 @@ namespace GunPowdered.Tests.Game
                 MountAndLoad(p, mounted: true);
                 float blunt = ModSettings.CannonBlunt.Value * SkillRules.CannonBluntFactor(GunSkills.Level(p, GunSkills.Cannons));
                 Light(p, at + Vector3.forward * 25f);
-                beast = Dummy("Troll", at + Vector3.forward * 8f);
+                beast = Play.Dummy("Troll", at + Vector3.forward * 8f);
                 character = beast.GetComponent<Character>();
                 TestGame.Run(ModSettings.CannonFuseSeconds.Value + 0.4f);
                 Assert.InRange(character.GetMaxHealth() - character.GetHealth(), ModSettings.FlametalBallPierce.Value + blunt - 0.01f, ModSettings.FlametalBallPierce.Value + blunt + 0.01f);
@@ -245,8 +248,8 @@ namespace GunPowdered.Tests.Game
 
         private static void MountAndLoad(Player p, bool mounted = false)
         {
-            if (!mounted) Press("Use");
-            Press("Use");
+            if (!mounted) Play.Press("Use");
+            Play.Press("Use");
             TestGame.Run(SkillRules.CannonLoadSeconds(ModSettings.CannonLoadSeconds.Value, GunSkills.Level(p, GunSkills.Cannons)) + 0.2f);
             Assert.Equal("Hand Cannon loaded", MessageHud.StandInMessages.Last());
         }
@@ -254,21 +257,10 @@ namespace GunPowdered.Tests.Game
         /// <summary>Takes the aim, looks at the spot and lights the fuse (a torch in hand).</summary>
         private static void Light(Player p, Vector3 spot)
         {
-            Press("Use");
+            Play.Press("Use");
             LookAt(p, spot);
-            Press("Attack");
+            Play.Press("Attack");
             Assert.Equal("lit", CannonAim.LastLight);
-        }
-
-        private static void Give(Player p, string prefab, int amount) =>
-            Assert.True(p.GetInventory().AddItem(ZNetScene.instance.GetPrefab(prefab), amount));
-
-        /// <summary>A creature standing still where the shots go.</summary>
-        private static GameObject Dummy(string prefab, Vector3 at)
-        {
-            GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.Euler(0f, 180f, 0f));
-            go.GetComponent<MonsterAI>().enabled = false;
-            return go;
         }
 
         /// <summary>A Cannon Stock built at (x, z) facing +z, the player 2 m behind it looking at it
@@ -281,11 +273,10 @@ namespace GunPowdered.Tests.Game
             Reset(p, null);
             p.transform.position = new Vector3(x, 32f, z - 2f);
             p.StandInLook(Vector3.forward);
-            GameObject stock = Object.Instantiate(ZNetScene.instance.GetPrefab("GP_CannonStock"), new Vector3(x, 32f, z), Quaternion.identity);
+            GameObject stock = Play.Spawn("GP_CannonStock", new Vector3(x, 32f, z));
             stock.GetComponent<Piece>().SetCreator(p.GetPlayerID());
             stock.GetComponent<WearNTear>().OnPlaced();
-            foreach (var (prefab, amount) in items)
-                Assert.True(p.GetInventory().AddItem(ZNetScene.instance.GetPrefab(prefab), amount));
+            foreach (var (prefab, amount) in items) Play.Give(p, prefab, amount);
             TestGame.Run(0.3f);
             p.StandInHover(stock);
             MessageHud.StandInMessages.Clear();
@@ -300,9 +291,7 @@ namespace GunPowdered.Tests.Game
             p.StandInHover(null);
             p.StandInLook(Vector3.forward);
             p.UnequipAllItems();
-            Inventory inv = p.GetInventory();
-            foreach (ItemDrop.ItemData item in inv.GetAllItems().Where(i => i.m_dropPrefab != null && Ours.Contains(i.m_dropPrefab.name)).ToList())
-                inv.RemoveItem(item);
+            Play.RemoveItems(p, Ours);
             if (stock) ZNetScene.instance.Destroy(stock);
             foreach (ItemDrop d in Drops(p.transform.position, 40f)) ZNetScene.instance.Destroy(d.gameObject);
             TestGame.Run(0.1f);
@@ -310,9 +299,6 @@ namespace GunPowdered.Tests.Game
 
         private static ItemDrop.ItemData Item(Player p, string prefab) =>
             p.GetInventory().GetAllItems().First(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
-
-        private static int Count(Player p, string prefab) =>
-            p.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
         /// <summary>The items lying in the world within reach of a spot (measured flat).</summary>
         private static ItemDrop[] Drops(Vector3 at, float reach = 3f) =>
@@ -327,16 +313,6 @@ namespace GunPowdered.Tests.Game
                 p.StandInLook((at - GameCamera.instance.transform.position).normalized);
                 TestGame.Run(0.05f);
             }
-        }
-
-        private static void Press(string button) => Hold(0.1f, button);
-
-        private static void Hold(float seconds, params string[] buttons)
-        {
-            foreach (string b in buttons) ZInput.StandInSetButton(b, true);
-            TestGame.Run(seconds);
-            foreach (string b in buttons) ZInput.StandInSetButton(b, false);
-            TestGame.Run(0.05f);
         }
     }
 }

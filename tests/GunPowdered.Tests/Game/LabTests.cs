@@ -56,17 +56,12 @@ namespace GunPowdered.Tests.Game
             }
             Assert.Equal("unknown hook GunPowdered.noSuchHook", TestGame.Lab("GunPowdered.noSuchHook"));
 
-            Player p = Player.m_localPlayer;
-            Vector3 spot = new Vector3(-590f, ZoneSystem.instance.GetGroundHeight(new Vector3(-590f, 0f, 600f)), 600f);
-            p.transform.position = spot;
-            Rigidbody body = p.GetComponent<Rigidbody>();
-            if (body != null) { body.position = spot; body.linearVelocity = Vector3.zero; }
-            p.GetInventory().AddItem(ZNetScene.instance.GetPrefab("GP_Musket"), 1);
-            ItemDrop.ItemData musket = p.GetInventory().GetAllItems().Last();
-            p.EquipItem(musket);
+            Vector3 spot = Play.OnGround(-590f, 600f);
+            Player p = Play.Place(spot, lookAhead: false);
+            ItemDrop.ItemData musket = Play.Give(p, "GP_Musket", equip: true);
             int had = p.GetInventory().CountItems("Iron Cartridge");
-            p.GetInventory().AddItem(ZNetScene.instance.GetPrefab("GP_PaperCartridge"), 3);
-            GameObject barrel = Object.Instantiate(ZNetScene.instance.GetPrefab("GP_RainBarrel"), spot + new Vector3(2f, 0f, 0f), Quaternion.identity);
+            Play.Give(p, "GP_PaperCartridge", 3);
+            GameObject barrel = Play.Spawn("GP_RainBarrel", spot + new Vector3(2f, 0f, 0f));
             try
             {
                 Assert.Equal("GP_Musket", TestGame.Lab("GunPowdered.heldPrefab"));
@@ -87,8 +82,7 @@ namespace GunPowdered.Tests.Game
             finally
             {
                 ZNetScene.instance.Destroy(barrel);
-                p.UnequipItem(musket);
-                p.GetInventory().RemoveItem(musket);
+                Play.TakeBack(p, musket);
                 p.GetInventory().RemoveItem("Iron Cartridge", 3);
             }
         }

@@ -16,7 +16,7 @@ namespace GunPowdered.Tests.Game
         public void BuiltWithTheHammer_IsAFireproofCart_WithBarrelWheelsCrankMuzzleTouchHoleAndTowRing()
         {
             TestGame.Start();
-            Player p = Place(new Vector3(0f, 32f, -604f));
+            Player p = Play.Place(new Vector3(0f, 32f, -604f));
             GameObject cannon = Build(p, new Vector3(0f, 32f, -600f));
             try
             {
@@ -49,7 +49,7 @@ namespace GunPowdered.Tests.Game
         public void PulledByHand_AtTheHandle_FollowsAtThePullSpeed_FacingTheCannon_UntilTooTired()
         {
             TestGame.Start();
-            Player p = Place(new Vector3(50f, 32f, -604f));
+            Player p = Play.Place(new Vector3(50f, 32f, -604f));
             GameObject cannon = Build(p, new Vector3(50f, 32f, -600f));
             Vagon cart = cannon.GetComponent<Vagon>();
             try
@@ -64,7 +64,7 @@ namespace GunPowdered.Tests.Game
                 Vector3 from = cannon.transform.position;
                 float stamina = p.GetStamina();
                 ZInput.StandInSetButton("Run", true);
-                Hold("Forward", 2f);
+                Play.Hold(2f, "Forward");
                 Vector3 v = p.GetVelocity(); v.y = 0f;
                 Vector3 toCart = cannon.transform.position - p.transform.position; toCart.y = 0f;
                 Assert.InRange(v.magnitude, 3f, ModSettings.MobileCannonPullSpeed.Value + 0.01f);
@@ -73,7 +73,7 @@ namespace GunPowdered.Tests.Game
                 Assert.True(p.GetStamina() < stamina - 2f * ModSettings.MobileCannonPullStamina.Value + 1f);
 
                 // Out of stamina, the player lets go.
-                Hold("Forward", 4f);
+                Play.Hold(4f, "Forward");
                 Assert.False(cart.IsAttached(p));
                 Assert.Contains("Too tired to move the cannon", MessageHud.StandInMessages);
             }
@@ -88,22 +88,22 @@ namespace GunPowdered.Tests.Game
         public void LoadedAtTheMuzzle_TakesThePowderAndABall_AfterTheLoadTime()
         {
             TestGame.Start();
-            Player p = Place(new Vector3(100f, 32f, -604f));
+            Player p = Play.Place(new Vector3(100f, 32f, -604f));
             GameObject cannon = Build(p, new Vector3(100f, 32f, -600f));
             MobileCannonGun gun = cannon.GetComponent<MobileCannonGun>();
             Inventory inv = p.GetInventory();
             try
             {
-                Give(p, "GP_Gunpowder", 4);
-                Give(p, "GP_FlametalCannonBall", 1);
-                Place(gun.MuzzlePoint.position + new Vector3(0.8f, -0.9f, -1.9f));
-                Aim(p, gun.MuzzlePoint.position);
+                Play.Give(p, "GP_Gunpowder", 4);
+                Play.Give(p, "GP_FlametalCannonBall");
+                Play.Place(gun.MuzzlePoint.position + new Vector3(0.8f, -0.9f, -1.9f));
+                Play.Aim(p, gun.MuzzlePoint.position);
                 Assert.Equal(Load, HoverText(p));
-                Press("Use");
+                Play.Press("Use", Play.Frame, Play.Frame);
                 Assert.Equal("Mobile Cannon (loading...)", HoverText(p));
                 TestGame.Run(ModSettings.MobileCannonLoadSeconds.Value + 0.2f);
                 Assert.True(gun.Loaded);
-                Assert.Equal("Mobile Cannon loaded", Last());
+                Assert.Equal("Mobile Cannon loaded", Play.LastMessage());
                 Assert.Equal("Mobile Cannon (loaded)", HoverText(p));
                 Assert.Equal((1, 0), (inv.CountItems("Gunpowder"), inv.CountItems("Flametal Cannon Ball")));
             }
@@ -118,15 +118,15 @@ namespace GunPowdered.Tests.Game
         public void Crank_MouseWheelAndDPad_RaiseAndLowerTheBarrel_WithinItsLimits_AndTheCameraStays()
         {
             TestGame.Start();
-            Player p = Place(new Vector3(150f, 32f, -604f));
+            Player p = Play.Place(new Vector3(150f, 32f, -604f));
             GameObject cannon = Build(p, new Vector3(150f, 32f, -600f));
             MobileCannonAim aim = cannon.GetComponent<MobileCannonAim>();
             MobileCannonCrank crank = cannon.GetComponentInChildren<MobileCannonCrank>();
             float zoom = GameCamera.instance.m_distance;
             try
             {
-                Place(crank.transform.position + new Vector3(-1.5f, -0.9f, 0f));
-                Aim(p, crank.GetComponent<Collider>().bounds.center);
+                Play.Place(crank.transform.position + new Vector3(-1.5f, -0.9f, 0f));
+                Play.Aim(p, crank.GetComponent<Collider>().bounds.center);
                 Assert.Same(crank.gameObject, p.GetHoverObject());
                 Scroll(1f, 5);
                 Assert.Equal(5f, aim.Pitch);
@@ -140,8 +140,8 @@ namespace GunPowdered.Tests.Game
                 Assert.Equal(ModSettings.MobileCannonMinPitch.Value, aim.Pitch);
 
                 // The gamepad's D-pad up, one notch a press.
-                Press("JoyDPadUp");
-                Press("JoyDPadUp");
+                Play.Press("JoyDPadUp", Play.Frame, Play.Frame);
+                Play.Press("JoyDPadUp", Play.Frame, Play.Frame);
                 Assert.Equal(ModSettings.MobileCannonMinPitch.Value + 2f, aim.Pitch);
 
                 // Not looking at the crank, the wheel zooms the camera and the barrel stays.
@@ -162,20 +162,20 @@ namespace GunPowdered.Tests.Game
         public void TouchHoleLitWithATorch_FiresAfterTheFuse_TheBallBreaksAWallAndLiesThere_TheCannonRecoils()
         {
             TestGame.Start();
-            Player p = Place(new Vector3(200f, 32f, -604f));
+            Player p = Play.Place(new Vector3(200f, 32f, -604f));
             GameObject cannon = Build(p, new Vector3(200f, 32f, -600f));
             MobileCannonGun gun = cannon.GetComponent<MobileCannonGun>();
-            GameObject wall = Object.Instantiate(ZNetScene.instance.GetPrefab("woodwall"), new Vector3(200f, 32f, -610f), Quaternion.identity);
+            GameObject wall = Play.Spawn("woodwall", new Vector3(200f, 32f, -610f));
             ItemDrop.ItemData torch = null;
             try
             {
                 LoadAtMuzzle(p, gun);
                 torch = p.GetInventory().AddItem("Torch", 1, 1, 0, 0L, "");
                 p.EquipItem(torch);
-                Aim(p, gun.TouchHolePoint.position);
+                Play.Aim(p, gun.TouchHolePoint.position);
                 Assert.StartsWith("Mobile Cannon (loaded)\n", HoverText(p));
                 Vector3 at = cannon.transform.position;
-                Press("Use");
+                Play.Press("Use", Play.Frame, Play.Frame);
                 Assert.Equal("Mobile Cannon (fuse burning!)", gun.LoadHoverText());
                 TestGame.Run(ModSettings.MobileCannonFuseSeconds.Value - 0.3f);
                 Assert.True(wall != null && gun.Loaded);
@@ -189,7 +189,7 @@ namespace GunPowdered.Tests.Game
             }
             finally
             {
-                if (torch != null) { p.UnequipItem(torch); p.GetInventory().RemoveItem(torch); }
+                if (torch != null) Play.TakeBack(p, torch);
                 if (wall != null) ZNetScene.instance.Destroy(wall);
                 Remove(cannon);
             }
@@ -199,23 +199,23 @@ namespace GunPowdered.Tests.Game
         public void TowRing_HitchesAHarnessedAsksvin_TheCannonFollowsIt_AndIsUnhitched()
         {
             TestGame.Start();
-            Player p = Place(new Vector3(250f, 32f, -604f));
+            Player p = Play.Place(new Vector3(250f, 32f, -604f));
             GameObject cannon = Build(p, new Vector3(250f, 32f, -600f));
             MobileCannonTowRing ring = cannon.GetComponentInChildren<MobileCannonTowRing>();
             GameObject beast = Harnessed(p, new Vector3(250f, 32f, -594f));
             try
             {
-                Place(ring.transform.position + new Vector3(1.5f, -0.4f, 0f));
-                Aim(p, ring.transform.position);
-                Press("Use");
-                Assert.Equal("Hitched the Mobile Cannon to Asksvin", Last());
+                Play.Place(ring.transform.position + new Vector3(1.5f, -0.4f, 0f));
+                Play.Aim(p, ring.transform.position);
+                Play.Press("Use", Play.Frame, Play.Frame);
+                Assert.Equal("Hitched the Mobile Cannon to Asksvin", Play.LastMessage());
                 Assert.EndsWith("Unhitch from the Asksvin", ring.GetHoverText());
                 TestGame.Run(0.2f);
                 Assert.True(beast.GetComponent<AsksvinHarness>().ModelShown);
 
                 // The rider walks it on; the cannon follows, trail first, its ring at the harness hook.
                 Ride(p, beast, Vector3.forward);
-                Hold("Forward", 3f);
+                Play.Hold(3f, "Forward");
                 Vector3 hook = beast.transform.TransformPoint(AsksvinHarness.HookLocal);
                 Assert.True(beast.transform.position.z > -590f);
                 Assert.True(Vector3.Distance(ring.transform.position, hook) < 0.5f);
@@ -223,14 +223,14 @@ namespace GunPowdered.Tests.Game
                 p.StopDoodadControl();
                 p.AttachStop();
 
-                Place(ring.transform.position + new Vector3(1.5f, -0.4f, 0f));
-                Aim(p, ring.transform.position);
-                Press("Use");
-                Assert.Equal("Unhitched the Mobile Cannon", Last());
+                Play.Place(ring.transform.position + new Vector3(1.5f, -0.4f, 0f));
+                Play.Aim(p, ring.transform.position);
+                Play.Press("Use", Play.Frame, Play.Frame);
+                Assert.Equal("Unhitched the Mobile Cannon", Play.LastMessage());
                 Assert.EndsWith("Hitch to a harnessed Asksvin", ring.GetHoverText());
                 Vector3 left = cannon.transform.position;
                 Ride(p, beast, Vector3.forward);
-                Hold("Forward", 1f);
+                Play.Hold(1f, "Forward");
                 Assert.True(Vector3.Distance(left, cannon.transform.position) < 0.2f);
             }
             finally
@@ -246,7 +246,7 @@ namespace GunPowdered.Tests.Game
         public void Wheels_TurnByTheDistanceRolled()
         {
             TestGame.Start();
-            Player p = Place(new Vector3(0f, 32f, -654f));
+            Player p = Play.Place(new Vector3(0f, 32f, -654f));
             GameObject cannon = Build(p, new Vector3(0f, 32f, -650f));
             Transform wheel = cannon.transform.Find("gp_model/wheel_L");
             try
@@ -254,7 +254,7 @@ namespace GunPowdered.Tests.Game
                 Grab(p, cannon);
                 Quaternion before = Quaternion.Inverse(cannon.transform.rotation) * wheel.rotation;
                 Vector3 from = cannon.transform.position;
-                Hold("Backward", 0.1f);
+                Play.Hold(0.1f, "Backward");
                 TestGame.Run(0.5f);
                 float rolled = Vector3.Distance(from, cannon.transform.position);
                 Quaternion after = Quaternion.Inverse(cannon.transform.rotation) * wheel.rotation;
@@ -272,7 +272,7 @@ namespace GunPowdered.Tests.Game
         public void LoadAndLight_AreRefusedWithTheirReasons_AndTakeNothing()
         {
             TestGame.Start();
-            Player p = Place(new Vector3(50f, 32f, -654f));
+            Player p = Play.Place(new Vector3(50f, 32f, -654f));
             GameObject cannon = Build(p, new Vector3(50f, 32f, -650f));
             MobileCannonGun gun = cannon.GetComponent<MobileCannonGun>();
             Inventory inv = p.GetInventory();
@@ -280,33 +280,33 @@ namespace GunPowdered.Tests.Game
             try
             {
                 // E on the carriage away from the handle loads too; short of powder it is refused.
-                Give(p, "GP_Gunpowder", 2);
-                Give(p, "GP_FlametalCannonBall", 1);
-                Place(cannon.transform.position + new Vector3(1.8f, 0f, -0.5f));
-                Aim(p, cannon.transform.TransformPoint(new Vector3(0.5f, 0.7f, -0.5f)));
+                Play.Give(p, "GP_Gunpowder", 2);
+                Play.Give(p, "GP_FlametalCannonBall");
+                Play.Place(cannon.transform.position + new Vector3(1.8f, 0f, -0.5f));
+                Play.Aim(p, cannon.transform.TransformPoint(new Vector3(0.5f, 0.7f, -0.5f)));
                 Assert.Same(cannon, p.GetHoverObject());
                 Assert.Equal(Load, cannon.GetComponent<Vagon>().GetHoverText());
-                Press("Use");
-                Assert.Equal("You need 3 Gunpowder", Last());
-                Aim(p, gun.TouchHolePoint.position);
-                Press("Use");
-                Assert.Equal("Load the Mobile Cannon first (gunpowder and a Flametal Cannon Ball at the muzzle)", Last());
+                Play.Press("Use", Play.Frame, Play.Frame);
+                Assert.Equal("You need 3 Gunpowder", Play.LastMessage());
+                Play.Aim(p, gun.TouchHolePoint.position);
+                Play.Press("Use", Play.Frame, Play.Frame);
+                Assert.Equal("Load the Mobile Cannon first (gunpowder and a Flametal Cannon Ball at the muzzle)", Play.LastMessage());
 
                 // Walking away from the muzzle stops the loading; nothing is taken.
-                Give(p, "GP_Gunpowder", 1);
-                Aim(p, cannon.transform.TransformPoint(new Vector3(0.5f, 0.7f, -0.5f)));
-                Press("Use");
+                Play.Give(p, "GP_Gunpowder");
+                Play.Aim(p, cannon.transform.TransformPoint(new Vector3(0.5f, 0.7f, -0.5f)));
+                Play.Press("Use", Play.Frame, Play.Frame);
                 Assert.True(gun.Loading);
-                Hold("Backward", 1.5f);
-                Assert.Equal("Loading stopped", Last());
+                Play.Hold(1.5f, "Backward");
+                Assert.Equal("Loading stopped", Play.LastMessage());
                 Assert.False(gun.Loaded || gun.Loading);
                 Assert.Equal((3, 1), (inv.CountItems("Gunpowder"), inv.CountItems("Flametal Cannon Ball")));
 
                 // Loaded, but no torch in hand.
                 LoadAtMuzzle(p, gun);
-                Aim(p, gun.TouchHolePoint.position);
-                Press("Use");
-                Assert.Equal("Hold a torch to light the fuse", Last());
+                Play.Aim(p, gun.TouchHolePoint.position);
+                Play.Press("Use", Play.Frame, Play.Frame);
+                Assert.Equal("Hold a torch to light the fuse", Play.LastMessage());
                 Assert.False(gun.Lit);
 
                 // Broken while loaded, it drops its load.
@@ -320,7 +320,7 @@ namespace GunPowdered.Tests.Game
             finally
             {
                 Remove(cannon);
-                Clean(at);
+                Play.ClearDrops(at, 15f);
                 inv.RemoveItem("Gunpowder", 99);
                 inv.RemoveItem("Flametal Cannon Ball", 99);
             }
@@ -330,38 +330,38 @@ namespace GunPowdered.Tests.Game
         public void Hitch_IsRefusedWithoutAnAsksvinOrWhileHeld_GrabIsRefusedWhileTowed_ASaddleDroppedUnhitches()
         {
             TestGame.Start();
-            Player p = Place(new Vector3(100f, 32f, -654f));
+            Player p = Play.Place(new Vector3(100f, 32f, -654f));
             GameObject cannon = Build(p, new Vector3(100f, 32f, -650f));
             MobileCannonTowRing ring = cannon.GetComponentInChildren<MobileCannonTowRing>();
             MobileCannonTow tow = cannon.GetComponent<MobileCannonTow>();
             GameObject beast = null;
             try
             {
-                Place(ring.transform.position + new Vector3(1.5f, -0.4f, 0f));
-                Aim(p, ring.transform.position);
-                Press("Use");
-                Assert.Equal("No harnessed Asksvin within 6 m of the tow ring", Last());
+                Play.Place(ring.transform.position + new Vector3(1.5f, -0.4f, 0f));
+                Play.Aim(p, ring.transform.position);
+                Play.Press("Use", Play.Frame, Play.Frame);
+                Assert.Equal("No harnessed Asksvin within 6 m of the tow ring", Play.LastMessage());
 
                 beast = Harnessed(p, cannon.transform.position + new Vector3(0f, 0f, 6f));
                 Grab(p, cannon);
                 p.StandInHover(ring.gameObject);
-                Press("Use");
+                Play.Press("Use", Play.Frame, Play.Frame);
                 p.StandInHover(null);
-                Assert.Equal("Let go of the cannon first", Last());
+                Assert.Equal("Let go of the cannon first", Play.LastMessage());
                 cannon.GetComponent<Vagon>().Detach();
 
                 p.StandInHover(ring.gameObject);
-                Press("Use");
+                Play.Press("Use", Play.Frame, Play.Frame);
                 p.StandInHover(null);
                 Assert.True(tow.Towed);
                 Grab(p, cannon);
-                Assert.Equal("The cannon is hitched to an Asksvin: unhitch it at the tow ring", Last());
+                Assert.Equal("The cannon is hitched to an Asksvin: unhitch it at the tow ring", Play.LastMessage());
                 Assert.False(cannon.GetComponent<Vagon>().IsAttached());
 
                 // The saddle comes off: the harness with it, and the cannon is let go.
                 p.StandInHover(beast);
                 ZInput.StandInSetButton("AltPlace", true);
-                Press("Use");
+                Play.Press("Use", Play.Frame, Play.Frame);
                 ZInput.StandInSetButton("AltPlace", false);
                 p.StandInHover(null);
                 Assert.False(tow.Towed);
@@ -388,8 +388,8 @@ namespace GunPowdered.Tests.Game
             try
             {
                 Assert.StartsWith("selected", TestGame.Lab("GunPowdered.buildSelect GP_MobileCannon"));
-                Aim(p, at);
-                Press("Attack");
+                Play.Aim(p, at);
+                Play.Press("Attack", Play.Frame, Play.Frame);
                 GameObject built = Object.FindObjectsByType<Vagon>(FindObjectsSortMode.None)
                     .Where(v => v.name == "GP_MobileCannon(Clone)" && Vector3.Distance(v.transform.position, at) < 0.5f)
                     .Select(v => v.gameObject).FirstOrDefault();
@@ -406,18 +406,18 @@ namespace GunPowdered.Tests.Game
         /// <summary>Takes the trail: stands at the handle, looks at the carriage's front and presses E.</summary>
         private static void Grab(Player p, GameObject cannon)
         {
-            Place(cannon.transform.TransformPoint(new Vector3(0f, 0f, 3f)));
-            Aim(p, cannon.transform.TransformPoint(new Vector3(0f, 0.6f, 1.1f)));
-            Press("Use");
+            Play.Place(cannon.transform.TransformPoint(new Vector3(0f, 0f, 3f)));
+            Play.Aim(p, cannon.transform.TransformPoint(new Vector3(0f, 0.6f, 1.1f)));
+            Play.Press("Use", Play.Frame, Play.Frame);
         }
 
         private static void LoadAtMuzzle(Player p, MobileCannonGun gun)
         {
-            Give(p, "GP_Gunpowder", ModSettings.MobileCannonPowderPerShot.Value);
-            Give(p, "GP_FlametalCannonBall", 1);
-            Place(gun.MuzzlePoint.position + new Vector3(0.8f, -0.9f, -1.9f));
-            Aim(p, gun.MuzzlePoint.position);
-            Press("Use");
+            Play.Give(p, "GP_Gunpowder", ModSettings.MobileCannonPowderPerShot.Value);
+            Play.Give(p, "GP_FlametalCannonBall");
+            Play.Place(gun.MuzzlePoint.position + new Vector3(0.8f, -0.9f, -1.9f));
+            Play.Aim(p, gun.MuzzlePoint.position);
+            Play.Press("Use", Play.Frame, Play.Frame);
             TestGame.Run(ModSettings.MobileCannonLoadSeconds.Value + 0.2f);
             Assert.True(gun.Loaded);
         }
@@ -425,50 +425,23 @@ namespace GunPowdered.Tests.Game
         /// <summary>A tamed Asksvin facing +z, saddled and harnessed by the player from the hotbar.</summary>
         private static GameObject Harnessed(Player p, Vector3 at)
         {
-            GameObject beast = Object.Instantiate(ZNetScene.instance.GetPrefab("Asksvin"), at, Quaternion.identity);
+            GameObject beast = Play.Spawn("Asksvin", at);
             beast.GetComponent<Character>().SetTamed(true);
             p.StandInHover(beast);
-            UseFromHotbar(Give(p, "SaddleAsksvin", 1));
-            UseFromHotbar(Give(p, "GP_AsksvinHarness", 1));
+            Play.UseFromHotbar(Play.Give(p, "SaddleAsksvin"));
+            Play.UseFromHotbar(Play.Give(p, "GP_AsksvinHarness"));
             p.StandInHover(null);
-            Assert.Equal("Asksvin wears the cannon harness", Last());
+            Assert.Equal("Asksvin wears the cannon harness", Play.LastMessage());
             return beast;
         }
 
         private static void Ride(Player p, GameObject beast, Vector3 look)
         {
             p.StandInHover(beast.GetComponentInChildren<Sadle>().gameObject);
-            Press("Use");
+            Play.Press("Use", Play.Frame, Play.Frame);
             p.StandInHover(null);
             p.StandInLook(look);
             Assert.True(p.IsRiding());
-        }
-
-        private static ItemDrop.ItemData Give(Player p, string prefab, int amount)
-        {
-            GameObject go = ZNetScene.instance.GetPrefab(prefab);
-            p.GetInventory().AddItem(go, amount);
-            return p.GetInventory().GetItem(go.GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
-        }
-
-        private static void UseFromHotbar(ItemDrop.ItemData item)
-        {
-            Assert.Equal(0, item.m_gridPos.y);
-            Press("Hotbar" + (item.m_gridPos.x + 1));
-        }
-
-        /// <summary>Points the camera's ray at target (the game camera sits behind the player's eye) and lets the hover follow.</summary>
-        private static void Aim(Player p, Vector3 target)
-        {
-            GameCamera cam = GameCamera.instance;
-            Vector3 dir = (target - p.GetEyePoint()).normalized;
-            for (int i = 0; i < 8; i++)
-            {
-                Vector3 from = p.GetEyePoint() + Vector3.up * cam.m_height - dir * cam.m_distance + Quaternion.LookRotation(dir) * cam.m_offset;
-                dir = (target - from).normalized;
-            }
-            p.StandInLook(dir);
-            TestGame.Run(0.1f);
         }
 
         private static void Scroll(float wheel, int frames)
@@ -478,39 +451,11 @@ namespace GunPowdered.Tests.Game
             ZInput.StandInSetScroll(0f);
         }
 
-        private static void Press(string button)
-        {
-            ZInput.StandInSetButton(button, true);
-            StandInLoop.Step(1f / 30f);
-            ZInput.StandInSetButton(button, false);
-            StandInLoop.Step(1f / 30f);
-        }
-
-        private static void Hold(string button, float seconds)
-        {
-            ZInput.StandInSetButton(button, true);
-            TestGame.Run(seconds);
-            ZInput.StandInSetButton(button, false);
-        }
-
         private static string HoverText(Player p)
         {
             GameObject go = p.GetHoverObject();
             Hoverable h = go != null ? go.GetComponentInParent<Hoverable>() : null;
             return h != null ? h.GetHoverText() : null;
-        }
-
-        private static string Last() => MessageHud.StandInMessages.LastOrDefault();
-
-        private static Player Place(Vector3 at)
-        {
-            Player p = Player.m_localPlayer;
-            p.transform.position = at;
-            Rigidbody body = p.GetComponent<Rigidbody>();
-            body.position = at;
-            body.linearVelocity = Vector3.zero;
-            p.StandInLook(Vector3.forward);
-            return p;
         }
 
         private static void Remove(GameObject go)
@@ -520,13 +465,7 @@ namespace GunPowdered.Tests.Game
             if (go == null) return;
             Vector3 at = go.transform.position;
             ZNetScene.instance.Destroy(go);
-            Clean(at);
-        }
-
-        private static void Clean(Vector3 at)
-        {
-            foreach (ItemDrop d in ItemDrop.s_instances.ToArray())
-                if (d != null && Vector3.Distance(d.transform.position, at) < 15f) ZNetScene.instance.Destroy(d.gameObject);
+            Play.ClearDrops(at, 15f);
         }
     }
 }

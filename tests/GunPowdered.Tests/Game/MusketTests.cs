@@ -24,7 +24,7 @@ namespace GunPowdered.Tests.Game
         public void K1_Attack_FiresTheLoadedMusket_ABulletWithItsSpeedSpreadAndDamage_OneCartridge_ShotFired()
         {
             Player p = Ready(520f, -520f, 3, 0, out ItemDrop.ItemData musket);
-            GameObject troll = Dummy("Troll", p.transform.position + Vector3.forward * 12f);
+            GameObject troll = Play.Dummy("Troll", p.transform.position + Vector3.forward * 12f);
             Character target = troll.GetComponent<Character>();
             float hp = target.GetHealth();
             GunPowderedApi.MusketShot shot = null;
@@ -42,7 +42,7 @@ namespace GunPowdered.Tests.Game
             try
             {
                 Look(p, target.GetCenterPoint());
-                Press("Attack");
+                Play.Press("Attack");
                 TestGame.Run(0.3f);
 
                 Assert.NotNull(shot);
@@ -71,17 +71,17 @@ namespace GunPowdered.Tests.Game
             int shots = MusketGun.Shots;
             try
             {
-                Press("Attack");
+                Play.Press("Attack");
                 Assert.Equal(new[] { Empty }, MessageHud.StandInMessages);
                 Assert.Equal(shots, MusketGun.Shots);
 
                 Api.SetLoaded(musket, 2);
-                Press("Attack");
-                Press("Attack");
+                Play.Press("Attack");
+                Play.Press("Attack");
                 Assert.Equal((shots + 1, 1), (MusketGun.Shots, Api.GetLoaded(musket)));
 
                 TestGame.Run(1f);
-                Press("SecondaryAttack");
+                Play.Press("SecondaryAttack");
                 Assert.Equal((shots + 1, 1), (MusketGun.Shots, Api.GetLoaded(musket)));
                 Assert.False(p.InAttack());
             }
@@ -96,7 +96,7 @@ namespace GunPowdered.Tests.Game
             float skill = p.GetSkillLevel(GunSkills.Muskets);
             try
             {
-                Key(KeyCode.R);
+                Play.PressKey(KeyCode.R);
                 TestGame.Run(stroke * 0.5f);
                 Assert.Equal((1, 6), (Api.GetLoaded(musket), Cartridges(p)));
                 TestGame.Run(stroke * 0.5f + 0.1f);
@@ -105,7 +105,7 @@ namespace GunPowdered.Tests.Game
                 Assert.Equal((5, 2), (Api.GetLoaded(musket), Cartridges(p)));
                 Assert.True(p.GetSkillLevel(GunSkills.Muskets) > skill);
 
-                Key(KeyCode.R);
+                Play.PressKey(KeyCode.R);
                 Assert.Equal(Full, MessageHud.StandInMessages.Last());
                 Assert.Equal(2, Cartridges(p));
             }
@@ -120,19 +120,19 @@ namespace GunPowdered.Tests.Game
             GameObject door = new GameObject("a door");
             try
             {
-                Press("Attack");
+                Play.Press("Attack");
                 Assert.Equal((0, 1), (Api.GetLoaded(musket), Cartridges(p)));
                 TestGame.Run(0.5f + stroke + 0.2f);
                 Assert.Equal((1, 0), (Api.GetLoaded(musket), Cartridges(p)));
 
-                Give(p, "GP_PaperCartridge", 2);
+                Play.Give(p, "GP_PaperCartridge", 2);
                 p.StandInHover(door);
-                Press("JoyUse");
+                Play.Press("JoyUse");
                 TestGame.Run(stroke + 0.2f);
                 Assert.Equal((1, 2), (Api.GetLoaded(musket), Cartridges(p)));
 
                 p.StandInHover(null);
-                Press("JoyUse");
+                Play.Press("JoyUse");
                 TestGame.Run(stroke + 0.2f);
                 Assert.Equal((2, 1), (Api.GetLoaded(musket), Cartridges(p)));
             }
@@ -150,30 +150,30 @@ namespace GunPowdered.Tests.Game
             float stroke = SkillRules.MusketReloadSeconds(GunSkills.Level(p, GunSkills.Muskets));
             try
             {
-                Key(KeyCode.R);
+                Play.PressKey(KeyCode.R);
                 Assert.Equal(new[] { "You need Cartridges" }, MessageHud.StandInMessages);
 
-                Give(p, "GP_PaperCartridge", 3);
+                Play.Give(p, "GP_PaperCartridge", 3);
                 p.transform.position += Vector3.up * 3f;
                 TestGame.Run(0.3f);
-                Key(KeyCode.R);
+                Play.PressKey(KeyCode.R);
                 Assert.Equal("You cannot reload while jumping", MessageHud.StandInMessages.Last());
                 TestGame.Run(1.5f);
 
                 InventoryGui.StandInVisible = true;
-                Key(KeyCode.R);
+                Play.PressKey(KeyCode.R);
                 TestGame.Run(stroke + 0.2f);
                 InventoryGui.StandInVisible = false;
                 Assert.Equal((1, 3), (Api.GetLoaded(musket), Cartridges(p)));
 
-                Key(KeyCode.R);
+                Play.PressKey(KeyCode.R);
                 TestGame.Run(stroke + 0.1f);
                 Assert.Equal((2, 2), (Api.GetLoaded(musket), Cartridges(p)));
-                Press("Attack");
+                Play.Press("Attack");
                 TestGame.Run(stroke * 2f);
                 Assert.Equal((1, 2), (Api.GetLoaded(musket), Cartridges(p)));
 
-                Key(KeyCode.R);
+                Play.PressKey(KeyCode.R);
                 p.transform.position += Vector3.up * 3f;
                 TestGame.Run(stroke * 2f);
                 Assert.Equal("You cannot reload while jumping", MessageHud.StandInMessages.Last());
@@ -194,25 +194,25 @@ namespace GunPowdered.Tests.Game
             try
             {
                 Assert.False(zdo.GetBool(MusketRig.LoweredKey, true));
-                Hold(1f, "Right");
+                Play.Hold(1f, "Right");
                 Assert.InRange(Mathf.DeltaAngle(0f, p.transform.eulerAngles.y), -2f, 2f);
 
-                Hold(1f, "Forward", "Run");
+                Play.Hold(1f, "Forward", "Run");
                 Assert.True(zdo.GetBool(MusketRig.LoweredKey, false));
-                Press("Attack");
+                Play.Press("Attack");
                 Assert.Equal("Raise the Iron Musket first (mouse wheel button)", MessageHud.StandInMessages.Last());
                 Assert.Equal(2, Api.GetLoaded(musket));
-                Hold(1.5f, "Right");
+                Play.Hold(1.5f, "Right");
                 Assert.InRange(Mathf.DeltaAngle(90f, p.transform.eulerAngles.y), -2f, 2f);
 
-                Key(KeyCode.Mouse2);
+                Play.PressKey(KeyCode.Mouse2);
                 Assert.False(zdo.GetBool(MusketRig.LoweredKey, true));
                 TestGame.Run(1f);
                 int seq = zdo.GetInt(MusketRig.ActionSeqKey, 0);
-                Press("Attack");
+                Play.Press("Attack");
                 Assert.Equal(1, Api.GetLoaded(musket));
                 Assert.Equal((seq + 1, (int)MusketAction.Fire), (zdo.GetInt(MusketRig.ActionSeqKey, 0), zdo.GetInt(MusketRig.ActionKey, -1)));
-                Hold(1f, "Left");
+                Play.Hold(1f, "Left");
                 Assert.InRange(Mathf.DeltaAngle(0f, p.transform.eulerAngles.y), -2f, 2f);
             }
             finally { Reset(p); }
@@ -222,7 +222,7 @@ namespace GunPowdered.Tests.Game
         public void K4_ATorchOrAShieldGoesBesideTheLoweredMusket_TheShieldBlocks_RaisingPutsItAway_ARaisedMusketGivesWay()
         {
             Player p = Ready(660f, -520f, 2, 0, out ItemDrop.ItemData musket);
-            ItemDrop.ItemData torch = Give(p, "Torch", 1), shield = Give(p, "ShieldWood", 1);
+            ItemDrop.ItemData torch = Play.Give(p, "Torch"), shield = Play.Give(p, "ShieldWood");
             try
             {
                 Assert.True(p.EquipItem(torch));
@@ -230,7 +230,7 @@ namespace GunPowdered.Tests.Game
                 Assert.True(p.EquipItem(musket));
                 TestGame.Run(0.5f);
 
-                Hold(1f, "Forward", "Run");
+                Play.Hold(1f, "Forward", "Run");
                 Assert.True(p.EquipItem(torch));
                 Assert.Equal((torch, musket), (p.GetRightItem(), p.GetLeftItem()));
                 Assert.Equal(ItemDrop.ItemData.AnimationState.LeftTorch, p.m_animationState);
@@ -243,7 +243,7 @@ namespace GunPowdered.Tests.Game
                 Assert.Same(shield, p.GetCurrentBlocker());
                 ZInput.StandInSetButton("Block", false);
 
-                Key(KeyCode.Mouse2);
+                Play.PressKey(KeyCode.Mouse2);
                 Assert.Equal((null, musket, false), (p.GetRightItem(), p.GetLeftItem(), shield.m_equipped));
                 Assert.Same(musket, p.GetCurrentBlocker());
             }
@@ -259,7 +259,7 @@ namespace GunPowdered.Tests.Game
                 Transform counter = Hud.instance.m_crosshair.transform.parent.Find("gp_musket_load");
                 Assert.NotNull(counter);
                 Assert.Equal((true, "3/5"), (counter.gameObject.activeSelf, counter.GetComponent<TMP_Text>().text));
-                Press("Attack");
+                Play.Press("Attack");
                 Assert.Equal("2/5", counter.GetComponent<TMP_Text>().text);
                 InventoryGui.StandInVisible = true;
                 TestGame.Run(0.1f);
@@ -302,8 +302,8 @@ namespace GunPowdered.Tests.Game
             Reset(p);
             p.transform.position = new Vector3(x, 32f, z);
             p.StandInLook(Vector3.forward);
-            musket = Give(p, "GP_Musket", 1);
-            if (cartridges > 0) Give(p, "GP_PaperCartridge", cartridges);
+            musket = Play.Give(p, "GP_Musket");
+            if (cartridges > 0) Play.Give(p, "GP_PaperCartridge", cartridges);
             Api.SetLoaded(musket, loaded);
             Assert.True(p.EquipItem(musket));
             TestGame.Run(1f);
@@ -318,56 +318,16 @@ namespace GunPowdered.Tests.Game
             p.StandInHover(null);
             p.StandInLook(Vector3.forward);
             p.UnequipAllItems();
-            Inventory inv = p.GetInventory();
-            foreach (ItemDrop.ItemData item in inv.GetAllItems().Where(i => i.m_dropPrefab != null && Ours.Contains(i.m_dropPrefab.name)).ToList())
-                inv.RemoveItem(item);
+            Play.RemoveItems(p, Ours);
             TestGame.Run(0.1f);
         }
 
-        private static ItemDrop.ItemData Give(Player p, string prefab, int amount)
-        {
-            Assert.True(p.GetInventory().AddItem(ZNetScene.instance.GetPrefab(prefab), amount));
-            return p.GetInventory().GetAllItems().Last(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
-        }
-
-        private static int Cartridges(Player p) =>
-            p.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "GP_PaperCartridge").Sum(i => i.m_stack);
-
-        /// <summary>A creature standing still where the shots go.</summary>
-        private static GameObject Dummy(string prefab, Vector3 at)
-        {
-            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.Euler(0f, 180f, 0f));
-            go.GetComponent<MonsterAI>().enabled = false;
-            return go;
-        }
+        private static int Cartridges(Player p) => Play.Count(p, "GP_PaperCartridge");
 
         private static void Look(Player p, Vector3 at)
         {
             p.StandInLook((at - p.GetEyePoint()).normalized);
             TestGame.Run(0.1f);
-        }
-
-        private static void Press(string button)
-        {
-            ZInput.StandInSetButton(button, true);
-            TestGame.Run(0.1f);
-            ZInput.StandInSetButton(button, false);
-            TestGame.Run(0.05f);
-        }
-
-        private static void Hold(float seconds, params string[] buttons)
-        {
-            foreach (string b in buttons) ZInput.StandInSetButton(b, true);
-            TestGame.Run(seconds);
-            foreach (string b in buttons) ZInput.StandInSetButton(b, false);
-        }
-
-        private static void Key(KeyCode key)
-        {
-            Input.StandInSetKey(key, true);
-            TestGame.Run(0.1f);
-            Input.StandInSetKey(key, false);
-            TestGame.Run(0.05f);
         }
 
         /// <summary>The texts of the key-hint panel on screen, row by row (key, then hint).</summary>

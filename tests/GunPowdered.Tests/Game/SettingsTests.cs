@@ -29,19 +29,19 @@ namespace GunPowdered.Tests.Game
             Assert.Contains("# Acceptable values: " + string.Join(", ", ModSettings.PadButtons), text);
 
             // The player edits the file and it is read again: the musket reloads on the new key only.
-            Player p = At(-600f, 600f);
-            ItemDrop.ItemData musket = Equip(p, "GP_Musket");
+            Player p = Play.Place(Play.OnGround(-600f, 600f), lookAhead: false);
+            ItemDrop.ItemData musket = Play.Give(p, "GP_Musket", equip: true);
             GunPowderedApi.Musket.SetLoaded(musket, 0);
             int cartridges = p.GetInventory().CountItems("Iron Cartridge");
-            p.GetInventory().AddItem(ZNetScene.instance.GetPrefab("GP_PaperCartridge"), 5);
-            GameObject barrel = Object.Instantiate(ZNetScene.instance.GetPrefab("GP_RainBarrel"), p.transform.position + new Vector3(3f, 0f, 0f), Quaternion.identity);
+            Play.Give(p, "GP_PaperCartridge", 5);
+            GameObject barrel = Play.Spawn("GP_RainBarrel", p.transform.position + new Vector3(3f, 0f, 0f));
             try
             {
                 File.WriteAllText(TestGame.ConfigFile, text.Replace("\nReload Key = R\n", "\nReload Key = T\n"));
                 config.Reload();
-                Press(KeyCode.R);
+                Play.PressKey(KeyCode.R, after: 0.1f);
                 Assert.Equal(0, GunPowderedApi.Musket.GetLoaded(musket));
-                Press(KeyCode.T);
+                Play.PressKey(KeyCode.T, after: 0.1f);
                 TestGame.Run(2f);
                 Assert.True(GunPowderedApi.Musket.GetLoaded(musket) >= 1);
 
@@ -56,8 +56,7 @@ namespace GunPowdered.Tests.Game
                 ModSettings.MusketReloadKey.Value = KeyCode.R;
                 ModSettings.RainBarrelCapacity.Reset();
                 ZNetScene.instance.Destroy(barrel);
-                p.UnequipItem(musket);
-                p.GetInventory().RemoveItem(musket);
+                Play.TakeBack(p, musket);
                 p.GetInventory().RemoveItem("Iron Cartridge", p.GetInventory().CountItems("Iron Cartridge") - cartridges);
             }
             Assert.Contains("\nReload Key = R\n", File.ReadAllText(TestGame.ConfigFile).Replace("\r", ""));
@@ -142,32 +141,6 @@ namespace GunPowdered.Tests.Game
             string path = Path.Combine(dir, name);
             File.WriteAllText(path, "[General]\n" + general + "\n");
             return new ConfigFile(path, true, null);
-        }
-
-        private static void Press(KeyCode key)
-        {
-            Input.StandInSetKey(key, true);
-            TestGame.Run(0.1f);
-            Input.StandInSetKey(key, false);
-            TestGame.Run(0.1f);
-        }
-
-        private static Player At(float x, float z)
-        {
-            Player p = Player.m_localPlayer;
-            Vector3 spot = new Vector3(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)), z);
-            p.transform.position = spot;
-            Rigidbody body = p.GetComponent<Rigidbody>();
-            if (body != null) { body.position = spot; body.linearVelocity = Vector3.zero; }
-            return p;
-        }
-
-        private static ItemDrop.ItemData Equip(Player p, string prefab)
-        {
-            p.GetInventory().AddItem(ZNetScene.instance.GetPrefab(prefab), 1);
-            ItemDrop.ItemData item = p.GetInventory().GetAllItems().Last();
-            p.EquipItem(item);
-            return item;
         }
     }
 }

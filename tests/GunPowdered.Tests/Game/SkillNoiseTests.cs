@@ -14,7 +14,7 @@ namespace GunPowdered.Tests.Game
         [Fact]
         public void ThrowingAndLighting_TrainExplosives_AndItsLevelShortensTheFuses()
         {
-            Player p = Field.Stand(new Vector3(-750f, 32f, -500f), Vector3.forward);
+            Player p = Play.Stand(new Vector3(-750f, 32f, -500f), Vector3.forward);
             Skills.Skill explosives = p.GetSkills().GetSkill(GunSkills.Explosives);
             float level = explosives.m_level, gained = explosives.m_accumulator;
             try
@@ -38,13 +38,8 @@ namespace GunPowdered.Tests.Game
 
                 explosives.m_level = 50f; // dynamite: 5 s at level 0, 3 s at 100
                 p.transform.position += Vector3.right * 20f;
-                Field.Give(p, "GP_Dynamite", 1, true);
-                Field.Press("Attack");
-                DynamiteCharge stick = Field.Near<DynamiteCharge>("GP_DynamiteStick", p.transform.position);
-                Field.Give(p, "Torch", 1, true);
-                p.StandInHover(stick.gameObject);
-                Field.Press("Use");
-                p.StandInHover(null);
+                DynamiteCharge stick = Play.SetDown(p, p.transform.position);
+                Play.Light(p, stick);
                 Assert.Equal(4f, stick.Fuse, 3);
                 Assert.True(explosives.m_level > 50f || explosives.m_accumulator > 0f);
                 p.transform.position += Vector3.back * 20f;
@@ -53,29 +48,27 @@ namespace GunPowdered.Tests.Game
                 TestGame.Run(0.4f);
                 Assert.True(stick == null);
             }
-            finally { explosives.m_level = level; explosives.m_accumulator = gained; Field.Leave(p, "GP_SpikedGrenade"); Field.Leave(p, "GP_Dynamite"); }
+            finally { explosives.m_level = level; explosives.m_accumulator = gained; Play.Leave(p, "GP_SpikedGrenade"); Play.Leave(p, "GP_Dynamite"); }
         }
 
         [Fact]
         public void FuseBlastAndShot_AlertTheHostileUntamedCreaturesWithinTheirReach_WhichHuntTheCulprit()
         {
-            Player p = Field.Stand(new Vector3(-550f, 32f, -560f), Vector3.forward);
+            Player p = Play.Stand(new Vector3(-550f, 32f, -560f), Vector3.forward);
             Vector3 at = p.transform.position + Vector3.forward * 1.2f;
-            GameObject near = Field.Spawn("Greydwarf", at + new Vector3(0f, 0f, 10f));
-            GameObject mid = Field.Spawn("Greydwarf", at + new Vector3(0f, 0f, 40f));
-            GameObject far = Field.Spawn("Greydwarf", at + new Vector3(0f, 0f, 70f));
-            GameObject deer = Field.Spawn("Deer", at + new Vector3(8f, 0f, 0f));
-            GameObject tamed = Field.Spawn("Greydwarf", at + new Vector3(-50f, 0f, 0f)), shotNear = null, shotFar = null;
+            GameObject near = Play.Spawn("Greydwarf", at + new Vector3(0f, 0f, 10f));
+            GameObject mid = Play.Spawn("Greydwarf", at + new Vector3(0f, 0f, 40f));
+            GameObject far = Play.Spawn("Greydwarf", at + new Vector3(0f, 0f, 70f));
+            GameObject deer = Play.Spawn("Deer", at + new Vector3(8f, 0f, 0f));
+            GameObject tamed = Play.Spawn("Greydwarf", at + new Vector3(-50f, 0f, 0f)), shotNear = null, shotFar = null;
             try
             {
                 tamed.GetComponent<Character>().SetTamed(true);
                 TestGame.Run(0.6f);
                 Assert.DoesNotContain(new[] { near, mid, far, deer, tamed }, Alerted);
 
-                Field.Give(p, "GP_Dynamite", 1, true);
-                Field.Press("Attack");
-                DynamiteCharge stick = Field.Near<DynamiteCharge>("GP_DynamiteStick", at);
-                Field.Give(p, "Torch", 1, true);
+                DynamiteCharge stick = Play.SetDown(p, at);
+                Play.Give(p, "Torch", equip: true);
                 p.StandInHover(stick.gameObject);
                 ZInput.StandInSetButton("Use", true);
                 StandInLoop.Step(1f / 30f);
@@ -96,19 +89,19 @@ namespace GunPowdered.Tests.Game
                 // A musket shot is heard 40 m round. (The two that hunt the player are sent away first.)
                 ZNetScene.instance.Destroy(near);
                 ZNetScene.instance.Destroy(mid);
-                shotNear = Field.Spawn("Greydwarf", p.transform.position + new Vector3(-35f, 0f, 0f));
-                shotFar = Field.Spawn("Greydwarf", p.transform.position + new Vector3(-45f, 0f, -10f));
-                ItemDrop.ItemData musket = Field.Give(p, "GP_Musket", 1, false);
+                shotNear = Play.Spawn("Greydwarf", p.transform.position + new Vector3(-35f, 0f, 0f));
+                shotFar = Play.Spawn("Greydwarf", p.transform.position + new Vector3(-45f, 0f, -10f));
+                ItemDrop.ItemData musket = Play.Give(p, "GP_Musket");
                 GunPowderedApi.Musket.SetLoaded(musket, 1);
                 Assert.True(p.EquipItem(musket));
                 TestGame.Run(1f);
                 Assert.False(Alerted(shotNear));
-                Field.Press("Attack");
+                Play.Press("Attack");
                 Assert.Equal(0, GunPowderedApi.Musket.GetLoaded(musket));
                 Assert.True(Alerted(shotNear));
                 Assert.False(Alerted(shotFar));
             }
-            finally { Field.Leave(p, "GP_Dynamite", near, mid, far, deer, tamed, shotNear, shotFar); Field.Leave(p, "GP_Musket"); }
+            finally { Play.Leave(p, "GP_Dynamite", near, mid, far, deer, tamed, shotNear, shotFar); Play.Leave(p, "GP_Musket"); }
         }
 
         private static bool Alerted(GameObject creature) => creature.GetComponent<BaseAI>().IsAlerted();
@@ -116,7 +109,7 @@ namespace GunPowdered.Tests.Game
         /// <summary>Throws a grenade where the arc points and gives back the pot once it lies there.</summary>
         private static GrenadeFuse Throw(Player p)
         {
-            Field.Give(p, "GP_SpikedGrenade", 1, true);
+            Play.Give(p, "GP_SpikedGrenade", equip: true);
             TestGame.Run(0.1f);
             Vector3 spot = ThrowArcView.LastLanding.Value;
             var old = Object.FindObjectsByType<GrenadeFuse>(FindObjectsSortMode.None).ToList();

@@ -14,19 +14,19 @@ namespace GunPowdered.Tests.Game
         [Fact]
         public void GeyserAndDraugrPiles_GetSulfurousMudAsTheySpawn_OnceForAllLoads()
         {
-            Player p = Gather.Stand(Geyser + new Vector3(0f, 0f, 35f), Vector3.back);
+            Player p = Play.StandToGather(Geyser + new Vector3(0f, 0f, 35f), Vector3.back);
             try
             {
                 TestGame.Run(2.5f);
-                List<Pickable> mud = Gather.Near<Pickable>("GP_SulfurousMud", Geyser, 8.5f);
+                List<Pickable> mud = Play.Near<Pickable>("GP_SulfurousMud", Geyser, 8.5f);
                 Assert.Equal(ModSettings.MudPerGeyser.Value, mud.Count);
                 Assert.All(mud, m => Assert.InRange(Vector3.Distance(m.transform.position, Geyser), 2.9f, 8.1f));
 
                 p.transform.position = Ruin + new Vector3(0f, 0f, 35f);
                 TestGame.Run(2.5f);
-                List<Transform> piles = Gather.Near<Transform>("Spawner_DraugrPile", Ruin, 20f);
+                List<Transform> piles = Play.Near<Transform>("Spawner_DraugrPile", Ruin, 20f);
                 Assert.Equal(2, piles.Count);
-                mud = Gather.Near<Pickable>("GP_SulfurousMud", Ruin, 40f);
+                mud = Play.Near<Pickable>("GP_SulfurousMud", Ruin, 40f);
                 Assert.Equal(2 * ModSettings.MudPerDraugrPile.Value, mud.Count);
                 Assert.All(mud, m => Assert.True(m.transform.position.y < StandInGame.WaterLevel - 0.1f, "mud in the water"));
                 Assert.All(piles, pile => Assert.Contains(mud, m => Vector3.Distance(m.transform.position, pile.position) <= 15.5f));
@@ -34,18 +34,18 @@ namespace GunPowdered.Tests.Game
                 // Away, so the ruin unloads, and back: its mud loads again, and no more is added.
                 p.transform.position = Ruin + new Vector3(0f, 0f, 600f);
                 TestGame.Run(1f);
-                Assert.Empty(Gather.Near<Pickable>("GP_SulfurousMud", Ruin, 40f));
+                Assert.Empty(Play.Near<Pickable>("GP_SulfurousMud", Ruin, 40f));
                 p.transform.position = Ruin + new Vector3(0f, 0f, 35f);
                 TestGame.Run(3f);
-                Assert.Equal(2 * ModSettings.MudPerDraugrPile.Value, Gather.Near<Pickable>("GP_SulfurousMud", Ruin, 40f).Count);
+                Assert.Equal(2 * ModSettings.MudPerDraugrPile.Value, Play.Near<Pickable>("GP_SulfurousMud", Ruin, 40f).Count);
             }
-            finally { Gather.Leave(p); }
+            finally { Play.LeaveGathering(p); }
         }
 
         /// <summary>Slays a creature where it stands and counts the Sulfur that falls from it.</summary>
         private static int SulfurFrom(string creature, Vector3 at)
         {
-            GameObject go = Gather.Spawn(creature, at);
+            GameObject go = Play.Spawn(creature, at);
             TestGame.Run(0.1f);
             var hit = new HitData { m_point = go.transform.position };
             hit.m_damage.m_blunt = 100000f;
@@ -62,20 +62,20 @@ namespace GunPowdered.Tests.Game
         [Fact]
         public void SlainBlob_DropsSulfurBesidesItsOwnLoot()
         {
-            Player p = Gather.Stand(new Vector3(600f, 32f, 690f), Vector3.forward);
+            Player p = Play.StandToGather(new Vector3(600f, 32f, 690f), Vector3.forward);
             float chance = ModSettings.KillSulfurChance.Value;
             try
             {
                 ModSettings.KillSulfurChance.Value = 1f;
                 Assert.InRange(SulfurFrom("Blob", new Vector3(600f, 32f, 702f)), 1, 2);
             }
-            finally { ModSettings.KillSulfurChance.Value = chance; Gather.Leave(p); }
+            finally { ModSettings.KillSulfurChance.Value = chance; Play.LeaveGathering(p); }
         }
 
         [Fact]
         public void SlainOozerAndWrithan_DropByTheirOwnChances_OthersAndSulfurOffDropNone()
         {
-            Player p = Gather.Stand(new Vector3(650f, 32f, 690f), Vector3.forward);
+            Player p = Play.StandToGather(new Vector3(650f, 32f, 690f), Vector3.forward);
             float chance = ModSettings.KillSulfurChance.Value, writhan = ModSettings.WrithanSulfurChance.Value;
             Vector3 at = new Vector3(650f, 32f, 702f);
             try
@@ -96,7 +96,7 @@ namespace GunPowdered.Tests.Game
                 ModSettings.EnableSulfur.Value = true;
                 ModSettings.KillSulfurChance.Value = chance;
                 ModSettings.WrithanSulfurChance.Value = writhan;
-                Gather.Leave(p);
+                Play.LeaveGathering(p);
             }
         }
     }
