@@ -100,11 +100,4 @@ namespace UnityEngine
         public static bool multiTouchEnabled { get; set; }
         public static int touchCount => 0;
     }
-
-    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
-    public static class Cursor
-    {
-        public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
-    }
 }

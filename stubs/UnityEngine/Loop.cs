@@ -4,7 +4,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -14,10 +13,6 @@ namespace UnityEngine
         [NonSerialized] internal bool m_OnEnableCalled;
         [NonSerialized] internal bool m_Started;
         [NonSerialized] internal List<Coroutine> m_Coroutines;
-
-        public bool useGUILayout { get; set; } = true;
-        public bool runInEditMode { get; set; }
-        public static void print(object message) => Debug.Log(message);
 
         // ---- coroutines ----
         public Coroutine StartCoroutine(IEnumerator routine)
@@ -34,28 +29,6 @@ namespace UnityEngine
             co.Advance();
             return co;
         }
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            MethodInfo m = Lifecycle.Find(GetType(), methodName, value == null ? 0 : 1) ?? Lifecycle.Find(GetType(), methodName, 1);
-            if (m == null) { Debug.LogError("Coroutine '" + methodName + "' couldn't be started!"); return null; }
-            var routine = (IEnumerator)m.Invoke(this, m.GetParameters().Length == 1 ? new[] { value } : null);
-            Coroutine co = StartCoroutine(routine);
-            if (co != null) co.m_MethodName = methodName;
-            return co;
-        }
-        [Obsolete] public Coroutine StartCoroutine_Auto(IEnumerator routine) => StartCoroutine(routine);
-        public void StopCoroutine(Coroutine routine) { routine?.Stop(); }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            if (m_Coroutines == null || routine == null) return;
-            foreach (Coroutine c in m_Coroutines.ToArray()) if (c.m_Routine == routine) c.Stop();
-        }
-        public void StopCoroutine(string methodName)
-        {
-            if (m_Coroutines == null) return;
-            foreach (Coroutine c in m_Coroutines.ToArray()) if (c.m_MethodName == methodName) c.Stop();
-        }
         public void StopAllCoroutines()
         {
             if (m_Coroutines == null) return;
@@ -70,9 +43,6 @@ namespace UnityEngine
             StandInLoop.AddInvoke(this, methodName, time, repeatRate <= 0f ? -1f : repeatRate);
         }
         public void CancelInvoke() => StandInLoop.s_invokes.RemoveAll(i => i.Owner == this);
-        public void CancelInvoke(string methodName) => StandInLoop.s_invokes.RemoveAll(i => i.Owner == this && i.Method == methodName);
-        public bool IsInvoking() => StandInLoop.s_invokes.Exists(i => i.Owner == this);
-        public bool IsInvoking(string methodName) => StandInLoop.s_invokes.Exists(i => i.Owner == this && i.Method == methodName);
     }
 
     public class YieldInstruction { }
@@ -90,40 +60,11 @@ namespace UnityEngine
         public bool MoveNext() => keepWaiting;
         public virtual void Reset() { }
     }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        float m_Until = -1f;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (m_Until < 0f) m_Until = Time.realtimeSinceStartup + waitTime;
-                if (Time.realtimeSinceStartup < m_Until) return true;
-                m_Until = -1f;
-                return false;
-            }
-        }
-    }
 
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour m_Owner;
         internal readonly IEnumerator m_Routine;
-        internal string m_MethodName;
         readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal bool m_Done;
         internal object m_Wait;
@@ -193,27 +134,12 @@ namespace UnityEngine
         static float s_fixedDeltaTime = 0.02f;
 
         public static float time => s_inFixed ? s_fixedTime : s_time;
-        public static double timeAsDouble => time;
         public static float deltaTime => s_inFixed ? s_fixedDeltaTime : s_deltaTime;
-        public static float smoothDeltaTime => deltaTime;
-        public static float unscaledTime => s_unscaledTime;
-        public static double unscaledTimeAsDouble => s_unscaledTime;
         public static float unscaledDeltaTime => s_unscaledDeltaTime;
-        public static float fixedTime => s_fixedTime;
-        public static double fixedTimeAsDouble => s_fixedTime;
         public static float fixedDeltaTime { get => s_fixedDeltaTime; set => s_fixedDeltaTime = Mathf.Max(0.0001f, value); }
-        public static float fixedUnscaledDeltaTime => s_fixedDeltaTime;
-        public static float fixedUnscaledTime => s_fixedTime;
         public static int frameCount => s_frameCount;
         public static float realtimeSinceStartup => s_realtime;
-        public static double realtimeSinceStartupAsDouble => s_realtime;
-        public static float timeSinceLevelLoad => time;
-        public static double timeSinceLevelLoadAsDouble => time;
         public static float timeScale { get; set; } = 1f;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static float maximumParticleDeltaTime { get; set; } = 0.03f;
-        public static bool inFixedTimeStep => s_inFixed;
-        public static int captureFramerate { get; set; }
     }
 
     // The frame loop (stand-in only): the host or a test steps it.
@@ -366,8 +292,6 @@ namespace UnityEngine
     {
         /// <summary>Every line logged through Debug, with its type (stand-in only, for hosts and tests).</summary>
         public static event Action<string, LogType> StandInLogged;
-        public static bool isDebugBuild => true;
-        public static bool developerConsoleVisible { get; set; }
 
         static void Write(LogType type, object message, Object context)
         {
@@ -377,55 +301,13 @@ namespace UnityEngine
             StandInLogged?.Invoke(text, type);
             Application.StandInRaiseLog(text, type == LogType.Exception && message is Exception ex ? ex.StackTrace ?? "" : "", type);
         }
-        public static void Log(object message) => Write(LogType.Log, message, null);
-        public static void Log(object message, Object context) => Write(LogType.Log, message, context);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args), null);
-        public static void LogWarning(object message) => Write(LogType.Warning, message, null);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, context);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), null);
         public static void LogError(object message) => Write(LogType.Error, message, null);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message, context);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args), null);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception, null);
-        public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception, context);
-        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed", null); }
-        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message, null); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
-        public static void Break() { }
     }
-
-    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, LinuxPlayer = 13, WindowsEditor = 7 }
-    public enum SystemLanguage { English = 10 }
 
     public static class Application
     {
-        public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isBatchMode => true;
-        public static bool isFocused => true;
-        public static bool runInBackground { get; set; } = true;
-        public static int targetFrameRate { get; set; } = -1;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
-        public static string version { get; set; } = "0.221.4";
-        public static string unityVersion => "6000.0.0f1";
-        public static string productName { get; set; } = "Valheim";
-        public static string companyName { get; set; } = "IronGate";
-        public static string identifier => "com.IronGate.Valheim";
-        public static string dataPath { get; set; } = System.IO.Path.Combine(AppContext.BaseDirectory, "valheim_Data");
-        public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "standin-persistent");
-        public static string streamingAssetsPath => System.IO.Path.Combine(dataPath, "StreamingAssets");
-        public static string temporaryCachePath => System.IO.Path.GetTempPath();
-        public static event Action quitting;
         public static event Action<string, string, LogType> logMessageReceived;
-        public static void Quit() { quitting?.Invoke(); }
-        public static void Quit(int exitCode) { quitting?.Invoke(); }
-        public static void OpenURL(string url) { }
         internal static void StandInRaiseLog(string a, string b, LogType t) => logMessageReceived?.Invoke(a, b, t);
     }
 }

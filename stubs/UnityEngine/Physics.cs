@@ -16,20 +16,12 @@ namespace UnityEngine
         FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
     }
     public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
-    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
     public enum ConfigurableJointMotion { Locked = 0, Limited = 1, Free = 2 }
-    public enum PhysicsMaterialCombine { Average = 0, Minimum = 2, Multiply = 1, Maximum = 3 }
-    public enum MeshColliderCookingOptions { None = 0, CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8, UseFastMidphase = 16 }
 
     public class PhysicsMaterial : Object
     {
         public PhysicsMaterial() { }
-        public PhysicsMaterial(string name) { this.name = name; }
         public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
-        public PhysicsMaterialCombine frictionCombine { get; set; }
-        public PhysicsMaterialCombine bounceCombine { get; set; }
     }
 
     [Serializable]
@@ -37,8 +29,6 @@ namespace UnityEngine
     {
         int m_Mask;
         public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
 
         static readonly string[] s_names = BuildNames();
         static string[] BuildNames()
@@ -83,13 +73,6 @@ namespace UnityEngine
         public Vector3 normal { get => m_Normal; set => m_Normal = value; }
         public float distance { get => m_Distance; set => m_Distance = value; }
         public Collider collider => m_Collider;
-        public int colliderInstanceID => m_Collider != null ? m_Collider.GetInstanceID() : 0;
-        public Transform transform => m_Collider != null ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-        public Vector3 barycentricCoordinate { get; set; }
-        public int triangleIndex => -1;
-        public Vector2 textureCoord => Vector2.zero;
-        public Vector2 lightmapCoord => Vector2.zero;
     }
 
     // A collider's world shape, for the queries.
@@ -292,11 +275,6 @@ namespace UnityEngine
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool isTrigger { get => m_IsTrigger; set => m_IsTrigger = value; }
         public PhysicsMaterial sharedMaterial { get; set; }
-        public PhysicsMaterial material { get => sharedMaterial ??= new PhysicsMaterial("Default"); set => sharedMaterial = value; }
-        public float contactOffset { get; set; } = 0.01f;
-        public bool providesContacts { get; set; }
-        public LayerMask includeLayers { get; set; }
-        public LayerMask excludeLayers { get; set; }
 
         internal bool StandInLive => !m_Destroyed && m_Enabled && m_GameObject != null && m_GameObject.activeInHierarchy;
 
@@ -314,13 +292,6 @@ namespace UnityEngine
 
         public Bounds bounds => StandInLive ? StandInShape().Aabb() : new Bounds();
         public Vector3 ClosestPoint(Vector3 position) => StandInShape().Closest(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            if (!StandInLive) return false;
-            return Physics.CastOne(this, StandInShape(), ray.origin, ray.direction, 0f, maxDistance, false, out hitInfo);
-        }
 
         // world centre, rotation and scale of the collider's transform
         internal void StandInPose(Vector3 localCenter, out Vector3 c, out Quaternion r, out Vector3 s)
@@ -369,7 +340,6 @@ namespace UnityEngine
         public Vector3 center { get => m_Center; set => m_Center = value; }
         public float radius { get => m_Radius; set => m_Radius = value; }
         public float height { get => m_Height; set => m_Height = value; }
-        public int direction { get => m_Direction; set => m_Direction = value; }
         internal override Shape StandInShape()
         {
             StandInPose(m_Center, out var c, out var r, out var s);
@@ -388,7 +358,6 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public bool convex { get; set; }
-        public MeshColliderCookingOptions cookingOptions { get; set; }
         /// <summary>Stand-in only: when set, this collider is a height field (surface height at world
         /// x,z) over the x/z extent of its mesh's bounds (unbounded without a mesh).</summary>
         public Func<float, float, float> StandInHeight { get; set; }
@@ -419,42 +388,19 @@ namespace UnityEngine
         }
     }
 
-    public class TerrainCollider : Collider { }
-
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
-        public static bool autoSyncTransforms { get; set; }
-        public static float defaultContactOffset { get; set; } = 0.01f;
-        public static float bounceThreshold { get; set; } = 2f;
-        public static float sleepThreshold { get; set; } = 0.005f;
-        public static int defaultSolverIterations { get; set; } = 6;
-        public static int defaultSolverVelocityIterations { get; set; } = 1;
-        public static float defaultMaxAngularSpeed { get; set; } = 7f;
-        public static bool simulationModeScript { get; set; }
 
         public static void SyncTransforms() { }
-        public static void Simulate(float step) => PhysicsStep.Step(step);
 
         static readonly HashSet<(int, int)> s_ignoredPairs = new HashSet<(int, int)>();
         static readonly bool[,] s_ignoredLayers = new bool[32, 32];
         static (int, int) Pair(Collider a, Collider b) => a.GetInstanceID() < b.GetInstanceID() ? (a.GetInstanceID(), b.GetInstanceID()) : (b.GetInstanceID(), a.GetInstanceID());
-        public static void IgnoreCollision(Collider collider1, Collider collider2) => IgnoreCollision(collider1, collider2, true);
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore)
-        {
-            if (collider1 == null || collider2 == null) return;
-            if (ignore) s_ignoredPairs.Add(Pair(collider1, collider2)); else s_ignoredPairs.Remove(Pair(collider1, collider2));
-        }
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => collider1 != null && collider2 != null && s_ignoredPairs.Contains(Pair(collider1, collider2));
-        public static void IgnoreLayerCollision(int layer1, int layer2) => IgnoreLayerCollision(layer1, layer2, true);
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore) { s_ignoredLayers[layer1 & 31, layer2 & 31] = ignore; s_ignoredLayers[layer2 & 31, layer1 & 31] = ignore; }
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => s_ignoredLayers[layer1 & 31, layer2 & 31];
         internal static bool Collides(Collider a, Collider b)
             => !s_ignoredLayers[a.m_GameObject.m_Layer & 31, b.m_GameObject.m_Layer & 31] && !s_ignoredPairs.Contains(Pair(a, b));
 
@@ -508,12 +454,8 @@ namespace UnityEngine
         }
 
         // ---- raycasts ----
-        public static bool Raycast(Vector3 origin, Vector3 direction) => Raycast(origin, direction, out _, Mathf.Infinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance) => Raycast(origin, direction, out _, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => Raycast(origin, direction, out _, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo) => Raycast(origin, direction, out hitInfo, Mathf.Infinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) => Raycast(origin, direction, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) => Raycast(origin, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
@@ -521,35 +463,10 @@ namespace UnityEngine
             hitInfo = hits.Count > 0 ? hits[0] : default;
             return hits.Count > 0;
         }
-        public static bool Raycast(Ray ray) => Raycast(ray.origin, ray.direction);
-        public static bool Raycast(Ray ray, float maxDistance) => Raycast(ray.origin, ray.direction, maxDistance);
-        public static bool Raycast(Ray ray, float maxDistance, int layerMask) => Raycast(ray.origin, ray.direction, maxDistance, layerMask);
-        public static bool Raycast(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Raycast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo) => Raycast(ray.origin, ray.direction, out hitInfo);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
-        public static bool Linecast(Vector3 start, Vector3 end) => Linecast(start, end, out _, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask) => Linecast(start, end, out _, layerMask, QueryTriggerInteraction.UseGlobal);
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo) => Linecast(start, end, out hitInfo, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask) => Linecast(start, end, out hitInfo, layerMask, QueryTriggerInteraction.UseGlobal);
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            Vector3 d = end - start;
-            return Raycast(start, d, out hitInfo, d.magnitude, layerMask, queryTriggerInteraction);
-        }
-
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction) => RaycastAll(origin, direction, Mathf.Infinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance) => RaycastAll(origin, direction, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => RaycastAll(origin, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
             => CastAll(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false).ToArray();
-        public static RaycastHit[] RaycastAll(Ray ray) => RaycastAll(ray.origin, ray.direction);
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance) => RaycastAll(ray.origin, ray.direction, maxDistance);
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask) => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask);
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
 
         static int Fill(List<RaycastHit> hits, RaycastHit[] results)
         {
@@ -557,47 +474,20 @@ namespace UnityEngine
             for (int i = 0; i < n; i++) results[i] = hits[i];
             return n;
         }
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results) => RaycastNonAlloc(origin, direction, results, Mathf.Infinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance) => RaycastNonAlloc(origin, direction, results, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask) => RaycastNonAlloc(origin, direction, results, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
             => Fill(CastAll(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false), results);
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results) => RaycastNonAlloc(ray.origin, ray.direction, results);
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance) => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance);
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask) => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask);
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
 
         // ---- sphere casts ----
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo) => SphereCast(origin, radius, direction, out hitInfo, Mathf.Infinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance) => SphereCast(origin, radius, direction, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) => SphereCast(origin, radius, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             var hits = CastAll(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false);
             hitInfo = hits.Count > 0 ? hits[0] : default;
             return hits.Count > 0;
         }
-        public static bool SphereCast(Ray ray, float radius) => SphereCast(ray.origin, radius, ray.direction, out _);
-        public static bool SphereCast(Ray ray, float radius, float maxDistance) => SphereCast(ray.origin, radius, ray.direction, out _, maxDistance);
-        public static bool SphereCast(Ray ray, float radius, float maxDistance, int layerMask) => SphereCast(ray.origin, radius, ray.direction, out _, maxDistance, layerMask);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo) => SphereCast(ray.origin, radius, ray.direction, out hitInfo);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance) => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance, int layerMask) => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction) => SphereCastAll(origin, radius, direction, Mathf.Infinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance) => SphereCastAll(origin, radius, direction, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask) => SphereCastAll(origin, radius, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
             => CastAll(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results) => SphereCastNonAlloc(origin, radius, direction, results, Mathf.Infinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance) => SphereCastNonAlloc(origin, radius, direction, results, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask) => SphereCastNonAlloc(origin, radius, direction, results, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
             => Fill(CastAll(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true), results);
-        public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCastNonAlloc(ray.origin, radius, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
 
         // ---- overlaps ----
         static bool OverlapsSphere(Shape s, Vector3 p, float r)
@@ -623,97 +513,11 @@ namespace UnityEngine
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) => OverlapSphere(position, radius, layerMask, QueryTriggerInteraction.UseGlobal);
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
             => OverlapSphereList(position, radius, layerMask, queryTriggerInteraction).ToArray();
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results) => OverlapSphereNonAlloc(position, radius, results, AllLayers, QueryTriggerInteraction.UseGlobal);
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask) => OverlapSphereNonAlloc(position, radius, results, layerMask, QueryTriggerInteraction.UseGlobal);
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
             => Fill(OverlapSphereList(position, radius, layerMask, queryTriggerInteraction), results);
-        public static bool CheckSphere(Vector3 position, float radius) => CheckSphere(position, radius, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask) => CheckSphere(position, radius, layerMask, QueryTriggerInteraction.UseGlobal);
         public static bool CheckSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
             => OverlapSphereList(position, radius, layerMask, queryTriggerInteraction).Count > 0;
-
-        static bool OverlapsBox(Shape s, Vector3 center, Vector3 halfExtents, Quaternion orientation)
-        {
-            if (s.kind == Shape.Kind.None) return false;
-            var box = new Shape { kind = Shape.Kind.Box, c = center, rot = orientation, h = new Vector3(Mathf.Abs(halfExtents.x), Mathf.Abs(halfExtents.y), Mathf.Abs(halfExtents.z)) };
-            if (s.kind == Shape.Kind.Height)
-            {
-                for (int i = -1; i <= 1; i++)
-                    for (int j = -1; j <= 1; j++)
-                        for (int k = -1; k <= 1; k += 2)
-                        {
-                            Vector3 p = center + orientation * Vector3.Scale(box.h, new Vector3(i, k, j));
-                            if (s.InExtent(p.x, p.z) && p.y < s.height(p.x, p.z)) return true;
-                        }
-                return false;
-            }
-            return ConvexOverlap(s, box, 0f);
-        }
-        // Alternating projections between two convex solids: they overlap when the projections meet.
-        static bool ConvexOverlap(Shape a, Shape b, float margin)
-        {
-            if (!a.Aabb().Intersects(Expand(b.Aabb(), margin))) return false;
-            if (a.Sdf(b.c) <= margin || b.Sdf(a.c) <= margin) return true;
-            Vector3 p = b.c;
-            for (int i = 0; i < 24; i++)
-            {
-                Vector3 q = a.Closest(p);
-                Vector3 p2 = b.Closest(q);
-                if ((p2 - q).magnitude <= margin + 1e-4f) return true;
-                if ((p2 - p).sqrMagnitude < 1e-10f) break;
-                p = p2;
-            }
-            return false;
-        }
-        static Bounds Expand(Bounds b, float m) { b.Expand(2f * m); return b; }
-        static List<Collider> OverlapBoxList(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction q)
-        {
-            var l = new List<Collider>();
-            foreach (Collider c in Registry.Colliders.ToArray())
-                if (Passes(c, layerMask, q) && OverlapsBox(c.StandInShape(), center, halfExtents, orientation)) l.Add(c);
-            return l;
-        }
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents, Quaternion.identity, AllLayers, QueryTriggerInteraction.UseGlobal);
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation) => OverlapBox(center, halfExtents, orientation, AllLayers, QueryTriggerInteraction.UseGlobal);
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask) => OverlapBox(center, halfExtents, orientation, layerMask, QueryTriggerInteraction.UseGlobal);
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-            => OverlapBoxList(center, halfExtents, orientation, layerMask, queryTriggerInteraction).ToArray();
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results) => OverlapBoxNonAlloc(center, halfExtents, results, Quaternion.identity, AllLayers, QueryTriggerInteraction.UseGlobal);
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation) => OverlapBoxNonAlloc(center, halfExtents, results, orientation, AllLayers, QueryTriggerInteraction.UseGlobal);
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask) => OverlapBoxNonAlloc(center, halfExtents, results, orientation, mask, QueryTriggerInteraction.UseGlobal);
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask, QueryTriggerInteraction queryTriggerInteraction)
-            => Fill(OverlapBoxList(center, halfExtents, orientation, mask, queryTriggerInteraction), results);
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents) => CheckBox(center, halfExtents, Quaternion.identity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation) => CheckBox(center, halfExtents, orientation, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layermask) => CheckBox(center, halfExtents, orientation, layermask, QueryTriggerInteraction.UseGlobal);
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layermask, QueryTriggerInteraction queryTriggerInteraction)
-            => OverlapBoxList(center, halfExtents, orientation, layermask, queryTriggerInteraction).Count > 0;
-
-        static List<Collider> OverlapCapsuleList(Vector3 point0, Vector3 point1, float radius, int layerMask, QueryTriggerInteraction q)
-        {
-            var l = new List<Collider>();
-            var cap = new Shape { kind = Shape.Kind.Capsule, a = point0, b = point1, radius = radius, c = (point0 + point1) * 0.5f };
-            foreach (Collider c in Registry.Colliders.ToArray())
-            {
-                if (!Passes(c, layerMask, q)) continue;
-                Shape s = c.StandInShape();
-                bool hit;
-                if (s.kind == Shape.Kind.Height)
-                {
-                    hit = false;
-                    for (int i = 0; i <= 4 && !hit; i++) hit = OverlapsSphere(s, Vector3.Lerp(point0, point1, i / 4f), radius);
-                }
-                else hit = s.kind != Shape.Kind.None && ConvexOverlap(s, cap, 0f);
-                if (hit) l.Add(c);
-            }
-            return l;
-        }
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => OverlapCapsuleList(point0, point1, radius, layerMask, queryTriggerInteraction).ToArray();
-        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(OverlapCapsuleList(point0, point1, radius, layerMask, queryTriggerInteraction), results);
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => OverlapCapsuleList(start, end, radius, layerMask, queryTriggerInteraction).Count > 0;
 
         // ---- penetration ----
         /// Minimal translation that separates colliderA (posed at positionA/rotationA) from colliderB.
@@ -738,15 +542,6 @@ namespace UnityEngine
             Transform t = c.transform;
             return s.Moved(t.position, t.rotation, pos, rot);
         }
-
-        public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation)
-        {
-            Transform t = collider.transform;
-            Vector3 local = Quaternion.Inverse(rotation) * (point - position);
-            Vector3 world = t.rotation * local + t.position;
-            Vector3 c = collider.ClosestPoint(world);
-            return rotation * (Quaternion.Inverse(t.rotation) * (c - t.position)) + position;
-        }
     }
 
     public class Rigidbody : Component
@@ -762,41 +557,20 @@ namespace UnityEngine
         public float mass { get => m_Mass; set => m_Mass = Mathf.Max(1e-7f, value); }
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
-        [Obsolete] public float drag { get => linearDamping; set => linearDamping = value; }
-        [Obsolete] public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
-        public bool detectCollisions { get; set; } = true;
-        public bool freezeRotation
-        {
-            get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation;
-            set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation;
-        }
         public RigidbodyConstraints constraints { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
         public float maxAngularVelocity { get; set; } = 7f;
         public float maxLinearVelocity { get; set; } = 1E+16f;
-        public float maxDepenetrationVelocity { get; set; } = 1E+32f;
-        public float sleepThreshold { get; set; } = 0.005f;
-        public int solverIterations { get; set; } = 6;
-        public int solverVelocityIterations { get; set; } = 1;
-        public Vector3 inertiaTensor { get; set; } = Vector3.one;
-        public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
         public bool automaticCenterOfMass { get; set; } = true;
-        public bool automaticInertiaTensor { get; set; } = true;
-        public LayerMask includeLayers { get; set; }
-        public LayerMask excludeLayers { get; set; }
 
         public Vector3 linearVelocity { get => m_Velocity; set { m_Velocity = value; m_Sleeping = false; } }
-        [Obsolete] public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get => m_AngularVelocity; set { m_AngularVelocity = value; m_Sleeping = false; } }
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public void MovePosition(Vector3 position) { m_MovePosition = position; }
-        public void MoveRotation(Quaternion rot) { m_MoveRotation = rot; }
-        public void Move(Vector3 position, Quaternion rotation) { m_MovePosition = position; m_MoveRotation = rotation; }
 
         public Vector3 centerOfMass
         {
@@ -808,47 +582,17 @@ namespace UnityEngine
             }
             set { m_CenterOfMass = value; automaticCenterOfMass = false; }
         }
-        public void ResetCenterOfMass() { m_CenterOfMass = null; automaticCenterOfMass = true; }
-        public void ResetInertiaTensor() { inertiaTensor = Vector3.one; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
 
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         public void AddForce(Vector3 force, ForceMode mode)
         {
             m_PendingDV += ToDelta(force, mode, m_Mass);
             m_Sleeping = false;
         }
-        public void AddForce(float x, float y, float z) => AddForce(new Vector3(x, y, z), ForceMode.Force);
-        public void AddForce(float x, float y, float z, ForceMode mode) => AddForce(new Vector3(x, y, z), mode);
-        public void AddRelativeForce(Vector3 force) => AddForce(transform.TransformDirection(force), ForceMode.Force);
-        public void AddRelativeForce(Vector3 force, ForceMode mode) => AddForce(transform.TransformDirection(force), mode);
-        public void AddTorque(Vector3 torque) => AddTorque(torque, ForceMode.Force);
         public void AddTorque(Vector3 torque, ForceMode mode)
         {
             m_PendingDW += ToDelta(torque, mode, StandInInertia());
             m_Sleeping = false;
-        }
-        public void AddTorque(float x, float y, float z) => AddTorque(new Vector3(x, y, z), ForceMode.Force);
-        public void AddTorque(float x, float y, float z, ForceMode mode) => AddTorque(new Vector3(x, y, z), mode);
-        public void AddRelativeTorque(Vector3 torque) => AddTorque(transform.TransformDirection(torque), ForceMode.Force);
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode) => AddTorque(transform.TransformDirection(torque), mode);
-        public void AddForceAtPosition(Vector3 force, Vector3 position) => AddForceAtPosition(force, position, ForceMode.Force);
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode)
-        {
-            AddForce(force, mode);
-            AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
-        }
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius) => AddExplosionForce(explosionForce, explosionPosition, explosionRadius, 0f, ForceMode.Force);
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier) => AddExplosionForce(explosionForce, explosionPosition, explosionRadius, upwardsModifier, ForceMode.Force);
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier, ForceMode mode)
-        {
-            Vector3 com = worldCenterOfMass;
-            Vector3 from = explosionPosition - Vector3.up * upwardsModifier;
-            Vector3 d = com - from;
-            float dist = d.magnitude;
-            if (explosionRadius > 0f && dist > explosionRadius) return;
-            float falloff = explosionRadius > 0f ? 1f - dist / explosionRadius : 1f;
-            AddForce((dist > 1e-5f ? d / dist : Vector3.up) * explosionForce * falloff, mode);
         }
         static Vector3 ToDelta(Vector3 f, ForceMode mode, float mass)
         {
@@ -868,15 +612,6 @@ namespace UnityEngine
         }
 
         public Vector3 GetPointVelocity(Vector3 worldPoint) => m_Velocity + Vector3.Cross(m_AngularVelocity, worldPoint - worldCenterOfMass);
-        public Vector3 GetRelativePointVelocity(Vector3 relativePoint) => GetPointVelocity(transform.TransformPoint(relativePoint));
-        public Vector3 ClosestPointOnBounds(Vector3 position)
-        {
-            Bounds? b = StandInBodyBounds();
-            return b.HasValue ? b.Value.ClosestPoint(position) : this.position;
-        }
-        public void Sleep() { m_Sleeping = true; m_Velocity = Vector3.zero; m_AngularVelocity = Vector3.zero; }
-        public void WakeUp() { m_Sleeping = false; }
-        public bool IsSleeping() => m_Sleeping;
 
         // the colliders that move with this body
         internal List<Collider> StandInColliders()
@@ -901,20 +636,13 @@ namespace UnityEngine
 
     public class Joint : Component
     {
-        [NonSerialized] internal Vector3 m_CurrentForce, m_CurrentTorque;
+        [NonSerialized] internal Vector3 m_CurrentForce;
         public Rigidbody connectedBody { get; set; }
         public Vector3 anchor { get; set; }
         public Vector3 connectedAnchor { get; set; }
-        public Vector3 axis { get; set; } = Vector3.right;
         public bool autoConfigureConnectedAnchor { get; set; } = true;
         public float breakForce { get; set; } = float.PositiveInfinity;
-        public float breakTorque { get; set; } = float.PositiveInfinity;
-        public bool enableCollision { get; set; }
-        public bool enablePreprocessing { get; set; } = true;
-        public float massScale { get; set; } = 1f;
-        public float connectedMassScale { get; set; } = 1f;
         public Vector3 currentForce => m_CurrentForce;
-        public Vector3 currentTorque => m_CurrentTorque;
         internal virtual bool StandInPulls(out float limit, out float spring, out float damper) { limit = 0f; spring = 0f; damper = 0f; return true; }
     }
 
@@ -922,8 +650,6 @@ namespace UnityEngine
     public struct SoftJointLimit
     {
         public float limit { get; set; }
-        public float bounciness { get; set; }
-        public float contactDistance { get; set; }
     }
     [Serializable]
     public struct SoftJointLimitSpring
@@ -931,57 +657,14 @@ namespace UnityEngine
         public float spring { get; set; }
         public float damper { get; set; }
     }
-    [Serializable]
-    public struct JointDrive
-    {
-        public float positionSpring { get; set; }
-        public float positionDamper { get; set; }
-        public float maximumForce { get; set; }
-        public bool useAcceleration { get; set; }
-    }
-
-    public class FixedJoint : Joint { }
-    public class SpringJoint : Joint
-    {
-        public float spring { get; set; } = 10f;
-        public float damper { get; set; } = 0.2f;
-        public float minDistance { get; set; }
-        public float maxDistance { get; set; }
-        public float tolerance { get; set; } = 0.025f;
-        internal override bool StandInPulls(out float limit, out float spring, out float damper)
-        {
-            limit = maxDistance; spring = this.spring; damper = this.damper; return true;
-        }
-    }
-    public class HingeJoint : Joint { public bool useSpring { get; set; } public bool useMotor { get; set; } public bool useLimits { get; set; } }
-    public class CharacterJoint : Joint { }
 
     public class ConfigurableJoint : Joint
     {
         public ConfigurableJointMotion xMotion { get; set; } = ConfigurableJointMotion.Free;
         public ConfigurableJointMotion yMotion { get; set; } = ConfigurableJointMotion.Free;
         public ConfigurableJointMotion zMotion { get; set; } = ConfigurableJointMotion.Free;
-        public ConfigurableJointMotion angularXMotion { get; set; } = ConfigurableJointMotion.Free;
-        public ConfigurableJointMotion angularYMotion { get; set; } = ConfigurableJointMotion.Free;
-        public ConfigurableJointMotion angularZMotion { get; set; } = ConfigurableJointMotion.Free;
         public SoftJointLimit linearLimit { get; set; }
         public SoftJointLimitSpring linearLimitSpring { get; set; }
-        public SoftJointLimit lowAngularXLimit { get; set; }
-        public SoftJointLimit highAngularXLimit { get; set; }
-        public SoftJointLimit angularYLimit { get; set; }
-        public SoftJointLimit angularZLimit { get; set; }
-        public SoftJointLimitSpring angularXLimitSpring { get; set; }
-        public SoftJointLimitSpring angularYZLimitSpring { get; set; }
-        public JointDrive xDrive { get; set; }
-        public JointDrive yDrive { get; set; }
-        public JointDrive zDrive { get; set; }
-        public JointDrive slerpDrive { get; set; }
-        public Vector3 targetPosition { get; set; }
-        public Vector3 targetVelocity { get; set; }
-        public Quaternion targetRotation { get; set; } = Quaternion.identity;
-        public Vector3 secondaryAxis { get; set; } = Vector3.up;
-        public bool configuredInWorldSpace { get; set; }
-        public bool swapBodies { get; set; }
         internal override bool StandInPulls(out float limit, out float spring, out float damper)
         {
             bool allFree = xMotion == ConfigurableJointMotion.Free && yMotion == ConfigurableJointMotion.Free && zMotion == ConfigurableJointMotion.Free;

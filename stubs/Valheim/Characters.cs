@@ -59,12 +59,10 @@ public class HitData
         public float m_poison;
         public float m_spirit;
 
-        public bool HaveDamage() => GetTotalDamage() > 0f || m_chop > 0f || m_pickaxe > 0f;
         public float GetTotalPhysicalDamage() => m_damage + m_blunt + m_slash + m_pierce;
         public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
         public float GetTotalStaggerDamage() => m_blunt + m_slash + m_pierce + m_lightning;
-        public DamageTypes Clone() => this;
 
         public void Add(DamageTypes other, int multiplier = 1)
         {
@@ -107,7 +105,6 @@ public class HitData
     public float m_skillRaiseAmount = 1f;
     public float m_skillLevel;
     public short m_itemLevel;
-    public byte m_itemWorldLevel;
     public HitType m_hitType;
     public float m_healthReturn;
     public float m_radius;
@@ -115,7 +112,6 @@ public class HitData
     [NonSerialized] public Character m_attackerCharacter;
 
     public HitData() { }
-    public HitData(float damage) { m_damage.m_damage = damage; }
 
     public HitData Clone() => (HitData)MemberwiseClone();
 
@@ -134,7 +130,6 @@ public class HitData
         return go != null ? go.GetComponent<Character>() : null;
     }
 
-    public bool HaveAttacker() => m_attacker != ZDOID.None || m_attackerCharacter != null;
     public float GetTotalDamage() => m_damage.GetTotalDamage();
     public void ApplyModifier(float multiplier) => m_damage.Modify(multiplier);
 
@@ -173,10 +168,7 @@ public interface Interactable
 public interface IDestructible
 {
     void Damage(HitData hit);
-    DestructibleType GetDestructibleType();
 }
-
-public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4, Everything = 7 }
 
 public interface IProjectile
 {
@@ -189,8 +181,6 @@ public interface IDoodadController
 {
     void OnUseStop(Player player);
     void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block);
-    Component GetControlledComponent();
-    Vector3 GetPosition();
     bool IsValid();
 }
 
@@ -209,11 +199,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public string m_name = "";
     public string m_group = "";
     public Faction m_faction = Faction.AnimalsVeg;
-    public bool m_boss;
-    public bool m_dontHideBossHud;
-    public string m_bossEvent = "";
-    public string m_defeatSetGlobalKey = "";
-    public bool m_aiSkipTarget;
     public float m_crouchSpeed = 2f;
     public float m_walkSpeed = 1.6f;
     public float m_speed = 4f;
@@ -223,17 +208,11 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public float m_acceleration = 1f;
     public float m_jumpForce = 8f;
     public float m_swimSpeed = 2f;
-    public bool m_flying;
     public float m_health = 10f;
     public HitData.DamageModifiers m_damageModifiers;
-    public bool m_staggerWhenBlocked = true;
-    public float m_staggerDamageFactor;
     public Transform m_eye;
     public GameObject m_visual;
-    public bool m_tolerateWater = true;
     public bool m_tolerateFire;
-    public bool m_tolerateSmoke = true;
-    public bool m_tolerateTar;
 
     [NonSerialized] public Action m_onDeath;
     [NonSerialized] public Action<float, Character> m_onDamaged;
@@ -291,18 +270,10 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     public static List<Character> GetAllCharacters() => s_characters;
 
-    public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
-    {
-        foreach (Character c in s_characters)
-            if (c != null && Vector3.Distance(c.transform.position, point) < radius) characters.Add(c);
-    }
-
     // --- health and damage ---------------------------------------------------------------------
 
     public float GetMaxHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_maxHealth, m_health) : m_health;
-    public void SetMaxHealth(float health) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_maxHealth, health); }
     public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, GetMaxHealth()) : m_health;
-    public float GetHealthPercentage() => GetHealth() / Mathf.Max(0.0001f, GetMaxHealth());
 
     public void SetHealth(float health)
     {
@@ -311,12 +282,10 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (GetHealth() <= 0f && !m_dead) OnDeath();
     }
 
-    public void Heal(float hp, bool showText = true) { if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Heal", hp, showText); }
     public void RPC_Heal(long sender, float hp, bool showText) { if (!IsDead()) SetHealth(GetHealth() + hp); }
 
     public bool IsDead() => m_dead;
     public virtual bool IsPlayer() => false;
-    public DestructibleType GetDestructibleType() => DestructibleType.Character;
 
     /// <summary>Sends the hit to the character's owner (here: at once).</summary>
     public void Damage(HitData hit)
@@ -410,25 +379,17 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public bool InDodge() => m_dodgeTimer > 0f;
     public virtual bool IsTeleporting() => false;
     public virtual bool InAttack() => false;
-    public virtual bool IsEncumbered() => false;
-    public bool IsBoss() => m_boss;
     public int GetLevel() => m_level;
-    public void SetLevel(int level) { m_level = level; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_level, level); }
     public Faction GetFaction() => m_faction;
-    public string GetGroup() => m_group;
     public BaseAI GetBaseAI() => m_baseAI;
     public SEMan GetSEMan() => m_seman;
     public ZSyncAnimation GetZAnim() => m_zanim;
     public GameObject GetVisual() => m_visual;
     public Vector3 GetVelocity() => m_body != null ? m_body.linearVelocity : Vector3.zero;
-    public float GetRadius() => m_collider != null ? m_collider.radius : 0.5f;
-    public float GetHeight() => m_collider != null ? m_collider.height : 1.8f;
 
     public Vector3 GetCenterPoint() => m_collider != null ? m_collider.bounds.center : transform.position + Vector3.up * 0.9f;
-    public Vector3 GetTopPoint() => transform.position + Vector3.up * GetHeight();
     public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position + Vector3.up * 1.6f;
     public Vector3 GetLookDir() => m_lookDir;
-    public Vector3 GetMoveDir() => m_moveDir;
 
     public void SetLookDir(Vector3 dir, float transitionTime = 0f)
     {
@@ -441,7 +402,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public void SetMoveDir(Vector3 dir) { m_moveDir = dir; }
     public void SetRun(bool run) { m_run = run; }
     public void SetWalk(bool walk) { m_walk = walk; }
-    public bool GetWalk() => m_walk;
     public bool IsRunning() => m_run && m_moveDir.magnitude > 0.1f;
 
     /// <summary>Extra mass the body carries (a towed load).</summary>
@@ -456,7 +416,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public bool IsOnGround() => Time.time - m_lastGroundTouch < 0.2f;
     public bool IsSwimming() => ZoneSystem.instance != null && transform.position.y < ZoneSystem.instance.m_waterLevel - 1.2f
         && ZoneSystem.instance.GetGroundHeight(transform.position) < ZoneSystem.instance.m_waterLevel - 1.2f;
-    public bool InWater() => ZoneSystem.instance != null && transform.position.y < ZoneSystem.instance.m_waterLevel;
 
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
     public virtual void RaiseSkill(Skills.SkillType skill, float value = 1f) { }
@@ -581,65 +540,34 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 public class Attack
 {
     public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
-    public enum HitPointType { Closest, Average, First }
 
     public AttackType m_attackType = AttackType.Horizontal;
     public string m_attackAnimation = "";
-    public int m_attackRandomAnimations;
-    public int m_attackChainLevels;
-    public bool m_loopingAttack;
     public bool m_consumeItem;
-    public bool m_hitTerrain = true;
     public float m_attackStamina = 20f;
-    public float m_attackEitr;
-    public float m_attackHealth;
     public float m_speedFactor = 0.2f;
-    public float m_speedFactorRotation = 0.2f;
-    public float m_attackStartNoise = 10f;
     public float m_attackHitNoise = 30f;
     public float m_damageMultiplier = 1f;
     public float m_forceMultiplier = 1f;
     public float m_staggerMultiplier = 1f;
     public float m_recoilPushback;
-    public int m_selfDamage;
     public string m_attackOriginJoint = "";
     public float m_attackRange = 1.5f;
     public float m_attackHeight = 0.6f;
     public float m_attackOffset;
-    public GameObject m_spawnOnTrigger;
-    public bool m_toggleFlying;
-    public bool m_attach;
-    public float m_attackAngle = 90f;
-    public float m_attackRayWidth;
-    public float m_maxYAngle;
-    public bool m_lowerDamagePerHit = true;
-    public HitPointType m_hitPointtype;
-    public bool m_hitThroughWalls;
     public bool m_multiHit = true;
-    public bool m_pickaxeSpecial;
-    public float m_lastChainDamageMultiplier = 2f;
     public bool m_requiresReload;
     public string m_reloadAnimation = "";
     public float m_reloadTime = 2f;
-    public float m_reloadStaminaDrain;
     public bool m_bowDraw;
-    public float m_drawDurationMin;
     public GameObject m_attackProjectile;
     public float m_projectileVel = 10f;
     public float m_projectileVelMin = 2f;
     public float m_projectileAccuracy = 10f;
     public float m_projectileAccuracyMin = 20f;
-    public bool m_circularProjectileLaunch;
-    public bool m_distributeProjectilesAroundCircle;
-    public bool m_skillAccuracy;
     public bool m_useCharacterFacing;
-    public bool m_useCharacterFacingYAim;
     public float m_launchAngle;
     public int m_projectiles = 1;
-    public int m_projectileBursts = 1;
-    public float m_burstInterval;
-    public bool m_destroyPreviousProjectile;
-    public bool m_perBurstResourceUsage;
     public float m_duration = 0.6f;
 
     [NonSerialized] public Humanoid m_character;
@@ -836,12 +764,10 @@ public class Attack
 /// <summary>What a character carries and holds: the inventory, the items in its hands, its attacks.</summary>
 public class Humanoid : Character
 {
-    public float m_equipStaminaDrain = 10f;
     public float m_blockStaminaDrain = 25f;
     public GameObject[] m_defaultItems = new GameObject[0];
     public GameObject[] m_randomWeapon = new GameObject[0];
     public ItemDrop m_unarmedWeapon;
-    public float m_attackInterval = 1.5f;
 
     [NonSerialized] public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     [NonSerialized] public ItemDrop.ItemData m_rightItem;
@@ -901,9 +827,7 @@ public class Humanoid : Character
     public override bool InAttack() => m_currentAttack != null && !m_currentAttack.IsDone();
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
     public ItemDrop.ItemData GetLeftItem() => m_leftItem;
-    public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
     public virtual GameObject GetHoverObject() => m_hovering;
-    public Character GetHoverCreature() => m_hoveringCreature;
 
     public ItemDrop.ItemData GetCurrentWeapon()
     {
@@ -1031,14 +955,6 @@ public class Humanoid : Character
         UnequipItem(m_rightItem, false);
     }
 
-    public void ShowHandItems(bool onlyRightHand = false, bool animation = true)
-    {
-        ItemDrop.ItemData right = m_hiddenRightItem, left = m_hiddenLeftItem;
-        m_hiddenRightItem = null; m_hiddenLeftItem = null;
-        if (right != null) EquipItem(right, false);
-        if (left != null && !onlyRightHand) EquipItem(left, false);
-    }
-
     /// <summary>The hands' items onto the VisEquipment, then the animation state.</summary>
     public void SetupEquipment()
     {
@@ -1141,8 +1057,6 @@ public class Humanoid : Character
         return true;
     }
 
-    public void ClearActionQueue() { }
-
     /// <summary>Uses an item from the inventory: equips or unequips it (food and the like are not eaten here).</summary>
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
     {
@@ -1180,12 +1094,6 @@ public class VisEquipment : MonoBehaviour
     public Transform m_leftHand;
     public Transform m_rightHand;
     public Transform m_helmet;
-    public Transform m_backShield;
-    public Transform m_backMelee;
-    public Transform m_backTwohandedMelee;
-    public Transform m_backBow;
-    public Transform m_backTool;
-    public Transform m_backAtgeir;
     public bool m_isPlayer;
     [NonSerialized] public ZNetView m_nview;
     [NonSerialized] public int m_leftItem;
@@ -1268,9 +1176,7 @@ public class CharacterDrop : MonoBehaviour
         public int m_amountMin = 1;
         public int m_amountMax = 1;
         public float m_chance = 1f;
-        public bool m_onePerPlayer;
         public bool m_levelMultiplier = true;
-        public bool m_dontScale;
     }
 
     public Vector3 m_spawnOffset = Vector3.zero;
@@ -1283,8 +1189,6 @@ public class CharacterDrop : MonoBehaviour
         m_character = GetComponent<Character>();
         if (m_character != null) m_character.m_onDeath += OnDeath;
     }
-
-    public void SetDropsEnabled(bool enabled) { m_dropsEnabled = enabled; }
 
     public void OnDeath()
     {
@@ -1334,19 +1238,9 @@ public class BaseAI : MonoBehaviour
     public static List<BaseAI> BaseAIInstances => m_instances;
 
     public float m_viewRange = 30f;
-    public float m_viewAngle = 90f;
-    public float m_hearRange = 9999f;
-    public bool m_mistVision;
     public float m_randomMoveInterval = 5f;
     public float m_randomMoveRange = 4f;
-    public bool m_afraidOfFire;
-    public bool m_avoidFire;
-    public bool m_avoidWater = true;
     public bool m_aggravatable;
-    public bool m_passiveAggresive;
-    public string m_spawnMessage = "";
-    public string m_deathMessage = "";
-    public string m_alertedMessage = "";
     [NonSerialized] public Character m_character;
     [NonSerialized] public ZNetView m_nview;
     [NonSerialized] public Rigidbody m_body;
@@ -1408,8 +1302,6 @@ public class BaseAI : MonoBehaviour
 
     public bool IsAggravatable() => m_aggravatable;
     public bool IsAggravated() => m_aggravated;
-    public void SetAggravated(bool aggro) { m_aggravated = aggro; }
-    public bool IsSleeping() => false;
     public bool HuntPlayer() => m_huntPlayer;
 
     public void SetHuntPlayer(bool hunt)
@@ -1534,29 +1426,12 @@ public class BaseAI : MonoBehaviour
 /// follows its follow target; under a rider, the saddle steers.</summary>
 public class MonsterAI : BaseAI
 {
-    public float m_alertRange = 9999f;
-    public bool m_fleeIfHurtWhenTargetCantBeReached = true;
-    public bool m_fleeIfNotAlerted;
-    public float m_fleeIfLowHealth;
-    public bool m_circulateWhileCharging;
-    public bool m_circulateWhileChargingFlying;
-    public bool m_enableHuntPlayer;
-    public bool m_attackPlayerObjects = true;
-    public int m_privateAreaTriggerTreshold = 4;
-    public float m_interceptTimeMax;
-    public float m_interceptTimeMin;
-    public float m_maxChaseDistance;
     public float m_minAttackInterval = 2f;
     public float m_circleTargetInterval;
     public float m_circleTargetDuration = 5f;
     public float m_circleTargetDistance = 10f;
-    public bool m_sleeping;
     public bool m_canBeAlerted = true;
-    public bool m_avoidLand;
-    public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
-    public float m_consumeRange = 2f;
     [NonSerialized] public Character m_targetCreature;
-    [NonSerialized] public StaticTarget m_targetStatic;
     [NonSerialized] public Vector3 m_lastKnownTargetPos = Vector3.zero;
     [NonSerialized] public bool m_beenAtLastPos = true;
     [NonSerialized] public GameObject m_follow;
@@ -1570,7 +1445,6 @@ public class MonsterAI : BaseAI
     }
 
     public void SetFollowTarget(GameObject go) { m_follow = go; }
-    public GameObject GetFollowTarget() => m_follow;
     public Character GetTargetCreature() => m_targetCreature;
     public void SetTarget(Character attacker) { m_targetCreature = attacker; if (attacker != null) { m_lastKnownTargetPos = attacker.transform.position; m_beenAtLastPos = false; } }
 
@@ -1640,10 +1514,7 @@ public class MonsterAI : BaseAI
 /// <summary>A tamed creature: the player pets it, saddles it (UseItem with the saddle item) and takes the saddle off.</summary>
 public class Tameable : MonoBehaviour, Interactable, Hoverable
 {
-    public float m_fedDuration = 30f;
-    public float m_tamingTime = 1800f;
     public bool m_startsTamed;
-    public bool m_commandable;
     public ItemDrop m_saddleItem;
     public Sadle m_saddle;
     public bool m_dropSaddleOnDeath = true;
@@ -1762,7 +1633,6 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
     public Transform m_attachPoint;
     public Vector3 m_detachOffset = new Vector3(0f, 0.5f, 0f);
     public string m_attachAnimation = "attach_lox";
-    public float m_maxStamina = 100f;
     [NonSerialized] public Character m_character;
     [NonSerialized] public ZNetView m_nview;
     [NonSerialized] public Tameable m_tambable;
@@ -1785,8 +1655,6 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
     }
 
     public bool IsValid() => this != null && m_nview != null && m_nview.IsValid();
-    public Component GetControlledComponent() => m_character;
-    public Vector3 GetPosition() => transform.position;
     public long GetUser() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_user, 0L) : 0L;
 
     public Player GetUserPlayer() => Player.GetPlayer(GetUser());

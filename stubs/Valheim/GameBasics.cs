@@ -175,8 +175,6 @@ public class Chat : Terminal
 
 public class Console : Terminal
 {
-    public static Console m_instance;
-    public static Console instance => m_instance;
     public static bool StandInVisible;
     public static bool IsVisible() => StandInVisible;
 }
@@ -247,8 +245,6 @@ public class Hud : MonoBehaviour
         StandInHoverText = h != null ? h.GetHoverText() ?? "" : "";
         if (m_hoverName != null) m_hoverName.text = StandInHoverText;
     }
-    public static bool IsPieceSelectionVisible() => false;
-    public static bool InRadial() => false;
 }
 
 public class KeyHints : MonoBehaviour
@@ -298,5 +294,4 @@ public class World
 {
     public string m_name = "StandInWorld";
     public string m_seedName = "StandInSeed";
-    public int m_seed = 12345;
 }

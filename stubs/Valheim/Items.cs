@@ -39,30 +39,17 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public class SharedData
         {
             public string m_name = "";
-            public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
-            public ItemType m_attachOverride;
             public string m_description = "";
             public int m_maxStackSize = 1;
-            public bool m_autoStack = true;
-            public int m_maxQuality = 1;
-            public float m_scaleByQuality;
             public float m_weight = 1f;
-            public float m_scaleWeightByQuality;
-            public int m_value;
-            public bool m_teleportable = true;
-            public bool m_questItem;
-            public float m_equipDuration = 1f;
-            public int m_variants;
             public bool m_useDurability;
-            public float m_useDurabilityDrain = 1f;
             public float m_durabilityDrain;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public float m_movementModifier;
             public string m_ammoType = "";
-            public bool m_consumeAmmo = true;
             public AnimationState m_animationState = AnimationState.OneHanded;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public int m_toolTier;
@@ -72,43 +59,27 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_backstabBonus = 4f;
             public bool m_dodgeable;
             public bool m_blockable;
-            public bool m_tamedOnly;
             public bool m_alwaysRotate;
             public float m_blockPower = 10f;
             public float m_blockPowerPerLevel;
-            public float m_deflectionForce;
-            public float m_deflectionForcePerLevel;
             public float m_timedBlockBonus = 1.5f;
             public float m_perfectBlockAdrenaline;
             public float m_blockAdrenaline;
-            public float m_armor;
-            public float m_armorPerLevel = 1f;
             public StatusEffect m_attackStatusEffect;
-            public float m_attackStatusEffectChance = 1f;
-            public StatusEffect m_equipStatusEffect;
-            public StatusEffect m_consumeStatusEffect;
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
-            public GameObject m_spawnOnHit;
-            public GameObject m_spawnOnHitTerrain;
             public PieceTable m_buildPieces;
-            public float m_food;
         }
 
         public int m_stack = 1;
         public float m_durability = 100f;
         public int m_quality = 1;
         public int m_variant;
-        public int m_worldLevel;
-        public bool m_pickedUp;
-        public long m_crafterID;
-        public string m_crafterName = "";
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         public SharedData m_shared = new SharedData();
         [NonSerialized] public Vector2i m_gridPos;
         [NonSerialized] public bool m_equipped;
         [NonSerialized] public GameObject m_dropPrefab;
-        [NonSerialized] public float m_lastAttackTime;
 
         /// <summary>A copy of the item data that shares its SharedData (as the game's MemberwiseClone).</summary>
         public ItemData Clone()
@@ -134,20 +105,14 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         }
 
         public bool IsTwoHanded() => m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft || m_shared.m_itemType == ItemType.Bow;
-        public bool HavePrimaryAttack() => m_shared.m_attack != null && !string.IsNullOrEmpty(m_shared.m_attack.m_attackAnimation);
-        public bool HaveSecondaryAttack() => m_shared.m_secondaryAttack != null && !string.IsNullOrEmpty(m_shared.m_secondaryAttack.m_attackAnimation);
-        public float GetWeight() => m_shared.m_weight * m_stack;
         public float GetMaxDurability() => m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
         public HitData.DamageTypes GetDamage() { HitData.DamageTypes d = m_shared.m_damages; d.Add(m_shared.m_damagesPerLevel, Mathf.Max(0, m_quality - 1)); return d; }
         public float GetBlockPower(float skillFactor) => m_shared.m_blockPower + Mathf.Max(0, m_quality - 1) * m_shared.m_blockPowerPerLevel;
-        public float GetArmor() => m_shared.m_armor + Mathf.Max(0, m_quality - 1) * m_shared.m_armorPerLevel;
         public Sprite GetIcon() => m_shared.m_icons != null && m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
-        public string GetTooltip() => m_shared.m_name + "\n" + m_shared.m_description;
     }
 
     public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
     public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
     public ItemData m_itemData = new ItemData();
     [NonSerialized] public ZNetView m_nview;
     [NonSerialized] public Rigidbody m_body;
@@ -216,7 +181,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public void SetStack(int stack) { m_itemData.m_stack = Mathf.Clamp(stack, 1, Mathf.Max(1, m_itemData.m_shared.m_maxStackSize)); Save(); }
 
     public bool CanPickup(bool autoPickupDelay = true) => !autoPickupDelay || Time.time - m_spawnTime > 0.5f;
-    public bool RemoveOne() { if (m_itemData.m_stack <= 1) { ZNetScene.instance.Destroy(gameObject); return true; } m_itemData.m_stack--; Save(); return true; }
 
     public string GetHoverText() => Localization.instance.Localize(GetHoverName() + (m_itemData.m_stack > 1 ? " x" + m_itemData.m_stack : "") + "\n[<color=yellow><b>$KEY_Use</b></color>] Pick up");
     public string GetHoverName() => m_itemData.m_shared.m_name;
@@ -253,10 +217,7 @@ public class Inventory
 
     public void Changed() => m_onChanged?.Invoke();
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-    public int NrOfItems() => m_inventory.Count;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
-    public float GetTotalWeight() { float w = 0f; foreach (var i in m_inventory) w += i.GetWeight(); return w; }
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
 
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
@@ -266,8 +227,6 @@ public class Inventory
             if ((name == null || item.m_shared.m_name == name) && (quality < 0 || item.m_quality == quality)) n += item.m_stack;
         return n;
     }
-
-    public bool HaveItem(string name, bool matchWorldLevel = true) => CountItems(name) > 0;
 
     public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)
     {
@@ -393,8 +352,6 @@ public class Inventory
         }
         Changed();
     }
-
-    public void RemoveAll() { m_inventory.Clear(); Changed(); }
 }
 
 /// <summary>The item and status effect registry: prefabs by name and hash, recipes, terrain operations.</summary>
@@ -431,35 +388,15 @@ public class ObjectDB : MonoBehaviour
             if (op != null) m_terrainOpsByHash[op.gameObject.name.GetStableHashCode()] = op;
     }
 
-    public void UpdateItemHashes() => UpdateRegisters();
-
     public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
     public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out GameObject go) ? go : null;
 
     public bool TryGetTerrainOp(int hash, out TerrainOp op) => m_terrainOpsByHash.TryGetValue(hash, out op);
 
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        foreach (Recipe r in m_recipes)
-            if (r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return r;
-        return null;
-    }
-
     public StatusEffect GetStatusEffect(int nameHash)
     {
         foreach (StatusEffect se in m_StatusEffects) if (se != null && se.NameHash() == nameHash) return se;
         return null;
-    }
-
-    public List<ItemDrop> GetAllItems(ItemDrop.ItemData.ItemType type, string startWith)
-    {
-        var list = new List<ItemDrop>();
-        foreach (GameObject go in m_items)
-        {
-            ItemDrop d = go != null ? go.GetComponent<ItemDrop>() : null;
-            if (d != null && d.m_itemData.m_shared.m_itemType == type && go.name.StartsWith(startWith)) list.Add(d);
-        }
-        return list;
     }
 }
 
@@ -468,37 +405,27 @@ public class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-    public float m_qualityResultAmountMultiplier = 1f;
-    public int m_listSortWeight = 100;
     public CraftingStation m_craftingStation;
-    public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
-    public bool m_requireOnlyOneIngredient;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 
     public int GetRequiredStationLevel(int quality) => Mathf.Max(1, m_minStationLevel) + (quality - 1);
-    public CraftingStation GetRequiredStation(int quality) => m_craftingStation;
 }
 
 /// <summary>Something a character may attack that is not a character (a base of Piece).</summary>
 public class StaticTarget : MonoBehaviour
 {
-    public bool m_primaryTarget;
-    public bool m_randomTarget = true;
-    public Vector3 GetCenter() => transform.position;
 }
 
 public class Piece : StaticTarget
 {
     public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Feasts = 5, Food = 6, Meads = 7, Max = 8, All = 100 }
-    public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
 
     [Serializable]
     public class Requirement
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
 
@@ -511,33 +438,10 @@ public class Piece : StaticTarget
     public string m_description = "";
     public bool m_enabled = true;
     public PieceCategory m_category;
-    public bool m_isUpgrade;
-    public int m_comfort;
-    public ComfortGroup m_comfortGroup;
-    public bool m_groundPiece;
-    public bool m_allowAltGroundPlacement;
-    public bool m_groundOnly;
-    public bool m_cultivatedGroundOnly;
-    public bool m_waterPiece;
-    public bool m_clipGround;
-    public bool m_clipEverything;
-    public bool m_noInWater;
-    public bool m_notOnWood;
-    public bool m_notOnTiltingSurface;
-    public bool m_inCeilingOnly;
-    public bool m_notOnFloor;
     public bool m_noClipping;
-    public bool m_onlyInTeleportArea;
-    public bool m_allowedInDungeons;
-    public float m_spaceRequirement;
-    public bool m_repairPiece;
     public bool m_canBeRemoved = true;
-    public bool m_allowRotatedOverlap;
-    public bool m_vegetationGroundOnly;
-    public Heightmap.Biome m_onlyInBiome;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
-    public GameObject m_destroyedLootPrefab;
     [NonSerialized] public ZNetView m_nview;
     [NonSerialized] public long m_creator;
 
@@ -556,10 +460,7 @@ public class Piece : StaticTarget
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_creator, uid);
     }
 
-    public long GetCreator() => m_creator;
     public bool IsPlacedByPlayer() => m_creator != 0L;
-    public bool IsCreator() => m_creator == (Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : -1L);
-    public bool CanBeRemoved() => m_canBeRemoved;
 
     /// <summary>The children tagged "snappoint".</summary>
     public void GetSnapPoints(List<Transform> points)
@@ -579,12 +480,6 @@ public class Piece : StaticTarget
         }
     }
 
-    public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)
-    {
-        foreach (Piece piece in s_allPieces)
-            if (piece != null && Vector3.Distance(p, piece.transform.position) < radius) pieces.Add(piece);
-    }
-
     public void DropResources()
     {
         foreach (Requirement r in m_resources)
@@ -599,8 +494,6 @@ public class Piece : StaticTarget
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public bool m_useCategories = true;
-    public bool m_canRemovePieces = true;
     [NonSerialized] public List<List<Piece>> m_availablePieces = new List<List<Piece>>();
     [NonSerialized] public int m_selectedCategory;
     [NonSerialized] public Vector2Int[] m_selectedPiece = new Vector2Int[32];
@@ -643,7 +536,6 @@ public class PieceTable : MonoBehaviour
     }
 
     public void SetCategory(int index) => m_selectedCategory = Mathf.Clamp(index, 0, Mathf.Max(0, Mathf.Max(m_availablePieces.Count, (int)Piece.PieceCategory.Max) - 1));
-    public int GetSelectedCategory() => m_selectedCategory;
     public void SetSelected(Vector2Int p)
     {
         if (m_selectedCategory >= m_selectedPiece.Length) Array.Resize(ref m_selectedPiece, m_selectedCategory + 1);
@@ -667,12 +559,7 @@ public class CraftingStation : MonoBehaviour
     public static readonly List<CraftingStation> m_allStations = new List<CraftingStation>();
     public string m_name = "";
     public Sprite m_icon;
-    public float m_discoverRange = 4f;
     public float m_rangeBuild = 10f;
-    public bool m_craftRequireRoof;
-    public bool m_craftRequireFire;
-    public bool m_showBasicRecipies;
-    public float m_useDistance = 2f;
     [NonSerialized] public ZNetView m_nview;
 
     public void Awake()
@@ -684,14 +571,6 @@ public class CraftingStation : MonoBehaviour
     public void OnDestroy() { m_allStations.Remove(this); }
 
     public int GetLevel(bool checkExtensions = true) => 1 + StationExtension.CountNear(this);
-    public bool InUseDistance(Humanoid human) => Vector3.Distance(human.transform.position, transform.position) < m_rangeBuild;
-
-    public static CraftingStation GetCraftingStation(Vector3 point)
-    {
-        foreach (CraftingStation s in m_allStations)
-            if (s != null && Vector3.Distance(s.transform.position, point) < s.m_rangeBuild) return s;
-        return null;
-    }
 
     public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
     {
@@ -725,9 +604,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public string m_name = "Container";
     public int m_width = 3;
     public int m_height = 2;
-    public bool m_checkGuardStone;
-    public bool m_autoDestroyEmpty;
-    public DropTable m_defaultItems = new DropTable();
     [NonSerialized] public Inventory m_inventory;
     [NonSerialized] public ZNetView m_nview;
 
@@ -737,7 +613,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_inventory = new Inventory(m_name, null, m_width, m_height);
     }
 
-    public Inventory GetInventory() => m_inventory;
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] Open");
     public string GetHoverName() => m_name;
     public bool Interact(Humanoid character, bool hold, bool alt) => !hold;
@@ -755,7 +630,6 @@ public class DropTable
         public int m_stackMin;
         public int m_stackMax;
         public float m_weight;
-        public bool m_dontScale;
     }
 
     public List<DropData> m_drops = new List<DropData>();
@@ -801,11 +675,7 @@ public class DropTable
 public class StatusEffect : ScriptableObject
 {
     public string m_name = "";
-    public string m_category = "";
-    public Sprite m_icon;
-    public string m_tooltip = "";
     public float m_ttl;
-    public float m_cooldown;
     [NonSerialized] public Character m_character;
     [NonSerialized] public float m_time;
     [NonSerialized] public int m_nameHash;
@@ -817,9 +687,7 @@ public class StatusEffect : ScriptableObject
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
     public virtual void ResetTime() { m_time = 0f; }
     public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { }
-    public virtual void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { }
     public virtual void Stop() { }
-    public float GetRemaningTime() => m_ttl - m_time;
 }
 
 /// <summary>Burning: the fire damage a character took is dealt over the effect's time, once a second.</summary>
@@ -860,7 +728,6 @@ public class SE_Burning : StatusEffect
 public class SEMan
 {
     public static readonly int s_statusEffectBurning = "Burning".GetStableHashCode();
-    public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
     public Character m_character;
     public ZNetView m_nview;
     public List<StatusEffect> m_statusEffects = new List<StatusEffect>();
@@ -872,9 +739,6 @@ public class SEMan
         foreach (StatusEffect se in m_statusEffects) if (se.NameHash() == nameHash) return se;
         return null;
     }
-
-    public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 
     public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
     {
@@ -893,15 +757,6 @@ public class SEMan
         se.Setup(m_character);
         m_statusEffects.Add(se);
         return se;
-    }
-
-    public bool RemoveStatusEffect(int nameHash, bool quiet = false)
-    {
-        StatusEffect se = GetStatusEffect(nameHash);
-        if (se == null) return false;
-        se.Stop();
-        m_statusEffects.Remove(se);
-        return true;
     }
 
     public void Update(float dt)
@@ -962,7 +817,6 @@ public class Skills : MonoBehaviour
         }
 
         public float GetNextLevelRequirement() => Mathf.Pow(Mathf.Floor(m_level + 1f), 1.5f) * 0.5f + 0.5f;
-        public float GetLevelPercentage() => m_level >= 100f ? 0f : Mathf.Clamp01(m_accumulator / GetNextLevelRequirement());
     }
 
     public List<SkillDef> m_skills = new List<SkillDef>();
@@ -989,8 +843,6 @@ public class Skills : MonoBehaviour
         return s;
     }
 
-    public bool IsSkillValid(SkillType type) => type != SkillType.None && GetSkillDef(type) != null;
-
     public void RaiseSkill(SkillType skillType, float factor = 1f)
     {
         if (skillType == SkillType.None) return;
@@ -1001,9 +853,4 @@ public class Skills : MonoBehaviour
 
     public float GetSkillLevel(SkillType skillType) => skillType == SkillType.None ? 0f : GetSkill(skillType)?.m_level ?? 0f;
     public float GetSkillFactor(SkillType skillType) => GetSkillLevel(skillType) / 100f;
-    public void CheatRaiseSkill(string name, float value, bool showMessage = true)
-    {
-        if (Enum.TryParse(name, true, out SkillType t) && GetSkill(t) is Skill s) { s.m_level = Mathf.Clamp(s.m_level + value, 0f, 100f); }
-    }
-    public List<Skill> GetSkillList() => new List<Skill>(m_skillData.Values);
 }

@@ -28,13 +28,7 @@ public class ZNet : MonoBehaviour
     public double GetTimeSeconds() => m_netTime;
     public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
     public void SetNetTime(double time) => m_netTime = time;
-    public bool IsServer() => true;
-    public bool IsDedicated() => false;
-    public static bool IsSinglePlayer => true;
-    public long GetUID() => m_uid;
     public List<ZNetPeer> GetPeers() => m_peers;
-    public List<ZNetPeer> GetConnectedPeers() => m_peers;
-    public static World GetWorldIfIsHost() => m_world;
 }
 
 public class ZNetPeer
@@ -53,7 +47,6 @@ public struct ZDOID : IEquatable<ZDOID>
 
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
 
-    public bool IsNone() => UserID == 0L && ID == 0u;
     public static bool operator ==(ZDOID a, ZDOID b) => a.UserID == b.UserID && a.ID == b.ID;
     public static bool operator !=(ZDOID a, ZDOID b) => !(a == b);
     public bool Equals(ZDOID other) => this == other;
@@ -79,8 +72,6 @@ public class ZDO
     public readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     public readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     public readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
-    public readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
-    public readonly Dictionary<int, byte[]> m_bytes = new Dictionary<int, byte[]>();
     public readonly Dictionary<int, ZDOID> m_zdoids = new Dictionary<int, ZDOID>();
 
     public enum ObjectType { Default, Prioritized, Solid, Terrain }
@@ -89,16 +80,13 @@ public class ZDO
 
     public bool IsValid() => ZDOMan.instance != null && ZDOMan.instance.m_objectsByID.ContainsKey(m_uid);
     public int GetPrefab() => m_prefab;
-    public void SetPrefab(int prefab) => m_prefab = prefab;
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos) => m_position = pos;
     public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rot) => m_rotation = rot;
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
-    public void SetLocal() => SetOwner(ZDOMan.GetSessionID());
 
     private void Changed() => DataRevision++;
 
@@ -114,10 +102,6 @@ public class ZDO
     public void Set(int hash, string value) { m_strings[hash] = value; Changed(); }
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, Vector3 value) { m_vec3[hash] = value; Changed(); }
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, Quaternion value) { m_quats[hash] = value; Changed(); }
-    public void Set(string name, byte[] bytes) => Set(name.GetStableHashCode(), bytes);
-    public void Set(int hash, byte[] bytes) { m_bytes[hash] = bytes; Changed(); }
     public void Set(string name, ZDOID id) => Set(name.GetStableHashCode(), id);
     public void Set(int hash, ZDOID id) { m_zdoids[hash] = id; Changed(); }
 
@@ -131,18 +115,9 @@ public class ZDO
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out long v) ? v : defaultValue;
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vec3.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out Quaternion v) ? v : defaultValue;
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_bytes.TryGetValue(hash, out byte[] v) ? v : defaultValue;
     public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
     public ZDOID GetZDOID(int hash) => m_zdoids.TryGetValue(hash, out ZDOID v) ? v : ZDOID.None;
-
-    public bool RemoveInt(int hash) => m_ints.Remove(hash);
-    public bool RemoveFloat(int hash) => m_floats.Remove(hash);
-    public bool RemoveLong(int hash) => m_longs.Remove(hash);
 }
 
 /// <summary>Every ZDO of the world, by id.</summary>
@@ -170,12 +145,6 @@ public class ZDOMan
         if (zdo == null || !m_objectsByID.Remove(zdo.m_uid)) return;
         m_onZDODestroyed?.Invoke(zdo);
     }
-
-    public void GetAllZDOsWithPrefab(string prefab, List<ZDO> zdos)
-    {
-        int hash = prefab.GetStableHashCode();
-        foreach (ZDO zdo in m_objectsByID.Values) if (zdo.m_prefab == hash) zdos.Add(zdo);
-    }
 }
 
 /// <summary>The hashes of the ZDO keys the game uses.</summary>
@@ -193,18 +162,12 @@ public static class ZDOVars
     public static readonly int s_location = "location".GetStableHashCode();
     public static readonly int s_seed = "seed".GetStableHashCode();
     public static readonly int s_tamed = "tamed".GetStableHashCode();
-    public static readonly int s_tameTimeLeft = "TameTimeLeft".GetStableHashCode();
     public static readonly int s_alert = "alert".GetStableHashCode();
     public static readonly int s_dead = "dead".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();
     public static readonly int s_user = "user".GetStableHashCode();
-    public static readonly int s_attachJoint = "attachJoint".GetStableHashCode();
-    public static readonly int s_items = "items".GetStableHashCode();
     public static readonly int s_stack = "stack".GetStableHashCode();
     public static readonly int s_quality = "quality".GetStableHashCode();
-    public static readonly int s_spawnTime = "spawn_time".GetStableHashCode();
-    public static readonly int s_support = "support".GetStableHashCode();
-    public static readonly int s_terrainModifierTimeCreated = "terrainModifierTimeCreated".GetStableHashCode();
     public static readonly int s_playerID = "playerID".GetStableHashCode();
     public static readonly int s_playerName = "playerName".GetStableHashCode();
     public static readonly int s_spawnPoint = "spawnpoint".GetStableHashCode();
@@ -259,20 +222,13 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public ZDO GetZDO() => m_zdo;
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
     public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
-    public void SetLocalScale(Vector3 scale) { transform.localScale = scale; if (IsValid()) m_zdo.Set("scale", scale); }
-    public void SetPersistent(bool persistent) { if (m_zdo != null) m_zdo.Persistent = persistent; }
     public void Destroy() { if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject); else UnityEngine.Object.Destroy(gameObject); }
-    public string GetPrefabName() => Utils.GetPrefabName(gameObject);
-    public static void StartGhostInit() { }
-    public static void FinishGhostInit() { }
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(Everybody, method, parameters);
 
@@ -318,7 +274,6 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject go) ? go : null;
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
     public bool HasPrefab(int hash) => m_namedPrefabs.ContainsKey(hash);
 
     public void AddInstance(ZDO zdo, ZNetView nview) { if (zdo != null) m_instances[zdo] = nview; }
@@ -352,7 +307,6 @@ public class ZNetScene : MonoBehaviour
         UnityEngine.Object.Destroy(go);
     }
 
-    public bool IsAreaReady(Vector3 point) => true;
     public bool InActiveArea(Vector3 point) => Player.m_localPlayer == null
         || Utils.DistanceXZ(point, Player.m_localPlayer.transform.position) <= StandInActiveRadius;
 
@@ -408,9 +362,6 @@ public class ZSyncTransform : MonoBehaviour
 {
     public bool m_syncPosition = true;
     public bool m_syncRotation = true;
-    public bool m_syncScale;
-    public bool m_syncBodyVelocity;
-    public bool m_characterParentSync;
 }
 
 public class ZSyncAnimation : MonoBehaviour
@@ -419,17 +370,12 @@ public class ZSyncAnimation : MonoBehaviour
     [NonSerialized] public readonly List<string> StandInTriggers = new List<string>();
     public void Awake() { m_animator = GetComponentInChildren<Animator>(); }
     public void SetTrigger(string name) { StandInTriggers.Add(name); }
-    public void SetBool(string name, bool value) { }
     public void SetFloat(string name, float value) { }
     public void SetInt(string name, int value) { }
-    public void SetSpeed(float speed) { }
 }
 
 public class ZSFX : MonoBehaviour
 {
     public float m_minVol = 1f;
     public float m_maxVol = 1f;
-    public float m_minPitch = 1f;
-    public float m_maxPitch = 1f;
-    public bool m_playOnAwake = true;
 }

@@ -21,22 +21,17 @@ public class Projectile : MonoBehaviour, IProjectile
     public float m_backstabBonus = 4f;
     public string m_statusEffect = "";
     public float m_healthReturn;
-    public bool m_canHitWater;
     public float m_ttl = 4f;
     public float m_gravity;
     public float m_drag;
     public float m_rayRadius;
     public float m_hitNoise = 50f;
-    public bool m_doOwnerRaytest;
     public bool m_stayAfterHitStatic;
     public bool m_stayAfterHitDynamic;
     public float m_stayTTL = 1f;
     public GameObject m_hideOnHit;
-    public bool m_stopEmittersOnHit = true;
     public bool m_bounce;
-    public bool m_bounceOnWater;
     public float m_bouncePower = 0.85f;
-    public float m_bounceRoughness = 0.3f;
     public int m_maxBounces = 99;
     public float m_minBounceVel = 0.25f;
     public bool m_respawnItemOnHit;
@@ -274,7 +269,6 @@ public class Projectile : MonoBehaviour, IProjectile
 /// it starts (or when its time runs out with m_hitAfterTtl), and again every m_hitInterval if that is set.</summary>
 public class Aoe : MonoBehaviour, IProjectile
 {
-    public string m_name = "";
     public bool m_useAttackSettings = true;
     public HitData.DamageTypes m_damage;
     public bool m_scaleDamageByDistance;
@@ -292,7 +286,6 @@ public class Aoe : MonoBehaviour, IProjectile
     public bool m_randomRotation;
     public bool m_hitOwner;
     public bool m_hitParent = true;
-    public bool m_hitSame;
     public bool m_hitFriendly = true;
     public bool m_hitEnemy = true;
     public bool m_hitCharacters = true;
@@ -301,7 +294,6 @@ public class Aoe : MonoBehaviour, IProjectile
     public bool m_ignorePVP;
     public bool m_canRaiseSkill = true;
     public bool m_useTriggers;
-    public bool m_triggerEnterOnly;
     public float m_radius = 4f;
     public float m_activationDelay;
     public float m_ttl = 4f;
@@ -457,8 +449,6 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
 {
     public GameObject m_itemPrefab;
     public int m_amount = 1;
-    public int m_minAmountScaled = 1;
-    public bool m_dontScale;
     public DropTable m_extraDrops = new DropTable();
     public string m_overrideName = "";
     public float m_respawnTimeMinutes;
@@ -466,7 +456,6 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     public GameObject m_hideWhenPicked;
     public bool m_useInteractAnimation;
     public bool m_defaultPicked;
-    public bool m_defaultEnabled = true;
     [NonSerialized] public ZNetView m_nview;
     [NonSerialized] public bool m_picked;
 
@@ -512,7 +501,6 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-    public bool CanBePicked() => !m_picked;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Pick(long sender, int bonus)
@@ -562,14 +550,12 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
         public Collider m_collider;
         public MeshRenderer m_meshRenderer;
         public float m_health;
-        public bool m_supported = true;
     }
 
     public string m_name = "";
     public float m_health = 2f;
     public HitData.DamageModifiers m_damageModifiers;
     public int m_minToolTier;
-    public bool m_supportCheck;
     public DropTable m_dropItems = new DropTable();
     [NonSerialized] public ZNetView m_nview;
     [NonSerialized] public List<HitArea> m_hitAreas;
@@ -607,7 +593,6 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
 
     public string GetHoverText() => Localization.instance.Localize(m_name);
     public string GetHoverName() => Localization.instance.Localize(m_name);
-    public DestructibleType GetDestructibleType() => DestructibleType.Default;
 
     public int GetAreaIndex(Collider area)
     {
@@ -730,7 +715,6 @@ public class MineRock : MonoBehaviour, IDestructible, Hoverable
 
     public string GetHoverText() => Localization.instance.Localize(m_name);
     public string GetHoverName() => Localization.instance.Localize(m_name);
-    public DestructibleType GetDestructibleType() => DestructibleType.Default;
     public void Damage(HitData hit) { if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Hit", hit); }
 
     public void RPC_Hit(long sender, HitData hit)
@@ -746,7 +730,6 @@ public class MineRock : MonoBehaviour, IDestructible, Hoverable
 /// <summary>Something that breaks (a small rock, a pile): health wears down by hits; then m_onDestroyed runs and it goes.</summary>
 public class Destructible : MonoBehaviour, IDestructible
 {
-    public DestructibleType m_destructibleType = DestructibleType.Default;
     public float m_health = 1f;
     public HitData.DamageModifiers m_damages;
     public float m_minDamageTreshold;
@@ -763,7 +746,6 @@ public class Destructible : MonoBehaviour, IDestructible
         if (m_nview != null && m_nview.IsValid()) m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
     }
 
-    public DestructibleType GetDestructibleType() => m_destructibleType;
     public void Damage(HitData hit) { if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Damage", hit); }
 
     public void RPC_Damage(long sender, HitData hit)
@@ -819,18 +801,12 @@ public class DropOnDestroyed : MonoBehaviour
 public class WearNTear : MonoBehaviour, IDestructible
 {
     public static readonly List<WearNTear> s_allInstances = new List<WearNTear>();
-    public bool m_noRoofWear = true;
-    public bool m_noSupportWear = true;
-    public bool m_supports = true;
     public float m_health = 100f;
     public HitData.DamageModifiers m_damages;
     public int m_minToolTier;
-    public float m_hitNoise;
-    public float m_destroyNoise;
     public bool m_burnable = true;
     public bool m_ashDamageImmune;
     public float m_ashDamageResist;
-    public bool m_triggerPrivateArea = true;
     [NonSerialized] public ZNetView m_nview;
     [NonSerialized] public Piece m_piece;
     [NonSerialized] public Action m_onDestroyed;
@@ -862,7 +838,6 @@ public class WearNTear : MonoBehaviour, IDestructible
 
     public void OnPlaced() { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_health, m_health); }
 
-    public DestructibleType GetDestructibleType() => DestructibleType.Default;
     public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
     public float GetHealthPercentage() => Mathf.Clamp01(GetHealth() / Mathf.Max(0.001f, m_health));
     public void Damage(HitData hit) { if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Damage", hit); }
@@ -886,7 +861,6 @@ public class WearNTear : MonoBehaviour, IDestructible
         return true;
     }
 
-    public void Repair() { if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Repair"); }
     public void RPC_Repair(long sender) { if (m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_health, m_health); }
 
     public void Remove(bool blockDrop = false) { if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Remove", blockDrop); }
@@ -940,7 +914,6 @@ public class TreeBase : MonoBehaviour, IDestructible
     public HitData.DamageModifiers m_damageModifiers;
     public int m_minToolTier;
     public DropTable m_dropWhenDestroyed = new DropTable();
-    public GameObject m_trunk;
     public GameObject m_stubPrefab;
     public GameObject m_logPrefab;
     [NonSerialized] public ZNetView m_nview;
@@ -951,7 +924,6 @@ public class TreeBase : MonoBehaviour, IDestructible
         if (m_nview != null && m_nview.IsValid()) m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
     }
 
-    public DestructibleType GetDestructibleType() => DestructibleType.Tree;
     public void Damage(HitData hit) { if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Damage", hit); }
 
     public void RPC_Damage(long sender, HitData hit)
@@ -980,7 +952,6 @@ public class TreeLog : MonoBehaviour, IDestructible
         if (m_nview != null && m_nview.IsValid()) m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
     }
 
-    public DestructibleType GetDestructibleType() => DestructibleType.Tree;
     public void Damage(HitData hit) { if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Damage", hit); }
 
     public void RPC_Damage(long sender, HitData hit)
@@ -1046,14 +1017,12 @@ public class Vagon : MonoBehaviour, Hoverable, Interactable
     public Transform m_attachPoint;
     public Transform m_lineAttachPoints0;
     public Transform m_lineAttachPoints1;
-    public Vector3 m_lineAttachOffset = Vector3.zero;
     public Vector3 m_attachOffset = new Vector3(0f, 0.8f, 0f);
     public float m_detachDistance = 2f;
     public float m_breakForce = 10000f;
     public float m_spring = 5000f;
     public float m_springDamping = 1000f;
     public float m_baseMass = 20f;
-    public float m_itemWeightMassFactor = 1f;
     public float m_wheelRadius = 0.5f;
     public Rigidbody[] m_wheels = new Rigidbody[0];
     public List<LoadData> m_loadVis = new List<LoadData>();
@@ -1124,7 +1093,6 @@ public class Vagon : MonoBehaviour, Hoverable, Interactable
 
     public bool IsAttached() => m_attachedObject != null;
     public bool IsAttached(Character character) => character != null && m_attachedObject == character.gameObject;
-    public bool InUse() => IsAttached();
 
     public void FixedUpdate()
     {

@@ -1,8 +1,8 @@
 // Stand-in for the game's assembly (assembly_valheim, Valheim): the Player - the local player reads
 // ZInput each frame (SetMouseLook, SetControls -> attacks through Humanoid.StartAttack, "Use" ->
 // Interact with the hovered object, "Hotbar1".."Hotbar8" -> UseItem on the hovered object), builds
-// with the hammer (placement ghost, snap points, PlacePiece), learns recipes, crafts (StandInCraft),
-// teleports, rides, picks items up, has stamina and skills.
+// with the hammer (placement ghost, snap points, PlacePiece), learns recipes, teleports, rides,
+// picks items up, has stamina and skills.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -16,8 +16,6 @@ public class Player : Humanoid
         ExtensionMissingStation = 7, WrongBiome = 8, NeedCultivated = 9, NeedDirt = 10, NotInDungeon = 11, NoRayHits = 12
     }
 
-    public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
-
     public static Player m_localPlayer;
     public static readonly List<Player> s_players = new List<Player>();
 
@@ -30,7 +28,6 @@ public class Player : Humanoid
     public float m_dodgeStaminaUsage = 10f;
     public float m_jumpStaminaUsage = 10f;
     public float m_runStaminaDrain = 10f;
-    public float m_baseHP = 25f;
 
     [NonSerialized] public Skills m_skills;
     [NonSerialized] public long m_playerID;
@@ -51,7 +48,6 @@ public class Player : Humanoid
     [NonSerialized] public int m_interactMask;
     [NonSerialized] public HashSet<string> m_knownRecipes = new HashSet<string>();
     [NonSerialized] public HashSet<string> m_knownMaterial = new HashSet<string>();
-    [NonSerialized] public HashSet<string> m_knownStations = new HashSet<string>();
     [NonSerialized] public float m_knownTimer;
     [NonSerialized] public float m_wakeupTimer = -1f;
     [NonSerialized] public bool m_teleporting;
@@ -72,7 +68,6 @@ public class Player : Humanoid
     [NonSerialized] public GameObject m_standInHover;
     [NonSerialized] public float m_lastHoverInteractTime;
     [NonSerialized] public float m_reviveTimer;
-    [NonSerialized] public float m_queuedDodgeTimer;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Awake()
@@ -113,18 +108,6 @@ public class Player : Humanoid
         return null;
     }
 
-    public static Player GetClosestPlayer(Vector3 point, float maxRange)
-    {
-        Player best = null;
-        float bestD = float.MaxValue;
-        foreach (Player p in s_players)
-        {
-            float d = Vector3.Distance(p.transform.position, point);
-            if (d < bestD && d < maxRange) { best = p; bestD = d; }
-        }
-        return best;
-    }
-
     public long GetPlayerID() => m_playerID;
     public string GetPlayerName() => m_playerName;
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
@@ -145,7 +128,6 @@ public class Player : Humanoid
     // --- stamina -------------------------------------------------------------------------------
 
     public float GetStamina() => m_stamina;
-    public float GetMaxStamina() => m_maxStamina;
     public bool HaveStamina(float amount = 0f) => m_stamina > amount || m_ghostMode;
 
     public void UseStamina(float v)
@@ -371,7 +353,6 @@ public class Player : Humanoid
 
     public bool IsWeaponLoaded() => m_weaponLoaded;
     public void StartReload(float seconds) { if (m_reloadTimer < 0f) m_reloadTimer = Mathf.Max(0.1f, seconds); }
-    public void ResetLoadedWeapon() { m_weaponLoaded = false; m_reloadTimer = -1f; }
 
     public void UpdateReload(float dt)
     {
@@ -470,7 +451,6 @@ public class Player : Humanoid
     // --- recipes and crafting ------------------------------------------------------------------
 
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
-    public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
 
     /// <summary>Learns the recipes and pieces whose materials the player has seen.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -514,8 +494,6 @@ public class Player : Humanoid
         }
     }
 
-    public CraftingStation GetCurrentCraftingStation() => CraftingStation.GetCraftingStation(transform.position);
-
     public bool RequiredCraftingStation(Recipe recipe, int qualityLevel, bool checkLevel)
     {
         if (recipe.m_craftingStation == null) return true;
@@ -543,31 +521,10 @@ public class Player : Humanoid
         return HaveRequirements(piece.m_resources, false, 1);
     }
 
-    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel) => m_noPlacementCost || HaveRequirements(recipe.m_resources, discover, qualityLevel);
-
     public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1)
     {
         foreach (Piece.Requirement r in requirements)
             if (r.m_resItem != null) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.GetAmount(Mathf.Max(1, qualityLevel)), itemQuality);
-    }
-
-    /// <summary>Stand-in for the crafting menu: crafts the item whose prefab is named so, if the
-    /// recipe is available here, the station level is enough and the materials are carried.
-    /// Returns what the player was told.</summary>
-    public string StandInCraft(string itemPrefab)
-    {
-        List<Recipe> available = new List<Recipe>();
-        GetAvailableRecipes(ref available);
-        Recipe recipe = available.Find(r => r.m_item != null && r.m_item.gameObject.name == itemPrefab);
-        if (recipe == null) return "no recipe for " + itemPrefab + " here";
-        if (!m_noPlacementCost && !RequiredCraftingStation(recipe, 1, true)) { Message(MessageHud.MessageType.Center, "Requires a better station"); return "station level too low"; }
-        if (!HaveRequirements(recipe, false, 1)) { Message(MessageHud.MessageType.Center, "Missing requirements"); return "missing requirements"; }
-        if (!m_inventory.CanAddItem(recipe.m_item.gameObject, recipe.m_amount)) { Message(MessageHud.MessageType.Center, "Your inventory is full"); return "inventory full"; }
-        if (!m_noPlacementCost) ConsumeResources(recipe.m_resources, 1);
-        m_inventory.AddItem(recipe.m_item.gameObject, recipe.m_amount);
-        Message(MessageHud.MessageType.TopLeft, "Crafted " + recipe.m_item.m_itemData.m_shared.m_name, recipe.m_amount);
-        RaiseSkill(Skills.SkillType.Crafting, 1f);
-        return "crafted " + itemPrefab;
     }
 
     // --- building ------------------------------------------------------------------------------
@@ -789,7 +746,6 @@ public class Player : Humanoid
     }
 
     public bool IsRiding() => m_doodadController != null && m_doodadController.IsValid() && m_doodadController is Sadle;
-    public IDoodadController GetDoodadController() => m_doodadController;
     public bool IsAttached() => m_attached;
 
     public void StartDoodadControl(IDoodadController shipControl)
@@ -846,5 +802,4 @@ public class Player : Humanoid
     public void ToggleDebugFly() { m_debugFly = !m_debugFly; if (m_body != null) m_body.useGravity = !m_debugFly; }
     public bool InDebugFlyMode() => m_debugFly;
     public void SetPVP(bool enabled) { m_pvp = enabled; }
-    public override bool IsEncumbered() => m_inventory.GetTotalWeight() > 300f;
 }

@@ -13,7 +13,6 @@ namespace SoftReferenceableAssets
         public SoftReference(T asset) { m_asset = asset; m_loads = 0; }
 
         public bool IsValid => m_asset != null;
-        public bool IsLoaded => m_asset != null;
         public T Asset => m_asset;
         public void Load() { m_loads++; }
         public void Release() { if (m_loads > 0) m_loads--; }

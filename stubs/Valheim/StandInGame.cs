@@ -27,7 +27,6 @@ public static class StandInGame
     public const float GroundHeight = 32f;
     public const float WaterLevel = 30f;
     public static readonly Vector3 PlayerStart = new Vector3(0f, GroundHeight, 0f);
-    public static readonly Vector3 PondCentre = WorldGenerator.StandInPondCentre;
     public const float ShoreX = 33f;
 
     public static bool Started;

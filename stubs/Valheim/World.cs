@@ -1,6 +1,6 @@
 // Stand-in for the game's assembly (assembly_valheim, Valheim): the world - WorldGenerator (biomes and
 // base heights), Heightmap (the ground as a height field that TerrainOps change), ZoneSystem (zones,
-// global keys, ground queries, locations and vegetation), EnvMan (time of day, rain), Floating,
+// global keys, ground queries, locations and vegetation), EnvMan (rain), Floating,
 // TerrainOp, TerrainModifier, Location, LocationProxy, alt biome lists, SpawnSystem, CreatureSpawner,
 // SpawnArea.
 //
@@ -26,8 +26,6 @@ public struct Vector2s : IEquatable<Vector2s>
     public bool Equals(Vector2s o) => x == o.x && y == o.y;
     public override bool Equals(object obj) => obj is Vector2s o && Equals(o);
     public override int GetHashCode() => (x << 16) ^ (ushort)y;
-    public static bool operator ==(Vector2s a, Vector2s b) => a.Equals(b);
-    public static bool operator !=(Vector2s a, Vector2s b) => !a.Equals(b);
     public override string ToString() => "(" + x + ", " + y + ")";
 }
 
@@ -158,7 +156,6 @@ public class Heightmap : MonoBehaviour
     }
 
     public float GetLava(Vector3 worldPos) => WorldGenerator.StandInLava(worldPos.x, worldPos.z);
-    public Biome GetBiome(Vector3 point) => FindBiome(point);
 
     public static Heightmap FindHeightmap(Vector3 point) => s_heightmaps.Count > 0 ? s_heightmaps[0] : null;
 
@@ -244,14 +241,7 @@ public class Heightmap : MonoBehaviour
 public class TerrainModifier : MonoBehaviour
 {
     public enum PaintType { Dirt, Cultivate, Paved, Reset, ClearVegetation }
-    public int m_sortOrder;
     public bool m_level;
-    public float m_levelRadius = 2f;
-    public bool m_smooth;
-    public float m_smoothRadius = 2f;
-    public bool m_paintCleared = true;
-    public PaintType m_paintType;
-    public float m_paintRadius = 2f;
 }
 
 /// <summary>A one-shot change of the ground: applied when it wakes at its place, then it goes away.</summary>
@@ -272,7 +262,6 @@ public class TerrainOp : MonoBehaviour
         public float m_smoothRadius = 2f;
         public float m_smoothPower = 3f;
         public bool m_paintCleared = true;
-        public bool m_paintHeightCheck;
         public TerrainModifier.PaintType m_paintType;
         public float m_paintRadius = 2f;
     }
@@ -322,7 +311,6 @@ public class ZoneSystem : MonoBehaviour
         public bool m_enable = true;
         public float m_min;
         public float m_max = 10f;
-        public bool m_forcePlacement;
         public float m_scaleMin = 1f;
         public float m_scaleMax = 1f;
         public Heightmap.Biome m_biome;
@@ -330,22 +318,17 @@ public class ZoneSystem : MonoBehaviour
         public bool m_blockCheck = true;
         public float m_minAltitude = -1000f;
         public float m_maxAltitude = 1000f;
-        public float m_minTilt;
         public float m_maxTilt = 90f;
         public int m_groupSizeMin = 1;
         public int m_groupSizeMax = 1;
-        public float m_groupRadius;
     }
 
     [Serializable]
     public class ZoneLocation
     {
-        public bool m_enable = true;
         public string m_prefabName = "";
         public SoftReferenceableAssets.SoftReference<GameObject> m_prefab;
         public Heightmap.Biome m_biome;
-        public int m_quantity = 1;
-        public bool m_prioritized;
         public float m_exteriorRadius = 10f;
         public float m_interiorRadius = 10f;
         [NonSerialized] public int m_hash;
@@ -434,7 +417,6 @@ public class ZoneSystem : MonoBehaviour
     public static Vector3 GetZonePos(Vector2s id) => new Vector3(id.x * m_zoneSize, 0f, id.y * m_zoneSize);
 
     public bool IsZoneLoaded(Vector3 point) => true;
-    public bool IsZoneGenerated(Vector2s zone) => m_generatedZones.Contains(zone);
 
     public bool GetGroundHeight(Vector3 p, out float height) => Heightmap.GetHeight(p, out height);
 
@@ -455,8 +437,6 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
     public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
     public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
-    public void ResetGlobalKeys() => m_globalKeys.Clear();
-    public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
 
     /// <summary>Spawns a location by name at pos, at once (the game's "location" console command).</summary>
     public bool TestSpawnLocation(string name, Vector3 pos, bool disableSave = true)
@@ -574,7 +554,6 @@ public class Location : MonoBehaviour
     public float m_interiorRadius = 20f;
     public bool m_hasInterior;
     public bool m_noBuild = true;
-    public GameObject m_interiorPrefab;
 
     public void Awake() { s_allLocations.Add(this); }
     public void OnDestroy() { s_allLocations.Remove(this); }
@@ -650,9 +629,7 @@ public class EnvMan : MonoBehaviour
 {
     public static EnvMan s_instance;
     public static EnvMan instance => s_instance;
-    public long m_dayLengthSec = 1800L;
     public static bool StandInRain;
-    public string m_forceEnv = "";
 
     public void Awake() { s_instance = this; }
     public void OnDestroy() { if (s_instance == this) s_instance = null; }
@@ -660,21 +637,6 @@ public class EnvMan : MonoBehaviour
     public static void StandInSetRain(bool rain) => StandInRain = rain;
 
     public static bool IsWet() => s_instance != null && StandInRain;
-    public static bool IsCold() => false;
-    public static bool IsFreezing() => false;
-    public bool IsEnvironment(string name) => (StandInRain ? "Rain" : "Clear") == name;
-    public string GetCurrentEnvironmentName() => StandInRain ? "Rain" : "Clear";
-
-    public float GetDayFraction()
-    {
-        double t = ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0.0;
-        return (float)(t % m_dayLengthSec / m_dayLengthSec);
-    }
-
-    public int GetDay() => ZNet.instance != null ? (int)(ZNet.instance.GetTimeSeconds() / m_dayLengthSec) : 0;
-    public bool IsDay() { float f = GetDayFraction(); return f >= 0.25f && f <= 0.75f; }
-    public bool IsNight() => !IsDay();
-    public static bool IsDaylight() => s_instance == null || s_instance.IsDay();
 }
 
 public class Floating : MonoBehaviour
@@ -685,9 +647,6 @@ public class Floating : MonoBehaviour
         if (type == LiquidType.Tar) return -10000f;
         return ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : -10000f;
     }
-
-    public static bool IsUnderWater(Vector3 p) =>
-        ZoneSystem.instance != null && p.y < GetLiquidLevel(p) && ZoneSystem.instance.GetGroundHeight(p) < GetLiquidLevel(p);
 }
 
 /// <summary>Spawns the world's creatures near the player now and then, by biome; each spawn goes
@@ -704,11 +663,8 @@ public class SpawnSystem : MonoBehaviour
         public int m_maxSpawned = 2;
         public float m_spawnInterval = 30f;
         public float m_spawnChance = 100f;
-        public float m_spawnDistance = 10f;
         public float m_spawnRadiusMin = 30f;
         public float m_spawnRadiusMax = 50f;
-        public int m_groupSizeMin = 1;
-        public int m_groupSizeMax = 1;
         public bool m_huntPlayer;
     }
 
@@ -802,11 +758,9 @@ public class SpawnArea : MonoBehaviour
     public class SpawnData
     {
         public GameObject m_prefab;
-        public float m_weight = 1f;
     }
 
     public List<SpawnData> m_prefabs = new List<SpawnData>();
-    public float m_levelupChance = 15f;
     public float m_spawnIntervalSec = 30f;
     public float m_triggerDistance = 25f;
     public float m_spawnRadius = 2f;

@@ -23,7 +23,6 @@ namespace BepInEx.Logging
     public interface ILogSource : IDisposable
     {
         string SourceName { get; }
-        event EventHandler<LogEventArgs> LogEvent;
     }
 
     public interface ILogListener : IDisposable
@@ -62,12 +61,10 @@ namespace BepInEx.Logging
             Logger.Dispatch(this, args);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
 
         public void Dispose() { Logger.Sources.Remove(this); }
     }

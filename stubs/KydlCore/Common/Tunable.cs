@@ -11,21 +11,15 @@ namespace KydlCore.Common
 
         public Tunable(string section, string key, T defaultValue, T min, T max, string description)
         {
-            Section = section;
-            Key = key;
             Min = min;
             Max = max;
-            Description = description;
             Default = Clamp(defaultValue);
             _value = Default;
         }
 
-        public string Section { get; }
-        public string Key { get; }
         public T Default { get; }
         public T Min { get; }
         public T Max { get; }
-        public string Description { get; }
 
         public T Value
         {
@@ -41,7 +35,5 @@ namespace KydlCore.Common
             if (Comparer<T>.Default.Compare(v, Max) > 0) return Max;
             return v;
         }
-
-        public override string ToString() => Section + "." + Key + " = " + _value;
     }
 }
