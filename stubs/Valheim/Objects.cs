@@ -907,16 +907,18 @@ public class WearNTear : MonoBehaviour, IDestructible
     }
 }
 
-/// <summary>A standing tree: chopping wears it down; then it drops its logs' items and goes.</summary>
-public class TreeBase : MonoBehaviour, IDestructible
+/// <summary>What TreeBase and TreeLog share (stand-in only): the damage RPC; once the health is gone,
+/// the drops fall where the part says and the part goes.</summary>
+public abstract class StandInTree : MonoBehaviour, IDestructible
 {
-    public float m_health = 1f;
-    public HitData.DamageModifiers m_damageModifiers;
     public int m_minToolTier;
     public DropTable m_dropWhenDestroyed = new DropTable();
-    public GameObject m_stubPrefab;
-    public GameObject m_logPrefab;
     [NonSerialized] public ZNetView m_nview;
+
+    protected abstract float StandInHealth { get; }
+    protected abstract HitData.DamageModifiers StandInModifiers { get; }
+    protected abstract Vector3 StandInDropPoint();
+    protected virtual void StandInFallen() { }
 
     public void Awake()
     {
@@ -929,39 +931,41 @@ public class TreeBase : MonoBehaviour, IDestructible
     public void RPC_Damage(long sender, HitData hit)
     {
         if (!m_nview.IsOwner()) return;
-        if (!StandInHits.TakeHit(m_nview, hit.Clone(), m_damageModifiers, m_minToolTier, m_health, out float health) || health > 0f) return;
+        if (!StandInHits.TakeHit(m_nview, hit.Clone(), StandInModifiers, m_minToolTier, StandInHealth, out float health) || health > 0f) return;
         foreach (GameObject drop in m_dropWhenDestroyed.GetDropList())
-            Instantiate(drop, transform.position + Vector3.up * 1f + UnityEngine.Random.insideUnitSphere * 0.5f, Quaternion.identity);
-        if (m_stubPrefab != null) Instantiate(m_stubPrefab, transform.position, transform.rotation);
-        if (m_logPrefab != null) Instantiate(m_logPrefab, transform.position + Vector3.up * 2f, transform.rotation);
+            Instantiate(drop, StandInDropPoint(), Quaternion.identity);
+        StandInFallen();
         m_nview.Destroy();
     }
 }
 
-public class TreeLog : MonoBehaviour, IDestructible
+/// <summary>A standing tree: chopping wears it down; then it drops its logs' items and goes.</summary>
+public class TreeBase : StandInTree
+{
+    public float m_health = 1f;
+    public HitData.DamageModifiers m_damageModifiers;
+    public GameObject m_stubPrefab;
+    public GameObject m_logPrefab;
+
+    protected override float StandInHealth => m_health;
+    protected override HitData.DamageModifiers StandInModifiers => m_damageModifiers;
+    protected override Vector3 StandInDropPoint() => transform.position + Vector3.up * 1f + UnityEngine.Random.insideUnitSphere * 0.5f;
+
+    protected override void StandInFallen()
+    {
+        if (m_stubPrefab != null) Instantiate(m_stubPrefab, transform.position, transform.rotation);
+        if (m_logPrefab != null) Instantiate(m_logPrefab, transform.position + Vector3.up * 2f, transform.rotation);
+    }
+}
+
+public class TreeLog : StandInTree
 {
     public float m_health = 60f;
     public HitData.DamageModifiers m_damages;
-    public int m_minToolTier;
-    public DropTable m_dropWhenDestroyed = new DropTable();
-    [NonSerialized] public ZNetView m_nview;
 
-    public void Awake()
-    {
-        m_nview = GetComponent<ZNetView>();
-        if (m_nview != null && m_nview.IsValid()) m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
-    }
-
-    public void Damage(HitData hit) { if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Damage", hit); }
-
-    public void RPC_Damage(long sender, HitData hit)
-    {
-        if (!m_nview.IsOwner()) return;
-        if (!StandInHits.TakeHit(m_nview, hit.Clone(), m_damages, m_minToolTier, m_health, out float health) || health > 0f) return;
-        foreach (GameObject drop in m_dropWhenDestroyed.GetDropList())
-            Instantiate(drop, transform.position + Vector3.up * 0.5f, Quaternion.identity);
-        m_nview.Destroy();
-    }
+    protected override float StandInHealth => m_health;
+    protected override HitData.DamageModifiers StandInModifiers => m_damages;
+    protected override Vector3 StandInDropPoint() => transform.position + Vector3.up * 0.5f;
 }
 
 /// <summary>A fire on the ground: burns what is within its radius once a second until its time is up.</summary>
