@@ -451,6 +451,17 @@ namespace GunPowdered.Integrations.HarmonyPatches
         }
     }
 
+    // Every peer gives a cave's network object its CaveClaim as the location comes alive, so the owner can answer a claim before anyone enters.
+    [HarmonyPatch(typeof(LocationProxy), "SpawnLocation")]
+    internal static class CaveClaimPatch
+    {
+        private static void Postfix(LocationProxy __instance, bool __result)
+        {
+            if (__result && __instance.GetComponentInChildren<Teleport>() != null && __instance.GetComponent<CaveClaim>() == null)
+                __instance.gameObject.AddComponent<CaveClaim>();
+        }
+    }
+
     // Lab helper: logs every hit a watched character takes, with its health before and after.
     internal static class DamageWatchTestPatch
     {

@@ -52,6 +52,21 @@ namespace GunPowdered.Tests.Game
                 TestGame.Run(4.5f);
                 Assert.Equal(3, Play.Near<Pickable>("GP_GuanoDeposit", inside, 30f).Count);
                 Assert.Equal((filled + 1, placed + 3), (CaveEntryPlacer.Stats.Filled, CaveEntryPlacer.Stats.Placed));
+
+                // A cave nobody entered yet answers the claim hook; once claimed, a cave run that
+                // reaches it with its location loaded anew places nothing and counts it as filled before.
+                Play.Place(Play.OnGround(-2169f, -2870f));
+                TestGame.Run(0.5f);
+                Assert.Equal("asked", TestGame.Lab("GunPowdered.claimCave TrollCave02"));
+                TestGame.Run(0.2f);
+                Assert.Equal("granted", TestGame.Lab("GunPowdered.caveClaimAnswer"));
+                Play.Place(StandInGame.PlayerStart);
+                TestGame.Run(0.5f);
+                Assert.Equal("started 1", TestGame.Lab("GunPowdered.enterCaves TrollCave02 1"));
+                for (int i = 0; i < 120 && TestGame.Lab("GunPowdered.caveRunLeft") != "0"; i++) TestGame.Run(1f);
+                Assert.Equal("ok", TestGame.Lab("GunPowdered.caveRunVerdict"));
+                Assert.Contains("entered 1 of 1, filled earlier 1", TestGame.Lab("GunPowdered.caveRunResult"));
+                Assert.Equal((filled + 1, placed + 3), (CaveEntryPlacer.Stats.Filled, CaveEntryPlacer.Stats.Placed));
             }
             finally { Play.LeaveGathering(p); }
         }

@@ -55,15 +55,15 @@ namespace GunPowdered.Features.Guano.Infrastructure
                 if (RuleLog.Due("CaveEntryPlacer.OnEntered:skip")) ModLog.Every("CaveEntryPlacer.OnEntered:skip", 2d, "CaveEntryPlacer.OnEntered: returns false - not the local player from outside, no location, or guano off");
                 return false;
             }
-            // The claim lives on the location's network object; it is added there the first
-            // time somebody comes in.
+            // The claim lives on the location's network object; CaveClaimPatch puts it there as
+            // the location comes alive.
             ZNetView nv = loc.GetComponentInParent<ZNetView>();
-            if (nv == null || !nv.IsValid())
+            CaveClaim claim = nv != null && nv.IsValid() ? nv.GetComponent<CaveClaim>() : null;
+            if (claim == null)
             {
-                ModLog.Verbose("CaveEntryPlacer: " + loc.name + " has no valid network object - nothing placed");
+                ModLog.Verbose("CaveEntryPlacer: " + loc.name + " has no valid network object with a CaveClaim - nothing placed");
                 return false;
             }
-            CaveClaim claim = nv.GetComponent<CaveClaim>() ?? nv.gameObject.AddComponent<CaveClaim>();
             if (claim.Placed)
             {
                 ModLog.Decision("cave guano", "nothing placed", loc.name + " was filled before");
