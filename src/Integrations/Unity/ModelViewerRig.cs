@@ -19,7 +19,6 @@ namespace GunPowdered.Integrations.Unity
         internal ModelViewerRig(Func<string, GameObject> makeModel, int layer, ViewerSettings settings,
             Action<UnityEngine.Object> track, Action<string> log, string name)
         {
-            settings = settings ?? new ViewerSettings();
             _root = new GameObject(name);
             _root.transform.position = Park;
             _root.layer = layer;
@@ -33,12 +32,9 @@ namespace GunPowdered.Integrations.Unity
 
             Light key = AddLight(name + "_key", layer, settings.KeyLight, new Vector3(50f, -30f, 0f));
             Light fill = AddLight(name + "_fill", layer, settings.FillLight, new Vector3(20f, 150f, 0f));
-            if (track != null)
-            {
-                track(_root);
-                track(cam.targetTexture);
-            }
-            if (log != null) log("ModelViewerRig: " + name + " on layer " + layer + " at " + Park.ToString("0") + ", frame " + height + " px, lights " + key.intensity.ToString("0.##") + " / " + fill.intensity.ToString("0.##"));
+            track(_root);
+            track(cam.targetTexture);
+            log("ModelViewerRig: " + name + " on layer " + layer + " at " + Park.ToString("0") + ", frame " + height + " px, lights " + key.intensity.ToString("0.##") + " / " + fill.intensity.ToString("0.##"));
         }
 
         private Light AddLight(string name, int layer, float intensity, Vector3 euler)

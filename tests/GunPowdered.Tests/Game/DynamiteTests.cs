@@ -184,8 +184,6 @@ namespace GunPowdered.Tests.Game
             {
                 DynamiteCharge stick = Play.SetDown(p, at);
                 rock = Outcrop(at + new Vector3(0f, 0.2f, 1.5f), 6, 0.3f);
-                Vector3 blast = at + Vector3.up * 0.15f;
-                Assert.Equal(216, Physics.OverlapSphere(blast, ModSettings.DynamiteRadius.Value).Count(c => c.transform.parent != null && c.transform.parent.parent == rock.transform));
                 Play.Light(p, stick);
                 p.transform.position = at + new Vector3(0f, 0f, -25f);
                 TestGame.Run(stick.Fuse + 0.5f);

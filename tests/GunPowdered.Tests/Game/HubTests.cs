@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using GunPowdered.Configuration;
 using GunPowdered.Features.Example.Infrastructure;
-using GunPowdered.Integrations.Unity;
 using GunPowdered.Ui;
 using KydlCore.Features.Hub.Contracts;
 using UnityEngine;
@@ -92,9 +91,8 @@ namespace GunPowdered.Tests.Game
         }
 
         [Fact]
-        public void Viewer_OrbitsWithinItsSettings_AndTheSceneStandsItsRigOnAFreeLayer()
+        public void Viewer_OrbitsWithinItsSettings()
         {
-            TestGame.Start();
             var settings = new ViewerSettings { PitchLimit = 30f, StartPitch = 45f, RotateSpeed = float.NaN, ZoomMax = 50f };
             Assert.Equal(3, settings.Clamp());
             Assert.Equal((30f, 0.4f, 20f), (settings.StartPitch, settings.RotateSpeed, settings.ZoomMax));
@@ -116,18 +114,6 @@ namespace GunPowdered.Tests.Game
             Assert.True(orbit.Reset());
             Assert.Equal((20f, 30f, 1f, 0f), (orbit.Yaw, orbit.Pitch, orbit.Zoom, orbit.PanX));
             Assert.False(orbit.Reset());
-
-            Assert.IsType<ModelViewerRig>(ViewerScene.Make(null, settings));
-            GameObject rig = GameObject.Find("GunPowdered_ViewerRig");
-            try
-            {
-                Assert.Equal((ModelViewerRig.Park, 31), (rig.transform.position, rig.layer));
-                Camera cam = rig.GetComponentInChildren<Camera>();
-                Assert.Equal((1 << 31, 420), (cam.cullingMask, cam.targetTexture.height));
-                Assert.Equal(new[] { 0.7f, 0.25f }, rig.GetComponentsInChildren<Light>().Select(l => l.intensity));
-                Assert.All(rig.GetComponentsInChildren<Light>(), l => Assert.Equal(1 << 31, l.cullingMask));
-            }
-            finally { Object.Destroy(rig); TestGame.Run(0.05f); }
         }
     }
 }

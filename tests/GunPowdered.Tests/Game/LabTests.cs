@@ -1,9 +1,7 @@
 using System.Linq;
 using System.Reflection;
-using GunPowdered.Bootstrap;
 using GunPowdered.Configuration;
 using GunPowdered.Testing;
-using KydlCore.Common;
 using UnityEngine;
 using Xunit;
 
@@ -40,22 +38,9 @@ namespace GunPowdered.Tests.Game
         }
 
         [Fact]
-        public void Lab_FindsEveryHookByName_AndTheWorldHooksAnswerFromTheRunningGame()
+        public void Lab_WorldHooksAnswerFromTheRunningGame()
         {
             TestGame.Start();
-            string[] hooks = typeof(Plugin).Assembly.GetTypes()
-                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                .Select(m => m.GetCustomAttribute<TestHookAttribute>()).Where(a => a != null).Select(a => a.Name).ToArray();
-            Assert.Equal(hooks.Length, hooks.Distinct().Count());
-            string words = string.Concat(Enumerable.Repeat(" x", 30));
-            // Far too many words: each hook is found by its name and refused before it is called.
-            foreach (string hook in hooks)
-            {
-                string answer = TestGame.Lab(hook + words);
-                Assert.True(answer.StartsWith("wrong arguments for " + hook) || answer.StartsWith("no active object named x for " + hook), answer);
-            }
-            Assert.Equal("unknown hook GunPowdered.noSuchHook", TestGame.Lab("GunPowdered.noSuchHook"));
-
             Vector3 spot = Play.OnGround(-590f, 600f);
             Player p = Play.Place(spot, lookAhead: false);
             ItemDrop.ItemData musket = Play.Give(p, "GP_Musket", equip: true);

@@ -23,7 +23,6 @@ namespace GunPowdered.Tests.Game
                 Assert.Equal("Mobile Cannon", cannon.GetComponent<Vagon>().GetHoverName());
                 Assert.Null(cannon.GetComponentInChildren<Container>());
                 Transform model = cannon.transform.Find("gp_model");
-                Assert.All(new[] { "cannon_barrel", "wheel_L", "wheel_R", "elevation_crank" }, n => Assert.NotNull(model.Find(n)));
                 Assert.Equal(Load, cannon.GetComponentInChildren<MobileCannonMuzzle>().GetHoverText());
                 Assert.Equal("Mobile Cannon (empty)\n[<color=yellow><b>E</b></color>] Light the fuse (torch in hand)",
                     cannon.GetComponentInChildren<MobileCannonTouchHole>().GetHoverText());

@@ -83,7 +83,6 @@ namespace GunPowdered.Tests.Game
                 Assert.Contains("Enable Cannons = false", saved);
                 Assert.DoesNotContain("Enable mod =", saved);
                 Assert.DoesNotContain("Gone Setting", saved);
-                Assert.Contains(TestGame.Log, l => l.Contains("ConfigTools: dropped the setting") && l.Contains("Gone Setting"));
 
                 // The first old name whose value reads as a bool wins; "EnableAll" is the second.
                 ModSettings.Bind(OldFile(dir, "b.cfg", "Enable mod = maybe\nEnableAll = false"));

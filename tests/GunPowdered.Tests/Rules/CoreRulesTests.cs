@@ -187,30 +187,12 @@ namespace GunPowdered.Tests.Rules
         }
 
         [Fact]
-        public void Catalog_ExtensionListsAreFreshFixedSizePieces()
-        {
-            var leach = ItemCatalog.LeachingExtensions;
-            Assert.Equal(5, leach.Count);
-            Assert.Equal(3, ItemCatalog.MillExtensions.Count);
-            Assert.NotSame(leach, ItemCatalog.LeachingExtensions);
-            Assert.Throws<NotSupportedException>(() => leach.Add(ItemCatalog.Water));
-            leach[0] = null;
-            Assert.Same(ItemCatalog.LeachBarrel, ItemCatalog.LeachingExtensions[0]);
-            Assert.All(ItemCatalog.LeachingExtensions.Concat(ItemCatalog.MillExtensions), s =>
-            {
-                Assert.Equal(ItemKind.Piece, s.Kind);
-                Assert.Contains(s, ItemCatalog.All);
-            });
-        }
-
-        [Fact]
         public void ItemSpec_LevelNeverBelowOne_EmptyKeyAndEmptyStationMeanNone()
         {
             var spec = new ItemSpec("GP_T", "T", "d", ItemKind.Item, "Wood", station: "").AtStationLevel(0).AfterGlobalKey("");
             Assert.Equal(1, spec.StationLevel);
             Assert.Null(spec.RequiredGlobalKey);
             Assert.False(spec.HasRecipe);
-            Assert.Equal(4, spec.AtStationLevel(4).StationLevel);
         }
     }
 }

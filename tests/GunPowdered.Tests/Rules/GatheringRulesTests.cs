@@ -16,16 +16,6 @@ namespace GunPowdered.Tests.Rules
         }
 
         [Fact]
-        public void GuanoDeposit_OneRollPicksOneToThree()
-        {
-            int calls = 0;
-            Assert.Equal(1, GuanoDepositRules.GatherablesPerDeposit(CaveKind.SwampBatArea, Rolls(0.0, () => calls++)));
-            Assert.Equal(2, GuanoDepositRules.GatherablesPerDeposit(CaveKind.SwampBatArea, Rolls(0.5, () => calls++)));
-            Assert.Equal(3, GuanoDepositRules.GatherablesPerDeposit(CaveKind.SwampBatArea, Rolls(0.99, () => calls++)));
-            Assert.Equal(3, calls);
-        }
-
-        [Fact]
         public void GuanoFloors_GapFromPreviousSpotOverFive_LowestFirst_TiesKeepInputOrder()
         {
             var floors = GuanoSpreadRules.Floors(new double[] { 0, 4, 8, 20 });

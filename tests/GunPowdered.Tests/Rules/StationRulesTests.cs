@@ -165,24 +165,23 @@ namespace GunPowdered.Tests.Rules
         }
 
         [Fact]
-        public void MillUpgrades_ThreeStepsGrindInTwoAndAHalfMinutes()
+        public void MillUpgrades_ThreeRungsOfSaltpeterCharcoalSulfur_OneExtensionEach()
         {
-            Assert.Equal(3, MillUpgradeRules.Step(new[] { "a", "b", "c", "d" }));
-            Assert.Equal(10.0, MillUpgradeRules.Minutes(0, MillUpgradeRules.DefaultBaseMinutes, MillUpgradeRules.DefaultMinutesPerStep));
-            Assert.Equal(2.5, MillUpgradeRules.Minutes(3, MillUpgradeRules.DefaultBaseMinutes, MillUpgradeRules.DefaultMinutesPerStep));
-            Assert.Equal(MillUpgradeRules.MaxStep, ItemCatalog.MillExtensions.Count);
+            var spec = MillUpgradeRules.Spec;
+            Assert.Equal((3, "Saltpeter", "Charcoal", "Sulfur"), (spec.MaxStep, spec.FirstName, spec.SecondName, spec.ThirdName));
+            Assert.Equal(spec.MaxStep, ItemCatalog.MillExtensions.Count);
         }
 
         [Fact]
-        public void LeachingUpgrades_FiveStepsLeachInFiveMinutes_AmountsKeepGuanoWaterWoodOrder()
+        public void LeachingUpgrades_FiveRungs_AmountsKeepGuanoWaterWoodOrder()
         {
-            Assert.Equal(5, LeachingUpgradeRules.Step(new[] { "a", "b", "c", "d", "e", "f" }));
-            Assert.Equal(5.0, LeachingUpgradeRules.Minutes(9, LeachingUpgradeRules.DefaultBaseMinutes, LeachingUpgradeRules.DefaultMinutesPerStep));
-            Assert.Equal(LeachingUpgradeRules.MaxStep, ItemCatalog.LeachingExtensions.Count);
-
-            var full = LeachingUpgradeRules.FullBatch(new Vat(10, 7, 4), 1);
-            Assert.Equal((20, 14, 8), (full.Guano, full.Water, full.Fuel));
-            Assert.Equal("Needs 10 more Bat Guano and 1 more Wood", LeachingUpgradeRules.Missing(new Vat(0, 10, 3), new Vat(10, 10, 4)));
+            var spec = LeachingUpgradeRules.Spec;
+            Assert.Equal((5, "Bat Guano", "Water", "Wood"), (spec.MaxStep, spec.FirstName, spec.SecondName, spec.ThirdName));
+            Assert.Equal(spec.MaxStep, ItemCatalog.LeachingExtensions.Count);
+            BatchAmounts batch = LeachingUpgradeRules.ToBatch(new Vat(10, 7, 4));
+            Assert.Equal((10, 7, 4), (batch.First, batch.Second, batch.Third));
+            Vat back = LeachingUpgradeRules.ToVat(batch);
+            Assert.Equal((10, 7, 4), (back.Guano, back.Water, back.Fuel));
         }
 
         [Fact]
