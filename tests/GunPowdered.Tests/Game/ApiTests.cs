@@ -79,7 +79,8 @@ namespace GunPowdered.Tests.Game
             int logFrom = TestGame.Log.Count;
             try
             {
-                TestGame.Run(0.5f);
+                // Past the musket's shot interval, whatever shot the test before fired last.
+                TestGame.Run(1f);
                 Play.Press("Attack", after: 0.1f);
                 TestGame.Run(1f);
                 Play.Press("Attack", after: 0.1f);
