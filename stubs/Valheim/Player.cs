@@ -179,17 +179,15 @@ public class Player : Humanoid
             if (ZInput.GetButton("Backward")) move.z -= 1f;
             if (ZInput.GetButton("Left")) move.x -= 1f;
             if (ZInput.GetButton("Right")) move.x += 1f;
-            SetControls(move, ZInput.GetButtonDown("Attack"), ZInput.GetButton("Attack"),
-                ZInput.GetButtonDown("SecondaryAttack"), ZInput.GetButton("SecondaryAttack"),
-                ZInput.GetButtonDown("Block"), ZInput.GetButton("Block"), ZInput.GetButtonDown("Jump"),
-                ZInput.GetButtonDown("Crouch"), ZInput.GetButton("Run"), false, ZInput.GetButtonDown("Dodge"));
+            SetControls(move, Down("Attack"), Held("Attack"), Down("SecondaryAttack"), Held("SecondaryAttack"),
+                Down("Block"), Held("Block"), Down("Jump"), Down("Crouch"), Held("Run"), false, Down("Dodge"));
         }
         UpdateHover();
         if (input)
         {
-            bool alt = ZInput.GetButton("AltPlace");
-            if (ZInput.GetButtonDown("Use") && m_hovering != null) Interact(m_hovering, false, alt);
-            else if (ZInput.GetButton("Use") && m_hovering != null) Interact(m_hovering, true, alt);
+            bool alt = Held("AltPlace");
+            if (Down("Use") && m_hovering != null) Interact(m_hovering, false, alt);
+            else if (Held("Use") && m_hovering != null) Interact(m_hovering, true, alt);
             for (int i = 1; i <= 8; i++)
                 if (ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
             if (InPlaceMode())
@@ -204,6 +202,10 @@ public class Player : Humanoid
         m_knownTimer += dt;
         if (m_knownTimer > 1f) { m_knownTimer = 0f; UpdateKnownRecipesList(); }
     }
+
+    // A button on the keyboard and mouse, or its twin on the pad ("Joy" + its name), as the game reads them.
+    private static bool Down(string button) => ZInput.GetButtonDown(button) || ZInput.GetButtonDown("Joy" + button);
+    private static bool Held(string button) => ZInput.GetButton(button) || ZInput.GetButton("Joy" + button);
 
     public void LateUpdate()
     {

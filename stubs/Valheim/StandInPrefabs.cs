@@ -676,7 +676,8 @@ public static class StandInPrefabs
         tame.m_saddleItem = Get("SaddleAsksvin").GetComponent<ItemDrop>();
         GameObject saddle = New("Saddle", asksvin.transform, "character");
         saddle.transform.localPosition = new Vector3(0f, 1.6f, 0f);
-        Box(saddle, new Vector3(0.8f, 0.3f, 0.8f), Vector3.zero);
+        // Above the back, where the camera's ray meets it before the body.
+        Box(saddle, new Vector3(0.8f, 0.6f, 1.0f), new Vector3(0f, 0.35f, 0f));
         Sadle sadle = saddle.AddComponent<Sadle>();
         sadle.m_hoverText = "Asksvin saddle";
         GameObject seat = New("AttachPoint", saddle.transform, "character");
