@@ -106,10 +106,8 @@ namespace ValheimHost
             Player p = Player.m_localPlayer;
             if (p == null || GameCamera.instance == null) return "no player";
             Vector3 eye = p.GetEyePoint();
-            GameObject target = UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
-                .Select(t => t.gameObject)
-                .Where(g => g.activeInHierarchy && (g.name == name || g.name == name + "(Clone)"))
-                .OrderBy(g => (g.transform.position - eye).sqrMagnitude).FirstOrDefault();
+            // The object the test lab would hand a hook for that name.
+            GameObject target = TestLab.FindObject(name);
             if (target == null) return "nothing named " + name;
             Collider body = target.GetComponentsInChildren<Collider>().FirstOrDefault(c => c.enabled);
             Vector3 point = body != null ? body.bounds.center : target.transform.position;

@@ -129,7 +129,7 @@ namespace KydlCore.Common
         }
 
         /// <summary>The active object of that name (also its "(Clone)"), nearest to the local player.</summary>
-        private static GameObject FindObject(string name)
+        public static GameObject FindObject(string name)
         {
             string bare = name.EndsWith("(Clone)", StringComparison.Ordinal) ? name.Substring(0, name.Length - 7) : name;
             Vector3 from = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
