@@ -201,7 +201,7 @@ namespace GunPowdered.Tests.Game
             Player p = Play.Place(new Vector3(250f, 32f, -604f));
             GameObject cannon = Build(p, new Vector3(250f, 32f, -600f));
             MobileCannonTowRing ring = cannon.GetComponentInChildren<MobileCannonTowRing>();
-            GameObject beast = Harnessed(p, new Vector3(250f, 32f, -594f));
+            GameObject beast = Harnessed(p, new Vector3(250f, 32f, -594f)), other = null;
             try
             {
                 Play.Place(ring.transform.position + new Vector3(1.5f, -0.4f, 0f));
@@ -231,11 +231,25 @@ namespace GunPowdered.Tests.Game
                 Ride(p, beast, Vector3.forward);
                 Play.Hold(1f, "Forward");
                 Assert.True(Vector3.Distance(left, cannon.transform.position) < 0.2f);
+                p.StopDoodadControl();
+                p.AttachStop();
+
+                // Hitched anew to another Asksvin while the first lives: backing it keeps the cannon straight behind it.
+                other = Harnessed(p, ring.transform.position + cannon.transform.forward * 3f);
+                Play.Place(ring.transform.position + new Vector3(1.5f, -0.4f, 0f));
+                Play.Aim(p, ring.transform.position);
+                Play.Press("Use", Play.Frame, Play.Frame);
+                Assert.Equal("Hitched the Mobile Cannon to Asksvin", Play.LastMessage());
+                Ride(p, other, other.transform.forward);
+                ZInput.StandInSetButton("Right", true);
+                Play.Hold(3f, "Backward");
+                Assert.True(Vector3.Angle(cannon.transform.forward, other.transform.forward) < 15f);
             }
             finally
             {
                 p.StopDoodadControl();
                 p.AttachStop();
+                Remove(other);
                 Remove(beast);
                 Remove(cannon);
             }

@@ -785,7 +785,7 @@ internal sealed class MobileCannonTow : MonoBehaviour
 
         // Backwards towing: keep the cart straight behind the animal.
         Rigidbody body = GetComponent<Rigidbody>();
-        if (_reverse == null)
+        if (_reverse == null || _reverse.gameObject != _animal.gameObject)
         {
             _reverse = _animal.GetComponent<AsksvinReverse>();
         }
