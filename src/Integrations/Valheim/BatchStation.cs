@@ -495,6 +495,12 @@ namespace GunPowdered.Integrations.Valheim
                 zdo.Set(c.KeySecond, now.Second);
                 zdo.Set(c.KeyThird, now.Third);
             }
+            else if (slot >= 0)
+            {
+                // No room: the item drops beside the station instead of vanishing.
+                GameObject back = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
+                if (back != null) Instantiate(back, transform.position + Vector3.up, Quaternion.identity);
+            }
             ModLog.Decision(c.Label + " item", took ? "took " + prefab : "refused",
                 "item " + prefab + " (slot " + slot + ") from " + sender + ", state " + State + ", step " + step + ", now "
                 + BatchStationRules.Text(Held) + " of " + BatchStationRules.Text(full));
