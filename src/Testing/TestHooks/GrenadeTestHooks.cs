@@ -447,13 +447,15 @@ namespace GunPowdered.Testing.TestHooks
             // The point is moved to ground height, so dz only picks the spot on x and z.
             at.y = ZoneSystem.instance.GetGroundHeight(at);
 
-            // The operation is added while the object is inactive, so it runs
-            // once the object is set active at its place.
+            // A copy of the operation is put under the object while it is inactive,
+            // so it runs once the object is set active at its place.
             var go = new GameObject(chosen);
             go.SetActive(false);
             go.transform.position = at;
-            go.AddComponent<TerrainOp>();
+            ObjectDB.instance.TryGetTerrainOp(chosen.GetStableHashCode(), out var op);
+            UnityEngine.Object.Instantiate(op, go.transform);
             go.SetActive(true);
+            UnityEngine.Object.Destroy(go);
             ModLog.Info("GroundNoteTestHooks: terrain op " + chosen + " applied at " + at.ToString("F0"));
             return "dug with " + chosen + " at " + at.ToString("F0");
         }
