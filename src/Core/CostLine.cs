@@ -11,7 +11,7 @@ namespace GunPowdered.Core
         {
             if (RuleLog.IsOn())
             {
-                RuleLog.Verbose("CostLine.CostLine(prefab=" + RuleLog.Shown(prefab) + ", amount=" + RuleLog.Shown((object)amount) + ")");
+                RuleLog.Verbose("CostLine.CostLine(prefab=" + RuleLog.Shown(prefab) + ", amount=" + RuleLog.Shown(amount) + ")");
             }
             Prefab = prefab;
             Amount = amount;

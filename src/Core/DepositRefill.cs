@@ -20,7 +20,7 @@ namespace GunPowdered.Core
         {
             if (RuleLog.IsOn())
             {
-                RuleLog.Verbose("DepositRefill.RefillAt(emptiedAt=" + RuleLog.Shown((object)emptiedAt) + ", days=" + RuleLog.Shown((object)days) + ", dayLengthSeconds=" + RuleLog.Shown((object)dayLengthSeconds) + ")");
+                RuleLog.Verbose("DepositRefill.RefillAt(emptiedAt=" + RuleLog.Shown(emptiedAt) + ", days=" + RuleLog.Shown(days) + ", dayLengthSeconds=" + RuleLog.Shown(dayLengthSeconds) + ")");
             }
             // Infinite days or day length are not treated as bad. They give an infinite refill
             // time, so the deposit never fills and SecondsLeft reports infinity. Zero days refills
@@ -43,7 +43,7 @@ namespace GunPowdered.Core
         {
             if (RuleLog.IsOn())
             {
-                RuleLog.Verbose("DepositRefill.IsFull(emptiedAt=" + RuleLog.Shown((object)emptiedAt) + ", now=" + RuleLog.Shown((object)now) + ", days=" + RuleLog.Shown((object)days) + ", dayLengthSeconds=" + RuleLog.Shown((object)dayLengthSeconds) + ")");
+                RuleLog.Verbose("DepositRefill.IsFull(emptiedAt=" + RuleLog.Shown(emptiedAt) + ", now=" + RuleLog.Shown(now) + ", days=" + RuleLog.Shown(days) + ", dayLengthSeconds=" + RuleLog.Shown(dayLengthSeconds) + ")");
             }
             double at = RefillAt(emptiedAt, days, dayLengthSeconds);
             // A bad refill time or a NaN now always reads as not full.
@@ -81,7 +81,7 @@ namespace GunPowdered.Core
         {
             if (RuleLog.IsOn())
             {
-                RuleLog.Verbose("DepositRefill.SecondsLeft(emptiedAt=" + RuleLog.Shown((object)emptiedAt) + ", now=" + RuleLog.Shown((object)now) + ", days=" + RuleLog.Shown((object)days) + ", dayLengthSeconds=" + RuleLog.Shown((object)dayLengthSeconds) + ")");
+                RuleLog.Verbose("DepositRefill.SecondsLeft(emptiedAt=" + RuleLog.Shown(emptiedAt) + ", now=" + RuleLog.Shown(now) + ", days=" + RuleLog.Shown(days) + ", dayLengthSeconds=" + RuleLog.Shown(dayLengthSeconds) + ")");
             }
             double at = RefillAt(emptiedAt, days, dayLengthSeconds);
             // Zero does not prove the deposit is full, because bad inputs also give zero; ask

@@ -21,7 +21,7 @@ namespace GunPowdered.Core
         {
             if (RuleLog.IsOn())
             {
-                RuleLog.Verbose("ItemSpec.ItemSpec(id=" + RuleLog.Shown(id) + ", name=" + RuleLog.Shown(name) + ", description=" + RuleLog.Shown(description) + ", kind=" + RuleLog.Shown((object)kind) + ", cloneOf=" + RuleLog.Shown(cloneOf) + ", stack=" + RuleLog.Shown((object)stack) + ", weight=" + RuleLog.Shown((object)weight) + ", station=" + RuleLog.Shown(station) + ", yield=" + RuleLog.Shown((object)yield) + ")");
+                RuleLog.Verbose("ItemSpec.ItemSpec(id=" + RuleLog.Shown(id) + ", name=" + RuleLog.Shown(name) + ", description=" + RuleLog.Shown(description) + ", kind=" + RuleLog.Shown(kind) + ", cloneOf=" + RuleLog.Shown(cloneOf) + ", stack=" + RuleLog.Shown(stack) + ", weight=" + RuleLog.Shown(weight) + ", station=" + RuleLog.Shown(station) + ", yield=" + RuleLog.Shown(yield) + ")");
             }
             Id = id;
             Name = name;
@@ -81,7 +81,7 @@ namespace GunPowdered.Core
         {
             if (RuleLog.IsOn())
             {
-                RuleLog.Verbose("ItemSpec.AtStationLevel(level=" + RuleLog.Shown((object)level) + ")");
+                RuleLog.Verbose("ItemSpec.AtStationLevel(level=" + RuleLog.Shown(level) + ")");
             }
             // Zero or negative levels become 1, e.g. AtStationLevel(0) leaves 1.
             StationLevel = level < 1 ? 1 : level;

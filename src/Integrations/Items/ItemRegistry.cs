@@ -196,7 +196,7 @@ namespace GunPowdered.Integrations.Items
 			}
 			// A new ObjectDB holds new Recipe objects, so entries cached from the old one are
 			// dropped by reference comparison.
-			if (!object.ReferenceEquals((object)instance, (object)ItemRegistry._recipeDb))
+			if (!object.ReferenceEquals(instance, ItemRegistry._recipeDb))
 			{
 				RecipeCache.Clear();
 				_recipeDb = instance;
@@ -313,7 +313,7 @@ namespace GunPowdered.Integrations.Items
 			if (RuleLog.IsOn())
 				ModLog.Verbose("FeatureSet.FeatureOf(set=" + RuleLog.Shown(set) + ")");
 			foreach (KeyValuePair<string, ItemRegistry.FeatureSet> kv in ItemRegistry.Sets)
-				if (object.ReferenceEquals((object)kv.Value, (object)set))
+				if (object.ReferenceEquals(kv.Value, set))
 					return kv.Key;
 			if (RuleLog.IsOn())
 				ModLog.Verbose("FeatureSet.FeatureOf: returns null (line 150)");
@@ -627,7 +627,7 @@ namespace GunPowdered.Integrations.Items
 					// One item per pick, and the source's extra drops are cleared below.
 					pickable.m_amount = 1;
 					pickable.m_overrideName = s.Name;
-					int n = (object)pickable.m_extraDrops != null && pickable.m_extraDrops.m_drops != null ? pickable.m_extraDrops.m_drops.Count : 0;
+					int n = pickable.m_extraDrops != null && pickable.m_extraDrops.m_drops != null ? pickable.m_extraDrops.m_drops.Count : 0;
 					pickable.m_extraDrops = new DropTable();
 					ModLog.Verbose("ItemRegistry: deposit " + s.Id + " - " + n.ToString() + " extra drop entr" + (n == 1 ? "y" : "ies") + " of " + s.CloneOf + " removed");
 					// The RefillAt result is divided by 60 to get minutes, e.g. a result of 1800

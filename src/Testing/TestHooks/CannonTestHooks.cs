@@ -172,7 +172,7 @@ namespace GunPowdered.Testing.TestHooks
         [TestHook("GunPowdered.cannonAim")]
         private static string Aim(double distance, double side)
         {
-            if (RuleLog.Due("CannonTestHooks.Aim", 2d)) KydlCore.Common.ModLog.Every("CannonTestHooks.Aim", 2d, string.Format("CannonTestHooks.Aim(distance={0}, side={1})", (object)distance, (object)side));
+            if (RuleLog.Due("CannonTestHooks.Aim", 2d)) KydlCore.Common.ModLog.Every("CannonTestHooks.Aim", 2d, string.Format("CannonTestHooks.Aim(distance={0}, side={1})", distance, side));
             var p = Player.m_localPlayer;
             if (p == null || _stock == null) { if (RuleLog.Due("CannonTestHooks.Aim:117", 2d)) KydlCore.Common.ModLog.Every("CannonTestHooks.Aim:117", 2d, "CannonTestHooks.Aim: returns \"no stock\" because p == null || _stock == null (line 117)"); return "no stock"; }
             // The test aim is set before entering aim mode. The stock is used only when it is not
@@ -233,7 +233,7 @@ namespace GunPowdered.Testing.TestHooks
         [TestHook("GunPowdered.cannonLandingRule")]
         private static string LandingRule(double tolerance)
         {
-            if (RuleLog.IsOn()) ModLog.Verbose(string.Format("CannonTestHooks.LandingRule(tolerance={0})", (object)tolerance));
+            if (RuleLog.IsOn()) ModLog.Verbose(string.Format("CannonTestHooks.LandingRule(tolerance={0})", tolerance));
             // The rule applies only to a finished shot that passed through at least one target.
             if (!ShotDone() || CannonBallFlight.LastPassed < 1) return "no pass-through shot";
             var expected = CannonRules.PassThroughLanding(CannonBallFlight.LastAimed,
@@ -396,7 +396,7 @@ namespace GunPowdered.Testing.TestHooks
         /// </summary>
         private static string StandOnGround(GameObject made, float groundY)
         {
-            if (RuleLog.IsOn()) ModLog.Verbose(string.Format("CannonTestHooks.StandOnGround(made={0}, groundY={1})", (object)made, (object)groundY));
+            if (RuleLog.IsOn()) ModLog.Verbose(string.Format("CannonTestHooks.StandOnGround(made={0}, groundY={1})", made, groundY));
             var cols = made.GetComponentsInChildren<Collider>();
             if (cols.Length == 0) { if (RuleLog.IsOn()) ModLog.Verbose("CannonTestHooks.StandOnGround: returns " + ("no collider") + " because cols.Length == 0 (line 255)"); return "no collider"; }
             // The bounds start from the first collider and not from the object's origin, so the
@@ -478,7 +478,7 @@ namespace GunPowdered.Testing.TestHooks
         [TestHook("GunPowdered.cameraDistance")]
         private static float CameraDistance(double metres)
         {
-            if (RuleLog.IsOn()) ModLog.Verbose(string.Format("CannonTestHooks.CameraDistance(metres={0})", (object)metres));
+            if (RuleLog.IsOn()) ModLog.Verbose(string.Format("CannonTestHooks.CameraDistance(metres={0})", metres));
             // The result is -1 when there is no camera, and nothing is set.
             if (GameCamera.instance == null) return -1f;
             // m_distance is private, so it is reached by reflection. The unboxing cast requires
@@ -621,7 +621,7 @@ namespace GunPowdered.Testing.TestHooks
 
         private static int Drops(string prefab, Vector3 at, float radius)
         {
-            if (RuleLog.IsOn()) ModLog.Verbose(string.Format("CannonTestHooks.Drops(prefab={0}, at={1}, radius={2})", (object)prefab, (object)at, (object)radius));
+            if (RuleLog.IsOn()) ModLog.Verbose(string.Format("CannonTestHooks.Drops(prefab={0}, at={1}, radius={2})", prefab, at, radius));
             int n = 0;
             foreach (var d in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
             {
@@ -637,7 +637,7 @@ namespace GunPowdered.Testing.TestHooks
 
         private static float Ground(Vector3 at)
         {
-            if (RuleLog.IsOn()) ModLog.Verbose(string.Format("CannonTestHooks.Ground(at={0})", (object)at));
+            if (RuleLog.IsOn()) ModLog.Verbose(string.Format("CannonTestHooks.Ground(at={0})", at));
             // The cast starts 50 m above and reaches 120 m, so it finds surfaces from 50 m above
             // down to 70 m below. Triggers are ignored.
             if (Physics.Raycast(at + Vector3.up * 50f, Vector3.down, out var h, 120f,
@@ -647,7 +647,7 @@ namespace GunPowdered.Testing.TestHooks
                 if (RuleLog.IsOn()) KydlCore.Common.ModLog.Verbose(string.Format("CannonTestHooks.Ground: returns {0} because Physics.Raycast(at + (Vector3.up * 50f), Vector3.down, out h, 120f, LayerMask.GetMask(\"Default\", \"static_solid\", \"terrain\"), QueryTriggerInteraction.Ignore) (line 413)", r));
                 return r;
             }
-            { float y = at.y; if (RuleLog.IsOn()) KydlCore.Common.ModLog.Verbose(string.Format("CannonTestHooks.Ground: returns {0} (line 414)", (object)y)); return y; }
+            { float y = at.y; if (RuleLog.IsOn()) KydlCore.Common.ModLog.Verbose(string.Format("CannonTestHooks.Ground: returns {0} (line 414)", y)); return y; }
         }
 
         private static string F(float f)

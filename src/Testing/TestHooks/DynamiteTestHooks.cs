@@ -113,7 +113,7 @@ internal static class DynamiteTestHooks
     [TestHook("GunPowdered.dynamitePlaceAt")]
     private static string PlaceAt(double metres, bool stay = false)
     {
-        if (RuleLog.IsOn()) ModLog.Verbose("DynamiteTestHooks.PlaceAt(metres=" + (object)metres + ", stay=" + (object)stay + ")");
+        if (RuleLog.IsOn()) ModLog.Verbose("DynamiteTestHooks.PlaceAt(metres=" + metres + ", stay=" + stay + ")");
         var p = Player.m_localPlayer;
         if (p == null)
         {
@@ -223,7 +223,7 @@ internal static class DynamiteTestHooks
         var n = 0;
         foreach (var c in Object.FindObjectsByType<DynamiteCharge>(FindObjectsSortMode.None))
             if (!_placed.HasValue || Vector3.Distance(c.transform.position, _placed.Value) < 20) n++;
-        { var R = n; if (RuleLog.IsOn()) ModLog.Verbose("DynamiteTestHooks.Sticks: returns " + (object)R + " (line 145)"); return R; }
+        { var R = n; if (RuleLog.IsOn()) ModLog.Verbose("DynamiteTestHooks.Sticks: returns " + R + " (line 145)"); return R; }
     }
 
     /// How many times a stick has gone off since the last light - the timer must run once
@@ -294,7 +294,7 @@ internal static class DynamiteTestHooks
     [TestHook("GunPowdered.placePieceNearDynamite")]
     private static string PlacePieceNear(string prefab, double metres)
     {
-        if (RuleLog.IsOn()) ModLog.Verbose("DynamiteTestHooks.PlacePieceNear(prefab=" + (object)prefab + ", metres=" + (object)metres + ")");
+        if (RuleLog.IsOn()) ModLog.Verbose("DynamiteTestHooks.PlacePieceNear(prefab=" + prefab + ", metres=" + metres + ")");
         var p = Player.m_localPlayer;
         var source = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
         if (!_placed.HasValue || p == null || source == null)
@@ -421,7 +421,7 @@ internal static class DynamiteTestHooks
 
     private static DynamiteCharge Nearest(Vector3 at)
     {
-        if (RuleLog.Due("DynamiteTestHooks.Nearest", 2)) ModLog.Every("DynamiteTestHooks.Nearest", 2, $"DynamiteTestHooks.Nearest(at={(object)at})");
+        if (RuleLog.Due("DynamiteTestHooks.Nearest", 2)) ModLog.Every("DynamiteTestHooks.Nearest", 2, $"DynamiteTestHooks.Nearest(at={at})");
         DynamiteCharge best = null;
         // Returns null when no stick lies within 3 m; on equal distance the first found wins.
         var bestDistance = 3f;
@@ -434,7 +434,7 @@ internal static class DynamiteTestHooks
                 bestDistance = d;
             }
         }
-        { var R = best; if (RuleLog.Due("DynamiteTestHooks.Nearest:309", 2)) ModLog.Every("DynamiteTestHooks.Nearest:309", 2, $"DynamiteTestHooks.Nearest: returns {(object)R} (line 309)"); return R; }
+        { var R = best; if (RuleLog.Due("DynamiteTestHooks.Nearest:309", 2)) ModLog.Every("DynamiteTestHooks.Nearest:309", 2, $"DynamiteTestHooks.Nearest: returns {R} (line 309)"); return R; }
     }
 
     /// Records a mark directly
@@ -456,9 +456,9 @@ internal static class DynamiteTestHooks
     /// </summary>
     internal static float Ground(Vector3 at)
     {
-        if (RuleLog.IsOn()) ModLog.Verbose($"DynamiteTestHooks.Ground(at={(object)at})");
+        if (RuleLog.IsOn()) ModLog.Verbose($"DynamiteTestHooks.Ground(at={at})");
         var R = ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(at, out var h) ? h : float.NaN;
-        if (RuleLog.IsOn()) ModLog.Verbose("DynamiteTestHooks.Ground: returns " + (object)R + " (line 316)");
+        if (RuleLog.IsOn()) ModLog.Verbose("DynamiteTestHooks.Ground: returns " + R + " (line 316)");
         return R;
     }
 

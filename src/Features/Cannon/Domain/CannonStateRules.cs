@@ -28,7 +28,7 @@ namespace GunPowdered.Features.Cannon.Domain
         {
             if (RuleLog.Due("CannonStateRules.WhyNotMount", 2.0))
             {
-                RuleLog.Every("CannonStateRules.WhyNotMount", 2.0, "CannonStateRules.WhyNotMount(s=" + RuleLog.Shown((object)s) + ", haveCannon=" + RuleLog.Shown((object)haveCannon) + ")");
+                RuleLog.Every("CannonStateRules.WhyNotMount", 2.0, "CannonStateRules.WhyNotMount(s=" + RuleLog.Shown(s) + ", haveCannon=" + RuleLog.Shown(haveCannon) + ")");
             }
             if (s.Mounted) return AlreadyMounted;
             string result = haveCannon ? null : NeedCannon;
@@ -46,7 +46,7 @@ namespace GunPowdered.Features.Cannon.Domain
         {
             if (RuleLog.Due("CannonStateRules.WhyNotUnmount", 2.0))
             {
-                RuleLog.Every("CannonStateRules.WhyNotUnmount", 2.0, "CannonStateRules.WhyNotUnmount(s=" + RuleLog.Shown((object)s) + ")");
+                RuleLog.Every("CannonStateRules.WhyNotUnmount", 2.0, "CannonStateRules.WhyNotUnmount(s=" + RuleLog.Shown(s) + ")");
             }
             if (!s.Mounted) return NotMounted;
             string result = s.Lit ? FuseBurning : null;
@@ -66,7 +66,7 @@ namespace GunPowdered.Features.Cannon.Domain
         {
             if (RuleLog.Due("CannonStateRules.WhyNotLoad", 2.0))
             {
-                RuleLog.Every("CannonStateRules.WhyNotLoad", 2.0, "CannonStateRules.WhyNotLoad(s=" + RuleLog.Shown((object)s) + ", powderHave=" + RuleLog.Shown((object)powderHave) + ", powderNeed=" + RuleLog.Shown((object)powderNeed) + ", ballsHave=" + RuleLog.Shown((object)ballsHave) + ")");
+                RuleLog.Every("CannonStateRules.WhyNotLoad", 2.0, "CannonStateRules.WhyNotLoad(s=" + RuleLog.Shown(s) + ", powderHave=" + RuleLog.Shown(powderHave) + ", powderNeed=" + RuleLog.Shown(powderNeed) + ", ballsHave=" + RuleLog.Shown(ballsHave) + ")");
             }
             if (!s.Mounted) return NotMounted;
             if (s.Loaded)
@@ -105,7 +105,7 @@ namespace GunPowdered.Features.Cannon.Domain
         {
             if (RuleLog.Due("CannonStateRules.WhyNotAim", 2.0))
             {
-                RuleLog.Every("CannonStateRules.WhyNotAim", 2.0, "CannonStateRules.WhyNotAim(s=" + RuleLog.Shown((object)s) + ")");
+                RuleLog.Every("CannonStateRules.WhyNotAim", 2.0, "CannonStateRules.WhyNotAim(s=" + RuleLog.Shown(s) + ")");
             }
             if (!s.Mounted) return NotMounted;
             string result = s.Loaded ? null : NotLoaded;
@@ -120,7 +120,7 @@ namespace GunPowdered.Features.Cannon.Domain
         {
             if (RuleLog.Due("CannonStateRules.WhyNotLight", 2.0))
             {
-                RuleLog.Every("CannonStateRules.WhyNotLight", 2.0, "CannonStateRules.WhyNotLight(s=" + RuleLog.Shown((object)s) + ", torchInHand=" + RuleLog.Shown((object)torchInHand) + ")");
+                RuleLog.Every("CannonStateRules.WhyNotLight", 2.0, "CannonStateRules.WhyNotLight(s=" + RuleLog.Shown(s) + ", torchInHand=" + RuleLog.Shown(torchInHand) + ")");
             }
             // Lighting first applies every aiming rule, so an unmounted or unloaded cannon reports
             // that before the fuse or the torch.

@@ -14,7 +14,7 @@ namespace GunPowdered.Features.Cannon.Domain
         {
             if (RuleLog.Due("ShotDamage.ShotDamage", 2.0))
             {
-                RuleLog.Every("ShotDamage.ShotDamage", 2.0, "ShotDamage.ShotDamage(pierce=" + RuleLog.Shown((object)pierce) + ", blunt=" + RuleLog.Shown((object)blunt) + ", pickaxe=" + RuleLog.Shown((object)pickaxe) + ", firePerSecond=" + RuleLog.Shown((object)firePerSecond) + ", toolTier=" + RuleLog.Shown((object)toolTier) + ")");
+                RuleLog.Every("ShotDamage.ShotDamage", 2.0, "ShotDamage.ShotDamage(pierce=" + RuleLog.Shown(pierce) + ", blunt=" + RuleLog.Shown(blunt) + ", pickaxe=" + RuleLog.Shown(pickaxe) + ", firePerSecond=" + RuleLog.Shown(firePerSecond) + ", toolTier=" + RuleLog.Shown(toolTier) + ")");
             }
             Pierce = pierce;
             Blunt = blunt;
@@ -37,7 +37,7 @@ namespace GunPowdered.Features.Cannon.Domain
         {
             if (RuleLog.Due("ShotDamage.Sum", 2.0))
             {
-                RuleLog.Every("ShotDamage.Sum", 2.0, "ShotDamage.Sum(weapon=" + RuleLog.Shown((object)weapon) + ", ammo=" + RuleLog.Shown((object)ammo) + ")");
+                RuleLog.Every("ShotDamage.Sum", 2.0, "ShotDamage.Sum(weapon=" + RuleLog.Shown(weapon) + ", ammo=" + RuleLog.Shown(ammo) + ")");
             }
             return new ShotDamage(
                 weapon.Pierce + ammo.Pierce,
@@ -52,7 +52,7 @@ namespace GunPowdered.Features.Cannon.Domain
         {
             if (RuleLog.Due("ShotDamage.Times", 2.0))
             {
-                RuleLog.Every("ShotDamage.Times", 2.0, "ShotDamage.Times(factor=" + RuleLog.Shown((object)factor) + ")");
+                RuleLog.Every("ShotDamage.Times", 2.0, "ShotDamage.Times(factor=" + RuleLog.Shown(factor) + ")");
             }
             // Example: Times(0.5) on blunt 40 and fire 4/s gives blunt 20 and fire 2/s, with the
             // tier unchanged.

@@ -95,7 +95,7 @@ namespace GunPowdered.Features.Dynamite.Infrastructure
             // Unknown or empty ids fall back to the stick, so a charge always gets a kind; a pack
             // charge whose id no longer matches would go off with the stick's settings.
             foreach (var kind in Kinds) if (kind.ChargeId == chargeId) return kind;
-            { var result = StickKind; if (RuleLog.IsOn()) ModLog.Verbose(string.Format("ChargeKind.KindOfCharge: returns {0} (line 64)", (object)result)); return result; }
+            { var result = StickKind; if (RuleLog.IsOn()) ModLog.Verbose(string.Format("ChargeKind.KindOfCharge: returns {0} (line 64)", result)); return result; }
         }
 
         /// <summary>
@@ -187,7 +187,7 @@ namespace GunPowdered.Features.Dynamite.Infrastructure
             // success rather than failure.
             var applyPack = PackKind.Explosion == null || ApplyKind(PackKind);
             bool result = applyStick && applyPack;
-            { if (RuleLog.IsOn()) ModLog.Verbose(string.Format("DynamiteSetup.Apply: stick {0}, pack {1} - returns {2} (line 112)", (object)applyStick, (object)applyPack, (object)RuleLog.Shown(result))); return result; }
+            { if (RuleLog.IsOn()) ModLog.Verbose(string.Format("DynamiteSetup.Apply: stick {0}, pack {1} - returns {2} (line 112)", applyStick, applyPack, RuleLog.Shown(result))); return result; }
         }
 
         private static bool ApplyKind(ChargeKind kind)
@@ -261,7 +261,7 @@ namespace GunPowdered.Features.Dynamite.Infrastructure
             }
             bool result = Mathf.Approximately(aoe.m_radius, radius) &&
                           Mathf.Approximately(creatures.m_damage.m_blunt, creature);
-            { if (RuleLog.Due("ChargeKind.ApplyKind:165", 2)) ModLog.Every("ChargeKind.ApplyKind:165", 2, string.Format("ChargeKind.ApplyKind: returns {0} (line 165)", (object)result)); return result; }
+            { if (RuleLog.Due("ChargeKind.ApplyKind:165", 2)) ModLog.Every("ChargeKind.ApplyKind:165", 2, string.Format("ChargeKind.ApplyKind: returns {0} (line 165)", result)); return result; }
         }
 
         /// <summary>
@@ -275,7 +275,7 @@ namespace GunPowdered.Features.Dynamite.Infrastructure
             bool all = true;
             foreach (var kind in Kinds) if (kind.Crater != null) all &= ListOne(db, kind.Crater);
             foreach (var crater in ExtraCraters) all &= ListOne(db, crater);
-            { var result = all; if (RuleLog.Due("ChargeKind.ListCrater:178", 2)) ModLog.Every("ChargeKind.ListCrater:178", 2, string.Format("ChargeKind.ListCrater: returns {0} (line 178)", (object)result)); return result; }
+            { var result = all; if (RuleLog.Due("ChargeKind.ListCrater:178", 2)) ModLog.Every("ChargeKind.ListCrater:178", 2, string.Format("ChargeKind.ListCrater: returns {0} (line 178)", result)); return result; }
         }
 
         private static bool ListOne(ObjectDB db, GameObject crater)
@@ -298,7 +298,7 @@ namespace GunPowdered.Features.Dynamite.Infrastructure
             db.m_terrainOpsByHash[hash] = op;
             // Confirms the op is found again under that hash, rather than only that it was added.
             bool result = db.TryGetTerrainOp(hash, out var found) && (UnityEngine.Object)found == (UnityEngine.Object)op;
-            if (RuleLog.Due("ChargeKind.ListOne:189", 2)) ModLog.Every("ChargeKind.ListOne:189", 2, string.Format("ChargeKind.ListOne: returns {0} (line 189)", (object)result));
+            if (RuleLog.Due("ChargeKind.ListOne:189", 2)) ModLog.Every("ChargeKind.ListOne:189", 2, string.Format("ChargeKind.ListOne: returns {0} (line 189)", result));
             return result;
         }
 
@@ -351,7 +351,7 @@ namespace GunPowdered.Features.Dynamite.Infrastructure
             // The held item is matched by its drop prefab's name against each kind's ItemId; any
             // other weapon gives null.
             foreach (var candidate in Kinds) if (item.m_dropPrefab.name == candidate.ItemId)
-            { kind = candidate; { var result = item; if (RuleLog.Due("ChargeKind.HeldKind:217", 2)) ModLog.Every("ChargeKind.HeldKind:217", 2, string.Format("ChargeKind.HeldKind: returns {0} because item.m_dropPrefab.name == k.ItemId (line 217)", (object)result)); return result; } }
+            { kind = candidate; { var result = item; if (RuleLog.Due("ChargeKind.HeldKind:217", 2)) ModLog.Every("ChargeKind.HeldKind:217", 2, string.Format("ChargeKind.HeldKind: returns {0} because item.m_dropPrefab.name == k.ItemId (line 217)", result)); return result; } }
             if (RuleLog.Due("ChargeKind.HeldKind:218", 2)) ModLog.Every("ChargeKind.HeldKind:218", 2, "ChargeKind.HeldKind: returns null (line 218)");
             return null;
         }
@@ -423,7 +423,7 @@ namespace GunPowdered.Features.Dynamite.Infrastructure
         /// </summary>
         private static bool FindSpot(Player player, float metres, out Vector3 spot)
         {
-            if (RuleLog.IsOn()) ModLog.Verbose(string.Format("ChargeKind.FindSpot(player={0}, metres={1})", (object)RuleLog.Shown(player), (object)metres));
+            if (RuleLog.IsOn()) ModLog.Verbose(string.Format("ChargeKind.FindSpot(player={0}, metres={1})", RuleLog.Shown(player), metres));
             spot = Vector3.zero;
             Vector3 feet = player.transform.position;
             // the flattened facing, not player.transform.forward
@@ -490,7 +490,7 @@ namespace GunPowdered.Features.Dynamite.Infrastructure
         /// </summary>
         private static string DeepBelow(Vector3 from)
         {
-            if (RuleLog.Due("ChargeKind.DeepBelow", 2)) ModLog.Every("ChargeKind.DeepBelow", 2, string.Format("ChargeKind.DeepBelow(from={0})", (object)from));
+            if (RuleLog.Due("ChargeKind.DeepBelow", 2)) ModLog.Every("ChargeKind.DeepBelow", 2, string.Format("ChargeKind.DeepBelow(from={0})", from));
             // This is used for the log only and affects no placement; the 60 m ray reaches much
             // further than the placement ray.
             string sweep = Physics.Raycast(from, Vector3.down, out var any, 60f, PlaceMask, QueryTriggerInteraction.Ignore)
@@ -516,7 +516,7 @@ namespace GunPowdered.Features.Dynamite.Infrastructure
 
         internal static int Blast(ChargeKind kind, Vector3 at, Character owner)
         {
-            if (RuleLog.Due("ChargeKind.Blast", 2)) ModLog.Every("ChargeKind.Blast", 2, "ChargeKind.Blast(kind=" + RuleLog.Shown(kind) + ", at=" + RuleLog.Shown((object)at) + ", owner=" + RuleLog.Shown(owner) + ")");
+            if (RuleLog.Due("ChargeKind.Blast", 2)) ModLog.Every("ChargeKind.Blast", 2, "ChargeKind.Blast(kind=" + RuleLog.Shown(kind) + ", at=" + RuleLog.Shown(at) + ", owner=" + RuleLog.Shown(owner) + ")");
             int spawned = 0;
             // The blast takes the settings as they are now, so a changed setting reaches charges
             // already set down.
@@ -535,7 +535,7 @@ namespace GunPowdered.Features.Dynamite.Infrastructure
             // The crater is placed even when there is no explosion prefab, so the result is 0, 1
             // or 2.
             if (CraterPlacer.Place(kind.Crater, at, kind.CraterDepth(), kind.Name)) spawned++;
-            { int result = spawned; if (RuleLog.Due("ChargeKind.Blast:339", 2)) ModLog.Every("ChargeKind.Blast:339", 2, string.Format("ChargeKind.Blast: returns {0} (line 339)", (object)result)); return result; }
+            { int result = spawned; if (RuleLog.Due("ChargeKind.Blast:339", 2)) ModLog.Every("ChargeKind.Blast:339", 2, string.Format("ChargeKind.Blast: returns {0} (line 339)", result)); return result; }
         }
 
         /// <summary>
@@ -596,7 +596,7 @@ namespace GunPowdered.Features.Dynamite.Infrastructure
             // This id is how KindOfCharge finds the charge's kind again when it goes off.
             charge.m_kindId = kind.ChargeId;
             KyPrefabs.Add(stick);
-            { var result = stick; if (RuleLog.IsOn()) ModLog.Verbose(string.Format("DynamiteSetup.MakeCharge: returns {0} (line 52)", (object)result)); return result; }
+            { var result = stick; if (RuleLog.IsOn()) ModLog.Verbose(string.Format("DynamiteSetup.MakeCharge: returns {0} (line 52)", result)); return result; }
         }
 
         /// <summary>
@@ -667,7 +667,7 @@ namespace GunPowdered.Features.Dynamite.Infrastructure
                     if (child.name != CreatureChild) child.localScale *= kind.ExplosionScale;
 
             KyPrefabs.Add(gp);
-            { var result = gp; if (RuleLog.IsOn()) ModLog.Verbose(string.Format("DynamiteSetup.MakeExplosion: returns {0} (line 102)", (object)result)); return result; }
+            { var result = gp; if (RuleLog.IsOn()) ModLog.Verbose(string.Format("DynamiteSetup.MakeExplosion: returns {0} (line 102)", result)); return result; }
         }
 
         /// <summary>
@@ -705,7 +705,7 @@ namespace GunPowdered.Features.Dynamite.Infrastructure
             var crater = KyPrefabs.Clone(id, CraterBase);
             // A clone is registered only when it was made; on failure the caller gets null.
             if (crater != null) KyPrefabs.Add(crater);
-            { var result = crater; if (RuleLog.IsOn()) ModLog.Verbose(string.Format("DynamiteSetup.MakeCrater: returns {0} (line 110)", (object)result)); return result; }
+            { var result = crater; if (RuleLog.IsOn()) ModLog.Verbose(string.Format("DynamiteSetup.MakeCrater: returns {0} (line 110)", result)); return result; }
         }
 
         /// <summary>
@@ -737,7 +737,7 @@ namespace GunPowdered.Features.Dynamite.Infrastructure
             // The settings are written back so the crater carries them the next time it is placed.
             op.m_settings = settings;
             bool result = Mathf.Approximately(settings.m_raiseRadius, radius) && Mathf.Approximately(settings.m_raiseDelta, -depth);
-            if (RuleLog.Due("DynamiteSetup.ShapeCrater:" + crater.name, 2)) ModLog.Every("DynamiteSetup.ShapeCrater:" + crater.name, 2, string.Format("DynamiteSetup.ShapeCrater: {0} radius {1} m, depth {2} m - returns {3} (line 145)", (object)crater.name, (object)radius.ToString("0.##"), (object)depth.ToString("0.##"), (object)result));
+            if (RuleLog.Due("DynamiteSetup.ShapeCrater:" + crater.name, 2)) ModLog.Every("DynamiteSetup.ShapeCrater:" + crater.name, 2, string.Format("DynamiteSetup.ShapeCrater: {0} radius {1} m, depth {2} m - returns {3} (line 145)", crater.name, radius.ToString("0.##"), depth.ToString("0.##"), result));
             return result;
         }
 

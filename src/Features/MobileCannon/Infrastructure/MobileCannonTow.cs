@@ -128,7 +128,7 @@ internal sealed class MobileCannonTow : MonoBehaviour
         Transform __returnResult = _vagon.m_attachPoint;
         if (RuleLog.IsOn())
         {
-            ModLog.Verbose(string.Format("MobileCannonTow.FindPoint: returns {0} (line 72)", (object)__returnResult));
+            ModLog.Verbose(string.Format("MobileCannonTow.FindPoint: returns {0} (line 72)", __returnResult));
         }
         return __returnResult;
     }
@@ -224,7 +224,7 @@ internal sealed class MobileCannonTow : MonoBehaviour
             AsksvinHarness __returnResult = best;
             if (RuleLog.Due("MobileCannonTow.Nearest:111", 2.0))
             {
-                ModLog.Every("MobileCannonTow.Nearest:111", 2.0, string.Format("MobileCannonTow.Nearest: returns {0} (line 111)", (object)__returnResult));
+                ModLog.Every("MobileCannonTow.Nearest:111", 2.0, string.Format("MobileCannonTow.Nearest: returns {0} (line 111)", __returnResult));
             }
             return __returnResult;
         }
@@ -685,7 +685,7 @@ internal sealed class MobileCannonTow : MonoBehaviour
         {
             if (RuleLog.Due("MobileCannonTow.LimitSlip:within", 2.0))
             {
-                ModLog.Every("MobileCannonTow.LimitSlip:within", 2.0, string.Format("MobileCannonTow.LimitSlip: returns because the relative speed {0:0.0} m/s is within {1} m/s (scale >= 1f)", (object)mag, (object)10f));
+                ModLog.Every("MobileCannonTow.LimitSlip:within", 2.0, string.Format("MobileCannonTow.LimitSlip: returns because the relative speed {0:0.0} m/s is within {1} m/s (scale >= 1f)", mag, 10f));
             }
             return;
         }
@@ -931,7 +931,7 @@ internal sealed class MobileCannonTow : MonoBehaviour
         float __returnResult = body != null ? body.linearVelocity.magnitude : 0f;
         if (RuleLog.Due("MobileCannonTow.Speed:405", 2.0))
         {
-            ModLog.Every("MobileCannonTow.Speed:405", 2.0, string.Format("MobileCannonTow.Speed: returns {0} (line 405)", (object)__returnResult));
+            ModLog.Every("MobileCannonTow.Speed:405", 2.0, string.Format("MobileCannonTow.Speed: returns {0} (line 405)", __returnResult));
         }
         return __returnResult;
     }
