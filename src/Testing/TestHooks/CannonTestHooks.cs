@@ -647,7 +647,7 @@ namespace GunPowdered.Testing.TestHooks
                 if (RuleLog.IsOn()) KydlCore.Common.ModLog.Verbose(string.Format("CannonTestHooks.Ground: returns {0} because Physics.Raycast(at + (Vector3.up * 50f), Vector3.down, out h, 120f, LayerMask.GetMask(\"Default\", \"static_solid\", \"terrain\"), QueryTriggerInteraction.Ignore) (line 413)", r));
                 return r;
             }
-            { float y = at.y; if (RuleLog.IsOn()) KydlCore.Common.ModLog.Verbose(string.Format("CannonTestHooks.Ground: returns {0} (line 414)", y)); return y; }
+            { if (RuleLog.IsOn()) KydlCore.Common.ModLog.Verbose(string.Format("CannonTestHooks.Ground: returns {0} (line 414)", at.y)); return at.y; }
         }
 
         private static string F(float f)

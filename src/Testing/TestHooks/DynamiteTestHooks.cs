@@ -223,7 +223,7 @@ internal static class DynamiteTestHooks
         var n = 0;
         foreach (var c in Object.FindObjectsByType<DynamiteCharge>(FindObjectsSortMode.None))
             if (!_placed.HasValue || Vector3.Distance(c.transform.position, _placed.Value) < 20) n++;
-        { var R = n; if (RuleLog.IsOn()) ModLog.Verbose("DynamiteTestHooks.Sticks: returns " + R + " (line 145)"); return R; }
+        { if (RuleLog.IsOn()) ModLog.Verbose("DynamiteTestHooks.Sticks: returns " + n + " (line 145)"); return n; }
     }
 
     /// How many times a stick has gone off since the last light - the timer must run once
@@ -434,7 +434,7 @@ internal static class DynamiteTestHooks
                 bestDistance = d;
             }
         }
-        { var R = best; if (RuleLog.Due("DynamiteTestHooks.Nearest:309", 2)) ModLog.Every("DynamiteTestHooks.Nearest:309", 2, $"DynamiteTestHooks.Nearest: returns {R} (line 309)"); return R; }
+        { if (RuleLog.Due("DynamiteTestHooks.Nearest:309", 2)) ModLog.Every("DynamiteTestHooks.Nearest:309", 2, $"DynamiteTestHooks.Nearest: returns {best} (line 309)"); return best; }
     }
 
     /// Records a mark directly

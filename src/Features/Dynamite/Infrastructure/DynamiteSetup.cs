@@ -95,7 +95,7 @@ namespace GunPowdered.Features.Dynamite.Infrastructure
             // Unknown or empty ids fall back to the stick, so a charge always gets a kind; a pack
             // charge whose id no longer matches would go off with the stick's settings.
             foreach (var kind in Kinds) if (kind.ChargeId == chargeId) return kind;
-            { var result = StickKind; if (RuleLog.IsOn()) ModLog.Verbose(string.Format("ChargeKind.KindOfCharge: returns {0} (line 64)", result)); return result; }
+            { if (RuleLog.IsOn()) ModLog.Verbose(string.Format("ChargeKind.KindOfCharge: returns {0} (line 64)", StickKind)); return StickKind; }
         }
 
         /// <summary>
@@ -275,7 +275,7 @@ namespace GunPowdered.Features.Dynamite.Infrastructure
             bool all = true;
             foreach (var kind in Kinds) if (kind.Crater != null) all &= ListOne(db, kind.Crater);
             foreach (var crater in ExtraCraters) all &= ListOne(db, crater);
-            { var result = all; if (RuleLog.Due("ChargeKind.ListCrater:178", 2)) ModLog.Every("ChargeKind.ListCrater:178", 2, string.Format("ChargeKind.ListCrater: returns {0} (line 178)", result)); return result; }
+            { if (RuleLog.Due("ChargeKind.ListCrater:178", 2)) ModLog.Every("ChargeKind.ListCrater:178", 2, string.Format("ChargeKind.ListCrater: returns {0} (line 178)", all)); return all; }
         }
 
         private static bool ListOne(ObjectDB db, GameObject crater)
@@ -351,7 +351,7 @@ namespace GunPowdered.Features.Dynamite.Infrastructure
             // The held item is matched by its drop prefab's name against each kind's ItemId; any
             // other weapon gives null.
             foreach (var candidate in Kinds) if (item.m_dropPrefab.name == candidate.ItemId)
-            { kind = candidate; { var result = item; if (RuleLog.Due("ChargeKind.HeldKind:217", 2)) ModLog.Every("ChargeKind.HeldKind:217", 2, string.Format("ChargeKind.HeldKind: returns {0} because item.m_dropPrefab.name == k.ItemId (line 217)", result)); return result; } }
+            { kind = candidate; if (RuleLog.Due("ChargeKind.HeldKind:217", 2)) ModLog.Every("ChargeKind.HeldKind:217", 2, string.Format("ChargeKind.HeldKind: returns {0} because item.m_dropPrefab.name == k.ItemId (line 217)", item)); return item; }
             if (RuleLog.Due("ChargeKind.HeldKind:218", 2)) ModLog.Every("ChargeKind.HeldKind:218", 2, "ChargeKind.HeldKind: returns null (line 218)");
             return null;
         }
@@ -535,7 +535,7 @@ namespace GunPowdered.Features.Dynamite.Infrastructure
             // The crater is placed even when there is no explosion prefab, so the result is 0, 1
             // or 2.
             if (CraterPlacer.Place(kind.Crater, at, kind.CraterDepth(), kind.Name)) spawned++;
-            { int result = spawned; if (RuleLog.Due("ChargeKind.Blast:339", 2)) ModLog.Every("ChargeKind.Blast:339", 2, string.Format("ChargeKind.Blast: returns {0} (line 339)", result)); return result; }
+            { if (RuleLog.Due("ChargeKind.Blast:339", 2)) ModLog.Every("ChargeKind.Blast:339", 2, string.Format("ChargeKind.Blast: returns {0} (line 339)", spawned)); return spawned; }
         }
 
         /// <summary>
@@ -596,7 +596,7 @@ namespace GunPowdered.Features.Dynamite.Infrastructure
             // This id is how KindOfCharge finds the charge's kind again when it goes off.
             charge.m_kindId = kind.ChargeId;
             KyPrefabs.Add(stick);
-            { var result = stick; if (RuleLog.IsOn()) ModLog.Verbose(string.Format("DynamiteSetup.MakeCharge: returns {0} (line 52)", result)); return result; }
+            { if (RuleLog.IsOn()) ModLog.Verbose(string.Format("DynamiteSetup.MakeCharge: returns {0} (line 52)", stick)); return stick; }
         }
 
         /// <summary>
@@ -667,7 +667,7 @@ namespace GunPowdered.Features.Dynamite.Infrastructure
                     if (child.name != CreatureChild) child.localScale *= kind.ExplosionScale;
 
             KyPrefabs.Add(gp);
-            { var result = gp; if (RuleLog.IsOn()) ModLog.Verbose(string.Format("DynamiteSetup.MakeExplosion: returns {0} (line 102)", result)); return result; }
+            { if (RuleLog.IsOn()) ModLog.Verbose(string.Format("DynamiteSetup.MakeExplosion: returns {0} (line 102)", gp)); return gp; }
         }
 
         /// <summary>
@@ -705,7 +705,7 @@ namespace GunPowdered.Features.Dynamite.Infrastructure
             var crater = KyPrefabs.Clone(id, CraterBase);
             // A clone is registered only when it was made; on failure the caller gets null.
             if (crater != null) KyPrefabs.Add(crater);
-            { var result = crater; if (RuleLog.IsOn()) ModLog.Verbose(string.Format("DynamiteSetup.MakeCrater: returns {0} (line 110)", result)); return result; }
+            { if (RuleLog.IsOn()) ModLog.Verbose(string.Format("DynamiteSetup.MakeCrater: returns {0} (line 110)", crater)); return crater; }
         }
 
         /// <summary>

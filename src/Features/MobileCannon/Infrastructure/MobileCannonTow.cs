@@ -125,12 +125,12 @@ internal sealed class MobileCannonTow : MonoBehaviour
                 return t;
             }
         }
-        Transform __returnResult = _vagon.m_attachPoint;
+        Transform result = _vagon.m_attachPoint;
         if (RuleLog.IsOn())
         {
-            ModLog.Verbose(string.Format("MobileCannonTow.FindPoint: returns {0} (line 72)", __returnResult));
+            ModLog.Verbose(string.Format("MobileCannonTow.FindPoint: returns {0} (line 72)", result));
         }
-        return __returnResult;
+        return result;
     }
 
     // -------------------------------------------------------------------
@@ -220,14 +220,11 @@ internal sealed class MobileCannonTow : MonoBehaviour
                 bestD = d;
             }
         }
+        if (RuleLog.Due("MobileCannonTow.Nearest:111", 2.0))
         {
-            AsksvinHarness __returnResult = best;
-            if (RuleLog.Due("MobileCannonTow.Nearest:111", 2.0))
-            {
-                ModLog.Every("MobileCannonTow.Nearest:111", 2.0, string.Format("MobileCannonTow.Nearest: returns {0} (line 111)", __returnResult));
-            }
-            return __returnResult;
+            ModLog.Every("MobileCannonTow.Nearest:111", 2.0, string.Format("MobileCannonTow.Nearest: returns {0} (line 111)", best));
         }
+        return best;
     }
 
 
@@ -255,12 +252,12 @@ internal sealed class MobileCannonTow : MonoBehaviour
                 + " m body " + Vector3.Distance(_ring.position, c.transform.position).ToString("0.0") + " m up " + c.transform.up.y.ToString("0.00"));
         }
         {
-            string __returnResult = s.ToString();
+            string result = s.ToString();
             if (RuleLog.Due("MobileCannonTow.Candidates:126", 2.0))
             {
-                ModLog.Every("MobileCannonTow.Candidates:126", 2.0, "MobileCannonTow.Candidates: returns " + __returnResult + " (line 126)");
+                ModLog.Every("MobileCannonTow.Candidates:126", 2.0, "MobileCannonTow.Candidates: returns " + result + " (line 126)");
             }
-            return __returnResult;
+            return result;
         }
     }
 
@@ -928,11 +925,11 @@ internal sealed class MobileCannonTow : MonoBehaviour
             ModLog.Every("MobileCannonTow.Speed", 2.0, "MobileCannonTow.Speed()");
         }
         Rigidbody body = GetComponent<Rigidbody>();
-        float __returnResult = body != null ? body.linearVelocity.magnitude : 0f;
+        float result = body != null ? body.linearVelocity.magnitude : 0f;
         if (RuleLog.Due("MobileCannonTow.Speed:405", 2.0))
         {
-            ModLog.Every("MobileCannonTow.Speed:405", 2.0, string.Format("MobileCannonTow.Speed: returns {0} (line 405)", __returnResult));
+            ModLog.Every("MobileCannonTow.Speed:405", 2.0, string.Format("MobileCannonTow.Speed: returns {0} (line 405)", result));
         }
-        return __returnResult;
+        return result;
     }
 }
