@@ -103,15 +103,15 @@ namespace GunPowdered.Integrations.Items
 
 			// Recipes missing from ObjectDB count as correct, so the check can be true before any
 			// recipe is loaded.
-			bool flag = featureSet.RecipeIds.TrueForAll(new Predicate<string>(id =>
+			bool stateOk = featureSet.RecipeIds.TrueForAll(new Predicate<string>(id =>
 			{
 				Recipe recipe = RecipeOf(id);
 				return recipe == null || recipe.m_enabled ==
 					RecipeGate.IsOn(on, KeyOf(id), new Func<string, bool>(HasKey));
 			})) && featureSet.Pieces.TrueForAll(new Predicate<Piece>(p => p.m_enabled == on));
 			ModLog.Verbose("ItemRegistry: " + featureId + " recipes and pieces " +
-				(on ? "on" : "off") + ", state ok " + flag);
-			return flag;
+				(on ? "on" : "off") + ", state ok " + stateOk);
+			return stateOk;
 		}
 
 		/// <summary>
@@ -134,18 +134,18 @@ namespace GunPowdered.Integrations.Items
 					if (recipe != null)
 					{
 						string key = ItemRegistry.KeyOf(rid);
-						bool flag = RecipeGate.IsOn(featureOn, key,
+						bool recipeOn = RecipeGate.IsOn(featureOn, key,
 							new Func<string, bool>(ItemRegistry.HasKey));
 						// Writing only on change keeps the Info log to real transitions.
-						if (recipe.m_enabled != flag)
+						if (recipe.m_enabled != recipeOn)
 						{
-							recipe.m_enabled = flag;
+							recipe.m_enabled = recipeOn;
 							if (key != null)
 								ModLog.Info("ItemRegistry: recipe " + rid + " now " +
-									(flag ? "on" : "off") + " (world key " + key + " " +
+									(recipeOn ? "on" : "off") + " (world key " + key + " " +
 									ItemRegistry.HasKey(key) + ")");
 						}
-						if (flag && key != null)
+						if (recipeOn && key != null)
 							onCount++;
 					}
 					else if (RuleLog.Due("FeatureSet.RefreshKeyed:77", 2d))
@@ -330,71 +330,71 @@ namespace GunPowdered.Integrations.Items
 			switch (featureId)
 			{
 				case "guano":
-					bool flag1 = ModSettings.FeatureOn(ModSettings.EnableGuano);
+					bool guanoOn = ModSettings.FeatureOn(ModSettings.EnableGuano);
 					if (RuleLog.Due("FeatureSet.IsOn:137", 2d))
 						ModLog.Every("FeatureSet.IsOn:159", 2d,
-							string.Format("FeatureSet.IsOn: returns {0} (line 159)", flag1));
-					return flag1;
+							string.Format("FeatureSet.IsOn: returns {0} (line 159)", guanoOn));
+					return guanoOn;
 				case "water":
-					bool flag2 = ModSettings.FeatureOn(ModSettings.EnableWater);
+					bool waterOn = ModSettings.FeatureOn(ModSettings.EnableWater);
 					if (RuleLog.Due("FeatureSet.IsOn:138", 2d))
 						ModLog.Every("FeatureSet.IsOn:160", 2d,
-							string.Format("FeatureSet.IsOn: returns {0} (line 160)", flag2));
-					return flag2;
+							string.Format("FeatureSet.IsOn: returns {0} (line 160)", waterOn));
+					return waterOn;
 				case "saltpeter":
-					bool flag3 = ModSettings.FeatureOn(ModSettings.EnableSaltpeter);
+					bool saltpeterOn = ModSettings.FeatureOn(ModSettings.EnableSaltpeter);
 					if (RuleLog.Due("FeatureSet.IsOn:139", 2d))
 						ModLog.Every("FeatureSet.IsOn:161", 2d,
-							string.Format("FeatureSet.IsOn: returns {0} (line 161)", flag3));
-					return flag3;
+							string.Format("FeatureSet.IsOn: returns {0} (line 161)", saltpeterOn));
+					return saltpeterOn;
 				case "sulfur":
-					bool flag4 = ModSettings.FeatureOn(ModSettings.EnableSulfur);
+					bool sulfurOn = ModSettings.FeatureOn(ModSettings.EnableSulfur);
 					if (RuleLog.Due("FeatureSet.IsOn:140", 2d))
 						ModLog.Every("FeatureSet.IsOn:162", 2d,
-							string.Format("FeatureSet.IsOn: returns {0} (line 162)", flag4));
-					return flag4;
+							string.Format("FeatureSet.IsOn: returns {0} (line 162)", sulfurOn));
+					return sulfurOn;
 				case "gunpowder":
-					bool flag5 = ModSettings.FeatureOn(ModSettings.EnableGunpowder);
+					bool gunpowderOn = ModSettings.FeatureOn(ModSettings.EnableGunpowder);
 					if (RuleLog.Due("FeatureSet.IsOn:141", 2d))
 						ModLog.Every("FeatureSet.IsOn:163", 2d,
-							string.Format("FeatureSet.IsOn: returns {0} (line 163)", flag5));
-					return flag5;
+							string.Format("FeatureSet.IsOn: returns {0} (line 163)", gunpowderOn));
+					return gunpowderOn;
 				case "grenades":
-					bool flag6 = ModSettings.FeatureOn(ModSettings.EnableGrenades);
+					bool grenadesOn = ModSettings.FeatureOn(ModSettings.EnableGrenades);
 					if (RuleLog.Due("FeatureSet.IsOn:142", 2d))
 						ModLog.Every("FeatureSet.IsOn:164", 2d,
-							string.Format("FeatureSet.IsOn: returns {0} (line 164)", flag6));
-					return flag6;
+							string.Format("FeatureSet.IsOn: returns {0} (line 164)", grenadesOn));
+					return grenadesOn;
 				case "cannon":
-					bool flag7 = ModSettings.FeatureOn(ModSettings.EnableCannon);
+					bool cannonOn = ModSettings.FeatureOn(ModSettings.EnableCannon);
 					if (RuleLog.Due("FeatureSet.IsOn:143", 2d))
 						ModLog.Every("FeatureSet.IsOn:165", 2d,
-							string.Format("FeatureSet.IsOn: returns {0} (line 165)", flag7));
-					return flag7;
+							string.Format("FeatureSet.IsOn: returns {0} (line 165)", cannonOn));
+					return cannonOn;
 				case "musket":
-					bool flag8 = ModSettings.FeatureOn(ModSettings.EnableMusket);
+					bool musketOn = ModSettings.FeatureOn(ModSettings.EnableMusket);
 					if (RuleLog.Due("FeatureSet.IsOn:144", 2d))
 						ModLog.Every("FeatureSet.IsOn:166", 2d,
-							string.Format("FeatureSet.IsOn: returns {0} (line 166)", flag8));
-					return flag8;
+							string.Format("FeatureSet.IsOn: returns {0} (line 166)", musketOn));
+					return musketOn;
 				case "arrows":
-					bool flag9 = ModSettings.FeatureOn(ModSettings.EnableExplosiveArrows);
+					bool arrowsOn = ModSettings.FeatureOn(ModSettings.EnableExplosiveArrows);
 					if (RuleLog.Due("FeatureSet.IsOn:145", 2d))
 						ModLog.Every("FeatureSet.IsOn:167", 2d,
-							string.Format("FeatureSet.IsOn: returns {0} (line 167)", flag9));
-					return flag9;
+							string.Format("FeatureSet.IsOn: returns {0} (line 167)", arrowsOn));
+					return arrowsOn;
 				case "dynamite":
-					bool flag10 = ModSettings.FeatureOn(ModSettings.EnableDynamite);
+					bool dynamiteOn = ModSettings.FeatureOn(ModSettings.EnableDynamite);
 					if (RuleLog.Due("FeatureSet.IsOn:146", 2d))
 						ModLog.Every("FeatureSet.IsOn:168", 2d,
-							string.Format("FeatureSet.IsOn: returns {0} (line 168)", flag10));
-					return flag10;
+							string.Format("FeatureSet.IsOn: returns {0} (line 168)", dynamiteOn));
+					return dynamiteOn;
 				case "mobilecannon":
-					bool flag11 = ModSettings.FeatureOn(ModSettings.EnableCannon);
+					bool mobileCannonOn = ModSettings.FeatureOn(ModSettings.EnableCannon);
 					if (RuleLog.Due("FeatureSet.IsOn:147", 2d))
 						ModLog.Every("FeatureSet.IsOn:169", 2d,
-							string.Format("FeatureSet.IsOn: returns {0} (line 169)", flag11));
-					return flag11;
+							string.Format("FeatureSet.IsOn: returns {0} (line 169)", mobileCannonOn));
+					return mobileCannonOn;
 				default:
 					if (RuleLog.Due("FeatureSet.IsOn:148", 2d))
 						ModLog.Every("FeatureSet.IsOn:170", 2d,
