@@ -463,13 +463,13 @@ namespace GunPowdered.Testing.TestHooks
             }
             var children = new List<string>();
             foreach (Transform child in vis.m_rightHand) children.Add(child.name);
-            var r2 = renderers + " renderers, enabled " + seen
+            var report = renderers + " renderers, enabled " + seen
                 + ", size " + F (rendered.size.magnitude) + " m"
                 + ", centre " + F (Vector3.Distance(rendered.center, vis.m_rightHand.position))
                 + " m from the hand, hand lossy scale "
                 + vis.m_rightHand.lossyScale.ToString ("0.00") + ", children: " + string.Join(", ", children.ToArray());
-            ModLog.Info("CannonTestHooks: right hand " + r2);
-            return r2;
+            ModLog.Info("CannonTestHooks: right hand " + report);
+            return report;
         }
 
         /// <summary>

@@ -59,7 +59,7 @@ internal static class ExplosiveArrowTestHooks
         var from = p.GetEyePoint() + p.transform.forward * 0.6f;
         var target = Nearest(prefab, from);
         // Nearest searches only within 40 m, so this message keeps the same limit.
-        if (target == null) { var str0 = "no " + prefab + " within 40 m"; if (RuleLog.IsOn()) { ModLog.Verbose("ExplosiveArrowTestHooks.ShootAt: returns " + str0 + " because !target.HasValue (line 47)"); } return str0; }
+        if (target == null) { var answer = "no " + prefab + " within 40 m"; if (RuleLog.IsOn()) { ModLog.Verbose("ExplosiveArrowTestHooks.ShootAt: returns " + answer + " because !target.HasValue (line 47)"); } return answer; }
         var direction = (target.Value - from).normalized;
 
         // The round is the real flight prefab, launched with the player as owner and the arrow item as ammo
@@ -99,7 +99,7 @@ internal static class ExplosiveArrowTestHooks
         if (RuleLog.IsOn()) { ModLog.Verbose($"ExplosiveArrowTestHooks.PlacePieceAhead(prefab={prefab}, metres={metres})"); }
         var p = Player.m_localPlayer;
         var source = ZNetScene.instance == null ? null : ZNetScene.instance.GetPrefab(prefab);
-        if (p == null || source == null) { var str0 = "no player or no prefab " + prefab; if (RuleLog.IsOn()) { ModLog.Verbose("ExplosiveArrowTestHooks.PlacePieceAhead: returns " + str0 + " because p == null || source == null (line 79)"); } return str0; }
+        if (p == null || source == null) { var refusal = "no player or no prefab " + prefab; if (RuleLog.IsOn()) { ModLog.Verbose("ExplosiveArrowTestHooks.PlacePieceAhead: returns " + refusal + " because p == null || source == null (line 79)"); } return refusal; }
         var at = p.transform.position + p.transform.forward * (float)metres;
         // Snaps to the ground height when the zone system can give one; otherwise the player's own
         // height is kept.
@@ -111,7 +111,7 @@ internal static class ExplosiveArrowTestHooks
         // Placed facing back towards the player.
         var piece = Object.Instantiate(source, at, Quaternion.LookRotation(-p.transform.forward));
         if (piece != null) { Placed.Add(piece); }
-        var str1 = piece != null ? "placed " + prefab : "could not place " + prefab; if (RuleLog.IsOn()) { ModLog.Verbose("ExplosiveArrowTestHooks.PlacePieceAhead: returns " + str1 + " (line 85)"); } return str1;
+        var answer = piece != null ? "placed " + prefab : "could not place " + prefab; if (RuleLog.IsOn()) { ModLog.Verbose("ExplosiveArrowTestHooks.PlacePieceAhead: returns " + answer + " (line 85)"); } return answer;
     }
 
     [TestHook("GunPowdered.removePiecesAhead")]
@@ -133,7 +133,7 @@ internal static class ExplosiveArrowTestHooks
         }
 
         Placed.Clear();
-        var str0 = "removed " + gone; if (RuleLog.IsOn()) { ModLog.Verbose("ExplosiveArrowTestHooks.RemovePiecesAhead: returns " + str0 + " (line 103)"); } return str0;
+        var answer = "removed " + gone; if (RuleLog.IsOn()) { ModLog.Verbose("ExplosiveArrowTestHooks.RemovePiecesAhead: returns " + answer + " (line 103)"); } return answer;
     }
 
     /// <summary>

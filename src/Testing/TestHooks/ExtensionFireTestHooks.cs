@@ -35,10 +35,10 @@ internal static class ExtensionFireTestHooks
     private static string FireState(GameObject target)
     {
         var fire = target == null ? null : target.GetComponent<ExtensionFire>();
-        if (fire == null) { var str0 = "no oven fire on " + (target != null ? target.name : "null"); if (RuleLog.IsOn()) { ModLog.Verbose("ExtensionFireTestHooks.FireState: returns " + str0 + " because fire == null (line 31)"); } return str0; }
+        if (fire == null) { var answer = "no oven fire on " + (target != null ? target.name : "null"); if (RuleLog.IsOn()) { ModLog.Verbose("ExtensionFireTestHooks.FireState: returns " + answer + " because fire == null (line 31)"); } return answer; }
 
-        var str1 = string.Format(CultureInfo.InvariantCulture, "burning {0}, flames {1}, light {2:0.00}", fire.Burning, fire.FlamesShown, fire.LightNow); ModLog.Verbose("ExtensionFireTestHooks: " + target.name + " " + str1);
-        return str1;
+        var state = string.Format(CultureInfo.InvariantCulture, "burning {0}, flames {1}, light {2:0.00}", fire.Burning, fire.FlamesShown, fire.LightNow); ModLog.Verbose("ExtensionFireTestHooks: " + target.name + " " + state);
+        return state;
     }
 
     /// <summary>

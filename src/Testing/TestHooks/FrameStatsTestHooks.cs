@@ -131,7 +131,7 @@ internal sealed class FrameStatsProbe : MonoBehaviour
         // The median takes the upper middle for even counts: 4 frames gives index 2. A 120 ms
         // frame counts in both over-50 and over-100. KB/s divides by wall time since Clear,
         // floored at 1 ms.
-        var str0 = $"frames {_ms.Count}, average {sum / _ms.Count:0.0} ms, median {sorted[sorted.Count / 2]:0.0} ms, worst {sorted[sorted.Count - 1]:0} ms, over 50 ms {over50}, over 100 ms {over100}" + $", alloc {_bytes / 1024f / Mathf.Max(0.001f, Time.realtimeSinceStartup - _startedAt):0} KB/s ({_bytes / 1024f / _ms.Count:0.0} KB per frame), heap max {_maxMem >> 20} MB" + $", GC {System.GC.CollectionCount(0) - _gcAtStart} in {Time.realtimeSinceStartup - _startedAt:0} s, GC frames {GcFrames()}"; ModLog.Verbose($"FrameStatsProbe.Report: returns {str0}"); return str0;
+        var summary = $"frames {_ms.Count}, average {sum / _ms.Count:0.0} ms, median {sorted[sorted.Count / 2]:0.0} ms, worst {sorted[sorted.Count - 1]:0} ms, over 50 ms {over50}, over 100 ms {over100}" + $", alloc {_bytes / 1024f / Mathf.Max(0.001f, Time.realtimeSinceStartup - _startedAt):0} KB/s ({_bytes / 1024f / _ms.Count:0.0} KB per frame), heap max {_maxMem >> 20} MB" + $", GC {System.GC.CollectionCount(0) - _gcAtStart} in {Time.realtimeSinceStartup - _startedAt:0} s, GC frames {GcFrames()}"; ModLog.Verbose($"FrameStatsProbe.Report: returns {summary}"); return summary;
     }
 
     private string GcFrames()
@@ -146,7 +146,7 @@ internal sealed class FrameStatsProbe : MonoBehaviour
             if (m > worst) { worst = m; }
         }
 
-        var str1 = $"average {sum / _gcMs.Count:0} ms, worst {worst:0} ms"; ModLog.Verbose($"FrameStatsProbe.GcFrames: returns {str1}"); return str1;
+        var summary = $"average {sum / _gcMs.Count:0} ms, worst {worst:0} ms"; ModLog.Verbose($"FrameStatsProbe.GcFrames: returns {summary}"); return summary;
     }
 
 }

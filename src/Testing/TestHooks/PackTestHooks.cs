@@ -305,9 +305,9 @@ namespace GunPowdered.Testing.TestHooks
             // The test reads _watched on every hit rather than a copy taken here. A later failed
             // DamageWatch therefore stops every match.
             Integrations.HarmonyPatches.DamageWatchTestPatch.Apply(c => c != null && c == _watched);
-            string s2 = "watching " + prefab;
-            if (RuleLog.IsOn()) ModLog.Verbose("Target.DamageWatch: returns " + s2 + " (line 177)");
-            return s2;
+            string watching = "watching " + prefab;
+            if (RuleLog.IsOn()) ModLog.Verbose("Target.DamageWatch: returns " + watching + " (line 177)");
+            return watching;
         }
 
         /// <summary>

@@ -602,9 +602,9 @@ namespace GunPowdered.Features.Cannon.Infrastructure
             }
             // When the ray hits nothing, the zone ground height is used, or the spot's own height
             // if there is no zone system.
-            float groundReturn2 = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(spot) : spot.y;
-            if (RuleLog.Due("CannonBallFlight.GroundY:104", 2.0)) ModLog.Every("CannonBallFlight.GroundY:104", 2.0, $"CannonBallFlight.GroundY: returns {groundReturn2} (line 104)");
-            return groundReturn2;
+            float terrainY = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(spot) : spot.y;
+            if (RuleLog.Due("CannonBallFlight.GroundY:104", 2.0)) ModLog.Every("CannonBallFlight.GroundY:104", 2.0, $"CannonBallFlight.GroundY: returns {terrainY} (line 104)");
+            return terrainY;
         }
 
         internal static int Mask()

@@ -367,15 +367,15 @@ namespace GunPowdered.Features.Cannon.Infrastructure
             // Unmount and its rule.
             if (alt)
             {
-                bool answer0 = Unmount(p, s);
-                if (RuleLog.Due("CannonMount.Interact:171", 2)) ModLog.Every("CannonMount.Interact:171", 2, "CannonMount.Interact: returns " + answer0 + " because alt (line 171)");
-                return answer0;
+                bool unmounted = Unmount(p, s);
+                if (RuleLog.Due("CannonMount.Interact:171", 2)) ModLog.Every("CannonMount.Interact:171", 2, "CannonMount.Interact: returns " + unmounted + " because alt (line 171)");
+                return unmounted;
             }
             if (!s.Mounted)
             {
-                bool answer1 = Mount(p, s);
-                if (RuleLog.Due("CannonMount.Interact:172", 2)) ModLog.Every("CannonMount.Interact:172", 2, "CannonMount.Interact: returns " + answer1 + " because !s.Mounted (line 172)");
-                return answer1;
+                bool mounted = Mount(p, s);
+                if (RuleLog.Due("CannonMount.Interact:172", 2)) ModLog.Every("CannonMount.Interact:172", 2, "CannonMount.Interact: returns " + mounted + " because !s.Mounted (line 172)");
+                return mounted;
             }
             // While loading or aiming, use does nothing here.
             if (_loading || CannonAim.Current == this)
@@ -385,21 +385,21 @@ namespace GunPowdered.Features.Cannon.Infrastructure
             }
             if (!s.Loaded)
             {
-                bool answer2 = Load(p, s);
-                if (RuleLog.Due("CannonMount.Interact:174", 2)) ModLog.Every("CannonMount.Interact:174", 2, "CannonMount.Interact: returns " + answer2 + " because !s.Loaded (line 174)");
-                return answer2;
+                bool loadStarted = Load(p, s);
+                if (RuleLog.Due("CannonMount.Interact:174", 2)) ModLog.Every("CannonMount.Interact:174", 2, "CannonMount.Interact: returns " + loadStarted + " because !s.Loaded (line 174)");
+                return loadStarted;
             }
 
             string why = CannonStateRules.WhyNotAim(s);
             if (why != null)
             {
-                bool answer3 = Tell(p, why);
-                if (RuleLog.Due("CannonMount.Interact:176", 2)) ModLog.Every("CannonMount.Interact:176", 2, "CannonMount.Interact: returns " + answer3 + " because why != null (line 176)");
-                return answer3;
+                bool told = Tell(p, why);
+                if (RuleLog.Due("CannonMount.Interact:176", 2)) ModLog.Every("CannonMount.Interact:176", 2, "CannonMount.Interact: returns " + told + " because why != null (line 176)");
+                return told;
             }
-            bool answer4 = CannonAim.Begin(this, p);
-            if (RuleLog.Due("CannonMount.Interact:177", 2)) ModLog.Every("CannonMount.Interact:177", 2, "CannonMount.Interact: returns " + answer4 + " (line 177)");
-            return answer4;
+            bool aiming = CannonAim.Begin(this, p);
+            if (RuleLog.Due("CannonMount.Interact:177", 2)) ModLog.Every("CannonMount.Interact:177", 2, "CannonMount.Interact: returns " + aiming + " (line 177)");
+            return aiming;
         }
 
         public bool UseItem(Humanoid user, ItemDrop.ItemData item)
@@ -427,15 +427,15 @@ namespace GunPowdered.Features.Cannon.Infrastructure
                 CannonInventory.Count(p.GetInventory(), "GP_Cannon") > 0);
             if (why != null)
             {
-                bool answer0 = Tell(p, why);
-                if (RuleLog.Due("CannonMount.Mount:191", 2)) ModLog.Every("CannonMount.Mount:191", 2, "CannonMount.Mount: returns " + answer0 + " because why != null (line 191)");
-                return answer0;
+                bool told = Tell(p, why);
+                if (RuleLog.Due("CannonMount.Mount:191", 2)) ModLog.Every("CannonMount.Mount:191", 2, "CannonMount.Mount: returns " + told + " because why != null (line 191)");
+                return told;
             }
             if (!CannonInventory.Take(p.GetInventory(), "GP_Cannon", 1))
             {
-                bool answer1 = Tell(p, "You need a Hand Cannon to mount");
-                if (RuleLog.Due("CannonMount.Mount:192", 2)) ModLog.Every("CannonMount.Mount:192", 2, "CannonMount.Mount: returns " + answer1 + " because !CannonInventory.Take(p.GetInventory(), GunPowderedPrefabs.Cannon, 1) (line 192)");
-                return answer1;
+                bool told = Tell(p, "You need a Hand Cannon to mount");
+                if (RuleLog.Due("CannonMount.Mount:192", 2)) ModLog.Every("CannonMount.Mount:192", 2, "CannonMount.Mount: returns " + told + " because !CannonInventory.Take(p.GetInventory(), GunPowderedPrefabs.Cannon, 1) (line 192)");
+                return told;
             }
 
             // Ownership is taken first, so the writes below are made by the owner.
@@ -455,9 +455,9 @@ namespace GunPowdered.Features.Cannon.Infrastructure
             // The cannon cannot be taken off while a load is running on this client.
             if (why != null || _loading)
             {
-                bool answer0 = Tell(p, why ?? "Wait for the loading to finish");
-                if (RuleLog.Due("CannonMount.Unmount:204", 2)) ModLog.Every("CannonMount.Unmount:204", 2, "CannonMount.Unmount: returns " + answer0 + " because why != null || _loading (line 204)");
-                return answer0;
+                bool told = Tell(p, why ?? "Wait for the loading to finish");
+                if (RuleLog.Due("CannonMount.Unmount:204", 2)) ModLog.Every("CannonMount.Unmount:204", 2, "CannonMount.Unmount: returns " + told + " because why != null || _loading (line 204)");
+                return told;
             }
 
             if (CannonAim.Current == this)
@@ -512,9 +512,9 @@ namespace GunPowdered.Features.Cannon.Infrastructure
                 CannonAmmoRules.CountTaken(1, CannonInventory.BallsCarried(inv)));
             if (why != null)
             {
-                bool answer0 = Tell(p, why);
-                if (RuleLog.Due("CannonMount.Load:236", 2)) ModLog.Every("CannonMount.Load:236", 2, "CannonMount.Load: returns " + answer0 + " because why != null (line 236)");
-                return answer0;
+                bool told = Tell(p, why);
+                if (RuleLog.Due("CannonMount.Load:236", 2)) ModLog.Every("CannonMount.Load:236", 2, "CannonMount.Load: returns " + told + " because why != null (line 236)");
+                return told;
             }
 
             // Returns at once. Powder and ball are taken only when the loading time has run out.
@@ -580,12 +580,12 @@ namespace GunPowdered.Features.Cannon.Infrastructure
             // Everything is checked again after the wait, because the inventory and the cannon's
             // state may have changed meanwhile. Nothing is taken before this point, so a stopped
             // load costs nothing.
-            string why2 = CannonStateRules.WhyNotLoad(Status(),
+            string why = CannonStateRules.WhyNotLoad(Status(),
                 CannonInventory.Count(inv, "GP_Gunpowder"), PowderPerShot(),
                 CannonAmmoRules.CountTaken(1, CannonInventory.BallsCarried(inv)));
-            if (why2 != null)
+            if (why != null)
             {
-                Tell(p, why2);
+                Tell(p, why);
                 if (RuleLog.Due("CannonMount.LoadAtMuzzle:268", 2)) ModLog.Every("CannonMount.LoadAtMuzzle:268", 2, "CannonMount.LoadAtMuzzle: stops (yield break) because why != null (line 268)");
                 yield break;
             }
@@ -655,9 +655,9 @@ namespace GunPowdered.Features.Cannon.Infrastructure
             string why = CannonStateRules.WhyNotLight(Status(), CannonInventory.HoldsTorch(p));
             if (why != null || _fireQueued)
             {
-                string answer0 = why ?? "The fuse is already burning";
-                if (RuleLog.Due("CannonMount.Light:314", 2)) ModLog.Every("CannonMount.Light:314", 2, "CannonMount.Light: returns " + answer0 + " because why != null || _fireQueued (line 314)");
-                return answer0;
+                string reason = why ?? "The fuse is already burning";
+                if (RuleLog.Due("CannonMount.Light:314", 2)) ModLog.Every("CannonMount.Light:314", 2, "CannonMount.Light: returns " + reason + " because why != null || _fireQueued (line 314)");
+                return reason;
             }
 
             Claim();

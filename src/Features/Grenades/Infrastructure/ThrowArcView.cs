@@ -194,8 +194,8 @@ namespace GunPowdered.Features.Grenades.Infrastructure
             // it is updated below.
             if (inBlast != LastInBlast)
             {
-                string player3 = player.GetCenterPoint().ToString("0.0");
-                ModLog.State("grenade arc ring", LastInBlast ? "red" : "normal", inBlast ? "red" : "normal", "thrower " + player3 + " is " + Vector3.Distance(player.GetCenterPoint(), landing).ToString("0.0") + " m from the landing, radius " + radius + " m");
+                string thrower = player.GetCenterPoint().ToString("0.0");
+                ModLog.State("grenade arc ring", LastInBlast ? "red" : "normal", inBlast ? "red" : "normal", "thrower " + thrower + " is " + Vector3.Distance(player.GetCenterPoint(), landing).ToString("0.0") + " m from the landing, radius " + radius + " m");
             }
             LastLanding = result.Landed ? landing : (Vector3?)null;
             LastInBlast = inBlast;

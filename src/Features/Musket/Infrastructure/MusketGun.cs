@@ -171,8 +171,7 @@ namespace GunPowdered.Features.Musket.Infrastructure
 
             // From the muzzle - the end of its own barrel - not the player's seat, or the charge
             // would start inside the shooter. The camera still aims it.
-            var rig2 = player.GetComponent<MusketRig>();
-            if (rig2 == null || !rig2.TryMuzzle(out var from))
+            if (rig == null || !rig.TryMuzzle(out var from))
             {
                 // Without a muzzle the shot starts 0.8 m ahead of the eye along the look
                 // direction.
@@ -214,9 +213,9 @@ namespace GunPowdered.Features.Musket.Infrastructure
             var flash = PlayMuzzle(from, dir);
             // The gun comes up while the shot goes off - raising it only while the key is held is what
             // hid it by the time its effects played.
-            if (rig2 != null)
+            if (rig != null)
             {
-                rig2.Play(MusketAction.Fire, 1.2f);
+                rig.Play(MusketAction.Fire, 1.2f);
             }
 
             // And the shot shoves whoever fired it, back along the line he fired down
