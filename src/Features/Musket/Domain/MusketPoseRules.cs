@@ -70,7 +70,7 @@ namespace GunPowdered.Features.Musket.Domain
         internal static bool Evaluate(MusketAction action, float seconds, float carry,
                                       float[] into, float strokeSeconds = ReloadSecondsPerCartridge)
         {
-            if (into == null || into.Length < 58)
+            if (into == null || into.Length < MusketPoses.Count)
             {
                 return false;
             }
@@ -93,7 +93,7 @@ namespace GunPowdered.Features.Musket.Domain
                     // runs between the low and high reload poses.
                     var a = Clamp01(t / BlendSeconds);
                     var m = Stroke(t, strokeSeconds);
-                    for (var i = 0; i < 58; i++)
+                    for (var i = 0; i < MusketPoses.Count; i++)
                     {
                         var target = MusketPoses.ReloadLow[i]
                                    + (MusketPoses.ReloadHigh[i] - MusketPoses.ReloadLow[i]) * m;
@@ -104,7 +104,7 @@ namespace GunPowdered.Features.Musket.Domain
                     break;
             }
 
-            return into.Length >= 58;
+            return into.Length >= MusketPoses.Count;
         }
 
         /// <summary>
@@ -299,7 +299,7 @@ namespace GunPowdered.Features.Musket.Domain
         /// </summary>
         private static void Blend(float[] a, float[] b, float w, float[] into)
         {
-            for (var i = 0; i < 58; i++)
+            for (var i = 0; i < MusketPoses.Count; i++)
             {
                 into[i] = a[i] + (b[i] - a[i]) * w;
             }
@@ -308,7 +308,7 @@ namespace GunPowdered.Features.Musket.Domain
         /// <summary>Blend toward a full pose (target weight).</summary>
         private static void BlendOnto(float[] target, float w, float[] into)
         {
-            for (var i = 0; i < 58; i++)
+            for (var i = 0; i < MusketPoses.Count; i++)
             {
                 into[i] += (target[i] - into[i]) * w;
             }

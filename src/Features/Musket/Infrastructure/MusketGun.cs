@@ -215,7 +215,7 @@ namespace GunPowdered.Features.Musket.Infrastructure
             // hid it by the time its effects played.
             if (rig != null)
             {
-                rig.Play(MusketAction.Fire, 1.2f);
+                rig.Play(MusketAction.Fire, MusketPoseRules.ReloadSecondsPerCartridge);
             }
 
             // And the shot shoves whoever fired it, back along the line he fired down

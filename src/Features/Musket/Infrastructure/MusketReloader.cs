@@ -25,7 +25,7 @@ namespace GunPowdered.Features.Musket.Infrastructure
         /// Seconds per cartridge. Every start replaces it with the skill-based value from
         /// SkillRules.
         /// </summary>
-        private float _stroke = 1.2f;
+        private float _stroke = MusketRules.ReloadSecondsPerCartridge;
         /// <summary>
         /// Time.time at the start. CartridgesDue counts strokes from this point.
         /// </summary>
@@ -274,7 +274,7 @@ namespace GunPowdered.Features.Musket.Infrastructure
             // started during the reload, such as aiming, is not replaced.
             if (rig != null && rig.CurrentAction == MusketAction.Reload)
             {
-                rig.Play(MusketAction.Hold, 1.2f);
+                rig.Play(MusketAction.Hold, MusketPoseRules.ReloadSecondsPerCartridge);
             }
             ModLog.Verbose($"MusketReloader: {LastEnd}");
         }

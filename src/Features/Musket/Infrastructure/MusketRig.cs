@@ -54,7 +54,7 @@ namespace GunPowdered.Features.Musket.Infrastructure
         /// <summary>
         /// 58 arm and finger muscles, from muscle 37 of the human pose on.
         /// </summary>
-        private readonly float[] _muscles = new float[58];
+        private readonly float[] _muscles = new float[MusketPoses.Count];
         private Animator _animator;
         private HumanPoseHandler _handler;
         private HumanPose _pose;
@@ -73,7 +73,7 @@ namespace GunPowdered.Features.Musket.Infrastructure
         private MusketAction _action;
         // How long one cartridge takes: the fired blend and the reload strokes are both
         // timed to it, so the pose and the sound of the stroke are the same motion.
-        private float _stroke = 1.2f;
+        private float _stroke = MusketPoseRules.ReloadSecondsPerCartridge;
         private bool _raised = true;
         // The other players' state lives on the owner's ZDO, the same place the pose itself rides.
         internal const string LoweredKey = "gp_musket_lowered";
@@ -118,7 +118,7 @@ namespace GunPowdered.Features.Musket.Infrastructure
         /// <summary>
         /// Starts an action. The same action with a newer counter simply restarts it.
         /// </summary>
-        internal void Play(MusketAction action, float strokeSeconds = 1.2f)
+        internal void Play(MusketAction action, float strokeSeconds = MusketPoseRules.ReloadSecondsPerCartridge)
         {
             ModLog.Verbose($"MusketRig: {_character?.name} {_action} -> {action}{(action == MusketAction.Reload ? $" ({strokeSeconds:0.00} s per cartridge)" : "")}");
             _action = action;
@@ -168,7 +168,7 @@ namespace GunPowdered.Features.Musket.Infrastructure
             _action = (MusketAction)zdo.GetInt(ActionKey, 0);
             // Falls back to 1.2 s, the same as the field's start value, when the owner never wrote
             // a stroke.
-            _stroke = zdo.GetFloat(StrokeKey, 1.2f);
+            _stroke = zdo.GetFloat(StrokeKey, MusketPoseRules.ReloadSecondsPerCartridge);
             _actionStarted = Time.time;
             ModLog.Verbose($"MusketRig: {_character?.name} plays {_action} from its owner (step {seq})");
             return true;
@@ -182,9 +182,9 @@ namespace GunPowdered.Features.Musket.Infrastructure
 
         private static bool[] BuildLeftMask()
         {
-            var mask = new bool[58];
+            var mask = new bool[MusketPoses.Count];
             for (var i = 0; i < mask.Length; i++) mask[i] = MusketPoseRules.IsLeftArm(i);
-            ModLog.Verbose($"MusketRig.BuildLeftMask: {58} pose muscles mapped");
+            ModLog.Verbose($"MusketRig.BuildLeftMask: {MusketPoses.Count} pose muscles mapped");
             return mask;
         }
 
@@ -401,7 +401,7 @@ namespace GunPowdered.Features.Musket.Infrastructure
             var leftArm = MusketPoseRules.LeftArmWeight(_carry, reload);
             _handler.GetHumanPose(ref _pose);
             // The arm and finger muscles start at 37 in the human pose.
-            for (var i = 0; i < 58; i++)
+            for (var i = 0; i < MusketPoses.Count; i++)
             {
                 // Unity's human pose has 95 muscles, so 37 + 57 = 94 is the last one, and the rule
                 // array covers every muscle from the first arm muscle on.
