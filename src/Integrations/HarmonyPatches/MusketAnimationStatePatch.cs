@@ -42,11 +42,11 @@ internal static class MusketAnimationStatePatch
             // A raised musket keeps the game's own state.
             if (rig == null || rig.Raised)
             { if (RuleLog.Due("MusketAnimationStatePatch.Postfix:own", 2d)) ModLog.Every("MusketAnimationStatePatch.Postfix:own", 2d, "MusketAnimationStatePatch.Postfix: no lowered musket - the game's own state"); return; }
-            ItemDrop.ItemData left = RightItem(player);
+            ItemDrop.ItemData other = RightItem(player);
             // The musket itself in that slot, or any item that is not a torch, gives the
             // one-handed pose.
-            ItemDrop.ItemData.AnimationState state = left is not null && left != weapon
-                && left.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Torch
+            ItemDrop.ItemData.AnimationState state = other is not null && other != weapon
+                && other.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Torch
                     ? ItemDrop.ItemData.AnimationState.LeftTorch
                     : ItemDrop.ItemData.AnimationState.OneHanded;
             SetAnimationState(player, state);
