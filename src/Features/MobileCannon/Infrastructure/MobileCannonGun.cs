@@ -12,7 +12,9 @@ using GunPowdered.Integrations.Valheim;
 using KydlCore.Common;
 using KydlCore.Core;
 using KydlCore.Utils;
-using UnityEngine;namespace GunPowdered.Features.MobileCannon.Infrastructure
+using UnityEngine;
+
+namespace GunPowdered.Features.MobileCannon.Infrastructure
 {
     /// <summary>
     /// The cannon: load it at the muzzle with gunpowder and a cannon ball, light the
