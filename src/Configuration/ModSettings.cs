@@ -30,11 +30,11 @@ namespace GunPowdered.Configuration
         /// </summary>
         public static ConfigEntry<string> MusketReloadPad;
 
-        /// <summary>D-178: the log and save writes get their own switch, default off; the mod writes nothing about what it does while it is off.</summary>
+        /// <summary>The log and save writes get their own switch, default off; the mod writes nothing about what it does while it is off.</summary>
         public static ConfigEntry<bool> DebugLog;
 
         /// <summary>
-        /// D-165: the master switch of the mod.  Turning it off makes the mod inert while playing: no effects, no
+        /// The master switch of the mod.  Turning it off makes the mod inert while playing: no effects, no
         /// harness, no placement stop, no spawning; what is already built or worn stays in the world.
         /// </summary>
         public static bool On => EnableMod == null || EnableMod.Value;
@@ -113,9 +113,9 @@ namespace GunPowdered.Configuration
             // Runs after the last Bind, so every entry bound here exists. It is handed the
             // snapshot taken before them.
             KydlCore.Common.ConfigTools.ApplyCommaFix(c, before);
-            // D-188: keys the mod no longer has are dropped so they stay out of the file.
+            // Keys the mod no longer has are dropped so they stay out of the file.
             KydlCore.Common.ConfigTools.DropRemoved(c);
-            // D-165: switching the whole mod on or off is logged where the user sees it in the BepInEx console.
+            // Switching the whole mod on or off is logged where the user sees it in the BepInEx console.
             EnableMod.SettingChanged += (s, e) => ModLog.Info("Config: Enable Mod = " + EnableMod.Value
                 + (EnableMod.Value ? ", the mod is on" : ", the mod is inert (no effects)"));
             ModLog.Verbose("Config: bound (Enable Mod " + EnableMod.Value + ", debug log " + DebugLog.Value + ")");
@@ -129,19 +129,19 @@ namespace GunPowdered.Configuration
 
         // ------------------------------------------------------ tunables
 
-        /// <summary>Water one filled bucket puts into the inventory, D-010 parameter.  10 is an assumption of Claude, not yet confirmed.</summary>
+        /// <summary>Water one filled bucket puts into the inventory.  10 is an assumption of Claude, not yet confirmed.</summary>
         public static readonly KydlCore.Common.Tunable<int> WaterPerBucket = new KydlCore.Common.Tunable<int>("Water", "WaterPerBucket", 10, 1, 50, "Water units that one filled bucket puts into the inventory (1-50). Assumption of Claude, not yet confirmed by the user.");
 
         /// <summary>How long the bucket stays filled before the water lands.</summary>
         public static readonly KydlCore.Common.Tunable<float> BucketFillSeconds = new KydlCore.Common.Tunable<float>("Water", "BucketFillSeconds", 1.5f, 0.2f, 10f, "Seconds the bucket stays full before its water lands in the inventory (0.2-10).");
 
-        /// <summary>Rain Barrel capacity, D-010 / D-012 parameter.</summary>
+        /// <summary>Rain Barrel capacity.</summary>
         public static readonly KydlCore.Common.Tunable<float> RainBarrelCapacity = new KydlCore.Common.Tunable<float>("Water", "RainBarrelCapacity", 200f, 10f, 1000f, "Water a Rain Barrel holds (10-1000), D-010.");
 
-        /// <summary>Rain collection rate, D-010 / D-012 parameter.</summary>
+        /// <summary>Rain collection rate.</summary>
         public static readonly KydlCore.Common.Tunable<float> RainBarrelRatePerMinute = new KydlCore.Common.Tunable<float>("Water", "RainBarrelRatePerMinute", 5f, 0.5f, 100f, "Water a Rain Barrel collects per real-life minute of rain (0.5-100), D-012.");
 
-        /// <summary>Saltpeter batch in / out, D-014 parameters.</summary>
+        /// <summary>Saltpeter batch in / out.</summary>
         public static readonly KydlCore.Common.Tunable<int> VatGuano = new KydlCore.Common.Tunable<int>("Saltpeter", "VatGuano", 10, 1, 50, "Bat Guano per Leaching Vat batch (1-50), D-014.");
         /// <summary>
         /// A default batch takes 10 Bat Guano, 10 Water and 4 Wood and gives 5 Saltpeter. One
@@ -150,7 +150,7 @@ namespace GunPowdered.Configuration
         public static readonly KydlCore.Common.Tunable<int> VatWater = new KydlCore.Common.Tunable<int>("Saltpeter", "VatWater", 10, 1, 50, "Water per Leaching Vat batch (1-50), D-014.");
         public static readonly KydlCore.Common.Tunable<int> VatSaltpeter = new KydlCore.Common.Tunable<int>("Saltpeter", "VatSaltpeter", 5, 1, 50, "Saltpeter one batch gives (1-50), D-014.");
         public static readonly KydlCore.Common.Tunable<int> VatFuel = new KydlCore.Common.Tunable<int>("Saltpeter", "VatFuel", 4, 1, 50, "Wood the Leaching Station hearth burns per batch (1-50), D-024.");
-        /// <summary>How long one Leaching Station run takes, D-129: a base time of the given real minutes (default 30, one in-game day) that every extension step shortens (D-132).</summary>
+        /// <summary>How long one Leaching Station run takes: a base time of the given real minutes (default 30, one in-game day) that every extension step shortens.</summary>
         public static readonly KydlCore.Common.Tunable<float> VatBaseMinutes = new KydlCore.Common.Tunable<float>("Saltpeter", "VatBaseMinutes", 30f, 1f, 120f, "Real minutes of one Leaching Station run without extensions (1-120; 30 = one in-game day), D-129.");
         /// <summary>
         /// Each step takes this many minutes off VatBaseMinutes. With 30 and 5, one step gives a
@@ -158,7 +158,7 @@ namespace GunPowdered.Configuration
         /// </summary>
         public static readonly KydlCore.Common.Tunable<float> VatMinutesPerStep = new KydlCore.Common.Tunable<float>("Saltpeter", "VatMinutesPerStep", 5f, 0f, 30f, "Minutes each extension step takes off a run (0-30; 5 makes the last step 5 min), D-129.");
 
-        /// <summary>Gunpowder batch mix and output, D-014 / D-137 parameters.</summary>
+        /// <summary>Gunpowder batch mix and output.</summary>
         public static readonly KydlCore.Common.Tunable<int> MillSaltpeter = new KydlCore.Common.Tunable<int>("Gunpowder", "MillSaltpeter", 3, 1, 50, "Saltpeter per Powder Mill base batch (1-50), D-014 / D-137.");
         /// <summary>
         /// A default base batch takes 3 Saltpeter, 1 Charcoal and 1 Sulfur and gives 5 Gunpowder.
@@ -166,7 +166,7 @@ namespace GunPowdered.Configuration
         public static readonly KydlCore.Common.Tunable<int> MillCharcoal = new KydlCore.Common.Tunable<int>("Gunpowder", "MillCharcoal", 1, 1, 50, "Charcoal per Powder Mill base batch (1-50), D-014 / D-137.");
         public static readonly KydlCore.Common.Tunable<int> MillSulfur = new KydlCore.Common.Tunable<int>("Gunpowder", "MillSulfur", 1, 1, 50, "Sulfur per Powder Mill base batch (1-50), D-014 / D-137.");
         public static readonly KydlCore.Common.Tunable<int> MillYield = new KydlCore.Common.Tunable<int>("Gunpowder", "MillYield", 5, 1, 50, "Gunpowder one base batch gives (1-50), D-014 / D-137.");
-        /// <summary>How long one Powder Mill grinding takes, D-137: a base time of the given real minutes (default 10) that every extension step shortens (D-132).</summary>
+        /// <summary>How long one Powder Mill grinding takes: a base time of the given real minutes (default 10) that every extension step shortens.</summary>
         public static readonly KydlCore.Common.Tunable<float> MillBaseMinutes = new KydlCore.Common.Tunable<float>("Gunpowder", "MillBaseMinutes", 10f, 1f, 60f, "Real minutes of one Powder Mill grinding without extensions (1-60), D-137.");
         /// <summary>
         /// Same rule as the vat: with 10 and 2.5, one extension gives a 7.5-minute grinding and two
@@ -174,31 +174,31 @@ namespace GunPowdered.Configuration
         /// </summary>
         public static readonly KydlCore.Common.Tunable<float> MillMinutesPerStep = new KydlCore.Common.Tunable<float>("Gunpowder", "MillMinutesPerStep", 2.5f, 0f, 20f, "Minutes each Powder Mill extension takes off a grinding (0-20; 2.5 makes the last step 2.5 min), D-137.");
 
-        /// <summary>One refill time for all the natural deposits the user asked about (guano, sulfurous mud), D-154: back to full in this many in-game days.</summary>
+        /// <summary>One refill time for all the natural deposits the user asked about (guano, sulfurous mud): back to full in this many in-game days.</summary>
         public static readonly KydlCore.Common.Tunable<float> DepositRefillDays = new KydlCore.Common.Tunable<float>("Deposits", "DepositRefillDays", 2f, 0.1f, 30f, "In-game days until an emptied Bat Guano or Sulfurous Mud deposit is full again (0.1-30), D-154.");
 
-        /// <summary>Sulfurous Mud around a swamp geyser, D-130: this many deposits around each FireHole that comes into being.</summary>
+        /// <summary>Sulfurous Mud around a swamp geyser: this many deposits around each FireHole that comes into being.</summary>
         public static readonly KydlCore.Common.Tunable<int> MudPerGeyser = new KydlCore.Common.Tunable<int>("Sulfur", "MudPerGeyser", 2, 0, 6, "Sulfurous Mud deposits placed around each swamp geyser (FireHole) when it is created (0-6). Assumption of Claude, not yet confirmed by the user.");
 
-        /// <summary>Sulfurous Mud beside a Draugr pile, D-130: this many deposits around the pile outside each sunken crypt.</summary>
+        /// <summary>Sulfurous Mud beside a Draugr pile: this many deposits around the pile outside each sunken crypt.</summary>
         public static readonly KydlCore.Common.Tunable<int> MudPerDraugrPile = new KydlCore.Common.Tunable<int>("Sulfur", "MudPerDraugrPile", 1, 0, 4, "Sulfurous Mud deposits placed in the water next to each Draugr pile outside sunken crypts (0-4). Assumption of Claude, not yet confirmed by the user.");
 
-        /// <summary>Bat Guano per Bat Swamp area per zone, D-016: a 50 x 50 swamp area is 121 zones (D-017), so 0.05 is about six guano deposits per area in the user's estimate.  A fraction is a chance.</summary>
+        /// <summary>Bat Guano per Bat Swamp area per zone: a 50 x 50 swamp area is 121 zones, so 0.05 is about six guano deposits per area in the user's estimate.  A fraction is a chance.</summary>
         public static readonly KydlCore.Common.Tunable<float> SwampGuanoPerZone = new KydlCore.Common.Tunable<float>("Guano", "SwampGuanoPerZone", 0.05f, 0f, 2f, "Bat Guano deposits per world zone inside a Bat Swamp area (0-2, a fraction is a chance). Approximation of the user's per-area chance (D-016), to be tuned in game.");
 
-        /// <summary>Chance that a killed Blob / Oozer drops sulfur, D-016 parameter (0-1).</summary>
+        /// <summary>Chance that a killed Blob / Oozer drops sulfur (0-1).</summary>
         public static readonly KydlCore.Common.Tunable<float> KillSulfurChance = new KydlCore.Common.Tunable<float>("Sulfur", "KillSulfurChance", 0.1f, 0f, 1f, "Chance that a killed Blob or Oozer drops sulfur (0-1), D-016.");
 
-        /// <summary>Chance that a killed Writhan drops sulfur (3-5), D-146 parameter (0-1).</summary>
+        /// <summary>Chance that a killed Writhan drops sulfur (3-5) (0-1).</summary>
         public static readonly KydlCore.Common.Tunable<float> WrithanSulfurChance = new KydlCore.Common.Tunable<float>("Sulfur", "WrithanSulfurChance", 0.2f, 0f, 1f, "Chance that a killed Writhan drops 3-5 sulfur (0-1), D-146.");
 
-        /// <summary>CannonRange is the game's flat-Distance parameter (D-107): the ball's speed is the one that flies this far on flat ground at CannonPitch, whatever was aimed at, and CannonMinRange is the nearest a spot may be (D-125, vanilla ballista style).</summary>
+        /// <summary>CannonRange is the game's flat-Distance parameter: the ball's speed is the one that flies this far on flat ground at CannonPitch, whatever was aimed at, and CannonMinRange is the nearest a spot may be (vanilla ballista style).</summary>
         public static readonly KydlCore.Common.Tunable<float> CannonRange = new KydlCore.Common.Tunable<float>("Cannon", "CannonRange", 30f, 5f, 80f, "Farthest aimed spot in metres (5-80). The ball's speed is the one that carries it this far on flat ground at the stock's tilt (D-052).");
 
-        /// <summary>Nearest aimed spot in metres, D-125 parameter (the game's m_minDistance style).  3 is an assumption of Claude, not yet confirmed.</summary>
+        /// <summary>Nearest aimed spot in metres (the game's m_minDistance style).  3 is an assumption of Claude, not yet confirmed.</summary>
         public static readonly KydlCore.Common.Tunable<float> CannonMinRange = new KydlCore.Common.Tunable<float>("Cannon", "CannonMinRange", 3f, 1f, 20f, "Nearest aimed spot in metres (1-20).");
 
-        /// <summary>The stock's own tilt (D-052): the rear trestle is 4 cm lower than the front one.  The ball's whole speed comes from this tilt and CannonRange; CannonGravity is the flight's gravity.</summary>
+        /// <summary>The stock's own tilt: the rear trestle is 4 cm lower than the front one.  The ball's whole speed comes from this tilt and CannonRange; CannonGravity is the flight's gravity.</summary>
         public static readonly KydlCore.Common.Tunable<float> CannonPitch = new KydlCore.Common.Tunable<float>("Cannon", "CannonPitch", 9.46f, 2f, 45f, "The stock's own tilt in degrees (2-45): the rear trestle is 4 cm lower than the front one (D-052); with the range it sets the ball speed.");
         /// <summary>
         /// If the speed is derived as the CannonRange summary says, v = √(R·g / sin 2θ). At the
@@ -208,21 +208,21 @@ namespace GunPowdered.Configuration
         /// </summary>
         public static readonly KydlCore.Common.Tunable<float> CannonGravity = new KydlCore.Common.Tunable<float>("Cannon", "CannonGravity", 10f, 1f, 30f, "Gravity of the ball in flight, m/s per second (1-30).");
 
-        /// <summary>Damages per projectile (D-121 parameters).</summary>
+        /// <summary>Damages per projectile.</summary>
         public static readonly KydlCore.Common.Tunable<float> CannonBlunt = new KydlCore.Common.Tunable<float>("Cannon", "CannonBlunt", 70f, 0f, 1000f, "Blunt damage of the ball (0-1000, D-107).");
         public static readonly KydlCore.Common.Tunable<float> CannonPickaxe = new KydlCore.Common.Tunable<float>("Cannon", "CannonPickaxe", 150f, 0f, 2000f, "Pickaxe damage of the ball against stone, rocks and walls (0-2000, D-108).");
         /// <summary>
         /// Over the 5 s burn this comes to 50 fire damage at the default.
         /// </summary>
         public static readonly KydlCore.Common.Tunable<float> CannonFire = new KydlCore.Common.Tunable<float>("Cannon", "CannonFire", 10f, 0f, 100f, "Fire damage per second of the burning the ball sets, for 5 s (0-100, D-107).");
-        /// <summary>What one passed target costs the ball, D-053 addendum (about half of every foe).</summary>
+        /// <summary>What one passed target costs the ball (about half of every foe).</summary>
         public static readonly KydlCore.Common.Tunable<float> CannonPassFactor = new KydlCore.Common.Tunable<float>("Cannon", "CannonPassFactor", 0.5f, 0f, 1f, "Share of speed and damage the ball keeps after passing a tree or creature (0-1, D-053 addendum: 'maybe 50% less').");
-        /// <summary>The recoil pushback is a parameter (the game's own recoil pushback; 4 is the settled default, D-051's note).</summary>
+        /// <summary>The recoil pushback is a parameter (the game's own recoil pushback; 4 is the settled default).</summary>
         public static readonly KydlCore.Common.Tunable<float> CannonRecoil = new KydlCore.Common.Tunable<float>("Cannon", "CannonRecoil", 4f, 0f, 20f, "Push back on the player who fires (0-20, the game's recoil pushback).");
         public static readonly KydlCore.Common.Tunable<float> CannonLoadSeconds = new KydlCore.Common.Tunable<float>("Cannon", "CannonLoadSeconds", 4f, 0.5f, 20f, "Seconds the loading at the muzzle takes (0.5-20, D-053).");
         public static readonly KydlCore.Common.Tunable<float> CannonFuseSeconds = new KydlCore.Common.Tunable<float>("Cannon", "CannonFuseSeconds", 0.4f, 0.1f, 5f, "Seconds from lighting the fuse to the shot (0.1-5, D-052 addendum).");
         public static readonly KydlCore.Common.Tunable<float> CannonPowderPerShot = new KydlCore.Common.Tunable<float>("Cannon", "CannonPowderPerShot", 1f, 1f, 20f, "Gunpowder used by one load (1-20, whole numbers).");
-        /// <summary>The short line from the shot direction in metres, D-051: 0 = no line.</summary>
+        /// <summary>The short line from the shot direction in metres: 0 = no line.</summary>
         public static readonly KydlCore.Common.Tunable<float> CannonPreviewMeters = new KydlCore.Common.Tunable<float>("Cannon", "CannonPreviewMeters", 4f, 0f, 30f, "Length of the short aiming line from the muzzle in metres (0-30; 0 = no line).");
         /// <summary>Safety: a ball still in the air after this many seconds drops where it is.</summary>
         public static readonly KydlCore.Common.Tunable<float> CannonMaxFlightSeconds = new KydlCore.Common.Tunable<float>("Cannon", "CannonMaxFlightSeconds", 8f, 1f, 30f, "A ball still in the air after this many seconds drops where it is (1-30).");
@@ -244,7 +244,7 @@ namespace GunPowdered.Configuration
 
         // ------------------------------------------------------------------- dynamite
 
-        /// <summary>The dynamite's blast, D-181: radius in m, damage by type, the material the blast breaks (tool tier, the game's own tier list), the round hole in the ground and the fire it sets on creatures.  Values are estimates of the user's, in game they decide.</summary>
+        /// <summary>The dynamite's blast: radius in m, damage by type, the material the blast breaks (tool tier, the game's own tier list), the round hole in the ground and the fire it sets on creatures.  Values are estimates of the user's, in game they decide.</summary>
         public static readonly KydlCore.Common.Tunable<float> DynamiteRadius = new KydlCore.Common.Tunable<float>("Dynamite", "DynamiteRadius", 4f, 1f, 12f, "Radius of the blast in m (1-12).");
         /// <summary>
         /// One value serves each of blunt, chop and pickaxe. Creatures take 20 %, which is 20 of
@@ -264,7 +264,7 @@ namespace GunPowdered.Configuration
 
         // ------------------------------------------ deep north dynamite pack
 
-        /// <summary>The Deep North Dynamite Pack's blast (D-173..D-177, D-181): about 20 m all around; pickaxe damage to rock, ore and walls; blunt and chop damage to buildings and trees, of which creatures take 20 %; a round ground hole, D-176.</summary>
+        /// <summary>The Deep North Dynamite Pack's blast: about 20 m all around; pickaxe damage to rock, ore and walls; blunt and chop damage to buildings and trees, of which creatures take 20 %; a round ground hole.</summary>
         public static readonly KydlCore.Common.Tunable<float> PackRadius = new KydlCore.Common.Tunable<float>("Dynamite", "PackRadius", 20f, 1f, 40f, "Radius of the Deep North Dynamite Pack's blast in m (1-40): everything in it is hit.");
         public static readonly KydlCore.Common.Tunable<float> PackPickaxe = new KydlCore.Common.Tunable<float>("Dynamite", "PackPickaxe", 500f, 0f, 5000f, "Pickaxe damage of the pack to rock, ore and walls (0-5000).");
         /// <summary>
@@ -277,7 +277,7 @@ namespace GunPowdered.Configuration
         /// share.
         /// </summary>
         public static readonly KydlCore.Common.Tunable<float> PackCreatureFire = new KydlCore.Common.Tunable<float>("Dynamite", "PackCreatureFire", 30f, 0f, 200f, "Fire damage per second of the burning the pack sets on creatures, for 5 s, on top of their 20 % share (0-200).");
-        /// <summary>The pack's hole in the ground, D-176 (D-182: asked by the user - deeper than the stick's, the pack goes deep into the ground; 5 m / 5 m is an estimate of Claude's, the user decides in game).</summary>
+        /// <summary>The pack's hole in the ground (asked by the user - deeper than the stick's, the pack goes deep into the ground; 5 m / 5 m is an estimate of Claude's, the user decides in game).</summary>
         public static readonly KydlCore.Common.Tunable<float> PackCraterRadius = new KydlCore.Common.Tunable<float>("Dynamite", "PackCraterRadius", 5f, 0.25f, 10f, "Radius of the pack's hole in the ground in m (0.25-10).");
         /// <summary>
         /// As with the stick, depth also limits how far below the pack the ground may lie. With 5,
@@ -285,13 +285,13 @@ namespace GunPowdered.Configuration
         /// </summary>
         public static readonly KydlCore.Common.Tunable<float> PackCraterDepth = new KydlCore.Common.Tunable<float>("Dynamite", "PackCraterDepth", 5f, 0.1f, 10f, "Depth of the pack's hole in m, measured from the ground under the pack; also how far below the pack the ground can lie and still be dug (0.1-10, D-182).");
 
-        /// <summary>The Explosive Arrow is a vanilla arrow with a burst laid over the hit (D-106).  Pierce, radius, blunt and fire are the mod's estimates, Assumption of Claude (not confirmed by the game user); the bow's own damage is added on a direct hit.</summary>
+        /// <summary>The Explosive Arrow is a vanilla arrow with a burst laid over the hit.  Pierce, radius, blunt and fire are the mod's estimates, Assumption of Claude (not confirmed by the game user); the bow's own damage is added on a direct hit.</summary>
         public static readonly KydlCore.Common.Tunable<float> ExplosiveArrowPierce = new KydlCore.Common.Tunable<float>("ExplosiveArrows", "ExplosiveArrowPierce", 30f, 0f, 500f, "Pierce damage of a direct hit (0-500); the bow's own damage is added as with any arrow.");
         public static readonly KydlCore.Common.Tunable<float> ExplosiveArrowRadius = new KydlCore.Common.Tunable<float>("ExplosiveArrows", "ExplosiveArrowRadius", 3f, 0.5f, 10f, "Radius of the burst on impact in m (0.5-10).");
         public static readonly KydlCore.Common.Tunable<float> ExplosiveArrowBlunt = new KydlCore.Common.Tunable<float>("ExplosiveArrows", "ExplosiveArrowBlunt", 20f, 0f, 500f, "Blunt damage of the burst (0-500): creatures (with their armour), buildings, trees and rocks take it like any other damage.");
         public static readonly KydlCore.Common.Tunable<float> ExplosiveArrowFire = new KydlCore.Common.Tunable<float>("ExplosiveArrows", "ExplosiveArrowFire", 5f, 0f, 100f, "Fire damage of the burst (0-500).");
 
-        /// <summary>The Spiked Grenade's flight and blast (D-047, D-121).  Speed, radius and the damage values are the mod's estimates (Assumption of Claude, not confirmed by the game user); the arc's gravity is the vanilla bombs' 10, as for the cannon ball.</summary>
+        /// <summary>The Spiked Grenade's flight and blast.  Speed, radius and the damage values are the mod's estimates (Assumption of Claude, not confirmed by the game user); the arc's gravity is the vanilla bombs' 10, as for the cannon ball.</summary>
         public static readonly KydlCore.Common.Tunable<float> GrenadeSpeed = new KydlCore.Common.Tunable<float>("Grenades", "GrenadeSpeed", 12f, 4f, 30f, "Throw speed in m/s (4-30). 12 m/s with gravity 10 lands about 15 m away on flat ground at the best angle (D-047).");
         /// <summary>
         /// The best flat-ground reach is v² / g, at 45°: 12² / 10 = 14.4 m with the defaults.
@@ -327,7 +327,7 @@ namespace GunPowdered.Configuration
         public static readonly KydlCore.Common.Tunable<float> GrenadeCraterDepth = new KydlCore.Common.Tunable<float>("Grenades", "GrenadeCraterDepth", 1.5f, 0.1f, 4f, "Depth of the grenade's hole in m, measured from the ground under the burst; also how far below the burst the ground can lie and still be dug (0.1-4).");
         public static readonly KydlCore.Common.Tunable<float> GrenadeRecoil = new KydlCore.Common.Tunable<float>("Grenades", "GrenadeRecoil", 1f, 0f, 10f, "Push back on the thrower when the grenade leaves the hand (0-10, the game's own recoil pushback).");
 
-        /// <summary>The grenade's aiming controls, D-213 (user decision: the changing landing spot while the button is held; the mouse does it).  1 mouse unit is one degree of camera turn at the game's mouse sensitivity - the factors are defaults to play with, the ranges decide the extremes.</summary>
+        /// <summary>The grenade's aiming controls (user decision: the changing landing spot while the button is held; the mouse does it).  1 mouse unit is one degree of camera turn at the game's mouse sensitivity - the factors are defaults to play with, the ranges decide the extremes.</summary>
         public static readonly KydlCore.Common.Tunable<float> GrenadeAimMetersPerUnit = new KydlCore.Common.Tunable<float>("Grenades", "GrenadeAimMetersPerUnit", 0.5f, 0.05f, 5f, "Metres the landing spot moves farther (mouse up) or nearer (mouse down) per unit of mouse movement while aiming (0.05-5). One unit is one degree of camera turn at the game's mouse sensitivity.");
         public static readonly KydlCore.Common.Tunable<float> GrenadeAimDegreesPerUnit = new KydlCore.Common.Tunable<float>("Grenades", "GrenadeAimDegreesPerUnit", 1f, 0.1f, 5f, "Degrees the landing spot swings right (mouse right) or left (mouse left) per unit of mouse movement while aiming (0.1-5).");
         public static readonly KydlCore.Common.Tunable<float> GrenadeAimMinDistance = new KydlCore.Common.Tunable<float>("Grenades", "GrenadeAimMinDistance", 2f, 0.5f, 15f, "Nearest landing spot while aiming, in metres from the thrower (0.5-15).");
@@ -342,7 +342,7 @@ namespace GunPowdered.Configuration
         /// </summary>
         public static readonly KydlCore.Common.Tunable<float> GrenadeAimMaxSide = new KydlCore.Common.Tunable<float>("Grenades", "GrenadeAimMaxSide", 60f, 10f, 180f, "How far the landing spot may swing to either side of the way the thrower faces, in degrees (10-180).");
 
-        /// <summary>The Mobile Cannon's handling (D-053: 'capable of moving at a good speed, maybe 3 or 4 meters per second'; D-067: takes stamina).  Values are estimates of the user's unless noted; in-game working set, final values stay with the user.</summary>
+        /// <summary>The Mobile Cannon's handling ('capable of moving at a good speed, maybe 3 or 4 meters per second'; takes stamina).  Values are estimates of the user's unless noted; in-game working set, final values stay with the user.</summary>
         public static readonly KydlCore.Common.Tunable<float> MobileCannonPullSpeed = new KydlCore.Common.Tunable<float>("MobileCannon", "MobileCannonPullSpeed", 3.5f, 1f, 10f, "Fastest a player walks while moving the Mobile Cannon by hand, in m/s (1-10; user: about 3-4).");
         /// <summary>
         /// At zero stamina the player lets go of the cannon; a value of 0 makes moving it by hand

@@ -15,7 +15,7 @@ namespace GunPowdered.Integrations.HarmonyPatches;
 /// </summary>
 /// <remarks>
 /// Right after a charge was set down, an attack with both hands empty is swallowed, so
-/// the same click does not also become a punch (D-183).
+/// the same click does not also become a punch.
 /// </remarks>
 [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.StartAttack))]
 static class DynamiteAttackPatch
@@ -27,7 +27,7 @@ static class DynamiteAttackPatch
 		AccessTools.FieldRefAccess<Humanoid, ItemDrop.ItemData>("m_leftItem");
 
 	// When the charge was last set down, Time.time. An attack with empty hands shortly
-	// after is swallowed instead of becoming a punch (D-183).
+	// after is swallowed instead of becoming a punch.
 	private static float _placedAt = -100f;
 
 	/// <summary>

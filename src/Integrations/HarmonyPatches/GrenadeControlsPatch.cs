@@ -8,7 +8,7 @@ namespace GunPowdered.Integrations.HarmonyPatches;
 
 /// <summary>
 /// Lets the grenade filter the attack and block buttons before Player.SetControls
-/// uses them (D-155).
+/// uses them.
 /// </summary>
 [HarmonyPatch(typeof(Player), nameof(Player.SetControls))]
 static class GrenadeControlsPatch

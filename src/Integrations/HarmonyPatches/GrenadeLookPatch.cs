@@ -7,7 +7,7 @@ using UnityEngine;
 namespace GunPowdered.Integrations.HarmonyPatches;
 
 /// <summary>
-/// Keeps the camera still for a grenade's aim (D-153) - the throw stays where the
+/// Keeps the camera still for a grenade's aim - the throw stays where the
 /// player is looking.
 /// </summary>
 /// <remarks>

@@ -7,7 +7,7 @@ namespace GunPowdered.Integrations.HarmonyPatches;
 
 /// <summary>
 /// Puts sulfur mud around the locations a LocationProxy builds - the path
-/// LocationSpawnPatch does not see (D-168).
+/// LocationSpawnPatch does not see.
 /// </summary>
 [HarmonyPatch(typeof(LocationProxy), nameof(LocationProxy.SpawnLocation))]
 static class LocationProxyMudPatch

@@ -42,7 +42,7 @@ static partial class LocationSpawnPatch
 	{
 		try
 		{
-			// The exact spot the location was built at (D-168, commands.md).
+			// The exact spot the location was built at.
 			if (__args != null && __args.Length > 2)
 				if (__args[0] is ZoneSystem.ZoneLocation geyserLoc
 				    && __args[2] is Vector3 geyserPos

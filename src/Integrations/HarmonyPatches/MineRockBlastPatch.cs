@@ -11,7 +11,7 @@ namespace GunPowdered.Integrations.HarmonyPatches;
 
 /// <summary>
 /// Makes a blast reach every piece of a mine rock it covers, not only the pieces the
-/// game's own search caught (D-182).
+/// game's own search caught.
 /// </summary>
 /// <remarks>
 /// A hit with a radius searches the blast's sphere with a large buffer. When the game's

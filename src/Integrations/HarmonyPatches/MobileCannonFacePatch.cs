@@ -7,7 +7,7 @@ namespace GunPowdered.Integrations.HarmonyPatches;
 
 /// <summary>
 /// The body follows the camera while a mobile cannon is pulling the player
-/// along (D-171).
+/// along.
 /// </summary>
 [HarmonyPatch(typeof(Player), nameof(Player.AlwaysRotateCamera))]
 static class MobileCannonFacePatch

@@ -10,8 +10,7 @@ using UnityEngine;
 namespace GunPowdered.Integrations.HarmonyPatches;
 
 /// <summary>
-/// Caps the speed of a player a mobile cannon pulls at the configured pull speed
-/// (D-170).
+/// Caps the speed of a player a mobile cannon pulls at the configured pull speed.
 /// </summary>
 [HarmonyPatch(typeof(SEMan), nameof(SEMan.ApplyStatusEffectSpeedMods))]
 static class MobileCannonSpeedPatch

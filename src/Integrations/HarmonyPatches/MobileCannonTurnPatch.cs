@@ -8,7 +8,7 @@ using UnityEngine;
 namespace GunPowdered.Integrations.HarmonyPatches;
 
 /// <summary>
-/// Lets a player a mobile cannon pulls turn where the pull points (D-177).
+/// Lets a player a mobile cannon pulls turn where the pull points.
 /// </summary>
 /// <remarks>
 /// For the duration of Character.UpdateRotation the look yaw is replaced by the facing

@@ -7,7 +7,7 @@ using UnityEngine;
 namespace GunPowdered.Integrations.Valheim
 {
     /// <summary>
-    /// Keeps a station being built from standing on another station (D-140). A ghost that
+    /// Keeps a station being built from standing on another station. A ghost that
     /// would stand on a station turns red. In snap mode, a forbidden snap pair is replaced
     /// by the nearest allowed pair. If no pair is allowed, there is no snap.
     /// Pieces without a <see cref="BatchStationExtension"/> are left alone.

@@ -9,7 +9,7 @@ using GunPowdered.Features.Cannon.Infrastructure;
 
 namespace GunPowdered.Testing.TestHooks
 {
-    // Mobile Cannon mod-tester hooks (D-247).
+    // Mobile Cannon mod-tester hooks.
     //
     // Puts the cart and a cannon on the ground ahead of the local player, reads back what the
     // cart and the gun report, walks the player, cranks the aim, loads and lights the gun and
@@ -122,7 +122,7 @@ namespace GunPowdered.Testing.TestHooks
             }
             // Aligns the look direction with the new body facing.
             p.SetLookDir(fwd, 0f);
-            // D-182/D-183 handle look: the E press reads the game camera, not the Humanoid. Point
+            // Handle look: the E press reads the game camera, not the Humanoid. Point
             // the camera at the attach point for the duration of the call and then put it back -
             // the mod tester stands in for the player's own crosshair.
             GameCamera cam = GameCamera.instance;

@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace GunPowdered.Features.Musket.Infrastructure
 {
-    /// <summary>The musket at the shoulder fires a cartridge (plan.md §Musket): one bullet along
+    /// <summary>The musket at the shoulder fires a cartridge: one bullet along
     /// the sight line, a flash and a sound, and a knockback on whoever fired. The gun keeps no
     /// secret either: how many cartridges are left rides on the item itself, so no save is involved.</summary>
     internal static class MusketGun
@@ -218,8 +218,7 @@ namespace GunPowdered.Features.Musket.Infrastructure
                 rig.Play(MusketAction.Fire, MusketPoseRules.ReloadSecondsPerCartridge);
             }
 
-            // And the shot shoves whoever fired it, back along the line he fired down
-            // (plan.md §Musket: what a shot does to the shooter).
+            // And the shot shoves whoever fired it, back along the line he fired down.
             var shove = Shove(player, dir);
             LastShot = $"fired from {from.ToString("0.00")} along {dir.ToString("0.00")}, flight {projectile != null}, effects {flash}, shove {shove.ToString("0.0")}, {left} left";
             ModLog.Info($"MusketGun: {player.GetPlayerName()} {LastShot}");
