@@ -197,7 +197,7 @@ namespace GunPowdered.Features.Musket.Infrastructure
             {
                 // Velocity is 110 along the skewed direction. Without a Projectile the object
                 // still spawns and the cartridge is still spent, but no hit is set.
-                projectile.Setup(player, dir * 110f, -1f, hit, musket, null);
+                projectile.Setup(player, dir * MusketRules.BulletSpeed, -1f, hit, musket, null);
             }
 
             // The count drops only once the bullet exists. The clamp keeps it in range.

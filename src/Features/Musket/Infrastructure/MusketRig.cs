@@ -392,7 +392,7 @@ namespace GunPowdered.Features.Musket.Infrastructure
             var seconds = Time.time - _actionStarted;
             // A fire lasts 0.35 s, then the rig falls back to the hold. The start time is not
             // reset, so Hold is evaluated from 0.35 s on.
-            if (_action == MusketAction.Fire && seconds > 0.35f) _action = MusketAction.Hold;
+            if (_action == MusketAction.Fire && seconds > MusketPoseRules.FireSeconds) _action = MusketAction.Hold;
             // When the rules produce no pose, the frame keeps the game's arms and the model is not
             // placed.
             if (!MusketPoseRules.Evaluate(_action, seconds, _carry, _muscles, _stroke)) { if (RuleLog.Due("MusketRig.LateUpdate:303", 2)) ModLog.Every("MusketRig.LateUpdate:303", 2, "MusketRig.LateUpdate: returns because !MusketPoseRules.Evaluate(_action, seconds, _carry, _muscles, _stroke) (line 303)"); return; }
