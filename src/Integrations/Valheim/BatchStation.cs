@@ -498,8 +498,7 @@ namespace GunPowdered.Integrations.Valheim
             else if (slot >= 0)
             {
                 // No room: the item drops beside the station instead of vanishing.
-                GameObject back = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
-                if (back != null) Instantiate(back, transform.position + Vector3.up, Quaternion.identity);
+                Features.Cannon.Infrastructure.CannonInventory.Drop(prefab, 1, transform.position + Vector3.up);
             }
             ModLog.Decision(c.Label + " item", took ? "took " + prefab : "refused",
                 "item " + prefab + " (slot " + slot + ") from " + sender + ", state " + State + ", step " + step + ", now "
