@@ -440,8 +440,9 @@ namespace GunPowdered.Testing.TestHooks
             if (Player.m_localPlayer == null) return "no player";
             // The first of these terrain operations the game knows.
             string chosen = null;
+            TerrainOp op = null;
             foreach (var name in new[] { "path_v2", "cultivate_v2", "paved_road_v2", "mud_road_v2", "raise_v2", "digg_v2" })
-                if (ObjectDB.instance.TryGetTerrainOp(name.GetStableHashCode(), out _)) { chosen = name; break; }
+                if (ObjectDB.instance.TryGetTerrainOp(name.GetStableHashCode(), out op)) { chosen = name; break; }
             if (chosen == null) return "no terrain operation prefab";
             var at = Player.m_localPlayer.transform.position + Vector3.forward * (Single)dz;
             // The point is moved to ground height, so dz only picks the spot on x and z.
@@ -452,7 +453,6 @@ namespace GunPowdered.Testing.TestHooks
             var go = new GameObject(chosen);
             go.SetActive(false);
             go.transform.position = at;
-            ObjectDB.instance.TryGetTerrainOp(chosen.GetStableHashCode(), out var op);
             UnityEngine.Object.Instantiate(op, go.transform);
             go.SetActive(true);
             UnityEngine.Object.Destroy(go);
